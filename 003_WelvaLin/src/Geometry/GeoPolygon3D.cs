@@ -1,0 +1,5 @@
+using WelvaLin.Serialize;
+
+namespace WelvaLin.Geometry
+{
+}

@@ -1,0 +1,5 @@
+using WelvaLin.Geometry;
+
+namespace WelvaLin.Serialize
+{
+}
