@@ -993,19 +993,19 @@ namespace WelvaLin.Geometry
             {
                 if (cbType == GEO_CB_TYPE.SUBSRC)
                 {
-                    bag.Append(cGridSearch, needRemove: true);
+                    bag.Append(cGridSearch, needInverse: true);
                 }
                 else
                 {
-                    bag.Append(cGridSearch, needRemove: false);
+                    bag.Append(cGridSearch, needInverse: false);
                 }
                 if (cbType == GEO_CB_TYPE.SUBDST)
                 {
-                    bag.Append(cGridSearch2, needRemove: true);
+                    bag.Append(cGridSearch2, needInverse: true);
                 }
                 else
                 {
-                    bag.Append(cGridSearch2, needRemove: false);
+                    bag.Append(cGridSearch2, needInverse: false);
                 }
             }
             return flag2;

@@ -1283,7 +1283,7 @@ namespace WelvaLin.Geometry
                                 label = "OUTSIDE";
                                 break;
                         }
-                        scrFile.Export(items[i].Line.From, label);
+                        scrFile.Export(items[i].Line.From, label, 0.05);
 
                         switch (items[i].ToStatus)
                         {
@@ -1303,7 +1303,7 @@ namespace WelvaLin.Geometry
                                 label = "OUTSIDE";
                                 break;
                         }
-                        scrFile.Export(items[i].Line.To, label);
+                        scrFile.Export(items[i].Line.To, label, 0.05);
                     }
                 }
                 scrFile.Close();

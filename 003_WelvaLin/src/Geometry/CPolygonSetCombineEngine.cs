@@ -225,7 +225,7 @@ namespace WelvaLin.Geometry
                 {
                     if (rhp.GetLine(lhp[i].p, delta, tempBuffer) > 0)
                     {
-                        GeoPoint p = new GeoPoint(lhp[i].p);
+                        GeoPoint pt = new GeoPoint(lhp[i].p);
                         GeoPoint npt = new GeoPoint();
                         GeoPoint npt2 = new GeoPoint();
                         GeoLine nLine = new GeoLine();
@@ -235,7 +235,7 @@ namespace WelvaLin.Geometry
                         for (int j = 0; j < tempBuffer.Count; j++)
                         {
                             GeoLine used = tempBuffer[j].GetLine();
-                            d = used.GetNearPoint(p, npt2);
+                            d = used.GetNearPoint(pt, npt2);
                             if (d <= delta)
                             {
                                 if (nD == -1 || d < nD)
@@ -280,7 +280,7 @@ namespace WelvaLin.Geometry
                 {
                     if (lhp.GetLine(rhp[i].p, delta, tempBuffer) > 0)
                     {
-                        GeoPoint p = new GeoPoint(rhp[i].p);
+                        GeoPoint pt = new GeoPoint(rhp[i].p);
                         GeoPoint npt = new GeoPoint();
                         GeoPoint npt2 = new GeoPoint();
                         GeoLine nLine = new GeoLine();
@@ -290,7 +290,7 @@ namespace WelvaLin.Geometry
                         for (int j = 0; j < tempBuffer.Count; j++)
                         {
                             GeoLine used = tempBuffer[j].GetLine();
-                            d = used.GetNearPoint(p, npt2);
+                            d = used.GetNearPoint(pt, npt2);
                             if (d <= delta)
                             {
                                 if (nD == -1 || d < nD)
@@ -470,7 +470,7 @@ namespace WelvaLin.Geometry
                                         break;
                                     case GEO_STATUS.PARALLEL:
                                         break;
-                                    case GEO_STATUS.NO_INTERSECT:
+                                    case GEO_STATUS.SKEW_NO_CROSS:
                                         break;
                                     // For a proper crossing, an endpoint that equals the crossing
                                     // point exactly is marked INTERSECTION. Otherwise a split is

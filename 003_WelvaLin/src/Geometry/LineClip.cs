@@ -4,6 +4,18 @@ using System.Linq;
 
 namespace WelvaLin.Geometry
 {
+    /// <summary>
+    /// Bit flags of the box edges that a point lies outside of, West to North in doubling order.
+    /// </summary>
+    [Flags]
+    enum CLIPPED
+    {
+        West = 1,
+        East = 2,
+        South = 4,
+        North = 8
+    }
+
     class LineClip
     {
         /// <summary>

@@ -289,8 +289,9 @@ namespace WelvaLin.Geometry3D
                 else
                     return false;
             }
-            // A parallel ray, including one lying in the plane, reports no hit.
-            pt.x = pt.y = pt.z = double.PositiveInfinity;
+            // A parallel ray, including one lying in the plane, reports no hit. pt gets a new
+            // object, so a point that a caller kept from an earlier call stays as it was.
+            pt = new Geo3DPoint(double.PositiveInfinity, double.PositiveInfinity, double.PositiveInfinity);
             return false;
         }
 
@@ -438,8 +439,8 @@ namespace WelvaLin.Geometry3D
                     double current_pt_distance = m_Origin.Sub(pt).LengthSqrd();
                     if (is_first_intersected_pt)
                     {
-                        // p1 and p2 are set to the same object pt, which later loop passes keep
-                        // writing to.
+                        // p1 and p2 are set to the same object pt; later passes give pt a new
+                        // object, so they keep this hit.
                         p1 = p2 = pt;
                         closestSqrdDistance = furthestSqrdDistance = current_pt_distance;
                         is_first_intersected_pt = false;

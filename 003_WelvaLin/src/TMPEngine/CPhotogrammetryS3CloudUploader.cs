@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.IO;
 using Minio;
+using Minio.DataModel.Args;
 using WelvaLin.Serialize;
 
 namespace WelvaLin.TMPEngine
@@ -316,7 +317,7 @@ namespace WelvaLin.TMPEngine
         /// <param name="filePath">File path.</param>
         /// <param name="contentType">The content type e.g. image/jpeg or application/octet-stream</param>
         /// <param name="inStream">MemoryStream with data.</param>
-        private async Task UploadFile(MinioClient minio, string bucketName, string objectName, string filePath, string contentType, MemoryStream inStream)
+        private async Task UploadFile(IMinioClient minio, string bucketName, string objectName, string filePath, string contentType, MemoryStream inStream)
         {
             MemoryStream stream = new MemoryStream();
             inStream.WriteTo(stream);

@@ -390,6 +390,26 @@ namespace WelvaLin.TMPEngine
                 }
             }
         }
+
+        /// <summary>
+        /// Hands a generic source list of the Create methods on to the typed overload for its
+        /// element type.
+        /// </summary>
+        private void SetVarStructSrcs<SourceType>(VarStruct vs, List<SourceType> sources)
+        {
+            switch (sources)
+            {
+                case List<PIPELINE_SHP_SRC> l: SetVarStructSrcs(vs, l); break;
+                case List<PIPELINE_SQLSERVER_SRC> l: SetVarStructSrcs(vs, l); break;
+                case List<PIPELINE_ORACLE_SRC> l: SetVarStructSrcs(vs, l); break;
+                case List<MANHOLE_SHP_SRC> l: SetVarStructSrcs(vs, l); break;
+                case List<MANHOLE_SQLSERVER_SRC> l: SetVarStructSrcs(vs, l); break;
+                case List<MANHOLE_ORACLE_SRC> l: SetVarStructSrcs(vs, l); break;
+                case List<EQUIPMENT_SHP_SRC> l: SetVarStructSrcs(vs, l); break;
+                case List<EQUIPMENT_SQLSERVER_SRC> l: SetVarStructSrcs(vs, l); break;
+                case List<EQUIPMENT_ORACLE_SRC> l: SetVarStructSrcs(vs, l); break;
+            }
+        }
         #endregion
 
 
@@ -1055,7 +1075,7 @@ namespace WelvaLin.TMPEngine
                     vs["TerrainName"].Set(param.terrainName);
                     // The comment says this value may be empty.
                     vs["TerrainDBFile"].Set(param.terrainDBFile); //可以為空
-                    vs["TempFolder"].Set(Utility.GetTempFolder());
+                    vs["TempFolder"].Set(Utility.GetTempFolderPath());
                     // The facility list path is built from the product library folder and relies
                     // on that folder string ending in a separator.
                     vs["FacilityFile"].Set(Utility.GetProductLibraryFolder() + "TileDB/Map/TW/FACILITY/FACILITY.LIST"); //先寫死在轉檔裡面
@@ -1074,7 +1094,7 @@ namespace WelvaLin.TMPEngine
                     }
                     #endregion
 
-                    byte[] data = vs.GetBlob();
+                    byte[] data = vs.ToBlob();
 
                     GCHandle pinnedPacket;
                     pinnedPacket = GCHandle.Alloc(data, GCHandleType.Pinned);
@@ -1099,7 +1119,7 @@ namespace WelvaLin.TMPEngine
                     vs["LayerDBFile"].Set(param.layerDBFile);
                     vs["TerrainName"].Set(param.terrainName);
                     vs["TerrainDBFile"].Set(param.terrainDBFile); //可以為空
-                    vs["TempFolder"].Set(Utility.GetTempFolder());
+                    vs["TempFolder"].Set(Utility.GetTempFolderPath());
                     vs["FacilityFile"].Set(Utility.GetProductLibraryFolder() + "TileDB/Map/TW/FACILITY/FACILITY.LIST"); //先寫死在轉檔裡面
                     SetVarStructSrcs(vs, param.sources);
                     vs["MergeDefaultValue"].Set(param.mergeDefaultValue);
@@ -1112,7 +1132,7 @@ namespace WelvaLin.TMPEngine
                     {
                         SetVarStructSrcs(vs, param.typeGroups);
                     }
-                    byte[] data = vs.GetBlob();
+                    byte[] data = vs.ToBlob();
 
                     GCHandle pinnedPacket;
                     pinnedPacket = GCHandle.Alloc(data, GCHandleType.Pinned);
@@ -1173,7 +1193,7 @@ namespace WelvaLin.TMPEngine
                         // layerSetSuccess and reports false. Because the worker was started
                         // without a message loop, RunWorkerCompleted is raised on a thread-pool
                         // thread rather than the caller's thread.
-                        CreateLayerCompleted(layerSetSuccess);
+                        CreateLayerCompleted(param.layerName, layerSetSuccess, "");
                     }
                     else
                     {
@@ -1233,7 +1253,7 @@ namespace WelvaLin.TMPEngine
                     vs["LayerDBFile"].Set(param.layerDBFile);
                     vs["TerrainName"].Set(param.terrainName);
                     vs["TerrainDBFile"].Set(param.terrainDBFile); //可以為空
-                    vs["TempFolder"].Set(Utility.GetTempFolder());
+                    vs["TempFolder"].Set(Utility.GetTempFolderPath());
                     vs["FacilityFile"].Set(Utility.GetProductLibraryFolder() + "TileDB/Map/TW/FACILITY/FACILITY.LIST"); //先寫死在轉檔裡面
                     SetVarStructSrcs(vs, param.sources);
                     vs["MergeDefaultValue"].Set(param.mergeDefaultValue);
@@ -1245,7 +1265,7 @@ namespace WelvaLin.TMPEngine
                         SetVarStructSrcs(vs, param.unitGroups);
                     #endregion
 
-                    byte[] data = vs.GetBlob();
+                    byte[] data = vs.ToBlob();
 
                     GCHandle pinnedPacket;
                     pinnedPacket = GCHandle.Alloc(data, GCHandleType.Pinned);
@@ -1264,7 +1284,7 @@ namespace WelvaLin.TMPEngine
                     vs["LayerDBFile"].Set(param.layerDBFile);
                     vs["TerrainName"].Set(param.terrainName);
                     vs["TerrainDBFile"].Set(param.terrainDBFile); //可以為空
-                    vs["TempFolder"].Set(Utility.GetTempFolder());
+                    vs["TempFolder"].Set(Utility.GetTempFolderPath());
                     vs["FacilityFile"].Set(Utility.GetProductLibraryFolder() + "TileDB/Map/TW/FACILITY/FACILITY.LIST"); //先寫死在轉檔裡面
                     SetVarStructSrcs(vs, param.sources);
                     vs["MergeDefaultValue"].Set(param.mergeDefaultValue);
@@ -1272,7 +1292,7 @@ namespace WelvaLin.TMPEngine
                     vs["IsUseDraco"].Set(param.isUseDraco);
                     if (param.unitGroups != null)
                         SetVarStructSrcs(vs, param.unitGroups);
-                    byte[] data = vs.GetBlob();
+                    byte[] data = vs.ToBlob();
 
                     GCHandle pinnedPacket;
                     pinnedPacket = GCHandle.Alloc(data, GCHandleType.Pinned);
@@ -1319,7 +1339,7 @@ namespace WelvaLin.TMPEngine
 
                             bw.RunWorkerAsync();
                         }
-                        CreateLayerCompleted(layerSetSuccess);
+                        CreateLayerCompleted(param.layerName, layerSetSuccess, "");
                     }
                     else
                     {
@@ -1373,7 +1393,7 @@ namespace WelvaLin.TMPEngine
                     rec["LayerDBFile"].Set(param.layerDBFile);
                     rec["TerrainName"].Set(param.terrainName);
                     rec["TerrainDBFile"].Set(param.terrainDBFile); //可以為空
-                    rec["TempFolder"].Set(Utility.GetTempFolder());
+                    rec["TempFolder"].Set(Utility.GetTempFolderPath());
                     rec["FacilityFile"].Set(Utility.GetProductLibraryFolder() + "TileDB/Map/TW/FACILITY/FACILITY.LIST"); //先寫死在轉檔裡面
                     SetVarStructSrcs(rec, param.sources);
                     rec["MergeDefaultValue"].Set(param.mergeDefaultValue);
@@ -1381,7 +1401,7 @@ namespace WelvaLin.TMPEngine
                     rec["IsUseDraco"].Set(param.isUseDraco);
                     #endregion
 
-                    byte[] data = rec.GetBlob();
+                    byte[] data = rec.ToBlob();
 
                     GCHandle pinnedPacket;
                     pinnedPacket = GCHandle.Alloc(data, GCHandleType.Pinned);
@@ -1400,13 +1420,13 @@ namespace WelvaLin.TMPEngine
                     rec["LayerDBFile"].Set(param.layerDBFile);
                     rec["TerrainName"].Set(param.terrainName);
                     rec["TerrainDBFile"].Set(param.terrainDBFile); //可以為空
-                    rec["TempFolder"].Set(Utility.GetTempFolder());
+                    rec["TempFolder"].Set(Utility.GetTempFolderPath());
                     rec["FacilityFile"].Set(Utility.GetProductLibraryFolder() + "TileDB/Map/TW/FACILITY/FACILITY.LIST"); //先寫死在轉檔裡面
                     SetVarStructSrcs(rec, param.sources);
                     rec["MergeDefaultValue"].Set(param.mergeDefaultValue);
                     rec["IsHighAccuracy"].Set(param.isHighAccuracy);
                     rec["IsUseDraco"].Set(param.isUseDraco);
-                    byte[] data = rec.GetBlob();
+                    byte[] data = rec.ToBlob();
 
                     GCHandle pinnedPacket;
                     pinnedPacket = GCHandle.Alloc(data, GCHandleType.Pinned);
@@ -1453,7 +1473,7 @@ namespace WelvaLin.TMPEngine
 
                             bw.RunWorkerAsync();
                         }
-                        CreateLayerCompleted(layerSetSuccess);
+                        CreateLayerCompleted(param.layerName, layerSetSuccess, "");
                     }
                     else
                     {

@@ -382,15 +382,7 @@ namespace WelvaLin.TMPEngine
                 return;
             }
 
-            // When CServer.ProductDirectory is null, the Program Files install folder is used
-            // instead.
-            string libPath = CServer.ProductDirectory;
-            if (libPath == null)
-            {
-                libPath = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-                    @"WelvaLin\TileMap");
-            }
+            string libPath = GetProductLibraryFolder();
 
             // The mutex makes the PATH check-and-prepend atomic across threads, so the directory
             // is not added twice.
@@ -408,6 +400,22 @@ namespace WelvaLin.TMPEngine
             //非常規的強固載入手動確定記憶體上icu已被載入，類似作弊手段
             LoadLibrary(Path.Combine(libPath, "icuuc.dll"));
             m_LoadDllMutex.ReleaseMutex();
+        }
+
+        /// <summary>
+        /// The product folder, ending in a separator. When CServer.ProductDirectory is null, the
+        /// Program Files install folder is used instead.
+        /// </summary>
+        internal static string GetProductLibraryFolder()
+        {
+            string libPath = CServer.ProductDirectory;
+            if (libPath == null)
+            {
+                libPath = Path.Combine(
+                    Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+                    @"WelvaLin\TileMap");
+            }
+            return libPath.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
         }
 
         /// <summary>
