@@ -596,10 +596,9 @@ namespace WelvaLin.TMPEngine
         public bool ReloadDB(String projectFileName)
         {
             bool ret = false;
+            Int32 port = this.Port;
             DeinitDB();
-            // this.Port is evaluated after DeinitDB has set hServer to 0, so GetPort receives a
-            // handle of 0 here.
-            this.hServer = NewServer(this.Port, projectFileName);
+            this.hServer = NewServer(port, projectFileName);
             if (this.hServer != 0)
             {
                 hDB = GetGeoDB(hServer);
@@ -1464,7 +1463,7 @@ namespace WelvaLin.TMPEngine
                             {
                                 if (st != null)
                                 {
-                                    ret = plugin.DoCmdAsync_GetData(m_GeoDB, cmd, sessionID, id, inputParm["Message"].ToString(), st, out retParm);
+                                    ret = plugin.DoCmdAsync_GetData(m_GeoDB, cmd, sessionID, id, inputParm["Message"].GetString(), st, out retParm);
                                     if (cmd.Equals("Async_GetData") && st.GetProgress_lf() >= 100)//async command has finished
                                     {
                                         AsyncMap.Remove(id);
