@@ -140,6 +140,14 @@ static Cmd *find_cmd(Server *s, int id)
     return NULL;
 }
 
+/* Copies the query value of name into a caller-owned 256-byte buffer. */
+static void put_query(const Cmd *c, const char *name, char *buffer, int *length)
+{
+    char value[TEXT_MAX + 1];
+    query_value(c->query, name, value, sizeof value);
+    put_text(value, buffer, length);
+}
+
 /* Runs fetch work on the command of that id when it is of that type. */
 static Cmd *lock_cmd(HANDLE handle, int id, int type1, int type2)
 {
@@ -647,11 +655,8 @@ EXPORT BOOL FetchCmd_Do(HANDLE hDB, int id, char *cmd, int *cmdLength, char *ses
 {
     Cmd *c = lock_cmd(hDB, id, DOCMD, ASYNC_DOCMD);
     if (!c) return 0;
-    char value[TEXT_MAX + 1];
-    query_value(c->query, "cmd", value, sizeof value);
-    put_text(value, cmd, cmdLength);
-    query_value(c->query, "sessionID", value, sizeof value);
-    put_text(value, sessionID, sessionIDLength);
+    put_query(c, "cmd", cmd, cmdLength);
+    put_query(c, "sessionID", sessionID, sessionIDLength);
     *inputDataLength = c->bodyLength;
     *inputData = malloc(c->bodyLength > 0 ? c->bodyLength : 1);
     memcpy(*inputData, c->body, c->bodyLength);
@@ -665,16 +670,11 @@ EXPORT BOOL FetchCmd_Account(HANDLE hDB, int id, char *layerName, int *layerName
 {
     Cmd *c = lock_cmd(hDB, id, ACCOUNT, ACCOUNT);
     if (!c) return 0;
-    char value[TEXT_MAX + 1];
-    query_value(c->query, "layer", value, sizeof value);
-    put_text(value, layerName, layerNameLength);
-    query_value(c->query, "username", value, sizeof value);
-    put_text(value, username, usernameLength);
-    query_value(c->query, "password", value, sizeof value);
-    put_text(value, password, passwordLength);
+    put_query(c, "layer", layerName, layerNameLength);
+    put_query(c, "username", username, usernameLength);
+    put_query(c, "password", password, passwordLength);
     put_text(c->ip, ip, ipLength);
-    query_value(c->query, "sessionID", value, sizeof value);
-    put_text(value, sessionID, sessionIDLength);
+    put_query(c, "sessionID", sessionID, sessionIDLength);
     *serviceType = (int)query_double(c->query, "serviceType");
     pthread_mutex_unlock(&server_of(hDB)->mutex);
     return 1;
@@ -685,9 +685,7 @@ EXPORT BOOL FetchCmd_Snap(HANDLE hDB, int id, char *layerName, int *layerNameLen
 {
     Cmd *c = lock_cmd(hDB, id, SNAP, SNAP);
     if (!c) return 0;
-    char value[TEXT_MAX + 1];
-    query_value(c->query, "layer", value, sizeof value);
-    put_text(value, layerName, layerNameLength);
+    put_query(c, "layer", layerName, layerNameLength);
     *x = query_double(c->query, "x");
     *y = query_double(c->query, "y");
     *z = query_double(c->query, "z");
@@ -702,11 +700,8 @@ EXPORT BOOL FetchCmd_FeatureInfo(HANDLE handle, int id, char *sessionID, int *se
 {
     Cmd *c = lock_cmd(handle, id, FEATURE_INFO, FEATURE_INFO);
     if (!c) return 0;
-    char value[TEXT_MAX + 1];
-    query_value(c->query, "sessionID", value, sizeof value);
-    put_text(value, sessionID, sessionIDLength);
-    query_value(c->query, "layer", value, sizeof value);
-    put_text(value, layerName, layerNameLength);
+    put_query(c, "sessionID", sessionID, sessionIDLength);
+    put_query(c, "layer", layerName, layerNameLength);
     *epsg = (int)query_double(c->query, "epsg");
     *x = query_double(c->query, "x");
     *y = query_double(c->query, "y");
@@ -721,11 +716,8 @@ static BOOL fetch_layer_command(HANDLE hDB, int id, int type, char *drawCmd, int
 {
     Cmd *c = lock_cmd(hDB, id, type, type);
     if (!c) return 0;
-    char value[TEXT_MAX + 1];
-    query_value(c->query, "drawCmd", value, sizeof value);
-    put_text(value, drawCmd, drawCmdLength);
-    query_value(c->query, "layer", value, sizeof value);
-    put_text(value, layerName, layerNameLength);
+    put_query(c, "drawCmd", drawCmd, drawCmdLength);
+    put_query(c, "layer", layerName, layerNameLength);
     pthread_mutex_unlock(&server_of(hDB)->mutex);
     return 1;
 }
@@ -749,13 +741,9 @@ EXPORT BOOL FetchCmd_Draw(HANDLE hDB, int id, char *drawCmd, int *drawCmdLength,
 {
     Cmd *c = lock_cmd(hDB, id, DRAW, DRAW);
     if (!c) return 0;
-    char value[TEXT_MAX + 1];
-    query_value(c->query, "drawCmd", value, sizeof value);
-    put_text(value, drawCmd, drawCmdLength);
-    query_value(c->query, "sessionID", value, sizeof value);
-    put_text(value, sessionID, sessionIDLength);
-    query_value(c->query, "layer", value, sizeof value);
-    put_text(value, layerName, layerNameLength);
+    put_query(c, "drawCmd", drawCmd, drawCmdLength);
+    put_query(c, "sessionID", sessionID, sessionIDLength);
+    put_query(c, "layer", layerName, layerNameLength);
     *hdc = (HANDLE)(uintptr_t)c->hdc;
     viewport[0] = 0;
     viewport[1] = 0;
