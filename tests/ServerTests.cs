@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using WelvaLin.Serialize;
@@ -10,6 +12,8 @@ namespace WelvaLin.Tests
         [Fact]
         public void ServerStartsWithBothPluginsAndAnswersACommandOverHttp()
         {
+            // The OT widget makes a new database, with its admin user, where it finds none.
+            File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"WelvaLin\OTWidget\", "project.DB"));
             using TestServer server = new TestServer();
             Assert.True(server.Server.IsStart());
             string[] commands = server.Server.GetSupportCmds();
