@@ -17,13 +17,14 @@ namespace WelvaLin.Tests
         /// <summary>A server on a fresh OT database: the plug-in creates it with admin/admin at Init.</summary>
         static TestServer Start()
         {
-            if (File.Exists(DbFile))
-                File.Delete(DbFile);
+            RemoveDb();
             return new TestServer();
         }
 
         /// <summary>Leaves no changed admin behind for other tests that log in as admin/admin.</summary>
-        public void Dispose()
+        public void Dispose() => RemoveDb();
+
+        static void RemoveDb()
         {
             if (File.Exists(DbFile))
                 File.Delete(DbFile);
