@@ -24,7 +24,7 @@ namespace WelvaLin.Tests
         /// <summary>Leaves no changed admin behind for other tests that log in as admin/admin.</summary>
         public void Dispose() => RemoveDb();
 
-        static void RemoveDb()
+        internal static void RemoveDb()
         {
             if (File.Exists(DbFile))
                 File.Delete(DbFile);

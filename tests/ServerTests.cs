@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Linq;
 using System.Net;
 using WelvaLin.Serialize;
@@ -12,8 +10,7 @@ namespace WelvaLin.Tests
         [Fact]
         public void ServerStartsWithBothPluginsAndAnswersACommandOverHttp()
         {
-            // The OT widget makes a new database, with its admin user, where it finds none.
-            File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"WelvaLin\OTWidget\", "project.DB"));
+            OTWidgetTests.RemoveDb();
             using TestServer server = new TestServer();
             Assert.True(server.Server.IsStart());
             string[] commands = server.Server.GetSupportCmds();
