@@ -605,11 +605,8 @@ namespace WelvaLin.Json
             {
                 JsonValue jValue = m_Data[keys[i]];
 
-                sb.Append("\"");
-                // Keys are written unescaped, so a key holding a quote or backslash does not
-                // round-trip.
-                sb.Append(keys[i]);
-                sb.Append("\": ");
+                sb.Append(new JsonString(keys[i]).Stringify());
+                sb.Append(": ");
                 sb.Append(jValue.Stringify());
 
                 if (i < keys.Length - 1)
