@@ -296,6 +296,10 @@ namespace WelvaLin.Json
                         case '\\':
                             sb.Append('\\');
                             break;
+                        case 'u' when pos + 4 < jsonString.Length && int.TryParse(jsonString.Substring(pos + 1, 4), System.Globalization.NumberStyles.AllowHexSpecifier, null, out int code):
+                            sb.Append((char)code);
+                            pos += 4;
+                            break;
                         default:
                             sb.Append(jsonString[pos]);
                             break;
