@@ -161,13 +161,13 @@ namespace WelvaLin.Json
         public JsonNumber(long data)
         {
             m_Type = JsonType.Number;
-            m_Data = data.ToString();
+            m_Data = data.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
 
         public JsonNumber(double data)
         {
             m_Type = JsonType.Number;
-            m_Data = data.ToString();
+            m_Data = data.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
 
         #region Static function to parse a Json string. the beginPos will be changed
@@ -217,15 +217,14 @@ namespace WelvaLin.Json
         public int ToInt32()
         {
             int convertData = 0;
-            int.TryParse(m_Data, out convertData);
+            int.TryParse(m_Data, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out convertData);
             return convertData;
         }
 
         public double ToDouble()
         {
             double convertData = 0;
-            // Uses current-culture parsing, as the number constructors do when formatting.
-            double.TryParse(m_Data, out convertData);
+            double.TryParse(m_Data, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out convertData);
             return convertData;
         }
 
