@@ -395,17 +395,18 @@ namespace WelvaLin.Algorithm
                 }
             }
             CNode pN = pENode;
+            int first = retPaths.Count;
             if (arrDis[pN.NID] >= 0)
             {
                 // The walk follows predecessor links back from the end node. Inserting each
-                // polyline at index 0 puts the route in travel order.
+                // polyline where this leg begins puts the route in travel order.
                 while (pN != null && pN != pSNode)
                 {
                     if (arrLastLink[pN.NID] == null)
                     {
                         break;
                     }
-                    retPaths.Insert(0, arrLastLink[pN.NID].Polyline);
+                    retPaths.Insert(first, arrLastLink[pN.NID].Polyline);
                     pN = arrLastNode[pN.NID];
                 }
                 r = true;
@@ -414,10 +415,9 @@ namespace WelvaLin.Algorithm
             {
                 List<int> removes = new List<int>();
                 // Each polyline is reversed where needed so that it starts where the previous one
-                // ended, or at the start node for the first one. Because retPaths keeps growing
-                // across trip legs, a later leg's first polyline is compared with the previous
-                // leg's last one.
-                for (int i = 0; i < retPaths.Count; i++)
+                // ended, or at the start node for the first one of this leg; the polylines of
+                // earlier legs are left as they are.
+                for (int i = first; i < retPaths.Count; i++)
                 {
                     WelvaLin.Geometry.GeoPolyline pPL = retPaths[i];
                     if (pPL.Count < 2)
@@ -431,9 +431,9 @@ namespace WelvaLin.Algorithm
                         removes.Add(i);
                         continue;
                     }
-                    if (i == 0)
+                    if (i == first)
                     {
-                        WelvaLin.Geometry3D.Geo3DPoint pnpt = new WelvaLin.Geometry3D.Geo3DPoint(pPL.Buffer[i].x, pPL.Buffer[i].y, pPL.Buffer[i].z);
+                        WelvaLin.Geometry3D.Geo3DPoint pnpt = new WelvaLin.Geometry3D.Geo3DPoint(pPL.Buffer[0].x, pPL.Buffer[0].y, pPL.Buffer[0].z);
                         if (pnpt.IsNotEqual(pSNode.m_Pos))
                         {
                             List<WelvaLin.Geometry.GeoPoint> newPts = new List<WelvaLin.Geometry.GeoPoint>();
