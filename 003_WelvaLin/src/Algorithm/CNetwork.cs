@@ -507,8 +507,10 @@ namespace WelvaLin.Algorithm
                     arrLastNode[index2] = pN;
                     arrLastLink[index2] = pN.m_Links[i];
 
-                    // arrAdd stops a node from being queued twice. If a queued node's distance
-                    // later drops, it keeps its old queue position.
+                    // arrAdd stops a node from being queued twice. A queued node whose distance
+                    // drops is taken out and queued again at its new place.
+                    if (meetNodes.Remove(nodes[index2]))
+                        arrAdd[index2] = false;
                     if (!arrAdd[index2])
                     {
                         arrAdd[index2] = true;
