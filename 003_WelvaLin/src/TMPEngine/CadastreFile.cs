@@ -254,7 +254,7 @@ namespace WelvaLin.TMPEngine
                 // Kept even after validation, since the system number parser may still reject a
                 // string that passed the digit check, such as an all-space integer part like "
                 // .50".
-                if (!double.TryParse(strRes.Value.Trim(), out double value))
+                if (!double.TryParse(strRes.Value.Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double value))
                     return Result<double, ParseError>.NewError(new FormatError
                     {
                         Line = startLine,
@@ -422,7 +422,7 @@ namespace WelvaLin.TMPEngine
                     });
                 // The number is rounded to precision decimals and left-padded, e.g. 12.345 with
                 // width 10, precision 2 gives "     12.35".
-                string str = value.ToString("0." + new string('0', precision)).PadLeft(width, ' ');
+                string str = value.ToString("0." + new string('0', precision), System.Globalization.CultureInfo.InvariantCulture).PadLeft(width, ' ');
                 // PadLeft never truncates, so a value with more digits than width is caught here
                 // instead of being cut, which would shift every later column.
                 if (str.Length > width)
