@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using WelvaLin.Algorithm;
 using WelvaLin.Geometry;
+using WelvaLin.TMPEngine;
 using Xunit;
 
 namespace WelvaLin.Tests
@@ -105,6 +106,55 @@ namespace WelvaLin.Tests
             // A single trip point or a network without links has nothing to route.
             Assert.False(net.ShortestPath(new[] { P(0, 0) }, ref paths));
             Assert.False(new CNetwork().ShortestPath(new[] { P(0, 0), P(1, 1) }, ref paths));
+        }
+
+        [Fact]
+        public void SpeedModeOptionWeighsRoadsBySpeedAndLeavesOutRoadsForbiddenToTheMode()
+        {
+            NetworkSearchOption walk = CNetworkManager.CreateSpeedModeNetworkSearchOption(CNetworkManager.NetworkSource.Osm, CNetworkManager.TransportMode.Walking);
+            Assert.Equal(("oneway = \"F\"", "oneway = \"T\""), (walk.SingleLaneCondition, walk.OppositeSingleLaneCondition));
+            Assert.Equal(1.0 / 30000, walk.DefaultWeight, 15);
+            Assert.Equal(1.0 / 5000, walk.MinWeightLimit, 15);
+            Assert.Equal(10, walk.CastWeight_Conditions.Count);
+            Assert.Equal("code = 5111", walk.CastWeight_Conditions[0].Condition);
+            Assert.Equal(1.0 / 110000, walk.CastWeight_Conditions[0].Weight, 15);
+            Assert.Equal(1.0 / 30000, walk.CastWeight_Conditions[9].Weight, 15);
+            Assert.Equal("code <> 5111 AND code <> 5131", walk.FilterCondition);
+
+            // Cars may use every road; a plain speed limit forbids none either.
+            NetworkSearchOption car = CNetworkManager.CreateSpeedModeNetworkSearchOption(CNetworkManager.NetworkSource.Nlsc, CNetworkManager.TransportMode.Car);
+            Assert.Equal(("", "DIR = \"1\"", ""), (car.FilterCondition, car.SingleLaneCondition, car.OppositeSingleLaneCondition));
+            Assert.Equal(1.0 / 120000, car.MinWeightLimit, 15);
+            Assert.Equal(18, car.CastWeight_Conditions.Count);
+            NetworkSearchOption limited = CNetworkManager.CreateSpeedModeNetworkSearchOption(CNetworkManager.NetworkSource.Nlsc, 50.0);
+            Assert.Equal(("", 1.0 / 50000), (limited.FilterCondition, limited.MinWeightLimit));
+
+            // The option travels as a VarStruct.
+            var back = new NetworkSearchOption();
+            Assert.True(back.FromVarStruct(walk.ToVarStruct()));
+            Assert.Equal((walk.FilterCondition, walk.DefaultWeight, walk.MinWeightLimit), (back.FilterCondition, back.DefaultWeight, back.MinWeightLimit));
+            Assert.Equal(walk.CastWeight_Conditions.Select(c => (c.Condition, c.Weight)), back.CastWeight_Conditions.Select(c => (c.Condition, c.Weight)));
+        }
+
+        [Fact]
+        public void RoadsAreIgnoredByCodeAndModesAddUp()
+        {
+            var gen = new SpeedModeOptionGenerator(new SpeedModeOptionGenerator.NLSCSource());
+            Assert.True(gen.SetIgnoreRoad("AL", true));
+            Assert.False(gen.SetIgnoreRoad("國道", true));
+            gen.SetTransportMode(CNetworkManager.TransportMode.Car);
+            Assert.Equal("ROADCLASS1 <> AL", gen.CreateOption().FilterCondition);
+            // A second mode adds its ignores to the first.
+            gen.SetTransportMode(CNetworkManager.TransportMode.Motorcycle);
+            Assert.Equal("ROADCLASS1 <> HW AND ROADCLASS1 <> HU AND ROADCLASS1 <> OE AND ROADCLASS1 <> RE AND ROADCLASS1 <> 1E AND ROADCLASS1 <> AL",
+                gen.CreateOption().FilterCondition);
+
+            // Keeping to the listed roads only.
+            var osm = new SpeedModeOptionGenerator(new SpeedModeOptionGenerator.OSMSource());
+            osm.IgnoreOtherRoad();
+            string only = osm.CreateOption().FilterCondition;
+            Assert.StartsWith("code = 5111 OR code = 5131 OR ", only);
+            Assert.EndsWith(" OR code = 5135", only);
         }
     }
 }
