@@ -46,9 +46,9 @@ namespace WelvaLin.Geometry3D
             {
                 return 180;
             }
-            // Rounding can push the cosine slightly past plus or minus one, and Math.Acos then
-            // returns NaN.
-            return (double)Utility.RAD_to_DEG(Math.Acos(v1.DotProduct(v2) / (v1.Length() * v2.Length())));
+            // Rounding can push the cosine slightly past plus or minus one, so it is held to that
+            // range before Math.Acos.
+            return (double)Utility.RAD_to_DEG(Math.Acos(Math.Max(-1.0, Math.Min(1.0, v1.DotProduct(v2) / (v1.Length() * v2.Length())))));
         }
 
         /// <summary>
