@@ -209,11 +209,11 @@ namespace WelvaLin.Geometry3D
         public virtual bool Intersect(Geo3DRay ray, ref Geo3DPoint pt)
         {
             // The two supporting lines are intersected first, then the point is kept only if it is
-            // on this ray.
+            // on both rays.
             Geo3DLine intersectLine = new Geo3DLine(m_Origin, m_Dir);
             Geo3DLine targetLine = new Geo3DLine(ray.m_Origin, ray.m_Dir);
             if (intersectLine.Intersect(targetLine, ref pt) && 
-                IsOn(pt))
+                IsOn(pt) && ray.IsOn(pt))
             {
                 return true;
             }
