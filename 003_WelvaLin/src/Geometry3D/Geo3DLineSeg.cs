@@ -262,9 +262,9 @@ namespace WelvaLin.Geometry3D
         /// <returns></returns>
         public override bool Intersect(Geo3DLineSeg line, ref Geo3DPoint pt)
         {
-            // Calls this class's Line overload, which also limits the point to this segment before
-            // the outer check.
-            if (Intersect(new Geo3DLine(line.m_Origin, line.m_Dir), ref pt) && pt.IsInside(this))
+            // Calls this class's Line overload, which limits the point to this segment; the outer
+            // check limits it to the other one.
+            if (Intersect(new Geo3DLine(line.m_Origin, line.m_Dir), ref pt) && pt.IsInside(line))
             {
                 return true;
             }
