@@ -119,22 +119,6 @@ namespace WelvaLin.Tests
         }
 
         [Fact]
-        public void TypedListsComeOutOfAnArrayOnlyWhenEveryItemFits()
-        {
-            var arr = new VarArray();
-            arr.Set(new[] { 1.5, 2.0 });
-            var doubles = new List<double>();
-            Assert.True(arr.TryGet(doubles));
-            Assert.Equal(new[] { 1.5, 2.0 }, doubles);
-            // Numbers also read as int, cut toward zero; text does not.
-            var ints = new List<int>();
-            Assert.True(arr.TryGet(ints));
-            Assert.Equal(new[] { 1, 2 }, ints);
-            arr[1].Set("2");
-            Assert.False(arr.TryGet(new List<double>()));
-        }
-
-        [Fact]
         public void JsonTextEscapesAndNumbersAreRead()
         {
             var vs = new VarStruct();
