@@ -217,7 +217,7 @@ namespace WelvaLin.Json
         public int ToInt32()
         {
             int convertData = 0;
-            int.TryParse(m_Data, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out convertData);
+            int.TryParse(m_Data, out convertData);
             return convertData;
         }
 
