@@ -98,8 +98,8 @@ namespace WelvaLin.Json
                         }
                         else
                         {
-                            // Anything else is taken as a number, which may be empty when no
-                            // number characters follow.
+                            // Anything else is taken as a number; with no number characters
+                            // there is no value.
                             jValue = JsonNumber.Parse(json, ref beginPos);
                         }
                     }
@@ -161,13 +161,13 @@ namespace WelvaLin.Json
         public JsonNumber(long data)
         {
             m_Type = JsonType.Number;
-            m_Data = data.ToString();
+            m_Data = data.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
 
         public JsonNumber(double data)
         {
             m_Type = JsonType.Number;
-            m_Data = data.ToString();
+            m_Data = data.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
 
         #region Static function to parse a Json string. the beginPos will be changed
@@ -190,9 +190,9 @@ namespace WelvaLin.Json
                     break;
                 }                    
             }
+            if (pos == beginPos)
+                return null;
             JsonNumber jsonNumber = new JsonNumber();
-            // An empty run yields an empty number and does not advance beginPos, so the caller
-            // sees a value but no progress.
             jsonNumber.m_Data = jsonString.Substring(beginPos, pos - beginPos);
             beginPos = pos;
             return jsonNumber;
@@ -224,8 +224,7 @@ namespace WelvaLin.Json
         public double ToDouble()
         {
             double convertData = 0;
-            // Uses current-culture parsing, as the number constructors do when formatting.
-            double.TryParse(m_Data, out convertData);
+            double.TryParse(m_Data, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out convertData);
             return convertData;
         }
 
@@ -295,6 +294,10 @@ namespace WelvaLin.Json
                             break;
                         case '\\':
                             sb.Append('\\');
+                            break;
+                        case 'u' when pos + 4 < jsonString.Length && int.TryParse(jsonString.Substring(pos + 1, 4), System.Globalization.NumberStyles.AllowHexSpecifier, null, out int code):
+                            sb.Append((char)code);
+                            pos += 4;
                             break;
                         default:
                             sb.Append(jsonString[pos]);
@@ -605,11 +608,8 @@ namespace WelvaLin.Json
             {
                 JsonValue jValue = m_Data[keys[i]];
 
-                sb.Append("\"");
-                // Keys are written unescaped, so a key holding a quote or backslash does not
-                // round-trip.
-                sb.Append(keys[i]);
-                sb.Append("\": ");
+                sb.Append(new JsonString(keys[i]).Stringify());
+                sb.Append(": ");
                 sb.Append(jValue.Stringify());
 
                 if (i < keys.Length - 1)
