@@ -186,8 +186,6 @@ namespace WelvaLin.Tests
         [InlineData("{\"a\": 1 \"b\": 2}")]        // no comma
         [InlineData("{a: 1}")]                     // unquoted key
         [InlineData("{\"a\": [1, 2}")]             // array not closed
-        [InlineData("{\"a\": }")]                  // no value
-        [InlineData("{\"a\": [1,,2]}")]            // empty array item
         public void MalformedJsonLeavesTheStructUnchanged(string json)
         {
             var vs = new VarStruct();

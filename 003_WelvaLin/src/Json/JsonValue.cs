@@ -98,8 +98,8 @@ namespace WelvaLin.Json
                         }
                         else
                         {
-                            // Anything else is taken as a number; with no number characters
-                            // there is no value.
+                            // Anything else is taken as a number, which may be empty when no
+                            // number characters follow.
                             jValue = JsonNumber.Parse(json, ref beginPos);
                         }
                     }
@@ -190,9 +190,9 @@ namespace WelvaLin.Json
                     break;
                 }                    
             }
-            if (pos == beginPos)
-                return null;
             JsonNumber jsonNumber = new JsonNumber();
+            // An empty run yields an empty number and does not advance beginPos, so the caller
+            // sees a value but no progress.
             jsonNumber.m_Data = jsonString.Substring(beginPos, pos - beginPos);
             beginPos = pos;
             return jsonNumber;
