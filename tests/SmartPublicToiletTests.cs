@@ -19,7 +19,8 @@ namespace WelvaLin.Tests
         /// <summary>A server whose toilet plug-in starts on an empty database.</summary>
         static TestServer FreshServer()
         {
-            File.Delete(DbFile);
+            if (File.Exists(DbFile))
+                File.Delete(DbFile);
             return new TestServer();
         }
 
@@ -125,6 +126,8 @@ namespace WelvaLin.Tests
             Assert.True(Do(server, "DeleteWidgetSmartToiletProject", ("name", "p1"))["success"].GetBool());
             Assert.Empty(Names(server));
             Assert.Empty(History(server, "p1", "seat", 0));
+            // Its polling is stopped, so the name and API names can be used again.
+            Assert.True(server.Do("CreateWidgetSmartToiletProject", Project("p1", "Taipei", ("seat", api.Url + "seat", ""))).Answer["success"].GetBool());
         }
 
         [Fact]
