@@ -126,8 +126,9 @@ namespace WelvaLin.Tests
             Assert.True(Do(server, "DeleteWidgetSmartToiletProject", ("name", "p1"))["success"].GetBool());
             Assert.Empty(Names(server));
             Assert.Empty(History(server, "p1", "seat", 0));
-            // Its polling is stopped, so the name and API names can be used again.
+            // Its polling is stopped, so its names can be used again; the new poll is awaited before the next test removes the DB.
             Assert.True(server.Do("CreateWidgetSmartToiletProject", Project("p1", "Taipei", ("seat", api.Url + "seat", ""))).Answer["success"].GetBool());
+            Assert.NotEmpty(History(server, "p1", "seat"));
         }
 
         [Fact]
