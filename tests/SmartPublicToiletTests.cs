@@ -152,7 +152,7 @@ namespace WelvaLin.Tests
             using Api api = new Api();
             using TestServer server = FreshServer();
             server.Do("CreateWidgetSmartToiletProject", Project("p1", "Taipei", ("text", api.Url + "text", "")));
-            SpinWait.SpinUntil(() => !api.Served.IsEmpty, 20000);
+            Assert.True(SpinWait.SpinUntil(() => !api.Served.IsEmpty, 20000));
             // The answer has been handled once a later project's answer is in its history.
             server.Do("CreateWidgetSmartToiletProject", Project("p2", "Taipei", ("seat", api.Url + "seat", "")));
             Assert.NotEmpty(History(server, "p2", "seat"));
