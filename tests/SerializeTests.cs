@@ -37,6 +37,7 @@ namespace WelvaLin.Tests
             var vs = new VarStruct();
             var unused = vs["none"];
             vs["flag"].Set(true);
+            vs["gone"].Set(1);
             vs["count"].Set(-7);
             vs["ratio"].Set(0.1);
             vs["text"].Set("地號 \"A\\B\"\n\tend");
@@ -49,6 +50,8 @@ namespace WelvaLin.Tests
             arr[2].CreateStruct()["k"].Set(9);
             arr[3].CreateArray(2)[1].Set(false);
             vs["inner"].CreateStruct()["deep"].Set(2.5);
+            // Keys keep their order after a removal too.
+            vs.Remove("gone");
             return vs;
         }
 
