@@ -227,5 +227,50 @@ namespace WelvaLin.Tests
             plain.Init(new GeoBoundary(0, 0, 1000, 500), 5);
             Assert.Equal(Math.Sqrt(50), plain.GetCellSize(), 9);
         }
+
+        [Fact]
+        public void ViewTransformFitsTheWindowAndMapsBothWays()
+        {
+            RealTransferEngine view = new RealTransferEngine();
+            view.SetWindow(new GeoBoundary(0, 100, 200, 0));
+            view.SetViewportRange(new GeoBoundary(0, 0, 1000, 1000));
+            view.SetViewport(new GeoBoundary(0, 0, 1000, 1000));
+            // The viewport keeps the window's 2:1 shape around the range's centre.
+            Assert.Equal(new GeoBoundary(-500, 0, 1500, 1000), view.GetViewport());
+
+            GeoPoint p = P(0, 0);
+            view.WindowToViewport(ref p);
+            Near(P(-500, 1000), p);
+            p = P(100, 50);
+            view.WindowToViewport(ref p);
+            Near(P(500, 500), p);
+            p = P(250, 750);
+            view.ViewportToWindow(ref p);
+            Near(P(75, 25), p);
+            double length = 10;
+            view.WindowToViewport(ref length);
+            Assert.Equal(100, length, 9);
+
+            view.ZoomIn();
+            Assert.Equal(new GeoBoundary(-150, 175, 1150, 825), view.GetViewport());
+            // A viewport wider than the range stays centred on it.
+            view.Move(5000, 0);
+            Assert.Equal(new GeoBoundary(-150, 175, 1150, 825), view.GetViewport());
+            view.Save();
+            view.ZoomAll();
+            Assert.Equal(new GeoBoundary(-500, 0, 1500, 1000), view.GetViewport());
+            Assert.True(view.Restore());
+            Assert.Equal(new GeoBoundary(-150, 175, 1150, 825), view.GetViewport());
+            Assert.False(view.Restore());
+
+            // The asked area is clipped to the range and mapped to the window.
+            GeoBoundary area = new GeoBoundary(-500, 200, 500, 800), window = new GeoBoundary();
+            Assert.True(view.GetUpdateArea(ref area, ref window));
+            Assert.Equal(new GeoBoundary(0, 200, 500, 800), area);
+            Assert.Equal(150 / 6.5, window.west, 9);
+            Assert.Equal(650 / 6.5, window.east, 9);
+            Assert.Equal(25 / 6.5, window.north, 9);
+            Assert.Equal(625 / 6.5, window.south, 9);
+        }
     }
 }

@@ -449,7 +449,7 @@ namespace WelvaLin.Geometry
 
 			// Clips to the part of the viewport inside the range; false means they do not overlap
 			// and window is left untouched.
-			bool res = viewport.IntersectRect(Range, Viewport);
+			bool res = viewport.IntersectRect(Range, viewport);
 
 			if (res)
 			{
