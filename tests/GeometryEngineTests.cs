@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using WelvaLin.Geometry;
+using Xunit;
+using static WelvaLin.Tests.GeometryTests;
+
+namespace WelvaLin.Tests
+{
+    /// <summary>Polygon-set combining, buffers and cadastral edges.</summary>
+    public class GeometryEngineTests
+    {
+        static GeoPolygonSet Set(params GeoPolygon[] bounds)
+        {
+            GeoPolygonSet set = new GeoPolygonSet();
+            set.Bounds.AddRange(bounds);
+            return set;
+        }
+
+        static GeoPolygonSet Combine(GeoPolygonSet a, GeoPolygonSet b, GEO_CB_TYPE op)
+        {
+            Assert.True(a.CombinPolygonSet(b, out GeoPolygonSet result, op));
+            return result;
+        }
+
+        [Fact]
+        public void OverlappingSetsCombineIntoIntersectionUnionAndDifferences()
+        {
+            GeoPolygonSet a = Set(Rect(0, 0, 10, 10)), b = Set(Rect(5, 5, 15, 15));
+            GeoPolygonSet and = Combine(a, b, GEO_CB_TYPE.AND);
+            Assert.Equal(25, and.GetArea(), 6);
+            Assert.Single(and.Bounds);
+            Assert.Equal(Rect(5, 5, 10, 10).Boundary, and.Boundary);
+            GeoPolygonSet or = Combine(a, b, GEO_CB_TYPE.OR);
+            Assert.Equal(175, or.GetArea(), 6);
+            Assert.Equal(8, or.Bounds.Single().Count);
+            Assert.True(Utility.IsClockwise(or.Bounds[0].Buffer));
+            // SUBDST keeps the first set less the second, SUBSRC the second less the first.
+            GeoPolygonSet aLessB = Combine(a, b, GEO_CB_TYPE.SUBDST);
+            Assert.Equal(75, aLessB.GetArea(), 6);
+            Assert.True(aLessB.Include(P(2, 2)) && !aLessB.Include(P(7, 7)));
+            GeoPolygonSet bLessA = Combine(a, b, GEO_CB_TYPE.SUBSRC);
+            Assert.Equal(75, bLessA.GetArea(), 6);
+            Assert.True(bLessA.Include(P(12, 12)) && !bLessA.Include(P(7, 7)));
+        }
+
+        [Theory]
+        // touching along an edge
+        [InlineData(10, 0, 20, 10, 0, 200, 100, 100, 0, 1)]
+        // disjoint
+        [InlineData(20, 20, 30, 30, 0, 200, 100, 100, 0, 2)]
+        // the second inside the first: the difference has a hole
+        [InlineData(3, 3, 7, 7, 16, 100, 84, 0, 1, 1)]
+        public void TouchingDisjointAndContainedSetsCombine(double x0, double y0, double x1, double y1,
+            double and, double or, double aLessB, double bLessA, int holesOfALessB, int boundsOfOr)
+        {
+            GeoPolygonSet a = Set(Rect(0, 0, 10, 10)), b = Set(Rect(x0, y0, x1, y1));
+            Assert.Equal(and, Combine(a, b, GEO_CB_TYPE.AND).GetArea(), 6);
+            GeoPolygonSet union = Combine(a, b, GEO_CB_TYPE.OR);
+            Assert.Equal(or, union.GetArea(), 6);
+            Assert.Equal(boundsOfOr, union.Bounds.Count);
+            GeoPolygonSet difference = Combine(a, b, GEO_CB_TYPE.SUBDST);
+            Assert.Equal(aLessB, difference.GetArea(), 6);
+            Assert.Equal(holesOfALessB, difference.Holes.Count);
+            Assert.Equal(bLessA, Combine(a, b, GEO_CB_TYPE.SUBSRC).GetArea(), 6);
+        }
+
+        [Fact]
+        public void HoledAndManyBoundSetsCombine()
+        {
+            GeoPolygonSet holed = Set(Rect(0, 0, 10, 10));
+            holed.Holes.Add(Rect(3, 3, 7, 7));
+            GeoPolygonSet right = Set(Rect(5, -5, 15, 15));
+            Assert.Equal(42, Combine(holed, right, GEO_CB_TYPE.AND).GetArea(), 6);
+            // The half of the hole outside the other set stays a hole of the union.
+            GeoPolygonSet union = Combine(holed, right, GEO_CB_TYPE.OR);
+            Assert.Equal(242, union.GetArea(), 6);
+            Assert.Equal(8, union.Holes.Single().GetArea(), 6);
+            Assert.Equal(42, Combine(holed, right, GEO_CB_TYPE.SUBDST).GetArea(), 6);
+            Assert.Equal(158, Combine(holed, right, GEO_CB_TYPE.SUBSRC).GetArea(), 6);
+
+            GeoPolygonSet two = Set(Rect(0, 0, 4, 4), Rect(10, 0, 14, 4)), bar = Set(Rect(2, 1, 12, 3));
+            Assert.Equal(2, Combine(two, bar, GEO_CB_TYPE.AND).Bounds.Count);
+            Assert.Equal(8, Combine(two, bar, GEO_CB_TYPE.AND).GetArea(), 6);
+            GeoPolygonSet joined = Combine(two, bar, GEO_CB_TYPE.OR);
+            Assert.Equal(44, joined.GetArea(), 6);
+            Assert.Single(joined.Bounds);
+            Assert.Equal(24, Combine(two, bar, GEO_CB_TYPE.SUBDST).GetArea(), 6);
+            Assert.Equal(12, Combine(two, bar, GEO_CB_TYPE.SUBSRC).GetArea(), 6);
+
+            // Two polygons combine the same way; a set without bounds leaves the other side.
+            Assert.True(Rect(0, 0, 4, 4).CombinPolygon(new GeoPolygon(new List<GeoPoint> { P(2, -2), P(6, 2), P(2, 6) }), out GeoPolygonSet tri, GEO_CB_TYPE.OR));
+            Assert.Equal(24, tri.GetArea(), 6);
+            Assert.Equal(16, Combine(Set(Rect(0, 0, 4, 4)), new GeoPolygonSet(), GEO_CB_TYPE.OR).GetArea(), 6);
+            Assert.Empty(Combine(Set(Rect(0, 0, 4, 4)), new GeoPolygonSet(), GEO_CB_TYPE.AND).Bounds);
+        }
+
+        [Fact]
+        public void GridCombineEngineSplitsAndBuffers()
+        {
+            Assert.True(Rect(0, 0, 10, 10).SplitBy(Rect(5, 5, 15, 15), out GeoPolygonSet inside, out GeoPolygonSet outside));
+            Assert.Equal(25, inside.GetArea(), 6);
+            Assert.Equal(75, outside.GetArea(), 6);
+            GeoPolygonSet holed = Set(Rect(0, 0, 10, 10));
+            holed.Holes.Add(Rect(3, 3, 7, 7));
+            Assert.True(CGeoCombineEngine.CombinePolygonSet(holed, Set(Rect(5, -5, 15, 15)), out GeoPolygonSet union, GEO_CB_TYPE.OR));
+            Assert.Equal(242, union.GetArea(), 6);
+            Assert.Single(union.Holes);
+            Assert.False(CGeoCombineEngine.CombinePolygonSet(holed, new GeoPolygonSet(), out _, GEO_CB_TYPE.OR));
+
+            // Buffers are 16-gon rounded: a square of side 10 gains its edges' bands and corner arcs.
+            double disc = 8 * Math.Sin(Math.PI / 8);
+            Assert.True(P(1, 1).MakeBuffer(1, out GeoPolygonSet dot));
+            Assert.Equal(disc, dot.GetArea(), 6);
+            Assert.True(new GeoLine(P(0, 0), P(10, 0)).MakeBuffer(1, out GeoPolygonSet band));
+            Assert.Equal(20 + disc, band.GetArea(), 6);
+            Assert.True(Set(Rect(0, 0, 10, 10)).MakeBuffer(1, out GeoPolygonSet grown));
+            Assert.Equal(140 + disc, grown.GetArea(), 6);
+            Assert.True(grown.Include(P(-0.5, 5)) && !grown.Include(P(-1.5, 5)));
+        }
+
+        [Fact]
+        public void CadastralParcelsSharingAnEdgeWithUseZoningAreFound()
+        {
+            List<GeoPolygonSet> parcels = new List<GeoPolygonSet> { Set(Rect(0, 0, 10, 10)), Set(Rect(20, 0, 30, 10)), Set(Rect(40, 0, 50, 10)) };
+            List<GeoPolygonSet> zones = new List<GeoPolygonSet> { Set(Rect(10, 0, 20, 10)), Set(Rect(45, 5, 60, 20)) };
+            List<int> found = new List<int>();
+            Assert.Equal(2, Utility.CheckCadastralAdjacentEdgeToUseZoning(parcels, zones, 0.01, found));
+            Assert.Equal(new[] { 0, 1 }, found);
+            // An edge off by 0.005 counts within the tolerance only.
+            List<GeoPolygonSet> shifted = new List<GeoPolygonSet> { Set(Rect(10.005, 0, 20, 10)) };
+            Assert.Equal(2, Utility.CheckCadastralAdjacentEdgeToUseZoning(parcels, shifted, 0.01, found));
+            Assert.Equal(1, Utility.CheckCadastralAdjacentEdgeToUseZoning(parcels, shifted, 0.001, found));
+            Assert.Equal(new[] { 1 }, found);
+            Assert.Equal(0, Utility.CheckCadastralAdjacentEdgeToUseZoning(parcels, new List<GeoPolygonSet>(), 0.01, found));
+        }
+    }
+}
