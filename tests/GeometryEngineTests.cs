@@ -7,7 +7,7 @@ using static WelvaLin.Tests.GeometryTests;
 
 namespace WelvaLin.Tests
 {
-    /// <summary>Polygon-set combining, buffers and cadastral edges.</summary>
+    /// <summary>Polygon-set combining, buffers, simplification and cadastral edges.</summary>
     public class GeometryEngineTests
     {
         static GeoPolygonSet Set(params GeoPolygon[] bounds)
@@ -117,6 +117,48 @@ namespace WelvaLin.Tests
             Assert.True(Set(Rect(0, 0, 10, 10)).MakeBuffer(1, out GeoPolygonSet grown));
             Assert.Equal(140 + disc, grown.GetArea(), 6);
             Assert.True(grown.Include(P(-0.5, 5)) && !grown.Include(P(-1.5, 5)));
+        }
+
+        [Fact]
+        public void SimplifyDropsVerticesWithinTheTolerance()
+        {
+            GeoPolyline zigzag = Line(0, 0, 1, 0.1, 2, -0.1, 3, 0.1, 4, 0, 5, 3, 6, 0, 7, 0.05, 8, 0);
+            // A vertex goes while the triangle it makes with its neighbours is under tolerance² / 2.
+            GeoPolyline fine = new GeoPolyline(zigzag);
+            Assert.Equal(8, fine.Simplify(0.5));
+            Assert.DoesNotContain(P(7, 0.05), fine.Buffer);
+            GeoPolyline coarse = new GeoPolyline(zigzag);
+            Assert.Equal(2, coarse.Simplify(5.0));
+            Assert.Equal(new[] { P(0, 0), P(8, 0) }, coarse.Buffer);
+            GeoPolyline counted = new GeoPolyline(zigzag);
+            Assert.Equal(4, counted.Simplify(4L));
+            Assert.Equal(new[] { P(0, 0), P(4, 0), P(6, 0), P(8, 0) }, counted.Buffer);
+
+            GeoPolygon wavy = new GeoPolygon(new List<GeoPoint> { P(0, 0), P(5, 0.1), P(10, 0), P(10, 10), P(5, 9.9), P(0, 10) });
+            GeoPolygon square = new GeoPolygon(wavy);
+            Assert.Equal(4, square.Simplify(1.0));
+            Assert.Equal(100, square.GetArea(), 9);
+            Assert.Equal(4, new GeoPolygon(wavy).Simplify(4));
+            GeoPolygonSet set = new GeoPolygonSet(wavy);
+            set.Holes.Add(new GeoPolygon(new List<GeoPoint> { P(3, 3), P(5, 3.05), P(7, 3), P(7, 7), P(3, 7) }));
+            Assert.Equal(8, set.Simplify(1.0));
+            Assert.Equal(84, set.GetArea(), 9);
+        }
+
+        [Fact]
+        public void SimplifyKeepsVerticesWhoseRemovalWouldCross()
+        {
+            // Dropping (4, 0.2) would cut the polyline's own last segment.
+            GeoPolyline hook = Line(0, 0, 4, 0.2, 8, 0, 8, 3, 4, -1);
+            Assert.Equal(4, new GeoPolyline(hook).Simplify(2.0));
+            Assert.Equal(5, new GeoPolyline(hook).Simplify(2.0, new List<GeoPolyline>()));
+            GeoPolyline notch = new GeoPolyline(Line(0, 0, 3, 5, 6, 0, 7, 0.05, 8, 0, 11, 5, 14, 0));
+            Assert.Equal(6, notch.Simplify(1.0, new List<GeoPolyline>()));
+            Assert.DoesNotContain(P(7, 0.05), notch.Buffer);
+            // A protected polyline may not be cut, one farther away does not matter.
+            GeoPolyline arch = Line(0, 0, 5, 1, 10, 0);
+            Assert.Equal(3, new GeoPolyline(arch).Simplify(4.0, new List<GeoPolyline> { Line(5, -1, 5, 0.5) }));
+            Assert.Equal(2, new GeoPolyline(arch).Simplify(4.0, new List<GeoPolyline> { Line(50, -1, 50, 0.5) }));
         }
 
         [Fact]

@@ -198,7 +198,7 @@ namespace WelvaLin.Geometry
                         pt = ptsInDictionary[i];
                         if (exceptPt != null)
                         {
-                            if (ReferenceEquals(exceptPt, pt))
+                            if (ReferenceEquals(exceptPt, pt) || ReferenceEquals(exceptPt.Prev, pt))
                                 continue;
                         }
                         // Cheap bounding-box test first, so the exact segment test runs only on
@@ -409,8 +409,8 @@ namespace WelvaLin.Geometry
             CPtMap inbox = new CPtMap(pAvoidingIntersectionPolylineBuffer);
             List<CPt> backpack = new List<CPt>();
             // Areas are compared with tolerance squared halved; tolerance 2 gives a threshold of
-            // 2.
-            double at2 = tolerance * tolerance / 2.0;
+            // 2. With no tolerance only the count stops the loop.
+            double at2 = (tolerance > 0) ? tolerance * tolerance / 2.0 : double.MaxValue;
             double minarea = 0.0;
             while (bDone && ((pLow = queue.Pop()) != null))
             {
@@ -437,8 +437,8 @@ namespace WelvaLin.Geometry
                 {
                     forget = false;
                     eliminated = new GeoLine(pLow.Prev.p, pLow.Next.p);
-                    // The vertex itself is skipped, because its own outgoing segment would always
-                    // touch the new line.
+                    // The vertex's two segments are skipped, because the new line replaces them and
+                    // both would always touch it.
                     if (!forget && map.IsIntersection(eliminated, true, pLow))
                         forget = true;
                     if (!forget && inbox.GetSize() > 0 && inbox.IsIntersection(eliminated, false, null))
