@@ -7,7 +7,7 @@ using static WelvaLin.Tests.GeometryTests;
 
 namespace WelvaLin.Tests
 {
-    /// <summary>Polygon-set combining, buffers, simplification and cadastral edges.</summary>
+    /// <summary>Polygon-set combining, buffers, simplification, Delaunay and cadastral edges.</summary>
     public class GeometryEngineTests
     {
         static GeoPolygonSet Set(params GeoPolygon[] bounds)
@@ -159,6 +159,66 @@ namespace WelvaLin.Tests
             GeoPolyline arch = Line(0, 0, 5, 1, 10, 0);
             Assert.Equal(3, new GeoPolyline(arch).Simplify(4.0, new List<GeoPolyline> { Line(5, -1, 5, 0.5) }));
             Assert.Equal(2, new GeoPolyline(arch).Simplify(4.0, new List<GeoPolyline> { Line(50, -1, 50, 0.5) }));
+        }
+
+        static double TriangleArea(List<GeoPoint> points, List<int> triangles)
+        {
+            double area = 0;
+            for (int i = 0; i + 2 < triangles.Count; i += 3)
+                area += new GeoPolygon(new List<GeoPoint> { points[triangles[i]], points[triangles[i + 1]], points[triangles[i + 2]] }).GetArea();
+            return area;
+        }
+
+        /// <summary>Each triangle is clockwise and its circumcircle holds no other point.</summary>
+        static void AssertDelaunay(List<GeoPoint> points, List<int> triangles)
+        {
+            Assert.Equal(0, triangles.Count % 3);
+            for (int i = 0; i < triangles.Count; i += 3)
+            {
+                GeoPoint a = points[triangles[i]], b = points[triangles[i + 1]], c = points[triangles[i + 2]];
+                double d = 2 * (a.x * (b.y - c.y) + b.x * (c.y - a.y) + c.x * (a.y - b.y));
+                Assert.True(d < 0, "triangle " + i / 3 + " is not clockwise");
+                double a2 = a.x * a.x + a.y * a.y, b2 = b.x * b.x + b.y * b.y, c2 = c.x * c.x + c.y * c.y;
+                GeoPoint centre = P((a2 * (b.y - c.y) + b2 * (c.y - a.y) + c2 * (a.y - b.y)) / d, (a2 * (c.x - b.x) + b2 * (a.x - c.x) + c2 * (b.x - a.x)) / d);
+                double r = centre.Distance(a);
+                Assert.All(points, p => Assert.True(centre.Distance(p) > r - 1e-9, "point inside the circle of triangle " + i / 3));
+            }
+        }
+
+        [Fact]
+        public void DelaunayTriangulatesPoints()
+        {
+            List<GeoPoint> square = new List<GeoPoint> { P(0, 0), P(10, 0), P(10, 10), P(0, 10), P(5, 5) };
+            List<int> star = Utility.DelaunayTriangulation(square);
+            Assert.Equal(12, star.Count);
+            Assert.All(Enumerable.Range(0, 4), t => Assert.Contains(4, star.Skip(t * 3).Take(3)));
+            List<GeoPoint> points = new List<GeoPoint> { P(0, 0), P(10, 0), P(10, 10), P(0, 10), P(3, 4), P(7, 2), P(6, 7), P(2, 8), P(5, 5.5) };
+            List<int> triangles = Utility.DelaunayTriangulation(points);
+            Assert.Equal(12 * 3, triangles.Count);
+            AssertDelaunay(points, triangles);
+            Assert.Equal(100, TriangleArea(points, triangles), 9);
+
+            // The engine no public call reaches walks a frontier of edges instead.
+            List<GeoPoint> quad = new List<GeoPoint> { P(0, 0), P(10, 1), P(9, 9), P(1, 10), P(4, 3), P(6, 6), P(2, 6) };
+            List<int> mesh = new List<int>();
+            Assert.Equal(8, CDelaunayTriangulationEngine.DelaunayTriangulation(quad, mesh));
+            AssertDelaunay(quad, mesh);
+            Assert.Equal(81, TriangleArea(quad, mesh), 9);
+        }
+
+        [Fact]
+        public void DelaunaySkipsCollinearAndRepeatedPoints()
+        {
+            List<GeoPoint> row = new List<GeoPoint> { P(0, 0), P(1, 0), P(2, 0), P(3, 0) };
+            List<int> triangles = new List<int>();
+            Assert.Empty(Utility.DelaunayTriangulation(row));
+            Assert.Equal(0, CDelaunayTriangulationEngine.DelaunayTriangulation(row, triangles));
+            Assert.Empty(Utility.DelaunayTriangulation(new List<GeoPoint> { P(0, 0), P(1, 1) }));
+            // A repeated point adds no area: the square is covered once.
+            List<GeoPoint> twice = new List<GeoPoint> { P(0, 0), P(10, 0), P(0, 10), P(0, 0), P(10, 10) };
+            Assert.Equal(100, TriangleArea(twice, Utility.DelaunayTriangulation(twice)), 9);
+            Assert.Equal(2, CDelaunayTriangulationEngine.DelaunayTriangulation(twice, triangles));
+            Assert.Equal(100, TriangleArea(twice, triangles), 9);
         }
 
         [Fact]

@@ -436,7 +436,7 @@ namespace WelvaLin.Geometry
 				{
 					var edge = new GeoLine(e.To, points[i]);
 					edge.Rot();
-					rotEdge.Intersect(edge, ref crx);
+					rotEdge.LineIntersect_Deprecated(edge, ref crx);
 					if (set || crx < crxMax)
 					{
 						p.CopyFrom(points[i]);

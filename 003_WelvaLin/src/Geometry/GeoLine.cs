@@ -127,7 +127,7 @@ namespace WelvaLin.Geometry
         /// Parametric intersection. t is the position along this line where it meets the infinite
         /// line through e: 0 at From, 1 at To. t is written only when the result is SKEW.
         /// </summary>
-        protected GEO_STATUS LineIntersect_Deprecated(GeoLine e, ref double t)
+        protected internal GEO_STATUS LineIntersect_Deprecated(GeoLine e, ref double t)
         {
             GeoPoint v1 = new GeoPoint(From);
             GeoPoint v2 = new GeoPoint(To);
