@@ -7,7 +7,7 @@ using static WelvaLin.Tests.GeometryTests;
 
 namespace WelvaLin.Tests
 {
-    /// <summary>Polygon-set combining, buffers, simplification, Delaunay and cadastral edges.</summary>
+    /// <summary>Polygon-set combining, buffers, simplification, Delaunay, label points and cadastral edges.</summary>
     public class GeometryEngineTests
     {
         static GeoPolygonSet Set(params GeoPolygon[] bounds)
@@ -219,6 +219,21 @@ namespace WelvaLin.Tests
             Assert.Equal(100, TriangleArea(twice, Utility.DelaunayTriangulation(twice)), 9);
             Assert.Equal(2, CDelaunayTriangulationEngine.DelaunayTriangulation(twice, triangles));
             Assert.Equal(100, TriangleArea(twice, triangles), 9);
+        }
+
+        [Fact]
+        public void LabelPointsSitOnTheLongestStretchInside()
+        {
+            GeoPolygonSet set = Set(Rect(0, 0, 10, 4),
+                new GeoPolygon(new List<GeoPoint> { P(20, 0), P(30, 0), P(30, 10), P(28, 10), P(28, 2), P(20, 2) }), Rect(40, 0, 50, 10));
+            set.Holes.Add(Rect(42, 2, 48, 8));
+            GeoPoint[] labels = Utility.CreatePolygonSetTagLocates(set);
+            Assert.Equal(3, labels.Length);
+            Near(P(5, 2), labels[0]);
+            // The L's box centre (25, 5) is outside it; the rays from there find the arm.
+            Assert.True(set.Bounds[1].Include(labels[1]));
+            // The hole splits both rays into equal stretches; the first of the horizontal ones wins.
+            Near(P(41, 5), labels[2]);
         }
 
         [Fact]

@@ -887,7 +887,7 @@ namespace WelvaLin.Geometry
                     // The longest stretch wins. For a 10x4 rectangle centred at (5,2), the
                     // horizontal stretch of 10 beats the vertical one of 4, so (5,2) is picked on
                     // the x-ray.
-                    locates.Add(myvalues.Max().Item2);
+                    locates.Add(myvalues.MaxBy(v => v.Item1).Item2);
                 }
                 else
                     locates.Add(center);
