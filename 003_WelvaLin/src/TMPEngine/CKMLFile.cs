@@ -76,7 +76,6 @@ namespace WelvaLin.TMPEngine
 
 			if (ret) {
 				List<CFieldDefine> fields = new List<CFieldDefine>();
-				this.m_FieldDefines = new CFieldDefineCollection(fields);
 				if (fieldNames != null && fieldTypes != null) {
 					for (int i = 0; i < fieldNames.Length; i++) {
 						CFieldDefine field = new CFieldDefine();
@@ -86,6 +85,7 @@ namespace WelvaLin.TMPEngine
 						fields.Add(field);
 					}
 				}
+				this.m_FieldDefines = new CFieldDefineCollection(fields);
 			}
 
 			return ret;

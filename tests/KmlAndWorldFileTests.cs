@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using WelvaLin.Geometry;
+using WelvaLin.TMPEngine;
+using Xunit;
+using static WelvaLin.Tests.GeometryTests;
+using Utility = WelvaLin.Geometry.Utility;
+
+namespace WelvaLin.Tests
+{
+    /// <summary>KML written in EPSG:4326 and read back.</summary>
+    public sealed class KmlAndWorldFileTests : IDisposable
+    {
+        readonly string folder = Directory.CreateTempSubdirectory("welvalin-geo-").FullName;
+
+        public void Dispose() { Directory.Delete(folder, true); }
+
+        [Fact]
+        public void KmlWrittenInWgs84IsReadBack()
+        {
+            // In EPSG:4326 no geodatabase, so no native engine, is needed.
+            CKMLFile kml = new CKMLFile(null);
+            Assert.True(kml.Create(new[] { "name", "n" }, new[] { FIELD_TYPE.STRING, FIELD_TYPE.INTEGER }));
+            Assert.True(kml.CreateEntity(new GeoPoint(121.5, 25.05, 10), 4326, new[] { "a&b", "1" }, "", null));
+            Assert.True(kml.CreateEntity(new GeoPolyline(new List<GeoPoint> { new GeoPoint(121, 25, 1), new GeoPoint(121.1, 25.1, 2), new GeoPoint(121.2, 25, 3) }), 4326, new[] { "line", "2" }, "", null));
+            GeoPolygonSet area = new GeoPolygonSet(Rect(121, 25, 122, 26));
+            area.Holes.Add(Rect(121.2, 25.2, 121.4, 25.4));
+            Assert.True(kml.CreateEntity(area, 4326, new[] { "area", "3" }, "", null));
+            // Attributes must match the schema.
+            Assert.False(kml.CreateEntity(new GeoPoint(1, 1), 4326, new[] { "short" }, "", null));
+            Assert.Equal(3, kml.Count);
+            string path = Path.Combine(folder, "out.kml");
+            Assert.True(kml.Save(path));
+            string text = File.ReadAllText(path);
+            Assert.Contains("<SimpleField type=\"int\" name=\"n\">", text);
+            Assert.Contains("<SimpleData name=\"name\">a&amp;b</SimpleData>", text);
+
+            List<object> read = Utility.ParseKML(path);
+            Assert.Equal(3, read.Count);
+            GeoPoint point = Assert.IsType<GeoPoint>(read[0]);
+            Assert.Equal(new[] { 121.5, 25.05, 10 }, new[] { point.x, point.y, point.z });
+            GeoPolyline line = Assert.IsType<GeoPolyline>(read[1]);
+            Assert.Equal(new[] { 1.0, 2, 3 }, line.Buffer.Select(p => p.z));
+            Near(new GeoPoint(121.1, 25.1), line[1]);
+            GeoPolygonSet back = Assert.IsType<GeoPolygonSet>(read[2]);
+            Assert.Equal(5, back.Bounds.Single().Count);
+            Assert.Equal(0.96, back.GetArea(), 9);
+            Assert.True(back.Include(new GeoPoint(121.1, 25.1)) && !back.Include(new GeoPoint(121.3, 25.3)));
+
+            Assert.False(new CKMLFile(null).Save(Path.Combine(folder, "none.kml")));
+            kml.Close();
+            Assert.False(kml.CreateEntity(new GeoPoint(1, 1)));
+        }
+
+        [Fact]
+        public void ParseKmlOfAMissingOrBrokenFileGivesWhatItRead()
+        {
+            Assert.Empty(Utility.ParseKML(Path.Combine(folder, "missing.kml")));
+            string path = Path.Combine(folder, "broken.kml");
+            File.WriteAllText(path, "<kml xmlns=\"http://www.opengis.net/kml/2.2\"><Placemark><Point><coordinates>1,2</coordinates></Point></Placemark>"
+                + "<Placemark><Point><coordinates>x</coordinates></Point></Placemark></kml>");
+            GeoPoint only = Assert.IsType<GeoPoint>(Assert.Single(Utility.ParseKML(path)));
+            Assert.Equal(new[] { 1.0, 2, 0 }, new[] { only.x, only.y, only.z });
+        }
+    }
+}
