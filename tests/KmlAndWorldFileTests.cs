@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using WelvaLin.Geometry;
@@ -10,7 +12,7 @@ using Utility = WelvaLin.Geometry.Utility;
 
 namespace WelvaLin.Tests
 {
-    /// <summary>KML written in EPSG:4326 and read back.</summary>
+    /// <summary>KML written in EPSG:4326 and read back, and world files for images.</summary>
     public sealed class KmlAndWorldFileTests : IDisposable
     {
         readonly string folder = Directory.CreateTempSubdirectory("welvalin-geo-").FullName;
@@ -63,6 +65,24 @@ namespace WelvaLin.Tests
                 + "<Placemark><Point><coordinates>x</coordinates></Point></Placemark></kml>");
             GeoPoint only = Assert.IsType<GeoPoint>(Assert.Single(Utility.ParseKML(path)));
             Assert.Equal(new[] { 1.0, 2, 0 }, new[] { only.x, only.y, only.z });
+        }
+
+        [Fact]
+        public void WorldFileIsWrittenBesideTheImage()
+        {
+            string image = Path.Combine(folder, "map.png");
+            using (Bitmap bitmap = new Bitmap(200, 100))
+                bitmap.Save(image, ImageFormat.Png);
+            Assert.True(CRasterLayer.MakeGeoReference(image, new GeoBoundary(1000, 2000, 1400, 2500)));
+            string[] lines = File.ReadAllLines(Path.Combine(folder, "map.pgw"));
+            Assert.Equal(new[] { 2.0, 0, 0, -5, 1000, 2500 }, lines.Select(double.Parse));
+
+            // Other kinds of image, or no image, get no world file.
+            string bmp = Path.Combine(folder, "map.bmp");
+            File.Copy(image, bmp);
+            Assert.False(CRasterLayer.MakeGeoReference(bmp, new GeoBoundary(0, 0, 1, 1)));
+            Assert.False(CRasterLayer.MakeGeoReference(Path.Combine(folder, "none.png"), new GeoBoundary(0, 0, 1, 1)));
+            Assert.Equal(new[] { "map.bmp", "map.pgw", "map.png" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(n => n));
         }
     }
 }

@@ -1042,7 +1042,7 @@ namespace WelvaLin
                         {
                             // The world file goes next to the image, with the same base name and
                             // the mapped extension. Any existing file of that name is overwritten.
-                            System.IO.StreamWriter sw = new System.IO.StreamWriter(System.IO.Path.GetDirectoryName(filePath) + "\\" + System.IO.Path.GetFileNameWithoutExtension(filePath) + extName, false, Encoding.Default);
+                            System.IO.StreamWriter sw = new System.IO.StreamWriter(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(filePath), System.IO.Path.GetFileNameWithoutExtension(filePath) + extName), false, Encoding.Default);
                             // World-file line 1 is the pixel width in map units. For example, a
                             // boundary 1000 units wide over a 500-pixel image gives 2.
                             sw.WriteLine((boundary.Width / Convert.ToDouble(img.Width)).ToString());
