@@ -148,7 +148,7 @@ static void put_query(const Cmd *c, const char *name, char *buffer, int *length)
     put_text(value, buffer, length);
 }
 
-/* Runs fetch work on the command of that id when it is of that type. */
+/* The command of that id and type, returned with the server's mutex held; NULL when there is none. */
 static Cmd *lock_cmd(HANDLE handle, int id, int type1, int type2)
 {
     Server *s = server_of(handle);
