@@ -140,22 +140,22 @@ namespace SmartPublicToiletWidgetDoCmd
 
         public void CreateWidgetSmartToiletProject(string projectName, double updateFrequency, WelvaLin.Serialize.VarArray apiVa, string location)
         {
-            string sql = @"INSERT INTO smart_public_toilet_widget_project (name, update_frequency, api, location) VALUES (@name, @updateFrequency, @api, @location)";
-
-            using (SQLiteCommand command = new SQLiteCommand(sql, m_connection))
             {
-                command.Parameters.AddWithValue("@name", projectName);
-                command.Parameters.AddWithValue("@updateFrequency", updateFrequency);
-                command.Parameters.AddWithValue("@api", apiVa.ToJson());
-                command.Parameters.AddWithValue("@location", location);
-                command.ExecuteNonQuery();
-            }
-
-            {
+                string sql = @"INSERT INTO smart_public_toilet_widget_project (name, update_frequency, api, location) VALUES (@name, @updateFrequency, @api, @location)";
                 string transactionsSql = "INSERT INTO smart_public_toilet_widget_api (project_name, api_name, url, body) VALUES (@projectName, @apiName, @url, @body)";
+                List<Action> pollers = new List<Action>();
 
                 using (SQLiteTransaction transaction = m_connection.BeginTransaction())
                 {
+                    using (SQLiteCommand command = new SQLiteCommand(sql, m_connection))
+                    {
+                        command.Parameters.AddWithValue("@name", projectName);
+                        command.Parameters.AddWithValue("@updateFrequency", updateFrequency);
+                        command.Parameters.AddWithValue("@api", apiVa.ToJson());
+                        command.Parameters.AddWithValue("@location", location);
+                        command.ExecuteNonQuery();
+                    }
+
                     for (int i = 0; i < apiVa.GetSize(); i++)
                     {
                         WelvaLin.Serialize.VarStruct apiStruct = apiVa[i].GetStruct();
@@ -172,11 +172,15 @@ namespace SmartPublicToiletWidgetDoCmd
                             command.ExecuteNonQuery();
                         }
 
-                        m_longPollingManager.Add($"{projectName}-{apiName}", url, body, 600000, (result) => {
+                        pollers.Add(() => m_longPollingManager.Add($"{projectName}-{apiName}", url, body, 600000, (result) => {
                             WriteWidgetSmartPublicToiletHistory(projectName, apiName, result);
-                        });
+                        }));
                     }
                     transaction.Commit();
+                    foreach (Action poller in pollers)
+                    {
+                        poller();
+                    }
                 }
             }
         }
