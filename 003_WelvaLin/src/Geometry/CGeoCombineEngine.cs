@@ -954,7 +954,7 @@ namespace WelvaLin.Geometry
             gridSearch1.GetAllLines(lineEntities, null);
             if (flag2)
             {
-                for (int m = 0; m < lineEntities.Count; m++)
+                for (int m = 0; m < lineEntities.Count && flag2; m++)
                 {
                     flag2 = AdjustLineEntity(lineEntities[m], gridSearch2);
                     if (flag2)
@@ -975,7 +975,7 @@ namespace WelvaLin.Geometry
             gridSearch2.GetAllLines(lineEntities2, null);
             if (flag2)
             {
-                for (int num2 = 0; num2 < lineEntities2.Count; num2++)
+                for (int num2 = 0; num2 < lineEntities2.Count && flag2; num2++)
                 {
                     flag2 = AdjustLineEntity(lineEntities2[num2], gridSearch1);
                     if (flag2)
