@@ -90,9 +90,10 @@ namespace WelvaLin.Geometry
         /// <param name="lineEntity"> 來源線段。 </param>
         public void CopyFrom(CLineEntity lineEntity)
         {
-            // Line is shared by reference, not copied, so a change to one entity's line shows in
-            // the other. This differs from the constructor that takes a GeoLine, which copies it.
-            this.Line = lineEntity.Line;
+            // Line is copied, not shared, so a change to one entity's line does not show in
+            // the other. This matches the constructor that takes a GeoLine, which copies it.
+            this.Line = new GeoLine();
+            this.Line.CopyFrom(lineEntity.Line);
             this.FromStatus = lineEntity.FromStatus;
             this.ToStatus = lineEntity.ToStatus;
         }
@@ -105,7 +106,9 @@ namespace WelvaLin.Geometry
         /// <returns> 是否相等。 </returns>
         public static bool operator ==(CLineEntity lineEntity1, CLineEntity lineEntity2)
         {
-            // Only x and y of the endpoints are compared. A null argument throws.
+            // Only x and y of the endpoints are compared. Two nulls are equal; one null is not.
+            if (object.ReferenceEquals(lineEntity1, lineEntity2)) return true;
+            if (object.ReferenceEquals(lineEntity1, null) || object.ReferenceEquals(lineEntity2, null)) return false;
             return lineEntity1.FromStatus == lineEntity2.FromStatus && lineEntity1.ToStatus == lineEntity2.ToStatus && lineEntity1.Line.From.x == lineEntity2.Line.From.x && lineEntity1.Line.From.y == lineEntity2.Line.From.y && lineEntity1.Line.To.x == lineEntity2.Line.To.x && lineEntity1.Line.To.y == lineEntity2.Line.To.y;
         }
 
@@ -126,7 +129,7 @@ namespace WelvaLin.Geometry
         {
             try
             {
-                // A null or wrongly typed obj makes the cast or comparison throw, and that is
+                // A wrongly typed obj makes the cast throw, and that is
                 // caught and reported as not equal.
                 return this == ((CLineEntity)obj);
             }
