@@ -50,7 +50,7 @@ namespace WelvaLin.Geometry
 
             // Acos returns 0..180 degrees and cannot tell a left turn from a right turn. The
             // rotation test that follows settles the side.
-            double q = Math.Acos(v1.x * v2.x + v1.y * v2.y);
+            double q = Math.Acos(Math.Max(-1.0, Math.Min(1.0, v1.x * v2.x + v1.y * v2.y)));
             q = Utility.RAD_to_DEG(q);
             q = Math.Abs(q);
 
