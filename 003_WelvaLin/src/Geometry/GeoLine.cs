@@ -406,9 +406,10 @@ namespace WelvaLin.Geometry
             double determinate = l1a * l2b - l2a * l1b;
             // the precision (avoid divisions by zero caused by rounding)
             double PRECISION = 0.00000001;
-            // The parallel threshold is absolute and does not scale with the coordinates, unlike
-            // the relative tolerances in Classify.
-            bool isParallel = Math.Abs(determinate) <= PRECISION;
+            // The parallel threshold is relative to the product of the two segment lengths, so it
+            // tests the sine of the angle between them at any coordinate scale.
+            bool isParallel = Math.Abs(determinate) <= PRECISION *
+                Math.Sqrt(l1a * l1a + l1b * l1b) * Math.Sqrt(l2a * l2a + l2b * l2b);
 
             // General Case
             if (o1 != o2 && o3 != o4 && !isParallel)
@@ -880,13 +881,13 @@ namespace WelvaLin.Geometry
             bool ret = false;
             try
             {
-                System.IO.FileStream fs = new System.IO.FileStream(filePath, System.IO.FileMode.Open);
+                System.IO.FileStream fs = new System.IO.FileStream(filePath, System.IO.FileMode.Open, FileAccess.Read);
                 BinaryReader br = new BinaryReader(fs);
                 byte[] bs = br.ReadBytes(Convert.ToInt32(fs.Length));
-                FromBlob(bs);
+                int used = FromBlob(bs);
                 br.Close();
                 fs.Close();
-                ret = true;
+                ret = used > 0;
             }
             catch (Exception) { }
             return ret;
@@ -936,14 +937,19 @@ namespace WelvaLin.Geometry
         */
         public int FromBlob(byte[] blob, int startindex = 0)
         {
-            int ret = startindex;
+            int ret = 0;
             try
             {
-                // Each call returns the bytes it consumed, which moves startindex to the start of
-                // the next point.
-                startindex += this.From.FromBlob(blob, startindex);
-                startindex += this.To.FromBlob(blob, startindex);
-                ret = startindex - ret;
+                // Both points are read first, so a blob too short for either leaves the line as
+                // it was and 0 is returned.
+                GeoPoint from = new GeoPoint();
+                GeoPoint to = new GeoPoint();
+                if (from.FromBlob(blob, startindex) > 0 && to.FromBlob(blob, startindex + 24) > 0)
+                {
+                    this.From.CopyFrom(from);
+                    this.To.CopyFrom(to);
+                    ret = 48;
+                }
             }
             catch (Exception) { }
             return ret;
