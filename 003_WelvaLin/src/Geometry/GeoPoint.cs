@@ -365,15 +365,15 @@ namespace WelvaLin.Geometry
             bool ret = false;
             try
             {
-                System.IO.FileStream fs = new System.IO.FileStream(filePath, System.IO.FileMode.Open);
+                System.IO.FileStream fs = new System.IO.FileStream(filePath, System.IO.FileMode.Open, FileAccess.Read);
                 BinaryReader br = new BinaryReader(fs);
                 // Convert.ToInt32 limits the file to int range. The whole file is handed to
                 // FromBlob, which reads the first 24 bytes.
                 byte[] bs = br.ReadBytes(Convert.ToInt32(fs.Length));
-                FromBlob(bs);
+                int used = FromBlob(bs);
                 br.Close();
                 fs.Close();
-                ret = true;
+                ret = used > 0;
             }
             catch (Exception) { }
             return ret;
@@ -427,16 +427,16 @@ namespace WelvaLin.Geometry
         */
         public int FromBlob(byte[] blob, int startindex = 0)
         {
-            // Returns the number of bytes consumed, 24 on success. If the blob is too short, the
-            // fields read before the failure keep their new values and the rest keep their old
-            // ones.
-            int ret = startindex;
+            // Returns the number of bytes consumed, 24 on success. If the blob is too short, no
+            // field is changed and 0 is returned.
+            int ret = 0;
             try
             {
-                x = BitConverter.ToDouble(blob, startindex); startindex += 8;
-                y = BitConverter.ToDouble(blob, startindex); startindex += 8;
-                z = BitConverter.ToDouble(blob, startindex); startindex += 8;
-                ret = startindex - ret;
+                double nx = BitConverter.ToDouble(blob, startindex);
+                double ny = BitConverter.ToDouble(blob, startindex + 8);
+                double nz = BitConverter.ToDouble(blob, startindex + 16);
+                x = nx; y = ny; z = nz;
+                ret = 24;
             }
             catch (Exception) { }
             return ret;
