@@ -793,15 +793,15 @@ namespace WelvaLin.Geometry
 					geoLine2.To.CopyFrom(this.Buffer[num]);
 					if (geoLine.IsIntersect(geoLine2, true, geoPoint, false))
 					{
-						list.Add(geoPoint);
+						list.Add(new GeoPoint(geoPoint));
 					}
 				}
 				if (list.Count != 0)
 				{
+					int segIndex = i;
 					if (list.Count > 1)
 					{
-						// This reuses i, so the removeCount taken below comes from the sort loop
-						// rather than from the segment loop.
+						// This reuses i, so the segment index is saved beforehand for removeCount.
 						for (i = 0; i < list.Count - 1; i++)
 						{
 							for (int j = i + 1; j < list.Count; j++)
@@ -817,7 +817,7 @@ namespace WelvaLin.Geometry
 					}
 					geoPoint.CopyFrom(list[0]);
 					interP.CopyFrom(list[0]);
-					removeCount = (long)i;
+					removeCount = (long)segIndex;
 					headHaveInter = true;
 					break;
 				}
@@ -935,6 +935,7 @@ namespace WelvaLin.Geometry
 				}
 				if (list.Count != 0)
 				{
+					int segIndex = i;
 					if (list.Count > 1)
 					{
 						for (i = 0; i < list.Count - 1; i++)
@@ -952,7 +953,7 @@ namespace WelvaLin.Geometry
 					}
 					geoPoint.CopyFrom(list[0]);
 					interP.CopyFrom(list[0]);
-					removeCount = (long)(polyline.Count - 1 - i);
+					removeCount = (long)(polyline.Count - 1 - segIndex);
 					endHaveInter = true;
 					break;
 				}
@@ -1731,13 +1732,13 @@ namespace WelvaLin.Geometry
 			bool result = false;
 			try
 			{
-				FileStream fileStream = new FileStream(filePath, FileMode.Open);
+				FileStream fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read);
 				BinaryReader binaryReader = new BinaryReader(fileStream);
 				byte[] blob = binaryReader.ReadBytes(Convert.ToInt32(fileStream.Length));
-				this.FromBlob(blob, 0);
+				int size = this.FromBlob(blob, 0);
 				binaryReader.Close();
 				fileStream.Close();
-				result = true;
+				result = size > 0;
 			}
 			catch (Exception)
 			{
@@ -1781,7 +1782,7 @@ namespace WelvaLin.Geometry
 
 		/// <summary>
 		/// Returns the number of bytes consumed, so callers can read several polygons from one blob
-		/// by advancing startindex.
+		/// by advancing startindex, or 0 if the blob is too short.
 		/// </summary>
 		public int FromBlob(byte[] blob, int startindex = 0)
 		{
@@ -1796,13 +1797,19 @@ namespace WelvaLin.Geometry
 				for (int i = 0; i < num2; i++)
 				{
 					GeoPoint geoPoint = new GeoPoint();
-					startindex += geoPoint.FromBlob(blob, startindex);
+					int size = geoPoint.FromBlob(blob, startindex);
+					if (size == 0)
+					{
+						return 0;
+					}
+					startindex += size;
 					this.Buffer.Add(geoPoint);
 				}
 				num = startindex - num;
 			}
 			catch (Exception)
 			{
+				num = 0;
 			}
 			return num;
 		}
