@@ -826,20 +826,19 @@ namespace WelvaLin.Geometry
 
 			try
 			{
-				System.IO.FileStream fs = new System.IO.FileStream(filePath, System.IO.FileMode.Open);
+				System.IO.FileStream fs = new System.IO.FileStream(filePath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
 				System.IO.BinaryReader br2 = new System.IO.BinaryReader(fs);
 
 				// Reads the whole file into memory; the int conversion throws for files over 2 GB,
 				// and that exception is caught below.
 				byte[] point = br2.ReadBytes(Convert.ToInt32(fs.Length));
-				// The byte count returned by FromBlob is discarded, so a truncated or malformed
-				// file still yields true.
-				FromBlob(point);
+				// A truncated or malformed file makes FromBlob return 0, and that gives false.
+				int size = FromBlob(point);
 
 				br2.Close();
 				fs.Close();
 
-				res = true;
+				res = size > 0;
 			}
 			catch (Exception e)
 			{
@@ -926,8 +925,8 @@ namespace WelvaLin.Geometry
 		/// <returns>translated length</returns>
 		public int FromBlob(byte[] blob, int startindex = 0)
 		{
-			// On an exception the method returns 0 (res_index still equals startindex only when
-			// startindex is 0), while Bounds or Holes may already be partly filled.
+			// On a failure the method returns 0, while Bounds or Holes may already be partly
+			// filled.
 			int res_index = startindex;
 
 			try
@@ -943,7 +942,12 @@ namespace WelvaLin.Geometry
 					GeoPolygon polygon = new GeoPolygon();
 					// Each polygon reports its own consumed length, which moves the read cursor
 					// forward.
-					startindex += polygon.FromBlob(blob, startindex);
+					int size = polygon.FromBlob(blob, startindex);
+					if (size == 0)
+					{
+						return 0;
+					}
+					startindex += size;
 					Bounds.Add(polygon);
 				}
 
@@ -956,7 +960,12 @@ namespace WelvaLin.Geometry
 				for (int i = 0; i < num; i++)
 				{
 					GeoPolygon polygon = new GeoPolygon();
-					startindex += polygon.FromBlob(blob, startindex);
+					int size = polygon.FromBlob(blob, startindex);
+					if (size == 0)
+					{
+						return 0;
+					}
+					startindex += size;
 					Holes.Add(polygon);
 				}
 
@@ -967,6 +976,7 @@ namespace WelvaLin.Geometry
 			catch (Exception e)
 			{
 				System.Diagnostics.Debug.Print(e.Message);
+				res_index = 0;
 			}
 
 			return res_index;
