@@ -930,15 +930,15 @@ namespace WelvaLin.Geometry
             bool ret = false;
             try
             {
-                System.IO.FileStream fs = new System.IO.FileStream(filePath, System.IO.FileMode.Open);
+                System.IO.FileStream fs = new System.IO.FileStream(filePath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
                 System.IO.BinaryReader br = new System.IO.BinaryReader(fs);
                 // Files larger than Int32.MaxValue bytes make Convert.ToInt32 throw. That is
                 // caught, and the method returns false.
                 byte[] content = br.ReadBytes(Convert.ToInt32(fs.Length));
-                FromBlob(content);
+                int read = FromBlob(content);
                 br.Close();
                 fs.Close();
-                ret = true;
+                ret = read > 0;
             }
             catch (Exception)
             {
@@ -1005,13 +1005,16 @@ namespace WelvaLin.Geometry
                 // The leading 4 bytes give the point count, matching the layout ToBlob writes.
                 int length = BitConverter.ToInt32(blob, startindex);
                 startindex += 4;
-                // Points are cleared before reading, so an exception partway through leaves only
+                // Points are cleared before reading, so a failure partway through leaves only
                 // the points read so far.
                 Buffer.Clear();
                 for (int i = 0; i < length; ++i)
                 {
                     GeoPoint p = new GeoPoint();
-                    startindex += p.FromBlob(blob, startindex);
+                    int size = p.FromBlob(blob, startindex);
+                    if (size == 0)
+                        return 0;
+                    startindex += size;
                     Buffer.Add(p);
                 }
                 // The return value is the number of bytes consumed from the original start index,
@@ -1020,6 +1023,7 @@ namespace WelvaLin.Geometry
             }
             catch (Exception)
             {
+                ret = 0;
             }
             return ret;
         }
