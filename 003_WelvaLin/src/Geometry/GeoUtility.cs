@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 
 namespace WelvaLin.Geometry
@@ -102,9 +103,9 @@ namespace WelvaLin.Geometry
 
 				for (int i = 0; i < points.Count; i++)
 				{
-					// Coordinates use the current culture, so a culture with a comma decimal
-					// separator would merge with the "x,y" separator.
-					string sP = String.Format("{0},{1}", points[i].x, points[i].y);
+					// Coordinates use the invariant culture, so a comma decimal separator
+					// cannot merge with the "x,y" separator.
+					string sP = String.Format(CultureInfo.InvariantCulture, "{0},{1}", points[i].x, points[i].y);
 					File.WriteLine(sP);
 				}
 
@@ -134,7 +135,7 @@ namespace WelvaLin.Geometry
 				return false;
 			}
 
-			string sL = String.Format("line\r\n{0},{1}\r\n{2},{3}\r\n",
+			string sL = String.Format(CultureInfo.InvariantCulture, "line\r\n{0},{1}\r\n{2},{3}\r\n",
 				line.From.x, line.From.y, line.To.x, line.To.y);
 			File.WriteLine(sL);
 
@@ -165,7 +166,7 @@ namespace WelvaLin.Geometry
 
 				for (int i = 0; i < polyline.Count; i++)
 				{
-					string sL = String.Format("{0},{1}", polyline[i].x, polyline[i].y);
+					string sL = String.Format(CultureInfo.InvariantCulture, "{0},{1}", polyline[i].x, polyline[i].y);
 					File.WriteLine(sL);
 				}
 
@@ -199,7 +200,7 @@ namespace WelvaLin.Geometry
 
 				for (int i = 0; i < polygon.Count; i++)
 				{
-					string sL = String.Format("{0},{1}", polygon[i].x, polygon[i].y);
+					string sL = String.Format(CultureInfo.InvariantCulture, "{0},{1}", polygon[i].x, polygon[i].y);
 					File.WriteLine(sL);
 				}
 
@@ -270,7 +271,7 @@ namespace WelvaLin.Geometry
 
 			// Fields: insertion point, height, rotation 0, then the text; a text holding a line
 			// break would break the script.
-			string sL = String.Format("text\r\nm\r\n{0},{1}\r\n{2}\r\n0\r\n{3}",
+			string sL = String.Format(CultureInfo.InvariantCulture, "text\r\nm\r\n{0},{1}\r\n{2}\r\n0\r\n{3}",
 				p.x, p.y, height, text);
 			File.WriteLine(sL);
 
