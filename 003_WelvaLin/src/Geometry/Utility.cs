@@ -39,8 +39,11 @@ namespace WelvaLin.Geometry
             get
             {
                 double ret;
-                if (ThreadErrorRangeMap.TryGetValue(System.Threading.Thread.CurrentThread.ManagedThreadId, out ret) == false)
-                    ret = ErrorRange;
+                lock (ThreadErrorRangeMap)
+                {
+                    if (ThreadErrorRangeMap.TryGetValue(System.Threading.Thread.CurrentThread.ManagedThreadId, out ret) == false)
+                        ret = ErrorRange;
+                }
                 return ret;
             }
             set
@@ -916,9 +919,10 @@ namespace WelvaLin.Geometry
                 System.Xml.XmlNamespaceManager nsmgr = new System.Xml.XmlNamespaceManager(doc.NameTable);
                 nsmgr.AddNamespace("KML", namespaceUri); // Use any prefix like "KML"
 
-                // Commas and whitespace both split values, so a coordinate list becomes one flat
-                // run of numbers.
+                // Whitespace splits a coordinate list into tuples, and commas split a tuple into
+                // its two or three values.
                 char[] delimiterChars = { ' ', '\t', ',','\r', '\n', '\0' };
+                char[] tupleDelimiterChars = { ' ', '\t', '\r', '\n', '\0' };
 
                 // The descendant axis also finds points nested inside MultiGeometry.
                 System.Xml.XmlNodeList pointNodes = doc.SelectNodes("//KML:Point//KML:coordinates", nsmgr);//無namespace則為: "//Point//coordinates"
@@ -928,11 +932,11 @@ namespace WelvaLin.Geometry
                     double x = 0;
                     double y = 0;
                     double z = 0;
-                    x = Convert.ToDouble(steps[0]);
-                    y = Convert.ToDouble(steps[1]);
+                    x = Convert.ToDouble(steps[0], System.Globalization.CultureInfo.InvariantCulture);
+                    y = Convert.ToDouble(steps[1], System.Globalization.CultureInfo.InvariantCulture);
                     //KML有時候會沒有z值而只有經緯度,   0.xxx,25.00438853176386,0 
                     if (steps.Length >= 3)
-                        z = Convert.ToDouble(steps[2]);
+                        z = Convert.ToDouble(steps[2], System.Globalization.CultureInfo.InvariantCulture);
 
 
 
@@ -944,20 +948,21 @@ namespace WelvaLin.Geometry
                 System.Xml.XmlNodeList lineNodes = doc.SelectNodes("//KML:LineString//KML:coordinates", nsmgr);//無namespace則為: "//LineString//coordinates"
                 foreach (System.Xml.XmlNode childrenNode in lineNodes)
                 {
-                    string[] steps = childrenNode.InnerText.Split(delimiterChars, System.StringSplitOptions.RemoveEmptyEntries);
+                    string[] tuples = childrenNode.InnerText.Split(tupleDelimiterChars, System.StringSplitOptions.RemoveEmptyEntries);
 
                     WelvaLin.Geometry.GeoPolyline lines = new WelvaLin.Geometry.GeoPolyline();
 
-                    // Values are read in steps of three, so every tuple is assumed to be x,y,z.
-                    for (int i = 0; i < steps.GetLength(0); i += 3)
+                    // Each whitespace-separated tuple is read as x,y or x,y,z.
+                    foreach (string tuple in tuples)
                     {
-                        double x = Convert.ToDouble(steps[i]);
-                        double y = Convert.ToDouble(steps[i + 1]);
+                        string[] steps = tuple.Split(delimiterChars, System.StringSplitOptions.RemoveEmptyEntries);
+                        double x = Convert.ToDouble(steps[0], System.Globalization.CultureInfo.InvariantCulture);
+                        double y = Convert.ToDouble(steps[1], System.Globalization.CultureInfo.InvariantCulture);
                         double z = 0;
 
                         //KML有時候會沒有z值而只有經緯度,   0.xxx,25.00438853176386,0 
                         if (steps.Length >= 3)
-                            z = Convert.ToDouble(steps[i + 2]);
+                            z = Convert.ToDouble(steps[2], System.Globalization.CultureInfo.InvariantCulture);
 
                         WelvaLin.Geometry.GeoPoint p = new WelvaLin.Geometry.GeoPoint(x, y, z);
                         lines.Buffer.Add(p);
@@ -976,21 +981,22 @@ namespace WelvaLin.Geometry
                     System.Xml.XmlNode outerBoundaryIs = childrenNode["outerBoundaryIs"] == null ? null : childrenNode["outerBoundaryIs"]["LinearRing"] == null ? null : childrenNode["outerBoundaryIs"]["LinearRing"]["coordinates"];
                     if (outerBoundaryIs != null)
                     {
-                        string[] steps = outerBoundaryIs.InnerText.Split(delimiterChars, System.StringSplitOptions.RemoveEmptyEntries);
+                        string[] tuples = outerBoundaryIs.InnerText.Split(tupleDelimiterChars, System.StringSplitOptions.RemoveEmptyEntries);
 
                         WelvaLin.Geometry.GeoPolygon pg = new WelvaLin.Geometry.GeoPolygon();
 
                         // The ring is stored as written, including the repeated closing point and
                         // the original winding. This differs from ToPolygonSet.
-                        for (int i = 0; i < steps.GetLength(0); i += 3)
+                        foreach (string tuple in tuples)
                         {
-                            double x = Convert.ToDouble(steps[i]);
-                            double y = Convert.ToDouble(steps[i + 1]);
+                            string[] steps = tuple.Split(delimiterChars, System.StringSplitOptions.RemoveEmptyEntries);
+                            double x = Convert.ToDouble(steps[0], System.Globalization.CultureInfo.InvariantCulture);
+                            double y = Convert.ToDouble(steps[1], System.Globalization.CultureInfo.InvariantCulture);
                             double z = 0;
 
                             //KML有時候會沒有z值而只有經緯度,   0.xxx,25.00438853176386,0 
                             if (steps.Length >= 3)
-                                z = Convert.ToDouble(steps[i + 2]);
+                                z = Convert.ToDouble(steps[2], System.Globalization.CultureInfo.InvariantCulture);
 
                             WelvaLin.Geometry.GeoPoint p = new WelvaLin.Geometry.GeoPoint(x, y, z);
                             pg.Buffer.Add(p);
@@ -1000,24 +1006,23 @@ namespace WelvaLin.Geometry
                     }
 
                     //innerBoundaryIs
-                    System.Xml.XmlNode innerBoundaryIs = childrenNode["innerBoundaryIs"] == null ? null : childrenNode["innerBoundaryIs"]["LinearRing"] == null ? null : childrenNode["innerBoundaryIs"]["LinearRing"]["coordinates"];
-                    if (innerBoundaryIs != null)
+                    foreach (System.Xml.XmlNode innerBoundaryIs in childrenNode.SelectNodes("KML:innerBoundaryIs/KML:LinearRing/KML:coordinates", nsmgr))
                     {
-                        string[] steps = innerBoundaryIs.InnerText.Split(delimiterChars, System.StringSplitOptions.RemoveEmptyEntries);
+                        string[] tuples = innerBoundaryIs.InnerText.Split(tupleDelimiterChars, System.StringSplitOptions.RemoveEmptyEntries);
 
                         WelvaLin.Geometry.GeoPolygon pg = new WelvaLin.Geometry.GeoPolygon();
 
-                        for (int i = 0; i < steps.GetLength(0); i += 3)
+                        foreach (string tuple in tuples)
                         {
-                            double x = Convert.ToDouble(steps[i]);
-                            double y = Convert.ToDouble(steps[i + 1]);
-                            // As with the outer ring, only the first innerBoundaryIs of each
-                            // Polygon becomes a hole.
+                            string[] steps = tuple.Split(delimiterChars, System.StringSplitOptions.RemoveEmptyEntries);
+                            double x = Convert.ToDouble(steps[0], System.Globalization.CultureInfo.InvariantCulture);
+                            double y = Convert.ToDouble(steps[1], System.Globalization.CultureInfo.InvariantCulture);
+                            // Each innerBoundaryIs of the Polygon becomes its own hole.
                             double z = 0;
 
                             //KML有時候會沒有z值而只有經緯度,   0.xxx,25.00438853176386,0 
                             if (steps.Length >= 3)
-                                z = Convert.ToDouble(steps[i + 2]);
+                                z = Convert.ToDouble(steps[2], System.Globalization.CultureInfo.InvariantCulture);
 
                             WelvaLin.Geometry.GeoPoint p = new WelvaLin.Geometry.GeoPoint(x, y, z);
                             pg.Buffer.Add(p);
