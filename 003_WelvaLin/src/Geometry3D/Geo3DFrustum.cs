@@ -327,9 +327,8 @@ namespace WelvaLin.Geometry3D
             for (l = 0; l < count; ++l)
             {
                 bool is_outside_this_plane = true;
-                // Exactly eight points are read whatever the array length, so a shorter array
-                // throws.
-                for (s = 0; is_outside_this_plane && s < 8; ++s)
+                // Every point in the array is read, whatever its length.
+                for (s = 0; is_outside_this_plane && s < points.Length; ++s)
                 {
                     if (Plane[l].CaleEquation(points[s]) > 0)
                     {
