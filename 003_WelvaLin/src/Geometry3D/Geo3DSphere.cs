@@ -135,9 +135,8 @@ namespace WelvaLin.Geometry3D
         /// <returns></returns>
         public bool IsOn(Geo3DSphere sphere)
         {
-            // Checks only the center and the radius, not whether the whole given sphere fits
-            // inside this one.
-            if (IsOn(sphere.m_Center) && sphere.m_Radius <= m_Radius)
+            // Checks that the whole given sphere fits inside this one.
+            if (IsOn(sphere.m_Center) && sphere.m_Center.Distance(m_Center) + sphere.m_Radius <= m_Radius)
             {
                 return true;
             }
@@ -151,8 +150,12 @@ namespace WelvaLin.Geometry3D
         /// <returns></returns>
         public bool IsOn(Geo3DAABox box)
         {
-            // Only the two corner points m_Min and m_Max are tested, not all eight corners.
-            if (IsOn(box.m_Max) && IsOn(box.m_Min))
+            // The corner farthest from the center is tested, so all eight corners are covered.
+            Geo3DPoint far = new Geo3DPoint(
+                System.Math.Abs(box.m_Min.x - m_Center.x) > System.Math.Abs(box.m_Max.x - m_Center.x) ? box.m_Min.x : box.m_Max.x,
+                System.Math.Abs(box.m_Min.y - m_Center.y) > System.Math.Abs(box.m_Max.y - m_Center.y) ? box.m_Min.y : box.m_Max.y,
+                System.Math.Abs(box.m_Min.z - m_Center.z) > System.Math.Abs(box.m_Max.z - m_Center.z) ? box.m_Min.z : box.m_Max.z);
+            if (IsOn(far))
             {
                 return true;
             }
@@ -176,11 +179,13 @@ namespace WelvaLin.Geometry3D
         /// <returns></returns>
         public bool IsInside(Geo3DAABox box)
         {
-            // The center must be in the box before its distance to the box is compared with the
-            // radius.
+            // The center must be in the box, and the sphere must stay within every face of the
+            // box.
             if (!m_Center.IsInside(box)) return false;
 
-            if (m_Center.Distance(box) <= m_Radius)
+            if (m_Center.x - m_Radius >= box.m_Min.x && m_Center.x + m_Radius <= box.m_Max.x &&
+                m_Center.y - m_Radius >= box.m_Min.y && m_Center.y + m_Radius <= box.m_Max.y &&
+                m_Center.z - m_Radius >= box.m_Min.z && m_Center.z + m_Radius <= box.m_Max.z)
             {
                 return true;
             }
