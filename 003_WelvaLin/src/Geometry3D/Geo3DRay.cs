@@ -305,8 +305,8 @@ namespace WelvaLin.Geometry3D
         {
             Geo3DPoint coplanarPt = new Geo3DPoint();
             Geo3DPlane plane = new Geo3DPlane(triangle.GetPlane());
-            // The hit is tested against the triangle only after the plane test, because IsOn is a
-            // barycentric test that ignores distance from the plane.
+            // The hit is found on the triangle's plane first, and IsOn then tests that it lies
+            // within the triangle.
             if (Intersect(plane, ref coplanarPt) && 
                 triangle.IsOn(coplanarPt))
             {

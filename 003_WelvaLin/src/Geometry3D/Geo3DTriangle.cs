@@ -102,9 +102,25 @@ namespace WelvaLin.Geometry3D
         /// <returns></returns>
         public double Distance(Geo3DPoint pt)
         {
-            // This is the distance to the triangle's plane, not to the triangle; a far point
-            // beside the triangle can still return 0.
-            return GetPlane().ClosestPt(pt).Sub(pt).Length();
+            // The plane distance is used when the projection falls inside the triangle; otherwise
+            // the nearest edge gives the distance.
+            Geo3DPoint proj = GetPlane().ClosestPt(pt);
+            if (IsOn(proj))
+            {
+                return proj.Sub(pt).Length();
+            }
+            return Math.Min(SegDistance(m_Vertex[0], m_Vertex[1], pt),
+                Math.Min(SegDistance(m_Vertex[1], m_Vertex[2], pt), SegDistance(m_Vertex[2], m_Vertex[0], pt)));
+        }
+
+        private static double SegDistance(Geo3DPoint a, Geo3DPoint b, Geo3DPoint pt)
+        {
+            Geo3DPoint d = new Geo3DPoint(b).Sub(a);
+            Geo3DPoint v = new Geo3DPoint(pt).Sub(a);
+            double dd = d.DotProduct(d);
+            double vd = v.DotProduct(d);
+            double t = dd > 0 ? Math.Max(0, Math.Min(1, vd / dd)) : 0;
+            return Math.Sqrt(Math.Max(0, v.DotProduct(v) - 2 * t * vd + t * t * dd));
         }
 
         /// <summary>
@@ -133,9 +149,8 @@ namespace WelvaLin.Geometry3D
             double v = denom * (d11 * d20 - d00 * d21);
             double w = denom * (-d00 * d20 + d01 * d21);
             double u = 1 - v - w;
-            // Only barycentric weights are checked; a point off the plane that projects inside
-            // still returns true.
-            return u >= 0 && u <= 1 && v >= 0 && v <= 1 && w >= 0 && w <= 1;
+            // Barycentric weights are checked together with the point lying on the plane.
+            return u >= 0 && u <= 1 && v >= 0 && v <= 1 && w >= 0 && w <= 1 && GetPlane().IsOn(pt);
         }
 
         /// <summary>
