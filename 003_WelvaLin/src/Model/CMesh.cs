@@ -184,8 +184,8 @@ namespace WelvaLin.Model
         {
             try
             {
-                // Open always allocates a fresh native mesh and overwrites hMesh without freeing
-                // the mesh it held before.
+                // Open always allocates a fresh native mesh after freeing the mesh it held before.
+                Mesh_Free(hMesh);
                 hMesh = Mesh_New();
                 return Mesh_Open(hMesh, fileName);
             }
@@ -359,10 +359,11 @@ namespace WelvaLin.Model
         {
             int vertexCount = meshBytes.Length;
 
-            // The unmanaged copy is handed to native code. This method does not free it.
+            // The unmanaged copy is handed to native code and freed once the call returns.
             IntPtr p = Marshal.AllocHGlobal(meshBytes.Length);
             Marshal.Copy(meshBytes, 0, p, meshBytes.Length);
             Mesh_Deserialize(hMesh, filePath, vertexCount, p);
+            Marshal.FreeHGlobal(p);
         }
 
         /// <summary>
@@ -411,6 +412,7 @@ namespace WelvaLin.Model
             IntPtr p = Marshal.AllocHGlobal(index.Length * 4);
             Marshal.Copy(index, 0, p, index.Length);
             Mesh_NewSubMesh(hMesh, p, count, textureFileName);
+            Marshal.FreeHGlobal(p);
         }
 
         /// <summary>
@@ -434,6 +436,7 @@ namespace WelvaLin.Model
             IntPtr p = Marshal.AllocHGlobal(buff.Length);
             Marshal.Copy(buff, 0, p, buff.Length);
             Mesh_SetVertex(hMesh, length, p);
+            Marshal.FreeHGlobal(p);
         }
 
         public void Append(CMesh mesh)
@@ -475,6 +478,7 @@ namespace WelvaLin.Model
             IntPtr p = Marshal.AllocHGlobal(buff.Length);
             Marshal.Copy(buff, 0, p, buff.Length);
             Mesh_Transform(hMesh, length, p);
+            Marshal.FreeHGlobal(p);
 
             return true;
         }
@@ -489,7 +493,7 @@ namespace WelvaLin.Model
         /// </summary>
         public bool GetTextureFilename(int index, out string filename)
         {
-            IntPtr p = Marshal.AllocHGlobal(255);
+            IntPtr p = IntPtr.Zero;
             // The buffer length passed is 255 bytes.
             int resultLength = Mesh_GetTextureFilename(hMesh, index, out p, 255);
             if (resultLength > 0)
@@ -500,7 +504,7 @@ namespace WelvaLin.Model
             {
                 filename = "";
             }
-            Marshal.FreeHGlobal(p);
+            Mesh_FreeString(p);
 
             return resultLength > 0;
         }
