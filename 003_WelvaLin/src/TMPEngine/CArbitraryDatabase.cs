@@ -38,6 +38,7 @@ namespace WelvaLin.TMPEngine
         /// </summary>
         protected ulong m_hDatabase;
         protected EDatabaseType m_DatabaseType;
+        private int m_liveTables;
 
         /// <summary>
         /// All imports use the 64-bit engine library, so the host process must run as 64-bit.
@@ -93,6 +94,11 @@ namespace WelvaLin.TMPEngine
         {
             // Tables opened from this database keep a reference to it, so the database is not
             // finalized while any of its table wrappers is still reachable.
+            if (System.Threading.Interlocked.CompareExchange(ref m_liveTables, 0, 0) > 0)
+            {
+                GC.ReRegisterForFinalize(this);
+                return;
+            }
             ArbitraryDatabase_Free(m_hDatabase);
         }
 
@@ -478,6 +484,7 @@ namespace WelvaLin.TMPEngine
                 m_database = database;
                 m_tableName = tableName;
                 m_hTable = hTable;
+                System.Threading.Interlocked.Increment(ref database.m_liveTables);
             }
 
             /// <summary>
@@ -486,6 +493,7 @@ namespace WelvaLin.TMPEngine
             ~CArbitraryTable()
             {
                 ArbitraryTable_Free(m_hTable);
+                System.Threading.Interlocked.Decrement(ref m_database.m_liveTables);
             }
 
             public List<string> GetFieldNames()
