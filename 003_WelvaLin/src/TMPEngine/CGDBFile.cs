@@ -399,8 +399,12 @@ namespace WelvaLin.TMPEngine
                 // TEXT entities are written as points using their anchor geometry. Their text
                 // itself is not written.
                 var entities = this.GetEntities();
-                for (int i = 0; i < entities.Count; ++i)
+                for (int i = 0; entities != null && i < entities.Count; ++i)
                 {
+                    if (entities[i] == null)
+                    {
+                        continue;
+                    }
                     GeoType gt = entities[i].Type;
                     switch (gt)
                     {
