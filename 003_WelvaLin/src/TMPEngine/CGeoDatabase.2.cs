@@ -602,8 +602,8 @@ namespace WelvaLin.TMPEngine
             vs.TryGet("EntityID", ref dest.EntityID);
             if (vs.ContainsKey("Geo"))
                 dest.Geo = GeoField.FromStruct(vs["Geo"]);
-            // When the Attrs key is absent, Attrs stays null. ToStruct would then throw, so
-            // round-tripping requires the key to be present.
+            // When the Attrs key is absent, Attrs stays null. ToStruct then writes no "Attrs"
+            // key, so the null survives a round trip.
             if (vs.ContainsKey("Attrs"))
             {
                 var attrs = vs["Attrs"].GetArray();
@@ -628,10 +628,13 @@ namespace WelvaLin.TMPEngine
                 case GeoField.GeoPolyline o: dest["Geo"].Set(o.Unwrap()); break;
                 case GeoField.GeoPolygonSet o: dest["Geo"].Set(o.Unwrap()); break;
             }
-            // Attrs must be non-null here, and an empty array gives an empty list.
-            var attrs = dest["Attrs"].CreateArray(Attrs.Length);
-            for (int i = 0; i < Attrs.Length; ++i)
-                attrs[i].Set(Attrs[i]);
+            // A null Attrs writes no "Attrs" key, and an empty array gives an empty list.
+            if (null != Attrs)
+            {
+                var attrs = dest["Attrs"].CreateArray(Attrs.Length);
+                for (int i = 0; i < Attrs.Length; ++i)
+                    attrs[i].Set(Attrs[i]);
+            }
             return dest;
         }
 
