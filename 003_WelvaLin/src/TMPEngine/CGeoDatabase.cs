@@ -1828,9 +1828,10 @@ namespace WelvaLin.TMPEngine
         {
             Boolean ret = false;
 
+            lock (this.SessionDataCriticalSection)
             {
-                // No lock is taken here. Callers in this class that mutate state take
-                // SessionDataCriticalSection around this call.
+                // The lock is reentrant, so callers in this class that already hold
+                // SessionDataCriticalSection around this call are unaffected.
                 if (this.ThreadId_SessionId_Map.TryGetValue(Thread.CurrentThread.ManagedThreadId, out sessionID))
                 {
                     ret = true;
@@ -1958,6 +1959,8 @@ namespace WelvaLin.TMPEngine
 
             // The extra parameters travel as JSON text, not as a binary blob.
             int retdataSize = DefaultPhotogrammetryModelMaker_ExportMeshToGlb(verticesPtr, verticesLength, IndexPtr, indexLength, param.ToJson(), out glbPtr);
+            Marshal.FreeHGlobal(verticesPtr);
+            Marshal.FreeHGlobal(IndexPtr);
             // A size of zero means the export produced nothing, and glbData stays null.
             if (retdataSize == 0)
             {
