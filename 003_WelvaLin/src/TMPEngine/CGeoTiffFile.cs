@@ -10,6 +10,7 @@ namespace WelvaLin.TMPEngine
     public class CGeoTiffFile : IDisposable, ICloneable
     {
         readonly UInt64 m_Handler;
+        bool m_IsReadOnly = true;
 
         #region DLL Function
         [DllImport("TileMapEngine_64.dll", CharSet = CharSet.Ansi)] static extern UInt64 CGeoTiffFile_New();
@@ -81,7 +82,7 @@ namespace WelvaLin.TMPEngine
             // and FilePath is cleared so it stays empty if the new open fails.
             Dispose();
             var ok = CGeoTiffFile_Open(m_Handler, path, isReadOnly);
-            if (ok) FilePath = path;
+            if (ok) { FilePath = path; m_IsReadOnly = isReadOnly; }
             return ok;
         }
         public void Dispose()
@@ -91,10 +92,10 @@ namespace WelvaLin.TMPEngine
         }
         public object Clone()
         {
-            // The clone wraps the same native handle rather than a new one, so both objects act on
-            // one open file; disposing either closes it for both, and each finalizer frees the
-            // same handle.
-            var reval = new CGeoTiffFile(m_Handler);
+            // The clone owns its own native handle and reopens the same file, so disposing or
+            // finalizing either object leaves the other untouched.
+            var reval = new CGeoTiffFile();
+            if (!string.IsNullOrEmpty(FilePath)) reval.OpenFile(FilePath, m_IsReadOnly);
             reval.FlattenProgressPercentChangedEvent += FlattenProgressPercentChangedEvent;
             reval.FlattenProgressMessageChangedEvent += FlattenProgressMessageChangedEvent;
             reval.FlattenCompletedEvent += FlattenCompletedEvent;
