@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using WelvaLin.Serialize;
 
@@ -252,7 +253,7 @@ namespace WelvaLin.TMPEngine
 							{
 								sw.WriteLine("\t\t<Point>");
 								var point = p.Unwrap();
-								sw.WriteLine($"\t\t\t<coordinates>{point.x},{point.y},{point.z}</coordinates>");
+								sw.WriteLine(string.Format(CultureInfo.InvariantCulture, "\t\t\t<coordinates>{0},{1},{2}</coordinates>", point.x, point.y, point.z));
 								sw.WriteLine("\t\t</Point>");
 							}
 							else
@@ -265,7 +266,7 @@ namespace WelvaLin.TMPEngine
 									var polyline = l.Unwrap();
 									var sb = new StringBuilder(50 * polyline.Count);
 									for (int j = 0; j < polyline.Count; j++)
-										sb.AppendFormat("{0}{1},{2},{3}", j == 0 ? "" : " ", polyline[j].x, polyline[j].y, polyline[j].z);
+										sb.AppendFormat(CultureInfo.InvariantCulture, "{0}{1},{2},{3}", j == 0 ? "" : " ", polyline[j].x, polyline[j].y, polyline[j].z);
 									sw.WriteLine($"\t\t\t\t{sb.ToString()}");
 									sw.WriteLine("\t\t\t</coordinates>");
 									sw.WriteLine("\t\t</LineString>");
@@ -275,52 +276,74 @@ namespace WelvaLin.TMPEngine
 									GeoField.GeoPolygonSet a = geo as GeoField.GeoPolygonSet;
 									if (a != null)
 									{
-										sw.WriteLine("\t\t<Polygon>");
 										var polygon = a.Unwrap();
 										var sb = new StringBuilder(1024);
-										// Each bound ring is written inside one outerBoundaryIs
-										// element.
-										if (polygon.Bounds.Count > 0)
+										// Each bound ring is written inside the outerBoundaryIs of its own
+										// Polygon; several Polygons are grouped in one MultiGeometry, and
+										// each hole goes to the Polygon whose ring holds it.
+										int polyCount = polygon.Bounds.Count > 1 ? polygon.Bounds.Count : 1;
+										int[] holeOwner = new int[polygon.Holes.Count];
+										for (int h = 0; polyCount > 1 && h < polygon.Holes.Count; h++)
 										{
-											sw.WriteLine("\t\t\t<outerBoundaryIs>");
-											for (int j = 0; j < polygon.Bounds.Count; j++)
+											bool inBound = false;
+											for (int b = 0; polygon.Holes[h].Count > 0 && b < polygon.Bounds.Count; b++)
 											{
+												if (polygon.Bounds[b].PtInPolygon(polygon.Holes[h][0], ref inBound))
+												{
+													holeOwner[h] = b;
+													break;
+												}
+											}
+										}
+										if (polyCount > 1)
+											sw.WriteLine("\t\t<MultiGeometry>");
+										for (int n = 0; n < polyCount; n++)
+										{
+											sw.WriteLine("\t\t<Polygon>");
+											if (n < polygon.Bounds.Count)
+											{
+												sw.WriteLine("\t\t\t<outerBoundaryIs>");
+												int j = n;
 												sw.WriteLine("\t\t\t\t<LinearRing>");
 												sw.WriteLine("\t\t\t\t\t<coordinates>");
 												sb.Clear();
 												for (int k = 0; k < polygon.Bounds[j].Count; k++)
-													sb.AppendFormat("{0}{1},{2},{3}", k == 0 ? "" : " ", polygon.Bounds[j][k].x, polygon.Bounds[j][k].y, polygon.Bounds[j][k].z);
+													sb.AppendFormat(CultureInfo.InvariantCulture, "{0}{1},{2},{3}", k == 0 ? "" : " ", polygon.Bounds[j][k].x, polygon.Bounds[j][k].y, polygon.Bounds[j][k].z);
 												// 首尾相同點
 												if (polygon.Bounds[j].Count > 0)
-													sb.AppendFormat(" {0},{1},{2}", polygon.Bounds[j][0].x, polygon.Bounds[j][0].y, polygon.Bounds[j][0].z);
+													sb.AppendFormat(CultureInfo.InvariantCulture, " {0},{1},{2}", polygon.Bounds[j][0].x, polygon.Bounds[j][0].y, polygon.Bounds[j][0].z);
 												sw.WriteLine("\t\t\t\t\t\t{0}", sb.ToString());
 												sw.WriteLine("\t\t\t\t\t</coordinates>");
 												sw.WriteLine("\t\t\t\t</LinearRing>");
+												sw.WriteLine("\t\t\t</outerBoundaryIs>");
 											}
-											sw.WriteLine("\t\t\t</outerBoundaryIs>");
-										}
-										if (polygon.Holes.Count > 0)
-										{
-											sw.WriteLine("\t\t\t<innerBoundaryIs>");
-											for (int j = 0; j < polygon.Holes.Count; j++)
+											if (System.Array.IndexOf(holeOwner, n) >= 0)
 											{
-												sw.WriteLine("\t\t\t\t<LinearRing>");
-												sw.WriteLine("\t\t\t\t\t<coordinates>");
-												sb.Clear();
-												for (int k = 0; k < polygon.Holes[j].Count; k++)
-													sb.AppendFormat("{0}{1},{2},{3}", k == 0 ? "" : " ", polygon.Holes[j][k].x, polygon.Holes[j][k].y, polygon.Holes[j][k].z);
+												sw.WriteLine("\t\t\t<innerBoundaryIs>");
+												for (int j = 0; j < polygon.Holes.Count; j++)
+												{
+													if (holeOwner[j] != n)
+														continue;
+													sw.WriteLine("\t\t\t\t<LinearRing>");
+													sw.WriteLine("\t\t\t\t\t<coordinates>");
+													sb.Clear();
+													for (int k = 0; k < polygon.Holes[j].Count; k++)
+														sb.AppendFormat(CultureInfo.InvariantCulture, "{0}{1},{2},{3}", k == 0 ? "" : " ", polygon.Holes[j][k].x, polygon.Holes[j][k].y, polygon.Holes[j][k].z);
 
-												// 首尾相同點
-												if (polygon.Holes[j].Count > 0)
-													sb.AppendFormat(" {0},{1},{2}", polygon.Holes[j][0].x, polygon.Holes[j][0].y, polygon.Holes[j][0].z);
+													// 首尾相同點
+													if (polygon.Holes[j].Count > 0)
+														sb.AppendFormat(CultureInfo.InvariantCulture, " {0},{1},{2}", polygon.Holes[j][0].x, polygon.Holes[j][0].y, polygon.Holes[j][0].z);
 
-												sw.WriteLine("\t\t\t\t\t\t{0}", sb.ToString());
-												sw.WriteLine("\t\t\t\t\t</coordinates>");
-												sw.WriteLine("\t\t\t\t</LinearRing>");
+													sw.WriteLine("\t\t\t\t\t\t{0}", sb.ToString());
+													sw.WriteLine("\t\t\t\t\t</coordinates>");
+													sw.WriteLine("\t\t\t\t</LinearRing>");
+												}
+												sw.WriteLine("\t\t\t</innerBoundaryIs>");
 											}
-											sw.WriteLine("\t\t\t</innerBoundaryIs>");
+											sw.WriteLine("\t\t</Polygon>");
 										}
-										sw.WriteLine("\t\t</Polygon>");
+										if (polyCount > 1)
+											sw.WriteLine("\t\t</MultiGeometry>");
 									}
 								}
 							}
