@@ -244,11 +244,25 @@ namespace WelvaLin.TMPEngine
                 t.Start();
 
                 // doJob blocks this worker thread while the poller thread reports progress.
-                bool ok = doJob();
+                bool ok;
+                string jobError = null;
+                try
+                {
+                    ok = doJob();
+                }
+                catch (Exception ex)
+                {
+                    ok = false;
+                    jobError = ex.Message;
+                }
                 string errorMessage = string.Empty;
                 if (!GetErrorMessage(out errorMessage))
                 {
                     errorMessage = string.Empty;
+                }
+                if (jobError != null && string.IsNullOrEmpty(errorMessage))
+                {
+                    errorMessage = jobError;
                 }
 
                 // If cancellation was requested, the result is forced to failure even when doJob
