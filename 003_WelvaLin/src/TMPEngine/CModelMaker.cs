@@ -356,9 +356,9 @@ namespace WelvaLin.TMPEngine
                 foreach (MODEL_SRC source in sources)
                 {
                     // Cancellation is checked on the 1st, 1001st, 2001st source and so on, to keep
-                    // checks cheap on large lists. progressEventHandler must not be null, because
-                    // its token is read here.
-                    if((i++%1000== 0) && progressEventHandler.CancellationToken.IsCancellationRequested)
+                    // checks cheap on large lists. A null progressEventHandler means there is no
+                    // token to check.
+                    if((i++%1000== 0) && progressEventHandler != null && progressEventHandler.CancellationToken.IsCancellationRequested)
                         return false;
                     // A null source aborts the entire batch instead of skipping it.
                     if (source == null)
@@ -368,7 +368,7 @@ namespace WelvaLin.TMPEngine
                 }
                         
                 // This last check covers sources added after the final periodic check.
-                if (progressEventHandler.CancellationToken.IsCancellationRequested)
+                if (progressEventHandler != null && progressEventHandler.CancellationToken.IsCancellationRequested)
                     return false;
                 //開始輸出
                 if (!DefaultModelMaker_EndNewEntity(maker.m_hMaker))
@@ -376,9 +376,9 @@ namespace WelvaLin.TMPEngine
                 return true;
             };
 
-            // Percent and message callbacks are optional inside the handler, but the handler
-            // itself must not be null.
-            var cts = listen.AsynDo(func, (percent=> progressEventHandler.onPercentChanged?.Invoke(percent)), (message=> progressEventHandler.onMessageChanged?.Invoke(message)), (isSuccess, errorMessage) =>
+            // Percent and message callbacks are optional inside the handler, and the handler
+            // itself may be null.
+            var cts = listen.AsynDo(func, (percent=> progressEventHandler?.onPercentChanged?.Invoke(percent)), (message=> progressEventHandler?.onMessageChanged?.Invoke(message)), (isSuccess, errorMessage) =>
             {
                 // The native handle is released once the work has finished, before the task's
                 // result is set.
@@ -386,7 +386,8 @@ namespace WelvaLin.TMPEngine
                 Completion.SetResult(Result<string>.New(isSuccess, errorMessage));
             });
             // Outside cancellation stops the listener through its own token source.
-            progressEventHandler.CancellationToken.Register(cts.Cancel);
+            if (progressEventHandler != null)
+                progressEventHandler.CancellationToken.Register(cts.Cancel);
             return Completion.Task;
         }
 
