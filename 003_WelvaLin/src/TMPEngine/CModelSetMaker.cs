@@ -584,8 +584,7 @@ namespace WelvaLin.TMPEngine
     }
 
     /// <summary>
-    /// selectAttributeByIndexToNode, unitHeight and isEditable are accepted but not copied into
-    /// param, so the defaults from the constructor apply.
+    /// selectAttributeByIndexToNode, unitHeight and isEditable are copied into param.
     /// </summary>
     public bool Create(string layerName, string layerDBFile, string terrainName, string terrainDBFile,
     string shpFileName, EXPORT_TYPE exportType = EXPORT_TYPE.LET_DB, string floorField = "", string heightField = "", string surfaceField = "", string logFilePath = "",
@@ -607,6 +606,9 @@ namespace WelvaLin.TMPEngine
       param.RaiseGrid = raiseGrid;
       param.RaiseAmount = raiseAmount;
       param.Lod = lod;
+      param.SelectAttributeByIndexToNode = selectAttributeByIndexToNode;
+      param.UnitHeight = unitHeight;
+      param.IsEditable = isEditable;
       // Draco and PGSLPK apply only to LET_OGCI3S. Both are reset to false so other export types
       // never receive them.
       param.IsOutputPGSLPK = param.IsDraco = false;
@@ -619,8 +621,7 @@ namespace WelvaLin.TMPEngine
     }
 
     /// <summary>
-    /// unitHeight and isEditable are accepted but not copied into param, so the constructor
-    /// defaults apply.
+    /// unitHeight and isEditable are copied into param.
     /// </summary>
     public bool Create(string layerName, string layerDBFile, string terrainName, string terrainDBFile,
     EXPORT_TYPE exportType = EXPORT_TYPE.LET_DB, string[] fieldNames = null, FIELD_TYPE[] fieldTypes = null,
@@ -643,6 +644,8 @@ namespace WelvaLin.TMPEngine
       param.RaiseGrid = raiseGrid;
       param.RaiseAmount = raiseAmount;
       param.Lod = lod;
+      param.UnitHeight = unitHeight;
+      param.IsEditable = isEditable;
       param.ConnectionShpFile = connectionShpFile;
       param.ConnectionShpFileEPSG = connectionShpFileEPSG;
       param.ConnectionID = connectionID;
