@@ -57,6 +57,12 @@ namespace WelvaLin.TMPEngine
             IntPtr d1 = Marshal.AllocHGlobal(4 * header_size);
             Marshal.Copy(bound, 0, d1, 4);
             retValue = OVLayer_Terrain_GetDem(m_hLayer, d1, out IntPtr d2, cellDemSize, epsg);
+            if (!retValue)
+            {
+                Marshal.FreeHGlobal(d1);
+                matrix = new double[cellDemSize, cellDemSize];
+                return false;
+            }
             // header_size doubles as the 8-byte size of each double; the result is cellDemSize
             // squared doubles.
             byte[] array = new byte[cellDemSize * cellDemSize * header_size];
