@@ -144,6 +144,7 @@ namespace WelvaLin.TMPEngine
             }
 
             var id = m_layers[layerName];
+            m_uploading = true;
             m_canceltoken = new CancellationTokenSource();
             #region Getting the size of the database
             int c = 0;
@@ -153,6 +154,7 @@ namespace WelvaLin.TMPEngine
             this.m_count = c;
             if (c == -1)
             {
+                m_uploading = false;
                 CompleteChangedEvent?.Invoke(layerName, false, "Error getting layer records count.");
                 return;
             }
@@ -163,6 +165,7 @@ namespace WelvaLin.TMPEngine
             }
             catch (Exception ex)
             {
+                m_uploading = false;
                 CompleteChangedEvent?.Invoke(layerName, false, ex.Message);
             }
         }
@@ -195,6 +198,7 @@ namespace WelvaLin.TMPEngine
             catch (Minio.Exceptions.MinioException e)
             {
                 MessageChangedEvent?.Invoke(e.Message);
+                m_uploading = false;
                 CompleteChangedEvent?.Invoke(layerName, false, "S3 upload aborted." + processedCount.ToString() + " entries.");
                 return;
             }
@@ -205,14 +209,6 @@ namespace WelvaLin.TMPEngine
 
             m_ipdb = System.UIntPtr.Zero;
             m_ipstmt = System.UIntPtr.Zero;
-            // The flag is checked again here because StartUpload's check happens before the awaits
-            // above.
-            if (m_uploading)
-            {
-                CompleteChangedEvent?.Invoke(layerName, false, "An existing upload is already running.");
-                return;
-            }
-            m_uploading = true;
 
             // Each call advances the native cursor. The loop ends on cancellation or when no
             // record is left.
