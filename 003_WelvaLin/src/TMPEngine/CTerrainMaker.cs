@@ -61,11 +61,12 @@ namespace WelvaLin.TMPEngine
         {
             if (e.ProgressPercentage == 1)
             {
-                // Expects the "name,True" or "name,False" text built in Bw_GetProgress. Shorter
-                // input raises nothing.
-                string[] completedInfo = ((string)e.UserState).Split(',');
-                if (completedInfo.Length >= 2)
-                    CreateLayerCompleted(completedInfo[0], Convert.ToBoolean(completedInfo[1]), "");
+                // Expects the "name,True" or "name,False" text built in Bw_GetProgress. Input
+                // without a comma raises nothing.
+                string completedInfo = (string)e.UserState;
+                int sepIndex = completedInfo.LastIndexOf(',');
+                if (sepIndex >= 0)
+                    CreateLayerCompleted(completedInfo.Substring(0, sepIndex), Convert.ToBoolean(completedInfo.Substring(sepIndex + 1)), "");
             }
             else if (e.ProgressPercentage == 2)
             {
