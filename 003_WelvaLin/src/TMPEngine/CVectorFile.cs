@@ -225,7 +225,7 @@ namespace WelvaLin.TMPEngine
             IntPtr ip;
             int fl = 0;
             VectorFile_GetEntity(m_hFile, layerID, entityID, out ip, ref fl);
-            Entity2D res = new Entity2D();
+            Entity2D res = new Entity2D() { EntityID = entityID };
             if (fl > 0)
             {
                 byte[] b = new byte[fl];
