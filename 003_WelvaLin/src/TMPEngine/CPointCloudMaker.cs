@@ -201,7 +201,7 @@ namespace WelvaLin.TMPEngine
             var cts = listen.AsynCreate(param.LayerName, func, ProgressPercentChanged, ProgressMessageChanged, CreateLayerCompleted);
             // An outside cancellation is forwarded to the listener's own token source. The
             // registration is never disposed, so it lives as long as ct.
-            ct.Register(cts.Cancel);
+            ct.Register(() => { try { cts.Cancel(); } catch (ObjectDisposedException) { } });
 
             // A separate worker is started alongside the listener only to drive
             // CreateLayerContinued polling. It is not cancelled by ct.

@@ -112,7 +112,7 @@ namespace WelvaLin.TMPEngine
             CancellationTokenSource cts = cListen.AsynCreate(layerName, func, ProgressPercentChanged, ProgressMessageChanged, CreateLayerCompleted);
             // Cancelling the caller's token is forwarded to the source returned by the listener,
             // so either one stops the job.
-            ct.Register(cts.Cancel);
+            ct.Register(() => { try { cts.Cancel(); } catch (ObjectDisposedException) { } });
             BackgroundWorker backgroundWorker = new BackgroundWorker();
             backgroundWorker.WorkerReportsProgress = true;
             backgroundWorker.DoWork += new DoWorkEventHandler(Bw_GetContinue);
