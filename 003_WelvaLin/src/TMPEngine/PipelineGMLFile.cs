@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.IO;
+using System.Globalization;
 using WelvaLin.Geometry;
 
 namespace WelvaLin.TMPEngine
@@ -189,7 +190,7 @@ namespace WelvaLin.TMPEngine
                         String geoTypeName = "defaultpoint";
 
                         GeoField geo = m_Geos[i];
-                        String[] attrs = m_Attrs[i];
+                        String[] attrs = m_Attrs[i] ?? new String[0];
 
                         if (geo is GeoField.GeoPoint)
                         {
@@ -204,8 +205,8 @@ namespace WelvaLin.TMPEngine
                             geoTypeName = "defaultpoly";
                         }
 
-                        // A feature added with null attributes gets only an empty featureMember
-                        // wrapper, with no geometry or fields.
+                        // A feature added with null attributes is written with its geometry and
+                        // no fields.
                         if (attrs != null)
                         {
                             // The fid joins the file name and the buffer index. For example,
@@ -218,7 +219,7 @@ namespace WelvaLin.TMPEngine
 
                                 GeoPoint point = geoPoint.Unwrap();
 
-                                writer.WriteLine(String.Format(
+                                writer.WriteLine(String.Format(CultureInfo.InvariantCulture,
                                     "\t\t\t<ogr:geometryProperty>\n" +
                                     "\t\t\t\t<gml:Point srsName=\"EPSG:{0}\">\n" +
                                     "\t\t\t\t\t<gml:coordinates>\n" +
@@ -238,7 +239,7 @@ namespace WelvaLin.TMPEngine
 
                                 for (Int32 j = 0; j < polyline.Count; j++)
                                 {
-                                    sbPoints.AppendFormat("\t\t\t\t\t\t\t\t{0},{1}\n",
+                                    sbPoints.AppendFormat(CultureInfo.InvariantCulture, "\t\t\t\t\t\t\t\t{0},{1}\n",
                                         polyline[j].x, polyline[j].y);
                                 }
 
@@ -267,7 +268,7 @@ namespace WelvaLin.TMPEngine
                                     sbPoints.Clear();
                                     for (Int32 k = 0; k < polygonSet.Bounds[j].Count; k++)
                                     {
-                                        sbPoints.AppendFormat("\t\t\t\t\t\t\t\t\t\t{0},{1}\n",
+                                        sbPoints.AppendFormat(CultureInfo.InvariantCulture, "\t\t\t\t\t\t\t\t\t\t{0},{1}\n",
                                             polygonSet.Bounds[j][k].x,
                                             polygonSet.Bounds[j][k].y);
                                     }
@@ -276,7 +277,7 @@ namespace WelvaLin.TMPEngine
                                     // writes no coordinates.
                                     if (polygonSet.Bounds[j].Count > 0)
                                     {
-                                        sbPoints.AppendFormat("\t\t\t\t\t\t\t\t\t\t{0},{1}",
+                                        sbPoints.AppendFormat(CultureInfo.InvariantCulture, "\t\t\t\t\t\t\t\t\t\t{0},{1}",
                                             polygonSet.Bounds[j][0].x,
                                             polygonSet.Bounds[j][0].y);
                                     }
@@ -306,7 +307,7 @@ namespace WelvaLin.TMPEngine
                                     sbPoints.Clear();
                                     for (Int32 k = 0; k < polygonSet.Holes[j].Count; k++)
                                     {
-                                        sbPoints.AppendFormat("\t\t\t\t\t\t\t\t\t\t{0},{1}\n",
+                                        sbPoints.AppendFormat(CultureInfo.InvariantCulture, "\t\t\t\t\t\t\t\t\t\t{0},{1}\n",
                                             polygonSet.Holes[j][k].x,
                                             polygonSet.Holes[j][k].y);
                                     }
@@ -314,7 +315,7 @@ namespace WelvaLin.TMPEngine
                                     // repeated at the end.
                                     if (polygonSet.Holes[j].Count > 0)
                                     {
-                                        sbPoints.AppendFormat("\t\t\t\t\t\t\t\t\t\t{0},{1}",
+                                        sbPoints.AppendFormat(CultureInfo.InvariantCulture, "\t\t\t\t\t\t\t\t\t\t{0},{1}",
                                             polygonSet.Holes[j][0].x,
                                             polygonSet.Holes[j][0].y);
                                     }
