@@ -143,18 +143,18 @@ namespace WelvaLin.Tests
             Assert.True(gen.SetIgnoreRoad("AL", true));
             Assert.False(gen.SetIgnoreRoad("國道", true));
             gen.SetTransportMode(CNetworkManager.TransportMode.Car);
-            Assert.Equal("ROADCLASS1 <> AL", gen.CreateOption().FilterCondition);
+            Assert.Equal("ROADCLASS1 <> \"AL\"", gen.CreateOption().FilterCondition);
             // A second mode adds its ignores to the first.
             gen.SetTransportMode(CNetworkManager.TransportMode.Motorcycle);
-            Assert.Equal("ROADCLASS1 <> HW AND ROADCLASS1 <> HU AND ROADCLASS1 <> OE AND ROADCLASS1 <> RE AND ROADCLASS1 <> 1E AND ROADCLASS1 <> AL",
+            Assert.Equal("ROADCLASS1 <> \"HW\" AND ROADCLASS1 <> \"HU\" AND ROADCLASS1 <> \"OE\" AND ROADCLASS1 <> \"RE\" AND ROADCLASS1 <> \"1E\" AND ROADCLASS1 <> \"AL\"",
                 gen.CreateOption().FilterCondition);
 
             // Keeping to the listed roads only.
             var osm = new SpeedModeOptionGenerator(new SpeedModeOptionGenerator.OSMSource());
             osm.IgnoreOtherRoad();
             string only = osm.CreateOption().FilterCondition;
-            Assert.StartsWith("code = 5111 OR code = 5131 OR ", only);
-            Assert.EndsWith(" OR code = 5135", only);
+            Assert.StartsWith("(code = 5111 OR code = 5131 OR ", only);
+            Assert.EndsWith(" OR code = 5135)", only);
         }
     }
 }

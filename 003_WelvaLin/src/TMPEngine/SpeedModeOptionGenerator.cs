@@ -176,6 +176,12 @@ namespace WelvaLin.TMPEngine
 			return 1.0 / (speed * 1000.0);
 		}
 
+		private static string QuoteValue(string value)
+		{
+			double number;
+			return double.TryParse(value, out number) ? value : "\"" + value + "\"";
+		}
+
 		public NetworkSearchOption CreateOption()
 		{
 			var option = new NetworkSearchOption();
@@ -185,24 +191,24 @@ namespace WelvaLin.TMPEngine
 			// With no limit set, MaxValue gives a weight near zero.
 			option.MinWeightLimit = SpeedToWeight(m_SpeedLimit);
 			var roadFiled = m_Source.GetRoadFiled();
-			// The value is put after " = " without quotes, for example "code = 5111" or
-			// "ROADCLASS1 = HW".
-			option.CastWeight_Conditions = m_RoadSettings.Select(roadSetting => new NetworkSearchOption.CCastWeight_Condition() { Condition = roadFiled + " = " + roadSetting.RoadValue, Weight = SpeedToWeight(roadSetting.Speed) }).ToList();
+			// The value is put after " = ", in double quotes unless numeric, for example "code = 5111" or
+			// "ROADCLASS1 = \"HW\"".
+			option.CastWeight_Conditions = m_RoadSettings.Select(roadSetting => new NetworkSearchOption.CCastWeight_Condition() { Condition = roadFiled + " = " + QuoteValue(roadSetting.RoadValue), Weight = SpeedToWeight(roadSetting.Speed) }).ToList();
 			var filterCond = new List<string>();
 			foreach (var roadSetting in m_RoadSettings)
 			{
 				if (roadSetting.isIgnore)
 				{
 					// Each ignored road adds an "<>" term. These terms are ANDed together with the
-					// OR group below, and that group has no parentheses, so operator precedence
-					// decides how the combined text is grouped.
-					filterCond.Add(roadFiled + " <> " + roadSetting.RoadValue);
+					// OR group below, and that group is wrapped in parentheses, so each term
+					// applies to the whole group.
+					filterCond.Add(roadFiled + " <> " + QuoteValue(roadSetting.RoadValue));
 				}
 			}
 			if (m_IgnoreOtherRoad)
 			{
-				var otherRoadCondition = string.Join(" OR ", m_RoadSettings.Select(roadSetting => roadFiled + " = " + roadSetting.RoadValue));
-				filterCond.Add(otherRoadCondition);
+				var otherRoadCondition = string.Join(" OR ", m_RoadSettings.Select(roadSetting => roadFiled + " = " + QuoteValue(roadSetting.RoadValue)));
+				filterCond.Add("(" + otherRoadCondition + ")");
 			}
 			// No ignored roads and no IgnoreOtherRoad call give an empty filter.
 			option.FilterCondition = string.Join(" AND ", filterCond);
