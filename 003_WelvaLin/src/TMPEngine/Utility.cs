@@ -465,14 +465,15 @@ namespace WelvaLin.TMPEngine
             vs["cellSize"].Set(cellSize);
             byte[] bPolygonSet = vs.ToBlob();
 
-            // The input blob is copied into HGlobal memory for the native call, but that memory is
-            // not freed afterwards.
+            // The input blob is copied into HGlobal memory for the native call, and that memory is
+            // freed once the call returns.
             IntPtr ptrPolygonSet = Marshal.AllocHGlobal(bPolygonSet.Length);
             Marshal.Copy(bPolygonSet, 0, ptrPolygonSet, bPolygonSet.Length);
 
             int length = 0;
             IntPtr ptrResult;
             bool success = Utility_Tess3DPolygonSet(ptrPolygonSet, bPolygonSet.Length, out ptrResult, ref length);
+            Marshal.FreeHGlobal(ptrPolygonSet);
 
             // The result is parsed whatever the success flag says, so a failed call still needs a
             // readable result blob.
@@ -504,8 +505,8 @@ namespace WelvaLin.TMPEngine
 
             int length;
             IntPtr pData;
-            // This is the only public method in the file that does not call LoadProductLibraryDlls
-            // first.
+            // The product directory must be on the search path before the native call.
+            LoadProductLibraryDlls();
             length = Utility_GetPropertyBuildingAttributeFields(isMergeEntity, out pData);
             // The field names are read from the "AttrFields" array of the returned blob.
             VarArray vaFields = ReadAsVarStructAndFree(pData, length)["AttrFields"].GetArray();
