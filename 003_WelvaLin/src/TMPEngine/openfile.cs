@@ -703,8 +703,12 @@ namespace WelvaLin.TMPEngine
                 }
 
                 CSHPEntityCollection ec = GetEntities();
-                for (int i = 0; i < ec.Count; i++)
+                for (int i = 0; ec != null && i < ec.Count; i++)
                 {
+                    if (ec[i] == null)
+                    {
+                        continue;
+                    }
                     GeoType tp = ec[i].Type;
                     // Entities of any type not listed are skipped.
                     switch (tp)
