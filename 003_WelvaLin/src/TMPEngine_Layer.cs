@@ -1045,7 +1045,7 @@ namespace WelvaLin
                             System.IO.StreamWriter sw = new System.IO.StreamWriter(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(filePath), System.IO.Path.GetFileNameWithoutExtension(filePath) + extName), false, Encoding.Default);
                             // World-file line 1 is the pixel width in map units. For example, a
                             // boundary 1000 units wide over a 500-pixel image gives 2.
-                            sw.WriteLine((boundary.Width / Convert.ToDouble(img.Width)).ToString());
+                            sw.WriteLine((boundary.Width / Convert.ToDouble(img.Width)).ToString(System.Globalization.CultureInfo.InvariantCulture));
                             // Lines 2 and 3 are the rotation terms. They are written as 0 because
                             // the exported image is assumed to be north-up and unrotated.
                             sw.WriteLine("0");
@@ -1053,11 +1053,11 @@ namespace WelvaLin
                             // Line 4 is the pixel height. It is negated because image rows grow
                             // downward while northing grows upward. For example, 800 units over
                             // 400 pixels gives -2.
-                            sw.WriteLine((boundary.Height / Convert.ToDouble(img.Height) * -1).ToString());
+                            sw.WriteLine((boundary.Height / Convert.ToDouble(img.Height) * -1).ToString(System.Globalization.CultureInfo.InvariantCulture));
                             // Lines 5 and 6 place the image's upper-left at the boundary's west
                             // and north values.
-                            sw.WriteLine(boundary.west.ToString());
-                            sw.WriteLine(boundary.north.ToString());
+                            sw.WriteLine(boundary.west.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                            sw.WriteLine(boundary.north.ToString(System.Globalization.CultureInfo.InvariantCulture));
                             sw.Close();
                             ret = true;
                         }
