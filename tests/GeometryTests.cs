@@ -51,6 +51,8 @@ namespace WelvaLin.Tests
             Near(P(4, 0), hit);
             Assert.Equal(GEO_STATUS.SKEW_NO_CROSS, line.Intersect(new GeoLine(P(4, 1), P(4, 3)), hit));
             Assert.Equal(GEO_STATUS.PARALLEL, line.Intersect(new GeoLine(P(0, 1), P(10, 1)), hit));
+            // Segments about 5e-5 long, as in degrees, still cross.
+            Assert.Equal(GEO_STATUS.SKEW_CROSS, new GeoLine(P(121, 25), P(121.00005, 25)).Intersect(new GeoLine(P(121.00002, 24.99998), P(121.00002, 25.00002)), hit));
             Assert.Equal(GEO_STATUS.COLLINEAR, line.Intersect(new GeoLine(P(5, 0), P(15, 0)), hit));
             Near(P(5, 0), hit);
             double t = 0;
@@ -169,6 +171,17 @@ namespace WelvaLin.Tests
             Assert.False(set.Include(Line(1, 1, 9, 9)));
             Assert.True(set.Include(Rect(1, 1, 5, 2), true));
             Assert.False(set.Include(Rect(4, 4, 5, 5), true));
+
+            // Saved to a file and loaded back; a cut-off file is refused.
+            string path = System.IO.Path.GetTempFileName();
+            Assert.True(set.ToFile(path));
+            GeoPolygonSet back = new GeoPolygonSet();
+            Assert.True(back.FromFile(path));
+            Assert.Equal(184, back.GetArea(), 9);
+            byte[] bytes = System.IO.File.ReadAllBytes(path);
+            System.IO.File.WriteAllBytes(path, bytes.Take(bytes.Length - 10).ToArray());
+            Assert.False(new GeoPolygonSet().FromFile(path));
+            System.IO.File.Delete(path);
         }
 
         [Fact]
