@@ -57,6 +57,12 @@ namespace WelvaLin.Tests
             Assert.True(flat.Intersect(new Geo3DLine(P(0.5, 0.5, 3), P(0, 0, 4)), ref hit));
             Near(P(0.5, 0.5, 0), hit);
             Assert.False(flat.Intersect(new Geo3DLine(P(3, 3, 3), P(0, 0, 1)), ref hit));
+
+            // A point beside the triangle is measured to its nearest edge, one above it is not on it.
+            Assert.Equal(3, flat.Distance(P(5, 0, 0)), 9);
+            Assert.Equal(2, flat.Distance(P(0.5, 0.5, 2)), 9);
+            Assert.False(flat.IsOn(P(0.5, 0.5, 2)));
+            Assert.True(flat.IsOn(P(0.5, 0.5, 0)));
         }
 
         [Fact]

@@ -65,6 +65,13 @@ namespace WelvaLin.Tests
             Assert.True(new Geo3DSphere(P(0, 0, 0), 2).IsOn(box));
             Assert.False(new Geo3DSphere(P(0, 0, 0), 1).IsOn(box));
             Assert.False(new Geo3DSphere(P(5, 0, 0), 2).IsOn(box));
+            // Both ends of the diagonal within the radius, another corner beyond it.
+            Assert.False(new Geo3DSphere(P(0.5, 1.5, 0), 1.6).IsOn(new Geo3DAABox(P(0, 0, 0), P(2, 2, 0))));
+            // A sphere near the surface sticks out; a big sphere centred in the box does too.
+            Assert.False(new Geo3DSphere(P(0, 0, 0), 2).IsOn(new Geo3DSphere(P(1.9, 0, 0), 0.5)));
+            Assert.True(new Geo3DSphere(P(0, 0, 0), 2).IsOn(new Geo3DSphere(P(1, 0, 0), 0.5)));
+            Assert.False(new Geo3DSphere(P(0, 0, 0), 5).IsInside(box));
+            Assert.True(new Geo3DSphere(P(0, 0, 0), 0.5).IsInside(box));
         }
 
         [Fact]
