@@ -144,6 +144,15 @@ namespace WelvaLin.Tests
             }
             Assert.Equal(new[] { "p1" }, Names(server));
             Assert.Equal("Taipei", Do(server, "GetWidgetSmartToiletProject", ("name", "p1"))["location"].GetString());
+
+            // An API entry that is no struct fails the whole project, which can then be made again.
+            VarStruct broken = Project("p2", "Taipei", ("seat", "http://127.0.0.1:1/seat", ""));
+            VarArray apis = broken["api"].GetArray();
+            apis.SetSize(2);
+            apis[1].Set("seat");
+            Assert.False(server.Do("CreateWidgetSmartToiletProject", broken).Answer["success"].GetBool());
+            Assert.Equal(new[] { "p1" }, Names(server));
+            Assert.True(server.Do("CreateWidgetSmartToiletProject", Project("p2", "Taipei")).Answer["success"].GetBool());
         }
 
         [Fact]
