@@ -189,7 +189,7 @@ namespace WelvaLin.TMPEngine
         public static string FromColor(Color color)
         {
             // Output order is alpha first, for example opaque green gives "#FF00FF00". ToColor
-            // reads alpha last, so the two methods do not round-trip.
+            // takes the first pair of a 9-character string as alpha, so it reads this back.
             return string.Format("#{0:X2}{1:X2}{2:X2}{3:X2}", color.A, color.R, color.G, color.B);
         }
 
