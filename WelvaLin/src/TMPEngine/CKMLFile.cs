@@ -303,15 +303,14 @@ namespace WelvaLin.TMPEngine
 											if (n < polygon.Bounds.Count)
 											{
 												sw.WriteLine("\t\t\t<outerBoundaryIs>");
-												int j = n;
 												sw.WriteLine("\t\t\t\t<LinearRing>");
 												sw.WriteLine("\t\t\t\t\t<coordinates>");
 												sb.Clear();
-												for (int k = 0; k < polygon.Bounds[j].Count; k++)
-													sb.AppendFormat(CultureInfo.InvariantCulture, "{0}{1},{2},{3}", k == 0 ? "" : " ", polygon.Bounds[j][k].x, polygon.Bounds[j][k].y, polygon.Bounds[j][k].z);
+												for (int k = 0; k < polygon.Bounds[n].Count; k++)
+													sb.AppendFormat(CultureInfo.InvariantCulture, "{0}{1},{2},{3}", k == 0 ? "" : " ", polygon.Bounds[n][k].x, polygon.Bounds[n][k].y, polygon.Bounds[n][k].z);
 												// 首尾相同點
-												if (polygon.Bounds[j].Count > 0)
-													sb.AppendFormat(CultureInfo.InvariantCulture, " {0},{1},{2}", polygon.Bounds[j][0].x, polygon.Bounds[j][0].y, polygon.Bounds[j][0].z);
+												if (polygon.Bounds[n].Count > 0)
+													sb.AppendFormat(CultureInfo.InvariantCulture, " {0},{1},{2}", polygon.Bounds[n][0].x, polygon.Bounds[n][0].y, polygon.Bounds[n][0].z);
 												sw.WriteLine("\t\t\t\t\t\t{0}", sb.ToString());
 												sw.WriteLine("\t\t\t\t\t</coordinates>");
 												sw.WriteLine("\t\t\t\t</LinearRing>");
