@@ -22,26 +22,26 @@ namespace WelvaLin.Geometry
         protected static CONNECT_RESULT MakeConnectedChain(CGridSearch gridSearch, List<GeoPoint> points, bool needRemove = false)
         {
             points.Clear();
-            CONNECT_RESULT cONNECT_OK = CONNECT_RESULT.CONNECT_OK;
+            CONNECT_RESULT connectResult = CONNECT_RESULT.CONNECT_OK;
             if (gridSearch.GetSize() == 0)
             {
-                return cONNECT_OK;
+                return connectResult;
             }
-            gridSearch.GetFirstEntity(out CLineEntity lineEntity, out int num, needRemove);
+            gridSearch.GetFirstEntity(out CLineEntity lineEntity, out int firstId, needRemove);
             points.Add(new GeoPoint(lineEntity.Line.From));
             points.Add(new GeoPoint(lineEntity.Line.To));
             List<CLineEntity> lineEntities = new List<CLineEntity>();
-            List<int> list = new List<int>();
+            List<int> lineIds = new List<int>();
             // The chain is closed when the last point returns to the first, so a ring is always
             // reported with its start point repeated at the end.
-            while (cONNECT_OK == CONNECT_RESULT.CONNECT_OK && points[0] != points[points.Count - 1])
+            while (connectResult == CONNECT_RESULT.CONNECT_OK && points[0] != points[points.Count - 1])
             {
-                if (gridSearch.SearchLine(points[points.Count - 1], lineEntities, list) <= 0)
+                if (gridSearch.SearchLine(points[points.Count - 1], lineEntities, lineIds) <= 0)
                 {
-                    cONNECT_OK = CONNECT_RESULT.CONNECT_NO_BRANCH;
+                    connectResult = CONNECT_RESULT.CONNECT_NO_BRANCH;
                     break;
                 }
-                List<int> list2 = new List<int>();
+                List<int> nextIndices = new List<int>();
                 for (int i = 0; i < lineEntities.Count; i++)
                 {
                     // Skips a line that exactly repeats the last step taken, so the walk does not
@@ -50,7 +50,7 @@ namespace WelvaLin.Geometry
                     {
                         if (lineEntities[i].Line.From == points[points.Count - 1])
                         {
-                            list2.Add(i);
+                            nextIndices.Add(i);
                             break;
                         }
                     }
@@ -58,27 +58,27 @@ namespace WelvaLin.Geometry
                 // No line continues from the current end, so the walk stops here. The check after
                 // the loop then turns the result into CONNECT_NO_BRANCH, because the ring is still
                 // open.
-                if (list2.Count == 0)
+                if (nextIndices.Count == 0)
                 {
                     break;
                 }
-                points.Add(new GeoPoint(lineEntities[list2[0]].Line.To));
+                points.Add(new GeoPoint(lineEntities[nextIndices[0]].Line.To));
                 if (needRemove)
                 {
-                    gridSearch.Remove(list[list2[0]]);
+                    gridSearch.Remove(lineIds[nextIndices[0]]);
                 }
-                if (list2.Count > 1)
+                if (nextIndices.Count > 1)
                 {
-                    cONNECT_OK = CONNECT_RESULT.CONNECT_MANY_BRANCH;
+                    connectResult = CONNECT_RESULT.CONNECT_MANY_BRANCH;
                 }
             }
             // Any exit with an open chain counts as a failure. Callers only accept CONNECT_OK, so
             // an open ring makes the whole combine fail.
-            if (cONNECT_OK == CONNECT_RESULT.CONNECT_OK && points[0] != points[points.Count - 1])
+            if (connectResult == CONNECT_RESULT.CONNECT_OK && points[0] != points[points.Count - 1])
             {
-                cONNECT_OK = CONNECT_RESULT.CONNECT_NO_BRANCH;
+                connectResult = CONNECT_RESULT.CONNECT_NO_BRANCH;
             }
-            return cONNECT_OK;
+            return connectResult;
         }
 
         /// <summary>
@@ -89,11 +89,11 @@ namespace WelvaLin.Geometry
         /// </summary>
         protected static bool IsInside(GeoPoint p, CGridSearch gridSearch, out bool inside, out bool inBound)
         {
-            NODE_STATUS nODE_STATUS = gridSearch.CheckPointStatus(p, false);
+            NODE_STATUS pointStatus = gridSearch.CheckPointStatus(p, false);
             bool result = false;
             inside = false;
             inBound = false;
-            switch (nODE_STATUS)
+            switch (pointStatus)
             {
                 case NODE_STATUS.NODE_IN:
                     inside = true;
@@ -162,7 +162,7 @@ namespace WelvaLin.Geometry
         protected static bool CheckAndStoreLine1(CLineEntity lineEntity, CGridSearch gridSearch, GEO_CB_TYPE cbType, CGridSearch bag)
         {
             bool result = true;
-            NODE_STATUS nODE_STATUS = NODE_STATUS.NODE_UNKNOWN;
+            NODE_STATUS centerStatus = NODE_STATUS.NODE_UNKNOWN;
             // When both ends sit on the other outline, the ends alone cannot tell which side the
             // piece runs on, so the midpoint is tested instead. Example: a piece from (0,0) to
             // (2,0), with both ends on the other boundary, is judged by (1,0).
@@ -175,15 +175,15 @@ namespace WelvaLin.Geometry
                 {
                     lineEntity.FromStatus = NODE_STATUS.NODE_IN;
                     lineEntity.ToStatus = NODE_STATUS.NODE_IN;
-                    nODE_STATUS = NODE_STATUS.NODE_IN;
+                    centerStatus = NODE_STATUS.NODE_IN;
                 }
                 else if (inside)
                 {
-                    nODE_STATUS = NODE_STATUS.NODE_INSIDE;
+                    centerStatus = NODE_STATUS.NODE_INSIDE;
                 }
                 else
                 {
-                    nODE_STATUS = NODE_STATUS.NODE_OUTSIDE;
+                    centerStatus = NODE_STATUS.NODE_OUTSIDE;
                 }
             }
             switch (cbType)
@@ -201,11 +201,11 @@ namespace WelvaLin.Geometry
                     }
                     if (lineEntity.FromStatus == NODE_STATUS.NODE_INTERSECTION && lineEntity.ToStatus == NODE_STATUS.NODE_INTERSECTION)
                     {
-                        if (nODE_STATUS == NODE_STATUS.NODE_INSIDE)
+                        if (centerStatus == NODE_STATUS.NODE_INSIDE)
                         {
                             bag.Add(new CLineEntity(lineEntity));
                         }
-                        else if (nODE_STATUS == NODE_STATUS.NODE_UNKNOWN)
+                        else if (centerStatus == NODE_STATUS.NODE_UNKNOWN)
                         {
                             result = false;
                         }
@@ -232,11 +232,11 @@ namespace WelvaLin.Geometry
                     }
                     if (lineEntity.FromStatus == NODE_STATUS.NODE_INTERSECTION && lineEntity.ToStatus == NODE_STATUS.NODE_INTERSECTION)
                     {
-                        if (nODE_STATUS == NODE_STATUS.NODE_OUTSIDE)
+                        if (centerStatus == NODE_STATUS.NODE_OUTSIDE)
                         {
                             bag.Add(new CLineEntity(lineEntity));
                         }
-                        else if (nODE_STATUS == NODE_STATUS.NODE_UNKNOWN)
+                        else if (centerStatus == NODE_STATUS.NODE_UNKNOWN)
                         {
                             result = false;
                         }
@@ -261,11 +261,11 @@ namespace WelvaLin.Geometry
                     }
                     if (lineEntity.FromStatus == NODE_STATUS.NODE_INTERSECTION && lineEntity.ToStatus == NODE_STATUS.NODE_INTERSECTION)
                     {
-                        if (nODE_STATUS == NODE_STATUS.NODE_OUTSIDE)
+                        if (centerStatus == NODE_STATUS.NODE_OUTSIDE)
                         {
                             bag.Add(new CLineEntity(lineEntity));
                         }
-                        else if (nODE_STATUS == NODE_STATUS.NODE_UNKNOWN)
+                        else if (centerStatus == NODE_STATUS.NODE_UNKNOWN)
                         {
                             result = false;
                         }
@@ -290,11 +290,11 @@ namespace WelvaLin.Geometry
                     }
                     if (lineEntity.FromStatus == NODE_STATUS.NODE_INTERSECTION && lineEntity.ToStatus == NODE_STATUS.NODE_INTERSECTION)
                     {
-                        if (nODE_STATUS == NODE_STATUS.NODE_INSIDE)
+                        if (centerStatus == NODE_STATUS.NODE_INSIDE)
                         {
                             bag.Add(new CLineEntity(lineEntity));
                         }
-                        else if (nODE_STATUS == NODE_STATUS.NODE_UNKNOWN)
+                        else if (centerStatus == NODE_STATUS.NODE_UNKNOWN)
                         {
                             result = false;
                         }
@@ -320,22 +320,22 @@ namespace WelvaLin.Geometry
         protected static bool CheckAndStoreLine2(CLineEntity lineEntity, CGridSearch gridSearch, GEO_CB_TYPE cbType, CGridSearch bag1, CGridSearch bag)
         {
             bool result = true;
-            NODE_STATUS nODE_STATUS = NODE_STATUS.NODE_UNKNOWN;
+            NODE_STATUS centerStatus = NODE_STATUS.NODE_UNKNOWN;
             if ((lineEntity.FromStatus == NODE_STATUS.NODE_INTERSECTION && lineEntity.ToStatus == NODE_STATUS.NODE_INTERSECTION && IsInside(lineEntity.Line.Center, gridSearch, out bool inside, out bool inBound)) || ((lineEntity.FromStatus == NODE_STATUS.NODE_IN || lineEntity.ToStatus == NODE_STATUS.NODE_IN) && (lineEntity.FromStatus == NODE_STATUS.NODE_INTERSECTION || lineEntity.ToStatus == NODE_STATUS.NODE_INTERSECTION) && IsInside(lineEntity.Line.Center, gridSearch, out inside, out inBound)))
             {
                 if (inside && inBound)
                 {
                     lineEntity.FromStatus = NODE_STATUS.NODE_IN;
                     lineEntity.ToStatus = NODE_STATUS.NODE_IN;
-                    nODE_STATUS = NODE_STATUS.NODE_IN;
+                    centerStatus = NODE_STATUS.NODE_IN;
                 }
                 else if (inside)
                 {
-                    nODE_STATUS = NODE_STATUS.NODE_INSIDE;
+                    centerStatus = NODE_STATUS.NODE_INSIDE;
                 }
                 else
                 {
-                    nODE_STATUS = NODE_STATUS.NODE_OUTSIDE;
+                    centerStatus = NODE_STATUS.NODE_OUTSIDE;
                 }
             }
             switch (cbType)
@@ -355,11 +355,11 @@ namespace WelvaLin.Geometry
                     }
                     if (lineEntity.FromStatus == NODE_STATUS.NODE_INTERSECTION && lineEntity.ToStatus == NODE_STATUS.NODE_INTERSECTION)
                     {
-                        if (nODE_STATUS == NODE_STATUS.NODE_INSIDE)
+                        if (centerStatus == NODE_STATUS.NODE_INSIDE)
                         {
                             bag.Add(lineEntity);
                         }
-                        else if (nODE_STATUS == NODE_STATUS.NODE_UNKNOWN)
+                        else if (centerStatus == NODE_STATUS.NODE_UNKNOWN)
                         {
                             result = false;
                         }
@@ -379,11 +379,11 @@ namespace WelvaLin.Geometry
                     }
                     if (lineEntity.FromStatus == NODE_STATUS.NODE_INTERSECTION && lineEntity.ToStatus == NODE_STATUS.NODE_INTERSECTION)
                     {
-                        if (nODE_STATUS == NODE_STATUS.NODE_OUTSIDE)
+                        if (centerStatus == NODE_STATUS.NODE_OUTSIDE)
                         {
                             bag.Add(lineEntity);
                         }
-                        else if (nODE_STATUS == NODE_STATUS.NODE_UNKNOWN)
+                        else if (centerStatus == NODE_STATUS.NODE_UNKNOWN)
                         {
                             result = false;
                         }
@@ -403,11 +403,11 @@ namespace WelvaLin.Geometry
                     }
                     if (lineEntity.FromStatus == NODE_STATUS.NODE_INTERSECTION && lineEntity.ToStatus == NODE_STATUS.NODE_INTERSECTION)
                     {
-                        if (nODE_STATUS == NODE_STATUS.NODE_INSIDE)
+                        if (centerStatus == NODE_STATUS.NODE_INSIDE)
                         {
                             bag.Add(lineEntity);
                         }
-                        else if (nODE_STATUS == NODE_STATUS.NODE_UNKNOWN)
+                        else if (centerStatus == NODE_STATUS.NODE_UNKNOWN)
                         {
                             result = false;
                         }
@@ -427,11 +427,11 @@ namespace WelvaLin.Geometry
                     }
                     if (lineEntity.FromStatus == NODE_STATUS.NODE_INTERSECTION && lineEntity.ToStatus == NODE_STATUS.NODE_INTERSECTION)
                     {
-                        if (nODE_STATUS == NODE_STATUS.NODE_OUTSIDE)
+                        if (centerStatus == NODE_STATUS.NODE_OUTSIDE)
                         {
                             bag.Add(lineEntity);
                         }
-                        else if (nODE_STATUS == NODE_STATUS.NODE_UNKNOWN)
+                        else if (centerStatus == NODE_STATUS.NODE_UNKNOWN)
                         {
                             result = false;
                         }
@@ -452,41 +452,41 @@ namespace WelvaLin.Geometry
         {
             CONNECT_RESULT result = CONNECT_RESULT.CONNECT_ERR;
             polygonSet.RemoveAll();
-            CGridSearch cGridSearch = null;
+            CGridSearch workGrid = null;
             if (needRemove)
             {
-                cGridSearch = gridSearch;
+                workGrid = gridSearch;
             }
             else
             {
-                cGridSearch = new CGridSearch();
-                cGridSearch.CopyFrom(gridSearch);
+                workGrid = new CGridSearch();
+                workGrid.CopyFrom(gridSearch);
             }
-            if (cGridSearch.GetSize() < 3)
+            if (workGrid.GetSize() < 3)
             {
                 return result;
             }
             result = CONNECT_RESULT.CONNECT_OK;
-            List<GeoPoint> list = new List<GeoPoint>();
-            while (cGridSearch.GetSize() != 0)
+            List<GeoPoint> ringPoints = new List<GeoPoint>();
+            while (workGrid.GetSize() != 0)
             {
                 // needRemove is always true here, whatever the caller asked for, because the loop
-                // ends only once every line has been consumed from cGridSearch, which is a copy
+                // ends only once every line has been consumed from workGrid, which is a copy
                 // when the caller asked to keep its lines.
-                if ((result = MakeConnectedChain(cGridSearch, list, needRemove: true)) != 0)
+                if ((result = MakeConnectedChain(workGrid, ringPoints, needRemove: true)) != 0)
                 {
                     break;
                 }
                 // Chains with fewer than 3 points cannot enclose an area and are dropped without
                 // ending the loop.
-                if (list.Count >= 3)
+                if (ringPoints.Count >= 3)
                 {
-                    if (Utility.IsClockwise(list))
+                    if (Utility.IsClockwise(ringPoints))
                     {
-                        polygonSet.Bounds.Add(new GeoPolygon(list));
+                        polygonSet.Bounds.Add(new GeoPolygon(ringPoints));
                         continue;
                     }
-                    polygonSet.Holes.Add(new GeoPolygon(list));
+                    polygonSet.Holes.Add(new GeoPolygon(ringPoints));
                 }
             }
             if (polygonSet.Bounds.Count != 0)
@@ -497,12 +497,12 @@ namespace WelvaLin.Geometry
                     // Removes points that repeat the point before them, including the closing
                     // point that MakeConnectedChain leaves equal to the first. The loop runs
                     // backwards so that removals do not shift indices still to be visited. Index
-                    // (num - 1 + count) % count wraps index 0 to the last point.
-                    for (int num = count - 1; num >= 0; num--)
+                    // (k - 1 + count) % count wraps index 0 to the last point.
+                    for (int k = count - 1; k >= 0; k--)
                     {
-                        if (polygonSet.Bounds[i].Buffer[num] == polygonSet.Bounds[i].Buffer[(num - 1 + count) % count])
+                        if (polygonSet.Bounds[i].Buffer[k] == polygonSet.Bounds[i].Buffer[(k - 1 + count) % count])
                         {
-                            polygonSet.Bounds[i].Buffer.RemoveAt(num);
+                            polygonSet.Bounds[i].Buffer.RemoveAt(k);
                         }
                     }
                 }
@@ -511,19 +511,19 @@ namespace WelvaLin.Geometry
             {
                 for (int j = 0; j < polygonSet.Holes.Count; j++)
                 {
-                    int count2 = polygonSet.Holes[j].Buffer.Count;
-                    for (int num2 = count2 - 1; num2 >= 0; num2--)
+                    int holePointCount = polygonSet.Holes[j].Buffer.Count;
+                    for (int k = holePointCount - 1; k >= 0; k--)
                     {
-                        if (polygonSet.Holes[j].Buffer[num2] == polygonSet.Holes[j].Buffer[(num2 - 1 + count2) % count2])
+                        if (polygonSet.Holes[j].Buffer[k] == polygonSet.Holes[j].Buffer[(k - 1 + holePointCount) % holePointCount])
                         {
-                            polygonSet.Holes[j].Buffer.RemoveAt(num2);
+                            polygonSet.Holes[j].Buffer.RemoveAt(k);
                         }
                     }
                 }
             }
             // If a chain failed after every line had already been used, the set is still accepted
             // as complete.
-            if (cGridSearch.GetSize() == 0)
+            if (workGrid.GetSize() == 0)
             {
                 result = CONNECT_RESULT.CONNECT_OK;
             }
@@ -543,10 +543,10 @@ namespace WelvaLin.Geometry
             {
                 return;
             }
-            List<double> list = new List<double>();
+            List<double> distances = new List<double>();
             for (int i = 0; i < points.Count; i++)
             {
-                list.Add(basePoint.Distance(points[i]));
+                distances.Add(basePoint.Distance(points[i]));
             }
             // Exchange sort over all pairs. Each swap must move the point, its status and its
             // distance together, or the three lists lose their alignment.
@@ -554,38 +554,38 @@ namespace WelvaLin.Geometry
             {
                 for (int k = j + 1; k < points.Count; k++)
                 {
-                    if (!(list[j] > list[k]))
+                    if (!(distances[j] > distances[k]))
                     {
                         continue;
                     }
-                    GeoPoint value = points[j];
+                    GeoPoint tempPoint = points[j];
                     points[j] = points[k];
-                    points[k] = value;
-                    NODE_STATUS value2 = pointStatuss[j];
+                    points[k] = tempPoint;
+                    NODE_STATUS tempStatus = pointStatuss[j];
                     pointStatuss[j] = pointStatuss[k];
-                    pointStatuss[k] = value2;
-                    double value3 = list[j];
-                    list[j] = list[k];
-                    list[k] = value3;
+                    pointStatuss[k] = tempStatus;
+                    double tempDistance = distances[j];
+                    distances[j] = distances[k];
+                    distances[k] = tempDistance;
                 }
             }
             // Only neighbours are compared, which relies on the sort having placed equal points
             // next to each other.
-            for (int num = points.Count - 1; num >= 0; num--)
+            for (int i = points.Count - 1; i >= 0; i--)
             {
-                if (num > 0 && points[num] == points[num - 1])
+                if (i > 0 && points[i] == points[i - 1])
                 {
-                    if (pointStatuss[num] == NODE_STATUS.NODE_IN)
+                    if (pointStatuss[i] == NODE_STATUS.NODE_IN)
                     {
-                        pointStatuss[num - 1] = NODE_STATUS.NODE_IN;
+                        pointStatuss[i - 1] = NODE_STATUS.NODE_IN;
                     }
-                    else if (pointStatuss[num] == NODE_STATUS.NODE_INTERSECTION && pointStatuss[num - 1] == NODE_STATUS.NODE_UNKNOWN)
+                    else if (pointStatuss[i] == NODE_STATUS.NODE_INTERSECTION && pointStatuss[i - 1] == NODE_STATUS.NODE_UNKNOWN)
                     {
-                        pointStatuss[num - 1] = NODE_STATUS.NODE_INTERSECTION;
+                        pointStatuss[i - 1] = NODE_STATUS.NODE_INTERSECTION;
                     }
-                    points.RemoveAt(num);
-                    pointStatuss.RemoveAt(num);
-                    list.RemoveAt(num);
+                    points.RemoveAt(i);
+                    pointStatuss.RemoveAt(i);
+                    distances.RemoveAt(i);
                 }
             }
         }
@@ -601,13 +601,13 @@ namespace WelvaLin.Geometry
             {
                 bool ishit = false;
                 // Runs backwards because bounds are removed inside the loop.
-                for (int num = polygonSet.Bounds.Count - 1; num >= 0; num--)
+                for (int boundIndex = polygonSet.Bounds.Count - 1; boundIndex >= 0; boundIndex--)
                 {
                     for (int i = 0; i < polygonSet.Holes.Count; i++)
                     {
-                        if (polygonSet.Holes[i].PtInPolygon(polygonSet.Bounds[num][0], ref ishit))
+                        if (polygonSet.Holes[i].PtInPolygon(polygonSet.Bounds[boundIndex][0], ref ishit))
                         {
-                            polygonSet.Bounds.RemoveAt(num);
+                            polygonSet.Bounds.RemoveAt(boundIndex);
                             break;
                         }
                     }
@@ -622,21 +622,21 @@ namespace WelvaLin.Geometry
             {
                 return;
             }
-            bool ishit2 = false;
-            for (int num2 = polygonSet.Holes.Count - 1; num2 >= 0; num2--)
+            bool ishitOnBound = false;
+            for (int holeIndex = polygonSet.Holes.Count - 1; holeIndex >= 0; holeIndex--)
             {
-                bool flag = false;
+                bool inAnyBound = false;
                 for (int j = 0; j < polygonSet.Bounds.Count; j++)
                 {
-                    if (polygonSet.Bounds[j].PtInPolygon(polygonSet.Holes[num2][0], ref ishit2))
+                    if (polygonSet.Bounds[j].PtInPolygon(polygonSet.Holes[holeIndex][0], ref ishitOnBound))
                     {
-                        flag = true;
+                        inAnyBound = true;
                         break;
                     }
                 }
-                if (!flag)
+                if (!inAnyBound)
                 {
-                    polygonSet.Holes.RemoveAt(num2);
+                    polygonSet.Holes.RemoveAt(holeIndex);
                 }
             }
         }
@@ -651,10 +651,10 @@ namespace WelvaLin.Geometry
         {
             bag.RemoveAll();
             List<CLineEntity> lineEntities = new List<CLineEntity>();
-            List<CLineEntity> lineEntities2 = new List<CLineEntity>();
-            List<int> num = new List<int>();
-            List<int> list = new List<int>();
-            gridSearch1.GetAllLines(lineEntities, num);
+            List<CLineEntity> secondLineEntities = new List<CLineEntity>();
+            List<int> firstLineIds = new List<int>();
+            List<int> secondLineIds = new List<int>();
+            gridSearch1.GetAllLines(lineEntities, firstLineIds);
             for (int i = 0; i < lineEntities.Count; i++)
             {
                 GeoBoundary boundary = lineEntities[i].Line.Boundary;
@@ -668,168 +668,168 @@ namespace WelvaLin.Geometry
                 {
                     boundary.south -= 0.001;
                 }
-                // The list ids returned here are used below to remove the exact line from
+                // The secondLineIds returned here are used below to remove the exact line from
                 // gridSearch2 before its split pieces are added.
-                gridSearch2.SearchLine(boundary, lineEntities2, list);
-                if (lineEntities2.Count == 0)
+                gridSearch2.SearchLine(boundary, secondLineEntities, secondLineIds);
+                if (secondLineEntities.Count == 0)
                 {
                     continue;
                 }
-                // list2 and list3 collect the points where the current line must be split, and
-                // their statuses. flag records that only its end statuses changed.
-                List<GeoPoint> list2 = new List<GeoPoint>();
-                List<NODE_STATUS> list3 = new List<NODE_STATUS>();
-                bool flag = false;
+                // splitPoints and splitStatuses collect the points where the current line must be split, and
+                // their statuses. endStatusChanged records that only its end statuses changed.
+                List<GeoPoint> splitPoints = new List<GeoPoint>();
+                List<NODE_STATUS> splitStatuses = new List<NODE_STATUS>();
+                bool endStatusChanged = false;
                 GeoPoint p = new GeoPoint();
-                for (int j = 0; j < lineEntities2.Count; j++)
+                for (int j = 0; j < secondLineEntities.Count; j++)
                 {
-                    switch (lineEntities[i].Line.Intersect(lineEntities2[j].Line, p, false))
+                    switch (lineEntities[i].Line.Intersect(secondLineEntities[j].Line, p, false))
                     {
                         case GEO_STATUS.SKEW_CROSS:
                             // The crossing point is an endpoint of one of the two lines, so only
                             // the line whose interior is hit needs splitting. The other line only
                             // has the status of its touching end updated.
-                            if (p == lineEntities[i].Line.From || p == lineEntities[i].Line.To || p == lineEntities2[j].Line.From || p == lineEntities2[j].Line.To)
+                            if (p == lineEntities[i].Line.From || p == lineEntities[i].Line.To || p == secondLineEntities[j].Line.From || p == secondLineEntities[j].Line.To)
                             {
                                 // The crossing hits the interior of the second line at an end of
                                 // the first line, so the second line is split in two. An end
                                 // already marked NODE_IN keeps that mark, because lying on a
                                 // shared edge ranks above a single crossing.
-                                if ((p == lineEntities[i].Line.From || p == lineEntities[i].Line.To) && p != lineEntities2[j].Line.From && p != lineEntities2[j].Line.To)
+                                if ((p == lineEntities[i].Line.From || p == lineEntities[i].Line.To) && p != secondLineEntities[j].Line.From && p != secondLineEntities[j].Line.To)
                                 {
-                                    CLineEntity cLineEntity3 = new CLineEntity();
-                                    CLineEntity cLineEntity4 = new CLineEntity();
-                                    cLineEntity3.Line.From.CopyFrom(lineEntities2[j].Line.From);
-                                    cLineEntity3.Line.To.CopyFrom(p);
-                                    cLineEntity3.FromStatus = lineEntities2[j].FromStatus;
-                                    cLineEntity3.ToStatus = NODE_STATUS.NODE_INTERSECTION;
-                                    cLineEntity4.Line.From.CopyFrom(p);
-                                    cLineEntity4.Line.To.CopyFrom(lineEntities2[j].Line.To);
-                                    cLineEntity4.FromStatus = NODE_STATUS.NODE_INTERSECTION;
-                                    cLineEntity4.ToStatus = lineEntities2[j].ToStatus;
-                                    gridSearch2.Remove(list[j]);
-                                    gridSearch2.Add(cLineEntity3);
-                                    gridSearch2.Add(cLineEntity4);
+                                    CLineEntity touchHead = new CLineEntity();
+                                    CLineEntity touchTail = new CLineEntity();
+                                    touchHead.Line.From.CopyFrom(secondLineEntities[j].Line.From);
+                                    touchHead.Line.To.CopyFrom(p);
+                                    touchHead.FromStatus = secondLineEntities[j].FromStatus;
+                                    touchHead.ToStatus = NODE_STATUS.NODE_INTERSECTION;
+                                    touchTail.Line.From.CopyFrom(p);
+                                    touchTail.Line.To.CopyFrom(secondLineEntities[j].Line.To);
+                                    touchTail.FromStatus = NODE_STATUS.NODE_INTERSECTION;
+                                    touchTail.ToStatus = secondLineEntities[j].ToStatus;
+                                    gridSearch2.Remove(secondLineIds[j]);
+                                    gridSearch2.Add(touchHead);
+                                    gridSearch2.Add(touchTail);
                                     if (p == lineEntities[i].Line.From)
                                     {
                                         if (lineEntities[i].FromStatus != NODE_STATUS.NODE_IN)
                                         {
                                             lineEntities[i].FromStatus = NODE_STATUS.NODE_INTERSECTION;
-                                            flag = true;
+                                            endStatusChanged = true;
                                         }
                                     }
                                     else if (lineEntities[i].ToStatus != NODE_STATUS.NODE_IN)
                                     {
                                         lineEntities[i].ToStatus = NODE_STATUS.NODE_INTERSECTION;
-                                        flag = true;
+                                        endStatusChanged = true;
                                     }
                                     continue;
                                 }
                                 // The crossing hits the interior of the first line at an end of
                                 // the second line. The second line is re-added with its updated
-                                // status, and its new id is kept in list so that a later match in
+                                // status, and its new id is kept in secondLineIds so that a later match in
                                 // this loop removes the right entry.
-                                if ((p == lineEntities2[j].Line.From || p == lineEntities2[j].Line.To) && p != lineEntities[i].Line.From && p != lineEntities[i].Line.To)
+                                if ((p == secondLineEntities[j].Line.From || p == secondLineEntities[j].Line.To) && p != lineEntities[i].Line.From && p != lineEntities[i].Line.To)
                                 {
-                                    if (p == lineEntities2[j].Line.From)
+                                    if (p == secondLineEntities[j].Line.From)
                                     {
-                                        if (lineEntities2[j].FromStatus != NODE_STATUS.NODE_IN)
+                                        if (secondLineEntities[j].FromStatus != NODE_STATUS.NODE_IN)
                                         {
-                                            lineEntities2[j].FromStatus = NODE_STATUS.NODE_INTERSECTION;
-                                            gridSearch2.Remove(list[j]);
-                                            list[j] = gridSearch2.Add(lineEntities2[j]);
+                                            secondLineEntities[j].FromStatus = NODE_STATUS.NODE_INTERSECTION;
+                                            gridSearch2.Remove(secondLineIds[j]);
+                                            secondLineIds[j] = gridSearch2.Add(secondLineEntities[j]);
                                         }
                                     }
-                                    else if (lineEntities2[j].ToStatus != NODE_STATUS.NODE_IN)
+                                    else if (secondLineEntities[j].ToStatus != NODE_STATUS.NODE_IN)
                                     {
-                                        lineEntities2[j].ToStatus = NODE_STATUS.NODE_INTERSECTION;
-                                        gridSearch2.Remove(list[j]);
-                                        list[j] = gridSearch2.Add(lineEntities2[j]);
+                                        secondLineEntities[j].ToStatus = NODE_STATUS.NODE_INTERSECTION;
+                                        gridSearch2.Remove(secondLineIds[j]);
+                                        secondLineIds[j] = gridSearch2.Add(secondLineEntities[j]);
                                     }
-                                    list2.Add(new GeoPoint(p));
-                                    list3.Add(NODE_STATUS.NODE_INTERSECTION);
+                                    splitPoints.Add(new GeoPoint(p));
+                                    splitStatuses.Add(NODE_STATUS.NODE_INTERSECTION);
                                     continue;
                                 }
                                 // The two lines only meet at shared endpoints. Neither line is
                                 // split, and only the touching ends are marked.
-                                if (p == lineEntities[i].Line.From && p == lineEntities2[j].Line.From)
+                                if (p == lineEntities[i].Line.From && p == secondLineEntities[j].Line.From)
                                 {
-                                    if (lineEntities2[j].FromStatus != NODE_STATUS.NODE_IN)
+                                    if (secondLineEntities[j].FromStatus != NODE_STATUS.NODE_IN)
                                     {
-                                        lineEntities2[j].FromStatus = NODE_STATUS.NODE_INTERSECTION;
-                                        gridSearch2.Remove(list[j]);
-                                        list[j] = gridSearch2.Add(lineEntities2[j]);
+                                        secondLineEntities[j].FromStatus = NODE_STATUS.NODE_INTERSECTION;
+                                        gridSearch2.Remove(secondLineIds[j]);
+                                        secondLineIds[j] = gridSearch2.Add(secondLineEntities[j]);
                                     }
                                     if (lineEntities[i].FromStatus != NODE_STATUS.NODE_IN)
                                     {
                                         lineEntities[i].FromStatus = NODE_STATUS.NODE_INTERSECTION;
-                                        flag = true;
+                                        endStatusChanged = true;
                                     }
                                     continue;
                                 }
-                                if (p == lineEntities[i].Line.From && p == lineEntities2[j].Line.To)
+                                if (p == lineEntities[i].Line.From && p == secondLineEntities[j].Line.To)
                                 {
-                                    if (lineEntities2[j].ToStatus != NODE_STATUS.NODE_IN)
+                                    if (secondLineEntities[j].ToStatus != NODE_STATUS.NODE_IN)
                                     {
-                                        lineEntities2[j].ToStatus = NODE_STATUS.NODE_INTERSECTION;
-                                        gridSearch2.Remove(list[j]);
-                                        list[j] = gridSearch2.Add(lineEntities2[j]);
+                                        secondLineEntities[j].ToStatus = NODE_STATUS.NODE_INTERSECTION;
+                                        gridSearch2.Remove(secondLineIds[j]);
+                                        secondLineIds[j] = gridSearch2.Add(secondLineEntities[j]);
                                     }
                                     if (lineEntities[i].FromStatus != NODE_STATUS.NODE_IN)
                                     {
                                         lineEntities[i].FromStatus = NODE_STATUS.NODE_INTERSECTION;
-                                        flag = true;
+                                        endStatusChanged = true;
                                     }
                                     continue;
                                 }
-                                if (p == lineEntities[i].Line.To && p == lineEntities2[j].Line.From)
+                                if (p == lineEntities[i].Line.To && p == secondLineEntities[j].Line.From)
                                 {
-                                    if (lineEntities2[j].FromStatus != NODE_STATUS.NODE_IN)
+                                    if (secondLineEntities[j].FromStatus != NODE_STATUS.NODE_IN)
                                     {
-                                        lineEntities2[j].FromStatus = NODE_STATUS.NODE_INTERSECTION;
-                                        gridSearch2.Remove(list[j]);
-                                        list[j] = gridSearch2.Add(lineEntities2[j]);
+                                        secondLineEntities[j].FromStatus = NODE_STATUS.NODE_INTERSECTION;
+                                        gridSearch2.Remove(secondLineIds[j]);
+                                        secondLineIds[j] = gridSearch2.Add(secondLineEntities[j]);
                                     }
                                     if (lineEntities[i].ToStatus != NODE_STATUS.NODE_IN)
                                     {
                                         lineEntities[i].ToStatus = NODE_STATUS.NODE_INTERSECTION;
-                                        flag = true;
+                                        endStatusChanged = true;
                                     }
                                     continue;
                                 }
-                                if (p == lineEntities[i].Line.To && p == lineEntities2[j].Line.To)
+                                if (p == lineEntities[i].Line.To && p == secondLineEntities[j].Line.To)
                                 {
-                                    if (lineEntities2[j].ToStatus != NODE_STATUS.NODE_IN)
+                                    if (secondLineEntities[j].ToStatus != NODE_STATUS.NODE_IN)
                                     {
-                                        lineEntities2[j].ToStatus = NODE_STATUS.NODE_INTERSECTION;
-                                        gridSearch2.Remove(list[j]);
-                                        list[j] = gridSearch2.Add(lineEntities2[j]);
+                                        secondLineEntities[j].ToStatus = NODE_STATUS.NODE_INTERSECTION;
+                                        gridSearch2.Remove(secondLineIds[j]);
+                                        secondLineIds[j] = gridSearch2.Add(secondLineEntities[j]);
                                     }
                                     if (lineEntities[i].ToStatus != NODE_STATUS.NODE_IN)
                                     {
                                         lineEntities[i].ToStatus = NODE_STATUS.NODE_INTERSECTION;
-                                        flag = true;
+                                        endStatusChanged = true;
                                     }
                                 }
                                 continue;
                             }
                             // A proper crossing inside both lines: the second line is split here
                             // and the point is queued as a split point for the first line.
-                            CLineEntity cLineEntity5 = new CLineEntity();
-                            CLineEntity cLineEntity6 = new CLineEntity();
-                            cLineEntity5.Line.From.CopyFrom(lineEntities2[j].Line.From);
-                            cLineEntity5.Line.To.CopyFrom(p);
-                            cLineEntity5.FromStatus = lineEntities2[j].FromStatus;
-                            cLineEntity5.ToStatus = NODE_STATUS.NODE_INTERSECTION;
-                            cLineEntity6.Line.From.CopyFrom(p);
-                            cLineEntity6.Line.To.CopyFrom(lineEntities2[j].Line.To);
-                            cLineEntity6.FromStatus = NODE_STATUS.NODE_INTERSECTION;
-                            cLineEntity6.ToStatus = lineEntities2[j].ToStatus;
-                            gridSearch2.Remove(list[j]);
-                            gridSearch2.Add(cLineEntity5);
-                            gridSearch2.Add(cLineEntity6);
-                            list2.Add(new GeoPoint(p));
-                            list3.Add(NODE_STATUS.NODE_INTERSECTION);
+                            CLineEntity crossHead = new CLineEntity();
+                            CLineEntity crossTail = new CLineEntity();
+                            crossHead.Line.From.CopyFrom(secondLineEntities[j].Line.From);
+                            crossHead.Line.To.CopyFrom(p);
+                            crossHead.FromStatus = secondLineEntities[j].FromStatus;
+                            crossHead.ToStatus = NODE_STATUS.NODE_INTERSECTION;
+                            crossTail.Line.From.CopyFrom(p);
+                            crossTail.Line.To.CopyFrom(secondLineEntities[j].Line.To);
+                            crossTail.FromStatus = NODE_STATUS.NODE_INTERSECTION;
+                            crossTail.ToStatus = secondLineEntities[j].ToStatus;
+                            gridSearch2.Remove(secondLineIds[j]);
+                            gridSearch2.Add(crossHead);
+                            gridSearch2.Add(crossTail);
+                            splitPoints.Add(new GeoPoint(p));
+                            splitStatuses.Add(NODE_STATUS.NODE_INTERSECTION);
                             break;
                         case GEO_STATUS.COLLINEAR:
                             {
@@ -837,83 +837,83 @@ namespace WelvaLin.Geometry
                                 // centres is at most the sum of their half lengths. Example:
                                 // lengths 4 and 2 with centres 3 apart give 3 <= 2 + 1, so the
                                 // lines touch.
-                                if (!(lineEntities[i].Line.Center.Distance(lineEntities2[j].Line.Center) <= lineEntities[i].Line.Length / 2.0 + lineEntities2[j].Line.Length / 2.0))
+                                if (!(lineEntities[i].Line.Center.Distance(secondLineEntities[j].Line.Center) <= lineEntities[i].Line.Length / 2.0 + secondLineEntities[j].Line.Length / 2.0))
                                 {
                                     break;
                                 }
-                                List<GeoPoint> list4 = new List<GeoPoint>();
-                                List<NODE_STATUS> list5 = new List<NODE_STATUS>();
+                                List<GeoPoint> overlapPoints = new List<GeoPoint>();
+                                List<NODE_STATUS> overlapStatuses = new List<NODE_STATUS>();
                                 // Ends of the first line lying strictly inside the second line
                                 // become split points of the second line, marked NODE_IN because
                                 // they lie on both outlines.
-                                if (lineEntities2[j].Line.PtInsideLine(lineEntities[i].Line.From) && lineEntities[i].Line.From != lineEntities2[j].Line.From && lineEntities[i].Line.From != lineEntities2[j].Line.To)
+                                if (secondLineEntities[j].Line.PtInsideLine(lineEntities[i].Line.From) && lineEntities[i].Line.From != secondLineEntities[j].Line.From && lineEntities[i].Line.From != secondLineEntities[j].Line.To)
                                 {
-                                    list4.Add(new GeoPoint(lineEntities[i].Line.From));
-                                    list5.Add(NODE_STATUS.NODE_IN);
+                                    overlapPoints.Add(new GeoPoint(lineEntities[i].Line.From));
+                                    overlapStatuses.Add(NODE_STATUS.NODE_IN);
                                 }
-                                if (lineEntities2[j].Line.PtInsideLine(lineEntities[i].Line.To) && lineEntities[i].Line.To != lineEntities2[j].Line.From && lineEntities[i].Line.To != lineEntities2[j].Line.To)
+                                if (secondLineEntities[j].Line.PtInsideLine(lineEntities[i].Line.To) && lineEntities[i].Line.To != secondLineEntities[j].Line.From && lineEntities[i].Line.To != secondLineEntities[j].Line.To)
                                 {
-                                    list4.Add(new GeoPoint(lineEntities[i].Line.To));
-                                    list5.Add(NODE_STATUS.NODE_IN);
+                                    overlapPoints.Add(new GeoPoint(lineEntities[i].Line.To));
+                                    overlapStatuses.Add(NODE_STATUS.NODE_IN);
                                 }
-                                list4.Add(new GeoPoint(lineEntities2[j].Line.From));
-                                if (lineEntities[i].Line.PtInsideLine(lineEntities2[j].Line.From))
+                                overlapPoints.Add(new GeoPoint(secondLineEntities[j].Line.From));
+                                if (lineEntities[i].Line.PtInsideLine(secondLineEntities[j].Line.From))
                                 {
-                                    list5.Add(NODE_STATUS.NODE_IN);
-                                }
-                                else
-                                {
-                                    list5.Add(lineEntities2[j].FromStatus);
-                                }
-                                list4.Add(new GeoPoint(lineEntities2[j].Line.To));
-                                if (lineEntities[i].Line.PtInsideLine(lineEntities2[j].Line.To))
-                                {
-                                    list5.Add(NODE_STATUS.NODE_IN);
+                                    overlapStatuses.Add(NODE_STATUS.NODE_IN);
                                 }
                                 else
                                 {
-                                    list5.Add(lineEntities2[j].ToStatus);
+                                    overlapStatuses.Add(secondLineEntities[j].FromStatus);
+                                }
+                                overlapPoints.Add(new GeoPoint(secondLineEntities[j].Line.To));
+                                if (lineEntities[i].Line.PtInsideLine(secondLineEntities[j].Line.To))
+                                {
+                                    overlapStatuses.Add(NODE_STATUS.NODE_IN);
+                                }
+                                else
+                                {
+                                    overlapStatuses.Add(secondLineEntities[j].ToStatus);
                                 }
                                 // After sorting from the second line's From, consecutive points
                                 // give the pieces of the second line in order.
-                                SortByDistance(list4, list5, lineEntities2[j].Line.From);
-                                gridSearch2.Remove(lineEntities2[j].Line);
-                                CLineEntity cLineEntity7;
-                                for (int k = 0; k < list4.Count - 1; k++)
+                                SortByDistance(overlapPoints, overlapStatuses, secondLineEntities[j].Line.From);
+                                gridSearch2.Remove(secondLineEntities[j].Line);
+                                CLineEntity overlapPiece;
+                                for (int k = 0; k < overlapPoints.Count - 1; k++)
                                 {
-                                    cLineEntity7 = new CLineEntity();
-                                    cLineEntity7.Line.From.CopyFrom(list4[k]);
-                                    cLineEntity7.Line.To.CopyFrom(list4[k + 1]);
+                                    overlapPiece = new CLineEntity();
+                                    overlapPiece.Line.From.CopyFrom(overlapPoints[k]);
+                                    overlapPiece.Line.To.CopyFrom(overlapPoints[k + 1]);
                                     // A piece with both ends on the shared stretch gets one fixed
                                     // status code on both ends. A piece with only one such end
                                     // gets another fixed code on that end, and the remaining end
                                     // keeps its own status.
-                                    cLineEntity7.FromStatus = (NODE_STATUS)((list5[k] == NODE_STATUS.NODE_IN && list5[k + 1] == NODE_STATUS.NODE_IN) ? 2 : ((list5[k] == NODE_STATUS.NODE_IN) ? 1 : ((int)list5[k])));
-                                    cLineEntity7.ToStatus = (NODE_STATUS)((list5[k] == NODE_STATUS.NODE_IN && list5[k + 1] == NODE_STATUS.NODE_IN) ? 2 : ((list5[k + 1] == NODE_STATUS.NODE_IN) ? 1 : ((int)list5[k + 1])));
-                                    gridSearch2.Add(cLineEntity7);
+                                    overlapPiece.FromStatus = (NODE_STATUS)((overlapStatuses[k] == NODE_STATUS.NODE_IN && overlapStatuses[k + 1] == NODE_STATUS.NODE_IN) ? 2 : ((overlapStatuses[k] == NODE_STATUS.NODE_IN) ? 1 : ((int)overlapStatuses[k])));
+                                    overlapPiece.ToStatus = (NODE_STATUS)((overlapStatuses[k] == NODE_STATUS.NODE_IN && overlapStatuses[k + 1] == NODE_STATUS.NODE_IN) ? 2 : ((overlapStatuses[k + 1] == NODE_STATUS.NODE_IN) ? 1 : ((int)overlapStatuses[k + 1])));
+                                    gridSearch2.Add(overlapPiece);
                                 }
                                 // Ends of the second line strictly inside the first line become
                                 // split points of the first line, so both outlines break at the
                                 // same places.
-                                if (lineEntities[i].Line.PtInsideLine(lineEntities2[j].Line.From) && lineEntities2[j].Line.From != lineEntities[i].Line.From && lineEntities2[j].Line.From != lineEntities[i].Line.To)
+                                if (lineEntities[i].Line.PtInsideLine(secondLineEntities[j].Line.From) && secondLineEntities[j].Line.From != lineEntities[i].Line.From && secondLineEntities[j].Line.From != lineEntities[i].Line.To)
                                 {
-                                    list2.Add(new GeoPoint(lineEntities2[j].Line.From));
-                                    list3.Add(NODE_STATUS.NODE_IN);
+                                    splitPoints.Add(new GeoPoint(secondLineEntities[j].Line.From));
+                                    splitStatuses.Add(NODE_STATUS.NODE_IN);
                                 }
-                                if (lineEntities[i].Line.PtInsideLine(lineEntities2[j].Line.To) && lineEntities2[j].Line.To != lineEntities[i].Line.From && lineEntities2[j].Line.To != lineEntities[i].Line.To)
+                                if (lineEntities[i].Line.PtInsideLine(secondLineEntities[j].Line.To) && secondLineEntities[j].Line.To != lineEntities[i].Line.From && secondLineEntities[j].Line.To != lineEntities[i].Line.To)
                                 {
-                                    list2.Add(new GeoPoint(lineEntities2[j].Line.To));
-                                    list3.Add(NODE_STATUS.NODE_IN);
+                                    splitPoints.Add(new GeoPoint(secondLineEntities[j].Line.To));
+                                    splitStatuses.Add(NODE_STATUS.NODE_IN);
                                 }
-                                if (lineEntities2[j].Line.PtInsideLine(lineEntities[i].Line.From))
+                                if (secondLineEntities[j].Line.PtInsideLine(lineEntities[i].Line.From))
                                 {
                                     lineEntities[i].FromStatus = NODE_STATUS.NODE_IN;
-                                    flag = true;
+                                    endStatusChanged = true;
                                 }
-                                if (lineEntities2[j].Line.PtInsideLine(lineEntities[i].Line.To))
+                                if (secondLineEntities[j].Line.PtInsideLine(lineEntities[i].Line.To))
                                 {
                                     lineEntities[i].ToStatus = NODE_STATUS.NODE_IN;
-                                    flag = true;
+                                    endStatusChanged = true;
                                 }
                                 break;
                             }
@@ -921,45 +921,45 @@ namespace WelvaLin.Geometry
                 }
                 // The current line neither crosses nor touches anything, so it stays in
                 // gridSearch1 unchanged.
-                if (!flag && list2.Count == 0)
+                if (!endStatusChanged && splitPoints.Count == 0)
                 {
                     continue;
                 }
                 // The line's own ends are added to its split points. After sorting from From, each
                 // pair of neighbours is one piece, so n split points give n + 1 pieces.
-                list2.Add(new GeoPoint(lineEntities[i].Line.From));
-                list3.Add(lineEntities[i].FromStatus);
-                list2.Add(new GeoPoint(lineEntities[i].Line.To));
-                list3.Add(lineEntities[i].ToStatus);
-                SortByDistance(list2, list3, lineEntities[i].Line.From);
+                splitPoints.Add(new GeoPoint(lineEntities[i].Line.From));
+                splitStatuses.Add(lineEntities[i].FromStatus);
+                splitPoints.Add(new GeoPoint(lineEntities[i].Line.To));
+                splitStatuses.Add(lineEntities[i].ToStatus);
+                SortByDistance(splitPoints, splitStatuses, lineEntities[i].Line.From);
                 gridSearch1.Remove(lineEntities[i].Line);
-                for (int l = 0; l < list2.Count - 1; l++)
+                for (int l = 0; l < splitPoints.Count - 1; l++)
                 {
-                    CLineEntity cLineEntity8 = new CLineEntity();
-                    cLineEntity8.Line.From.CopyFrom(list2[l]);
-                    cLineEntity8.Line.To.CopyFrom(list2[l + 1]);
-                    cLineEntity8.FromStatus = (NODE_STATUS)((list3[l] == NODE_STATUS.NODE_IN && list3[l + 1] == NODE_STATUS.NODE_IN) ? 2 : ((list3[l] == NODE_STATUS.NODE_IN) ? 1 : ((int)list3[l])));
-                    cLineEntity8.ToStatus = (NODE_STATUS)((list3[l] == NODE_STATUS.NODE_IN && list3[l + 1] == NODE_STATUS.NODE_IN) ? 2 : ((list3[l + 1] == NODE_STATUS.NODE_IN) ? 1 : ((int)list3[l + 1])));
-                    gridSearch1.Add(cLineEntity8);
+                    CLineEntity piece = new CLineEntity();
+                    piece.Line.From.CopyFrom(splitPoints[l]);
+                    piece.Line.To.CopyFrom(splitPoints[l + 1]);
+                    piece.FromStatus = (NODE_STATUS)((splitStatuses[l] == NODE_STATUS.NODE_IN && splitStatuses[l + 1] == NODE_STATUS.NODE_IN) ? 2 : ((splitStatuses[l] == NODE_STATUS.NODE_IN) ? 1 : ((int)splitStatuses[l])));
+                    piece.ToStatus = (NODE_STATUS)((splitStatuses[l] == NODE_STATUS.NODE_IN && splitStatuses[l + 1] == NODE_STATUS.NODE_IN) ? 2 : ((splitStatuses[l + 1] == NODE_STATUS.NODE_IN) ? 1 : ((int)splitStatuses[l + 1])));
+                    gridSearch1.Add(piece);
                 }
             }
-            bool flag2 = true;
-            CGridSearch cGridSearch = new CGridSearch();
-            CGridSearch cGridSearch2 = new CGridSearch();
+            bool succeeded = true;
+            CGridSearch firstResultGrid = new CGridSearch();
+            CGridSearch secondResultGrid = new CGridSearch();
             // Separate result indexes for each side, so that CheckAndStoreLine2 can remove shared
             // edges from the first side's pieces while it fills the second.
-            cGridSearch.Init(gridSearch1.GetBoundary(), gridSearch1.GetCellSize());
-            cGridSearch2.Init(gridSearch2.GetBoundary(), gridSearch2.GetCellSize());
+            firstResultGrid.Init(gridSearch1.GetBoundary(), gridSearch1.GetCellSize());
+            secondResultGrid.Init(gridSearch2.GetBoundary(), gridSearch2.GetCellSize());
             lineEntities.Clear();
             gridSearch1.GetAllLines(lineEntities, null);
-            if (flag2)
+            if (succeeded)
             {
-                for (int m = 0; m < lineEntities.Count && flag2; m++)
+                for (int m = 0; m < lineEntities.Count && succeeded; m++)
                 {
-                    flag2 = AdjustLineEntity(lineEntities[m], gridSearch2);
-                    if (flag2)
+                    succeeded = AdjustLineEntity(lineEntities[m], gridSearch2);
+                    if (succeeded)
                     {
-                        flag2 = CheckAndStoreLine1(lineEntities[m], gridSearch2, cbType, cGridSearch);
+                        succeeded = CheckAndStoreLine1(lineEntities[m], gridSearch2, cbType, firstResultGrid);
                     }
                 }
             }
@@ -971,44 +971,44 @@ namespace WelvaLin.Geometry
             {
                 gridSearch1.Add(lineEntities[n]);
             }
-            lineEntities2.Clear();
-            gridSearch2.GetAllLines(lineEntities2, null);
-            if (flag2)
+            secondLineEntities.Clear();
+            gridSearch2.GetAllLines(secondLineEntities, null);
+            if (succeeded)
             {
-                for (int num2 = 0; num2 < lineEntities2.Count && flag2; num2++)
+                for (int i = 0; i < secondLineEntities.Count && succeeded; i++)
                 {
-                    flag2 = AdjustLineEntity(lineEntities2[num2], gridSearch1);
-                    if (flag2)
+                    succeeded = AdjustLineEntity(secondLineEntities[i], gridSearch1);
+                    if (succeeded)
                     {
-                        flag2 = CheckAndStoreLine2(lineEntities2[num2], gridSearch1, cbType, cGridSearch, cGridSearch2);
+                        succeeded = CheckAndStoreLine2(secondLineEntities[i], gridSearch1, cbType, firstResultGrid, secondResultGrid);
                     }
                 }
             }
             gridSearch2.RemoveAll();
-            for (int num3 = 0; num3 < lineEntities2.Count; num3++)
+            for (int j = 0; j < secondLineEntities.Count; j++)
             {
-                gridSearch2.Add(lineEntities2[num3]);
+                gridSearch2.Add(secondLineEntities[j]);
             }
-            if (flag2)
+            if (succeeded)
             {
                 if (cbType == GEO_CB_TYPE.SUBSRC)
                 {
-                    bag.Append(cGridSearch, needInverse: true);
+                    bag.Append(firstResultGrid, needInverse: true);
                 }
                 else
                 {
-                    bag.Append(cGridSearch, needInverse: false);
+                    bag.Append(firstResultGrid, needInverse: false);
                 }
                 if (cbType == GEO_CB_TYPE.SUBDST)
                 {
-                    bag.Append(cGridSearch2, needInverse: true);
+                    bag.Append(secondResultGrid, needInverse: true);
                 }
                 else
                 {
-                    bag.Append(cGridSearch2, needInverse: false);
+                    bag.Append(secondResultGrid, needInverse: false);
                 }
             }
-            return flag2;
+            return succeeded;
         }
 
         /// <summary>
@@ -1021,121 +1021,121 @@ namespace WelvaLin.Geometry
             polygons.Clear();
             bool extendEnabled = false;
             // Largest angle step, in degrees, used to round the outer side of a turn.
-            double num = 22.5;
-            List<GeoPoint> list = new List<GeoPoint>();
-            Utility.Copy(list, points);
+            double maxArcStep = 22.5;
+            List<GeoPoint> chainPoints = new List<GeoPoint>();
+            Utility.Copy(chainPoints, points);
             // Removes points equal to the point before them, including the last point when it
             // equals the first. A zero-length edge would have no direction to offset along.
-            for (int num2 = list.Count - 1; num2 >= 0; num2--)
+            for (int i = chainPoints.Count - 1; i >= 0; i--)
             {
-                int num3 = (num2 - 1 + list.Count) % list.Count;
-                if (list[num2] == list[num3])
+                int prevIndex = (i - 1 + chainPoints.Count) % chainPoints.Count;
+                if (chainPoints[i] == chainPoints[prevIndex])
                 {
-                    list.RemoveAt(num2);
+                    chainPoints.RemoveAt(i);
                 }
             }
-            double num5;
-            GeoPoint p = new GeoPoint();
-            GeoPoint p2 = new GeoPoint();
+            double endNodeArg;
+            GeoPoint startOffset = new GeoPoint();
+            GeoPoint endOffset = new GeoPoint();
             GeoPolygon bound = new GeoPolygon();
-            for (int num6 = 0; num6 < list.Count; num6++)
+            for (int i = 0; i < chainPoints.Count; i++)
             {
-                int index = (num6 - 1 + list.Count) % list.Count;
-                int num7 = (num6 + 1) % list.Count;
-                int index2 = (num6 + 2) % list.Count;
-                double nodeArg = GetNodeArg(list, index);
-                num5 = GetNodeArg(list, num6);
+                int index = (i - 1 + chainPoints.Count) % chainPoints.Count;
+                int nextIndex = (i + 1) % chainPoints.Count;
+                int afterNextIndex = (i + 2) % chainPoints.Count;
+                double nodeArg = GetNodeArg(chainPoints, index);
+                endNodeArg = GetNodeArg(chainPoints, i);
                 // At an almost straight vertex (turn within 3 degrees), the offset direction is
                 // the average of the two edge normals. Neighbouring strips then share the same
                 // offset corner and leave no gap or overlap.
                 if (Math.Abs(nodeArg) <= 3.0)
                 {
-                    GeoPoint geoPoint = list[num7] - list[num6];
-                    geoPoint.Normalize();
-                    geoPoint.Rotate(90.0);
-                    GeoPoint geoPoint2 = list[num6] - list[index];
-                    geoPoint2.Normalize();
-                    geoPoint2.Rotate(90.0);
-                    p = (geoPoint + geoPoint2) * 0.5;
-                    p.Normalize();
+                    GeoPoint edgeNormal = chainPoints[nextIndex] - chainPoints[i];
+                    edgeNormal.Normalize();
+                    edgeNormal.Rotate(90.0);
+                    GeoPoint prevEdgeNormal = chainPoints[i] - chainPoints[index];
+                    prevEdgeNormal.Normalize();
+                    prevEdgeNormal.Rotate(90.0);
+                    startOffset = (edgeNormal + prevEdgeNormal) * 0.5;
+                    startOffset.Normalize();
                 }
                 else
                 {
-                    p = list[num7] - list[num6];
-                    p.Normalize();
-                    p.Rotate(90.0);
+                    startOffset = chainPoints[nextIndex] - chainPoints[i];
+                    startOffset.Normalize();
+                    startOffset.Rotate(90.0);
                 }
                 if (extendEnabled && extendArg)
                 {
-                    p.Rotate(10.0);
+                    startOffset.Rotate(10.0);
                 }
                 bound.RemoveAll();
-                // num5 is the turn at the far end of this edge, so it decides how the far side of
+                // endNodeArg is the turn at the far end of this edge, so it decides how the far side of
                 // the strip is closed.
-                if (Math.Abs(num5) <= 3.0)
+                if (Math.Abs(endNodeArg) <= 3.0)
                 {
-                    GeoPoint geoPoint3 = list[index2] - list[num7];
-                    geoPoint3.Normalize();
-                    geoPoint3.Rotate(90.0);
-                    GeoPoint geoPoint4 = list[num7] - list[num6];
-                    geoPoint4.Normalize();
-                    geoPoint4.Rotate(90.0);
-                    p2 = (geoPoint3 + geoPoint4) * 0.5;
-                    p2.Normalize();
+                    GeoPoint nextEdgeNormal = chainPoints[afterNextIndex] - chainPoints[nextIndex];
+                    nextEdgeNormal.Normalize();
+                    nextEdgeNormal.Rotate(90.0);
+                    GeoPoint edgeNormal = chainPoints[nextIndex] - chainPoints[i];
+                    edgeNormal.Normalize();
+                    edgeNormal.Rotate(90.0);
+                    endOffset = (nextEdgeNormal + edgeNormal) * 0.5;
+                    endOffset.Normalize();
                     if (extendEnabled && extendArg)
                     {
-                        p2.Rotate(-10.0);
+                        endOffset.Rotate(-10.0);
                     }
-                    bound.Buffer.Add(new GeoPoint(list[num7]));
-                    bound.Buffer.Add(new GeoPoint(list[num6]));
-                    bound.Buffer.Add(list[num6] + p * dist);
-                    bound.Buffer.Add(list[num7] + p2 * dist);
+                    bound.Buffer.Add(new GeoPoint(chainPoints[nextIndex]));
+                    bound.Buffer.Add(new GeoPoint(chainPoints[i]));
+                    bound.Buffer.Add(chainPoints[i] + startOffset * dist);
+                    bound.Buffer.Add(chainPoints[nextIndex] + endOffset * dist);
                 }
                 else
                 {
-                    p2 = list[num7] - list[num6];
-                    p2.Normalize();
-                    p2.Rotate(90.0);
+                    endOffset = chainPoints[nextIndex] - chainPoints[i];
+                    endOffset.Normalize();
+                    endOffset.Rotate(90.0);
                     // The turn at the far end is on the side where strips overlap, so a straight
                     // end is enough.
-                    if (num5 >= 0.0)
+                    if (endNodeArg >= 0.0)
                     {
                         if (extendEnabled && extendArg)
                         {
-                            p2.Rotate(-10.0);
+                            endOffset.Rotate(-10.0);
                         }
-                        bound.Buffer.Add(new GeoPoint(list[num7]));
-                        bound.Buffer.Add(new GeoPoint(list[num6]));
-                        bound.Buffer.Add(list[num6] + p * dist);
-                        bound.Buffer.Add(list[num7] + p2 * dist);
+                        bound.Buffer.Add(new GeoPoint(chainPoints[nextIndex]));
+                        bound.Buffer.Add(new GeoPoint(chainPoints[i]));
+                        bound.Buffer.Add(chainPoints[i] + startOffset * dist);
+                        bound.Buffer.Add(chainPoints[nextIndex] + endOffset * dist);
                     }
                     else
                     {
-                        num5 = ((!extendEnabled) ? (0.0 - num5) : (10.0 - num5));
-                        bound.Buffer.Add(new GeoPoint(list[num7]));
-                        bound.Buffer.Add(new GeoPoint(list[num6]));
-                        bound.Buffer.Add(list[num6] + p * dist);
+                        endNodeArg = ((!extendEnabled) ? (0.0 - endNodeArg) : (10.0 - endNodeArg));
+                        bound.Buffer.Add(new GeoPoint(chainPoints[nextIndex]));
+                        bound.Buffer.Add(new GeoPoint(chainPoints[i]));
+                        bound.Buffer.Add(chainPoints[i] + startOffset * dist);
                         // The far end turns away from the offset side, so the gap to the next
                         // strip is filled with an arc of equal steps. The step count is the turn
                         // divided by 22.5 and rounded half up, with at least 1 step. Example: a
                         // turn of 60 gives 2.67, so 3 steps of 20 degrees and points at 0, 20, 40
                         // and 60 degrees.
-                        double num8 = 0.0;
-                        double num11 = 0.0;
-                        if (Utility.Modf(num5 / num, ref num11) >= 0.5)
+                        double arcStep = 0.0;
+                        double stepCount = 0.0;
+                        if (Utility.Modf(endNodeArg / maxArcStep, ref stepCount) >= 0.5)
                         {
-                            num11 += 1.0;
+                            stepCount += 1.0;
                         }
-                        if (num11 == 0.0)
+                        if (stepCount == 0.0)
                         {
-                            num11 = 1.0;
+                            stepCount = 1.0;
                         }
-                        num8 = num5 / num11;
-                        for (int k = 0; k <= num11; k++)
+                        arcStep = endNodeArg / stepCount;
+                        for (int k = 0; k <= stepCount; k++)
                         {
-                            GeoPoint geoPoint5 = new GeoPoint(p2);
-                            geoPoint5.Rotate(-(double)k * num8);
-                            bound.Buffer.Add(list[num7] + geoPoint5 * dist);
+                            GeoPoint arcDirection = new GeoPoint(endOffset);
+                            arcDirection.Rotate(-(double)k * arcStep);
+                            bound.Buffer.Add(chainPoints[nextIndex] + arcDirection * dist);
                         }
                     }
                 }
@@ -1146,31 +1146,31 @@ namespace WelvaLin.Geometry
         /// <summary>
         /// Returns the turn in degrees at points[index + 1], between the edge arriving there and
         /// the edge leaving it. The result lies roughly within (-180, 180], with positive values
-        /// for a turn to the left. Example: an edge at 0 degrees followed by one at 90: num2
+        /// for a turn to the left. Example: an edge at 0 degrees followed by one at 90: leavingAngle
         /// becomes -270, the difference 270 is reduced to -90, and 90 is returned.
         /// </summary>
         protected static double GetNodeArg(List<GeoPoint> points, int index)
         {
-            int index2 = (index + 1) % points.Count;
-            int index3 = (index + 2) % points.Count;
-            double num = (points[index2] - points[index]).PolarAngle;
-            double num2 = (points[index3] - points[index2]).PolarAngle;
-            while (num2 > num)
+            int nextIndex = (index + 1) % points.Count;
+            int afterNextIndex = (index + 2) % points.Count;
+            double arrivingAngle = (points[nextIndex] - points[index]).PolarAngle;
+            double leavingAngle = (points[afterNextIndex] - points[nextIndex]).PolarAngle;
+            while (leavingAngle > arrivingAngle)
             {
-                num2 -= 360.0;
+                leavingAngle -= 360.0;
             }
-            while (num - num2 >= 360.0)
+            while (arrivingAngle - leavingAngle >= 360.0)
             {
-                num2 += 360.0;
+                leavingAngle += 360.0;
             }
-            double num3 = num - num2;
+            double difference = arrivingAngle - leavingAngle;
             // The extra 0.01 keeps a reversal of almost exactly 180 degrees from switching sign
             // through rounding.
-            if (num3 > 180.01)
+            if (difference > 180.01)
             {
-                num3 -= 360.0;
+                difference -= 360.0;
             }
-            return 0.0 - num3;
+            return 0.0 - difference;
         }
 
         /// <summary>
@@ -1178,15 +1178,15 @@ namespace WelvaLin.Geometry
         /// </summary>
         protected static bool AppendPolygons(CGridSearch gridSearch, List<GeoPolygon> polygons)
         {
-            List<GeoPolygonSet> list = new List<GeoPolygonSet>();
+            List<GeoPolygonSet> polygonSets = new List<GeoPolygonSet>();
             if (polygons.Count != 0)
             {
                 for (int i = 0; i < polygons.Count; i++)
                 {
-                    list.Add(new GeoPolygonSet(polygons[i]));
+                    polygonSets.Add(new GeoPolygonSet(polygons[i]));
                 }
             }
-            return AppendPolygonSets(gridSearch, list);
+            return AppendPolygonSets(gridSearch, polygonSets);
         }
 
         /// <summary>
@@ -1195,29 +1195,29 @@ namespace WelvaLin.Geometry
         /// </summary>
         protected static bool AppendPolygonSets(CGridSearch gridSearch, List<GeoPolygonSet> polygonSets)
         {
-            CGridSearch cGridSearch = new CGridSearch();
-            cGridSearch.Init(gridSearch.GetBoundary(), gridSearch.GetCellSize());
-            bool flag = true;
+            CGridSearch resultGrid = new CGridSearch();
+            resultGrid.Init(gridSearch.GetBoundary(), gridSearch.GetCellSize());
+            bool succeeded = true;
             for (int i = 0; i < polygonSets.Count; i++)
             {
-                if (!flag)
+                if (!succeeded)
                 {
                     break;
                 }
-                CGridSearch cGridSearch2 = new CGridSearch();
-                cGridSearch2.Init(polygonSets[i]);
+                CGridSearch setGrid = new CGridSearch();
+                setGrid.Init(polygonSets[i]);
                 // End statuses left over from the last union refer to a different partner outline,
                 // so they are reset before each new combine.
                 gridSearch.ClearNodeStatus();
                 // The combined pieces replace the running area even when Combin reports failure,
                 // as long as it produced any lines.
-                if ((flag = Combin(gridSearch, cGridSearch2, GEO_CB_TYPE.OR, cGridSearch)) || cGridSearch.GetSize() != 0)
+                if ((succeeded = Combin(gridSearch, setGrid, GEO_CB_TYPE.OR, resultGrid)) || resultGrid.GetSize() != 0)
                 {
-                    gridSearch.CopyFrom(cGridSearch);
-                    cGridSearch.RemoveAll();
+                    gridSearch.CopyFrom(resultGrid);
+                    resultGrid.RemoveAll();
                 }
             }
-            return flag;
+            return succeeded;
         }
         #region Public
         /// <summary>
@@ -1232,47 +1232,47 @@ namespace WelvaLin.Geometry
             {
                 return false;
             }
-            GeoPolygonSet polygonSet3 = new GeoPolygonSet(polygonSet1);
-            GeoPolygonSet polygonSet4 = new GeoPolygonSet(polygonSet2);
+            GeoPolygonSet firstCopy = new GeoPolygonSet(polygonSet1);
+            GeoPolygonSet secondCopy = new GeoPolygonSet(polygonSet2);
             // Both copies are moved by the same amount so that their common centre sits at the
             // origin. This keeps coordinates small during the intersection arithmetic. The result
             // is moved back by the same offset at the end.
-            GeoPoint offset = (polygonSet3.Boundary.Center + polygonSet4.Boundary.Center) * 0.5;
-            polygonSet3.Offset(offset * -1.0);
-            polygonSet4.Offset(offset * -1.0);
-            bool flag = false;
-            CGridSearch cGridSearch = new CGridSearch();
-            CGridSearch cGridSearch2 = new CGridSearch();
-            if (cGridSearch.Init(polygonSet3) && cGridSearch2.Init(polygonSet4))
+            GeoPoint offset = (firstCopy.Boundary.Center + secondCopy.Boundary.Center) * 0.5;
+            firstCopy.Offset(offset * -1.0);
+            secondCopy.Offset(offset * -1.0);
+            bool succeeded = false;
+            CGridSearch firstGrid = new CGridSearch();
+            CGridSearch secondGrid = new CGridSearch();
+            if (firstGrid.Init(firstCopy) && secondGrid.Init(secondCopy))
             {
-                CGridSearch cGridSearch3 = new CGridSearch();
-                GeoBoundary boundary = cGridSearch.GetBoundary();
-                boundary.Union(cGridSearch2.GetBoundary());
+                CGridSearch resultGrid = new CGridSearch();
+                GeoBoundary boundary = firstGrid.GetBoundary();
+                boundary.Union(secondGrid.GetBoundary());
                 // The result index uses the union of both boxes and the mean of both cell sizes,
                 // so it can hold the pieces from either side.
-                double cellSize = (cGridSearch.GetCellSize() + cGridSearch2.GetCellSize()) / 2.0;
-                cGridSearch3.Init(boundary, cellSize);
-                if (flag = Combin(cGridSearch, cGridSearch2, cbType, cGridSearch3))
+                double cellSize = (firstGrid.GetCellSize() + secondGrid.GetCellSize()) / 2.0;
+                resultGrid.Init(boundary, cellSize);
+                if (succeeded = Combin(firstGrid, secondGrid, cbType, resultGrid))
                 {
-                    if (cGridSearch3.GetSize() != 0 && MakePolygonSet(cGridSearch3, polygonSet, needRemove: true) == CONNECT_RESULT.CONNECT_OK)
+                    if (resultGrid.GetSize() != 0 && MakePolygonSet(resultGrid, polygonSet, needRemove: true) == CONNECT_RESULT.CONNECT_OK)
                     {
                         NormalizePolygonSet(polygonSet);
                         polygonSet.Offset(offset);
                     }
                     else
                     {
-                        flag = false;
+                        succeeded = false;
                     }
                 }
             }
-            return flag;
+            return succeeded;
         }
 
         public static bool CombinePolygon(GeoPolygon polygon1, GeoPolygon polygon2, out GeoPolygonSet polygonSet, GEO_CB_TYPE cbType)
         {
-            GeoPolygonSet polygonSet2 = new GeoPolygonSet(polygon1);
-            GeoPolygonSet polygonSet3 = new GeoPolygonSet(polygon2);
-            return CombinePolygonSet(polygonSet2, polygonSet3, out polygonSet, cbType);
+            GeoPolygonSet firstSet = new GeoPolygonSet(polygon1);
+            GeoPolygonSet secondSet = new GeoPolygonSet(polygon2);
+            return CombinePolygonSet(firstSet, secondSet, out polygonSet, cbType);
         }
 
         /// <summary>
@@ -1282,20 +1282,20 @@ namespace WelvaLin.Geometry
         public static bool UnionPolygonSets(List<GeoPolygonSet> polygonSets, out GeoPolygonSet retPolygonSet)
         {
             retPolygonSet = new GeoPolygonSet();
-            bool flag = false;
+            bool succeeded = false;
             if (polygonSets.Count == 0)
             {
-                flag = true;
+                succeeded = true;
             }
             else if (polygonSets.Count == 1)
             {
                 retPolygonSet.CopyFrom(polygonSets[0]);
-                flag = true;
+                succeeded = true;
             }
             else
             {
                 GeoBoundary geoBoundary = new GeoBoundary();
-                double num = 0.0;
+                double cellSize = 0.0;
                 // The cell size is the average, over all sets, of each set's mean edge length
                 // (perimeter of each ring divided by its point count). Example: a single square
                 // with side 10 and 4 points gives 40 / 4 = 10. Sets without edges add nothing but
@@ -1310,53 +1310,53 @@ namespace WelvaLin.Geometry
                     {
                         geoBoundary.Union(polygonSets[i].Boundary);
                     }
-                    double num2 = 0.0;
+                    double meanEdgeLength = 0.0;
                     if (polygonSets[i].Bounds.Count != 0)
                     {
                         for (int j = 0; j < polygonSets[i].Bounds.Count; j++)
                         {
-                            num2 += polygonSets[i].Bounds[j].ConvertToPolyline().Length / (double)polygonSets[i].Bounds[j].Count;
+                            meanEdgeLength += polygonSets[i].Bounds[j].ConvertToPolyline().Length / (double)polygonSets[i].Bounds[j].Count;
                         }
                     }
                     if (polygonSets[i].Holes.Count != 0)
                     {
                         for (int k = 0; k < polygonSets[i].Holes.Count; k++)
                         {
-                            num2 += polygonSets[i].Holes[k].ConvertToPolyline().Length / (double)polygonSets[i].Holes[k].Count;
+                            meanEdgeLength += polygonSets[i].Holes[k].ConvertToPolyline().Length / (double)polygonSets[i].Holes[k].Count;
                         }
                     }
-                    if (num2 > 0.0)
+                    if (meanEdgeLength > 0.0)
                     {
-                        num2 /= (double)(polygonSets[i].Bounds.Count + polygonSets[i].Holes.Count);
-                        num += num2;
+                        meanEdgeLength /= (double)(polygonSets[i].Bounds.Count + polygonSets[i].Holes.Count);
+                        cellSize += meanEdgeLength;
                     }
                 }
-                num /= (double)polygonSets.Count;
+                cellSize /= (double)polygonSets.Count;
                 // A 10 % margin keeps lines on the outer edge of the combined box inside the grid.
                 geoBoundary.Scale(1.1);
-                CGridSearch cGridSearch = new CGridSearch();
-                cGridSearch.Init(geoBoundary, num);
-                cGridSearch.Append(polygonSets[0], false);
+                CGridSearch resultGrid = new CGridSearch();
+                resultGrid.Init(geoBoundary, cellSize);
+                resultGrid.Append(polygonSets[0], false);
                 polygonSets.RemoveAt(0);
-                if ((flag = AppendPolygonSets(cGridSearch, polygonSets)) && cGridSearch.GetSize() != 0)
+                if ((succeeded = AppendPolygonSets(resultGrid, polygonSets)) && resultGrid.GetSize() != 0)
                 {
-                    flag = (MakePolygonSet(cGridSearch, retPolygonSet, needRemove: true) == CONNECT_RESULT.CONNECT_OK);
+                    succeeded = (MakePolygonSet(resultGrid, retPolygonSet, needRemove: true) == CONNECT_RESULT.CONNECT_OK);
                 }
             }
-            return flag;
+            return succeeded;
         }
 
         public static bool UnionPolygons(List<GeoPolygon> polygons, out GeoPolygonSet retPolygonSet)
         {
-            List<GeoPolygonSet> list = new List<GeoPolygonSet>();
+            List<GeoPolygonSet> polygonSets = new List<GeoPolygonSet>();
             if (polygons.Count != 0)
             {
                 for (int i = 0; i < polygons.Count; i++)
                 {
-                    list.Add(new GeoPolygonSet(polygons[i]));
+                    polygonSets.Add(new GeoPolygonSet(polygons[i]));
                 }
             }
-            return UnionPolygonSets(list, out retPolygonSet);
+            return UnionPolygonSets(polygonSets, out retPolygonSet);
         }
 
         /// <summary>
@@ -1366,14 +1366,14 @@ namespace WelvaLin.Geometry
         public static bool MakeBuffer(GeoPoint p, double dist, out GeoPolygonSet polygonSet)
         {
             polygonSet = new GeoPolygonSet();
-            List<GeoPoint> list = new List<GeoPoint>();
-            double num = 360.0;
-            while (num > 0.0)
+            List<GeoPoint> circlePoints = new List<GeoPoint>();
+            double angle = 360.0;
+            while (angle > 0.0)
             {
-                list.Add(new GeoPoint(p.x + dist * Math.Cos(Utility.DEG_to_RAD(num)), p.y + dist * Math.Sin(Utility.DEG_to_RAD(num))));
-                num -= 22.5;
+                circlePoints.Add(new GeoPoint(p.x + dist * Math.Cos(Utility.DEG_to_RAD(angle)), p.y + dist * Math.Sin(Utility.DEG_to_RAD(angle))));
+                angle -= 22.5;
             }
-            polygonSet.Bounds.Add(new GeoPolygon(list));
+            polygonSet.Bounds.Add(new GeoPolygon(circlePoints));
             return true;
         }
 
@@ -1386,13 +1386,13 @@ namespace WelvaLin.Geometry
             {
                 return MakeBuffer(line.Boundary.Center, dist, out polygonSet);
             }
-            List<GeoPoint> list = new List<GeoPoint>();
-            list.Add(new GeoPoint(line.From));
-            list.Add(new GeoPoint(line.To));
-            List<GeoPolygon> list2 = new List<GeoPolygon>();
+            List<GeoPoint> chainPoints = new List<GeoPoint>();
+            chainPoints.Add(new GeoPoint(line.From));
+            chainPoints.Add(new GeoPoint(line.To));
+            List<GeoPolygon> strips = new List<GeoPolygon>();
             // Two points form a closed chain of two edges, there and back, so the strips cover
             // both sides of the line.
-            MakeChainOutlinePolygon(list, dist, list2, extendArg: true);
+            MakeChainOutlinePolygon(chainPoints, dist, strips, extendArg: true);
             GeoBoundary boundary = line.Boundary;
             if (boundary.west == boundary.east)
             {
@@ -1405,32 +1405,32 @@ namespace WelvaLin.Geometry
             // The grid box covers the buffer reach, plus a 10 % margin.
             boundary.Inflate(dist, dist);
             boundary.Scale(1.1);
-            CGridSearch cGridSearch = new CGridSearch();
+            CGridSearch bufferGrid = new CGridSearch();
             double cellSize = dist;
             // The cell size is dist, but at least one fiftieth of the longer side of the box,
             // which limits the grid to about 50 cells across. Example: a box 1000 wide with dist 5
             // gives cells of 20.
-            double num = ((!(boundary.Width > boundary.Height)) ? boundary.Height : boundary.Width) / 50.0;
-            if (num > cellSize)
+            double minCellSize = ((!(boundary.Width > boundary.Height)) ? boundary.Height : boundary.Width) / 50.0;
+            if (minCellSize > cellSize)
             {
-                cellSize = num;
+                cellSize = minCellSize;
             }
             // The point tolerance is dist / 1000000, but never below 0.00001. Example: dist 50
             // gives 0.00005, while dist 1 is raised to 0.00001. It is set for the calling thread
             // and cleared again before returning.
-            double num2 = dist / 1000000.0;
-            if (num2 < 1E-05)
+            double tolerance = dist / 1000000.0;
+            if (tolerance < 1E-05)
             {
-                num2 = 1E-05;
+                tolerance = 1E-05;
             }
-            Utility.ThreadErrorRange = num2;
-            cGridSearch.Init(boundary, cellSize);
-            cGridSearch.Append(list2[0], false);
-            list2.RemoveAt(0);
+            Utility.ThreadErrorRange = tolerance;
+            bufferGrid.Init(boundary, cellSize);
+            bufferGrid.Append(strips[0], false);
+            strips.RemoveAt(0);
             bool result = false;
-            if ((result = AppendPolygons(cGridSearch, list2)) && cGridSearch.GetSize() != 0)
+            if ((result = AppendPolygons(bufferGrid, strips)) && bufferGrid.GetSize() != 0)
             {
-                result = MakePolygonSet(cGridSearch, polygonSet, needRemove: true) == CONNECT_RESULT.CONNECT_OK;
+                result = MakePolygonSet(bufferGrid, polygonSet, needRemove: true) == CONNECT_RESULT.CONNECT_OK;
             }
             Utility.ClearThreadErrorRange();
             return result;
@@ -1453,20 +1453,20 @@ namespace WelvaLin.Geometry
             {
                 return MakeBuffer(geoPolyline.Boundary.Center, dist, out polygonSet);
             }
-            List<GeoPoint> list = new List<GeoPoint>();
+            List<GeoPoint> chainPoints = new List<GeoPoint>();
             for (int i = 0; i < geoPolyline.Count; i++)
             {
-                list.Add(new GeoPoint(geoPolyline[i]));
+                chainPoints.Add(new GeoPoint(geoPolyline[i]));
             }
             if (twoFace && geoPolyline.Count > 2)
             {
-                for (int num = geoPolyline.Count - 2; num > 0; num--)
+                for (int j = geoPolyline.Count - 2; j > 0; j--)
                 {
-                    list.Add(new GeoPoint(geoPolyline[num]));
+                    chainPoints.Add(new GeoPoint(geoPolyline[j]));
                 }
             }
-            List<GeoPolygon> list2 = new List<GeoPolygon>();
-            MakeChainOutlinePolygon(list, dist, list2, extendArg: true);
+            List<GeoPolygon> strips = new List<GeoPolygon>();
+            MakeChainOutlinePolygon(chainPoints, dist, strips, extendArg: true);
             GeoBoundary boundary = geoPolyline.Boundary;
             if (boundary.west == boundary.east)
             {
@@ -1480,22 +1480,22 @@ namespace WelvaLin.Geometry
             boundary.Scale(1.1);
             // The cell size gives about two cells for each polyline point over the box area.
             // Example: a 100 x 50 box with 10 points gives sqrt(5000 / 20), about 15.8.
-            double num2 = geoPolyline.Count * 2;
-            double cellSize = Math.Sqrt(boundary.Width * boundary.Height / num2);
-            double num3 = dist / 1000000.0;
-            if (num3 < 1E-05)
+            double cellCount = geoPolyline.Count * 2;
+            double cellSize = Math.Sqrt(boundary.Width * boundary.Height / cellCount);
+            double tolerance = dist / 1000000.0;
+            if (tolerance < 1E-05)
             {
-                num3 = 1E-05;
+                tolerance = 1E-05;
             }
-            Utility.ThreadErrorRange = num3;
-            CGridSearch cGridSearch = new CGridSearch();
-            cGridSearch.Init(boundary, cellSize);
-            cGridSearch.Append(list2[0], false);
-            list2.RemoveAt(0);
+            Utility.ThreadErrorRange = tolerance;
+            CGridSearch bufferGrid = new CGridSearch();
+            bufferGrid.Init(boundary, cellSize);
+            bufferGrid.Append(strips[0], false);
+            strips.RemoveAt(0);
             bool result = false;
-            if ((result = AppendPolygons(cGridSearch, list2)) && cGridSearch.GetSize() != 0)
+            if ((result = AppendPolygons(bufferGrid, strips)) && bufferGrid.GetSize() != 0)
             {
-                result = MakePolygonSet(cGridSearch, polygonSet, needRemove: true) == CONNECT_RESULT.CONNECT_OK;
+                result = MakePolygonSet(bufferGrid, polygonSet, needRemove: true) == CONNECT_RESULT.CONNECT_OK;
             }
             Utility.ClearThreadErrorRange();
             return result;
@@ -1516,13 +1516,13 @@ namespace WelvaLin.Geometry
             {
                 return MakeBuffer(boundary.Center, dist, out polygonSet);
             }
-            List<GeoPoint> list = new List<GeoPoint>();
+            List<GeoPoint> chainPoints = new List<GeoPoint>();
             for (int i = 0; i < geoPolygon.Count; i++)
             {
-                list.Add(geoPolygon[i]);
+                chainPoints.Add(geoPolygon[i]);
             }
-            List<GeoPolygon> list2 = new List<GeoPolygon>();
-            MakeChainOutlinePolygon(list, dist, list2);
+            List<GeoPolygon> strips = new List<GeoPolygon>();
+            MakeChainOutlinePolygon(chainPoints, dist, strips);
             boundary = geoPolygon.Boundary;
             if (boundary.west == boundary.east)
             {
@@ -1534,25 +1534,25 @@ namespace WelvaLin.Geometry
             }
             boundary.Inflate(dist, dist);
             boundary.Scale(1.1);
-            CGridSearch cGridSearch2 = new CGridSearch();
+            CGridSearch bufferGrid = new CGridSearch();
             double cellSize = dist;
-            double num = ((!(boundary.Width > boundary.Height)) ? boundary.Height : boundary.Width) / 50.0;
-            if (num > cellSize)
+            double minCellSize = ((!(boundary.Width > boundary.Height)) ? boundary.Height : boundary.Width) / 50.0;
+            if (minCellSize > cellSize)
             {
-                cellSize = num;
+                cellSize = minCellSize;
             }
-            double num2 = dist / 1000000.0;
-            if (num2 < 1E-05)
+            double tolerance = dist / 1000000.0;
+            if (tolerance < 1E-05)
             {
-                num2 = 1E-05;
+                tolerance = 1E-05;
             }
-            Utility.ThreadErrorRange = num2;
-            cGridSearch2.Init(boundary, cellSize);
-            cGridSearch2.Append(geoPolygon, false);
+            Utility.ThreadErrorRange = tolerance;
+            bufferGrid.Init(boundary, cellSize);
+            bufferGrid.Append(geoPolygon, false);
             bool result = false;
-            if ((result = AppendPolygons(cGridSearch2, list2)) && cGridSearch2.GetSize() != 0)
+            if ((result = AppendPolygons(bufferGrid, strips)) && bufferGrid.GetSize() != 0)
             {
-                result = MakePolygonSet(cGridSearch2, polygonSet, needRemove: true) == CONNECT_RESULT.CONNECT_OK;
+                result = MakePolygonSet(bufferGrid, polygonSet, needRemove: true) == CONNECT_RESULT.CONNECT_OK;
             }
             Utility.ClearThreadErrorRange();
             return result;
@@ -1580,21 +1580,21 @@ namespace WelvaLin.Geometry
                     geoPolygonSet.Holes[j].Simplify(dist / 100.0);
                 }
             }
-            List<GeoPolygon> list = new List<GeoPolygon>();
+            List<GeoPolygon> strips = new List<GeoPolygon>();
             if (geoPolygonSet.Bounds.Count != 0)
             {
                 for (int k = 0; k < geoPolygonSet.Bounds.Count; k++)
                 {
                     if (geoPolygonSet.Bounds[k].Count != 0)
                     {
-                        List<GeoPoint> list2 = new List<GeoPoint>();
+                        List<GeoPoint> boundPoints = new List<GeoPoint>();
                         for (int l = 0; l < geoPolygonSet.Bounds[k].Count; l++)
                         {
-                            list2.Add(geoPolygonSet.Bounds[k][l]);
+                            boundPoints.Add(geoPolygonSet.Bounds[k][l]);
                         }
                         List<GeoPolygon> polygons = new List<GeoPolygon>();
-                        MakeChainOutlinePolygon(list2, dist, polygons);
-                        Utility.Append(list, polygons);
+                        MakeChainOutlinePolygon(boundPoints, dist, polygons);
+                        Utility.Append(strips, polygons);
                     }
                 }
             }
@@ -1604,16 +1604,16 @@ namespace WelvaLin.Geometry
                 {
                     if (geoPolygonSet.Holes[m].Count != 0)
                     {
-                        List<GeoPoint> list3 = new List<GeoPoint>();
+                        List<GeoPoint> holePoints = new List<GeoPoint>();
                         // Hole points are taken in reverse order, so the strips of a hole are
                         // built on the opposite side of its points from the strips of a bound.
-                        for (int num = geoPolygonSet.Holes[m].Count - 1; num >= 0; num--)
+                        for (int n = geoPolygonSet.Holes[m].Count - 1; n >= 0; n--)
                         {
-                            list3.Add(geoPolygonSet.Holes[m][num]);
+                            holePoints.Add(geoPolygonSet.Holes[m][n]);
                         }
-                        List<GeoPolygon> polygons2 = new List<GeoPolygon>();
-                        MakeChainOutlinePolygon(list3, dist, polygons2);
-                        Utility.Append(list, polygons2);
+                        List<GeoPolygon> holePolygons = new List<GeoPolygon>();
+                        MakeChainOutlinePolygon(holePoints, dist, holePolygons);
+                        Utility.Append(strips, holePolygons);
                     }
                 }
             }
@@ -1628,25 +1628,25 @@ namespace WelvaLin.Geometry
             }
             boundary.Inflate(dist, dist);
             boundary.Scale(1.1);
-            CGridSearch cGridSearch = new CGridSearch();
+            CGridSearch bufferGrid = new CGridSearch();
             double cellSize = dist;
-            double num2 = ((!(boundary.Width > boundary.Height)) ? boundary.Height : boundary.Width) / 50.0;
-            if (num2 > cellSize)
+            double minCellSize = ((!(boundary.Width > boundary.Height)) ? boundary.Height : boundary.Width) / 50.0;
+            if (minCellSize > cellSize)
             {
-                cellSize = num2;
+                cellSize = minCellSize;
             }
-            double num3 = dist / 1000000.0;
-            if (num3 < 1E-05)
+            double tolerance = dist / 1000000.0;
+            if (tolerance < 1E-05)
             {
-                num3 = 1E-05;
+                tolerance = 1E-05;
             }
-            Utility.ThreadErrorRange = num3;
-            cGridSearch.Init(boundary, cellSize);
-            cGridSearch.Append(geoPolygonSet, false);
+            Utility.ThreadErrorRange = tolerance;
+            bufferGrid.Init(boundary, cellSize);
+            bufferGrid.Append(geoPolygonSet, false);
             bool result = false;
-            if ((result = AppendPolygons(cGridSearch, list)) && cGridSearch.GetSize() != 0)
+            if ((result = AppendPolygons(bufferGrid, strips)) && bufferGrid.GetSize() != 0)
             {
-                result = MakePolygonSet(cGridSearch, retPolygonSet, needRemove: true) == CONNECT_RESULT.CONNECT_OK;
+                result = MakePolygonSet(bufferGrid, retPolygonSet, needRemove: true) == CONNECT_RESULT.CONNECT_OK;
             }
             Utility.ClearThreadErrorRange();
             return result;
