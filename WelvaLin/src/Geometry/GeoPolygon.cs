@@ -76,18 +76,18 @@ namespace WelvaLin.Geometry
 		{
 			get
 			{
-				GeoPoint geoPoint = new GeoPoint();
+				GeoPoint center = new GeoPoint();
 				if (this.Buffer.Count > 0)
 				{
 					for (int i = 0; i < this.Buffer.Count; i++)
 					{
-						geoPoint.x += this.Buffer[i].x;
-						geoPoint.y += this.Buffer[i].y;
+						center.x += this.Buffer[i].x;
+						center.y += this.Buffer[i].y;
 					}
-					geoPoint.x /= (double)this.Buffer.Count;
-					geoPoint.y /= (double)this.Buffer.Count;
+					center.x /= (double)this.Buffer.Count;
+					center.y /= (double)this.Buffer.Count;
 				}
-				return geoPoint;
+				return center;
 			}
 		}
 
@@ -124,28 +124,28 @@ namespace WelvaLin.Geometry
 		/// </summary>
 		private double SignedAngle(GeoPoint a, GeoPoint from, GeoPoint to)
 		{
-			GeoPoint geoPoint = from - a;
-			GeoPoint geoPoint2 = to - a;
-			double polarAngle = geoPoint.PolarAngle;
-			double polarAngle2 = geoPoint2.PolarAngle;
-			if ((polarAngle == -1.0) || (polarAngle2 == -1.0))
+			GeoPoint fromVector = from - a;
+			GeoPoint toVector = to - a;
+			double fromPolarAngle = fromVector.PolarAngle;
+			double toPolarAngle = toVector.PolarAngle;
+			if ((fromPolarAngle == -1.0) || (toPolarAngle == -1.0))
 			{
 				return 180.0;
 			}
-			double num = polarAngle2 - polarAngle;
-			if ((num == 180.0) || (num == -180.0))
+			double turn = toPolarAngle - fromPolarAngle;
+			if ((turn == 180.0) || (turn == -180.0))
 			{
 				return 180.0;
 			}
-			if (num < -180.0)
+			if (turn < -180.0)
 			{
-				return num + 360.0;
+				return turn + 360.0;
 			}
-			if (num > 180.0)
+			if (turn > 180.0)
 			{
-				return num - 360.0;
+				return turn - 360.0;
 			}
-			return num;
+			return turn;
 		}
 
 		/// <summary>
@@ -156,46 +156,46 @@ namespace WelvaLin.Geometry
 		/// </summary>
 		private bool ClipPolygonToLine(GeoPolygon s, GeoLine e, GeoPolygon result)
 		{
-			List<GeoPoint> list = new List<GeoPoint>();
-			GeoPoint geoPoint = new GeoPoint();
+			List<GeoPoint> clipped = new List<GeoPoint>();
+			GeoPoint crossPoint = new GeoPoint();
 			for (int i = 0; i < s.Count; i++)
 			{
-				GeoPoint geoPoint2 = s[i];
-				GeoPoint geoPoint3 = s[(i + 1) % s.Count];
-				bool flag = e.Classify(geoPoint2) != GEO_STATUS.LEFT;
-				bool flag2 = e.Classify(geoPoint3) != GEO_STATUS.LEFT;
-				// geoPoint is only refreshed when the edge changes side. The two mixed branches
+				GeoPoint start = s[i];
+				GeoPoint end = s[(i + 1) % s.Count];
+				bool startKept = e.Classify(start) != GEO_STATUS.LEFT;
+				bool endKept = e.Classify(end) != GEO_STATUS.LEFT;
+				// crossPoint is only refreshed when the edge changes side. The two mixed branches
 				// below rely on it holding this edge's crossing.
-				if (flag != flag2)
+				if (startKept != endKept)
 				{
-					GeoLine line = new GeoLine(geoPoint2, geoPoint3);
-					e.Intersect(line, geoPoint, false);
+					GeoLine line = new GeoLine(start, end);
+					e.Intersect(line, crossPoint, false);
 				}
-				if (flag && flag2)
+				if (startKept && endKept)
 				{
-					list.Add(new GeoPoint(geoPoint3));
+					clipped.Add(new GeoPoint(end));
 				}
-				else if (flag && !flag2)
+				else if (startKept && !endKept)
 				{
 					// This skips a crossing that coincides with the start vertex, so no point is
 					// duplicated.
-					if (geoPoint2 != geoPoint)
+					if (start != crossPoint)
 					{
-						list.Add(new GeoPoint(geoPoint));
+						clipped.Add(new GeoPoint(crossPoint));
 					}
 				}
-				else if (flag || flag2)
+				else if (startKept || endKept)
 				{
-					list.Add(new GeoPoint(geoPoint));
-					if (geoPoint3 != geoPoint)
+					clipped.Add(new GeoPoint(crossPoint));
+					if (end != crossPoint)
 					{
-						list.Add(new GeoPoint(geoPoint3));
+						clipped.Add(new GeoPoint(end));
 					}
 				}
 			}
-			if (list.Count >= 3)
+			if (clipped.Count >= 3)
 			{
-				result.SetGeoData(list);
+				result.SetGeoData(clipped);
 				return true;
 			}
 			return false;
@@ -265,28 +265,28 @@ namespace WelvaLin.Geometry
 			{
 				return false;
 			}
-			int num = 0;
+			int crossings = 0;
 			for (int i = 0; i < this.Buffer.Count; i++)
 			{
-				GeoPoint geoPoint = this.Buffer[i];
-				GeoPoint geoPoint2 = this.Buffer[(i + 1) % this.Buffer.Count];
+				GeoPoint start = this.Buffer[i];
+				GeoPoint end = this.Buffer[(i + 1) % this.Buffer.Count];
 				// Zero-length edges are skipped. Such an edge could never straddle p.y anyway.
-				if (geoPoint.x != geoPoint2.x || geoPoint.y != geoPoint2.y)
+				if (start.x != end.x || start.y != end.y)
 				{
-					if (this.IsPointOnLineSegment(p, geoPoint, geoPoint2, Utility.ErrorRange))
+					if (this.IsPointOnLineSegment(p, start, end, Utility.ErrorRange))
 					{
 						inBound = true;
 						return true;
 					}
 					// The straddle test requires the two y values to lie on opposite sides of p.y,
-					// so the divisor geoPoint.y - geoPoint2.y is never zero here.
-					if (geoPoint2.y > p.y != geoPoint.y > p.y && p.x < (geoPoint.x - geoPoint2.x) * (p.y - geoPoint2.y) / (geoPoint.y - geoPoint2.y) + geoPoint2.x)
+					// so the divisor start.y - end.y is never zero here.
+					if (end.y > p.y != start.y > p.y && p.x < (start.x - end.x) * (p.y - end.y) / (start.y - end.y) + end.x)
 					{
-						num++;
+						crossings++;
 					}
 				}
 			}
-			return num % 2 == 1;
+			return crossings % 2 == 1;
 		}
 
 		/// <summary>
@@ -301,13 +301,13 @@ namespace WelvaLin.Geometry
 			{
 				return false;
 			}
-			double num = (point.x - p1.x) * (p2.x - p1.x) + (point.y - p1.y) * (p2.y - p1.y);
-			if (num < 0.0)
+			double dot = (point.x - p1.x) * (p2.x - p1.x) + (point.y - p1.y) * (p2.y - p1.y);
+			if (dot < 0.0)
 			{
 				return false;
 			}
-			double num2 = Math.Pow(p2.x - p1.x, 2.0) + Math.Pow(p2.y - p1.y, 2.0);
-			if (num > num2)
+			double lengthSquared = Math.Pow(p2.x - p1.x, 2.0) + Math.Pow(p2.y - p1.y, 2.0);
+			if (dot > lengthSquared)
 			{
 				return false;
 			}
@@ -322,31 +322,31 @@ namespace WelvaLin.Geometry
 		/// </summary>
 		public double GetArea()
 		{
-			GeoPolygon geoPolygon = new GeoPolygon(this);
-			GeoPoint center = geoPolygon.Center;
+			GeoPolygon shifted = new GeoPolygon(this);
+			GeoPoint center = shifted.Center;
 			center.x = -center.x;
 			center.y = -center.y;
-			geoPolygon.Offset(center);
-			double num = 0.0;
-			for (int i = 0; i < geoPolygon.Buffer.Count; i++)
+			shifted.Offset(center);
+			double sum = 0.0;
+			for (int i = 0; i < shifted.Buffer.Count; i++)
 			{
-				int index = (i + 1) % geoPolygon.Buffer.Count;
-				num += geoPolygon.Buffer[i].x * geoPolygon.Buffer[index].y - geoPolygon.Buffer[index].x * geoPolygon.Buffer[i].y;
+				int index = (i + 1) % shifted.Buffer.Count;
+				sum += shifted.Buffer[i].x * shifted.Buffer[index].y - shifted.Buffer[index].x * shifted.Buffer[i].y;
 			}
 			// Abs makes the result independent of the winding order.
-			return Math.Abs(num) / 2.0;
+			return Math.Abs(sum) / 2.0;
 		}
 
 		public bool IsConvex()
 		{
-			GeoLine geoLine = new GeoLine();
-			GeoPoint geoPoint = new GeoPoint();
+			GeoLine edge = new GeoLine();
+			GeoPoint nextVertex = new GeoPoint();
 			for (int i = 0; i < this.Buffer.Count; i++)
 			{
-				geoLine.From.CopyFrom(this.Buffer[i]);
-				geoLine.To.CopyFrom(this.Buffer[(i + 1) % this.Buffer.Count]);
-				geoPoint.CopyFrom(this.Buffer[(i + 2) % this.Buffer.Count]);
-				if (geoLine.Classify(geoPoint) == GEO_STATUS.LEFT)
+				edge.From.CopyFrom(this.Buffer[i]);
+				edge.To.CopyFrom(this.Buffer[(i + 1) % this.Buffer.Count]);
+				nextVertex.CopyFrom(this.Buffer[(i + 2) % this.Buffer.Count]);
+				if (edge.Classify(nextVertex) == GEO_STATUS.LEFT)
 				{
 					return false;
 				}
@@ -367,24 +367,24 @@ namespace WelvaLin.Geometry
 			{
 				return 0;
 			}
-			GeoLine geoLine = new GeoLine();
+			GeoLine edge = new GeoLine();
 			for (int i = 0; i < this.Buffer.Count; i++)
 			{
-				int num = (i + 1) % this.Buffer.Count;
-				geoLine.From.CopyFrom(this.Buffer[i]);
-				geoLine.To.CopyFrom(this.Buffer[num]);
-				if (geoLine.PtInsideLine(p))
+				int next = (i + 1) % this.Buffer.Count;
+				edge.From.CopyFrom(this.Buffer[i]);
+				edge.To.CopyFrom(this.Buffer[next]);
+				if (edge.PtInsideLine(p))
 				{
-					if (p == geoLine.From)
+					if (p == edge.From)
 					{
 						int index = (i - 1 + this.Buffer.Count) % this.Buffer.Count;
 						prePoints.Add(new GeoPoint(this.Buffer[index]));
-						nextPoints.Add(new GeoPoint(this.Buffer[num]));
+						nextPoints.Add(new GeoPoint(this.Buffer[next]));
 					}
-					else if (p != geoLine.To)
+					else if (p != edge.To)
 					{
-						prePoints.Add(new GeoPoint(geoLine.From));
-						nextPoints.Add(new GeoPoint(geoLine.To));
+						prePoints.Add(new GeoPoint(edge.From));
+						nextPoints.Add(new GeoPoint(edge.To));
 					}
 				}
 			}
@@ -406,114 +406,114 @@ namespace WelvaLin.Geometry
 			{
 				return false;
 			}
-			GeoLine geoLine = new GeoLine();
-			GeoLine geoLine2 = new GeoLine();
+			GeoLine edge = new GeoLine();
+			GeoLine otherEdge = new GeoLine();
 			for (int i = 0; i < this.Buffer.Count; i++)
 			{
-				int num = (i + 1) % this.Buffer.Count;
-				geoLine.From.CopyFrom(this.Buffer[i]);
-				geoLine.To.CopyFrom(this.Buffer[num]);
+				int next = (i + 1) % this.Buffer.Count;
+				edge.From.CopyFrom(this.Buffer[i]);
+				edge.To.CopyFrom(this.Buffer[next]);
 				for (int j = 0; j < this.Buffer.Count; j++)
 				{
-					int num2 = (j + 1) % this.Buffer.Count;
-					geoLine2.From.CopyFrom(this.Buffer[j]);
-					geoLine2.To.CopyFrom(this.Buffer[num2]);
+					int otherNext = (j + 1) % this.Buffer.Count;
+					otherEdge.From.CopyFrom(this.Buffer[j]);
+					otherEdge.To.CopyFrom(this.Buffer[otherNext]);
 					// Adjacent edges share a vertex by construction, so those pairs are skipped.
-					if (i != j && i != num2 && num != j)
+					if (i != j && i != otherNext && next != j)
 					{
 						GeoPoint interPoint = new GeoPoint();
-						if (geoLine.IsIntersect(geoLine2, true, interPoint, false))
+						if (edge.IsIntersect(otherEdge, true, interPoint, false))
 						{
-							bool flag = false;
+							bool fault = false;
 							// A crossing that lies inside both edges is always a fault. A crossing
 							// at a vertex is a fault only when a small triangle around that vertex
 							// overlaps the other edge.
-							if (interPoint != geoLine.From && interPoint != geoLine.To && interPoint != geoLine2.From && interPoint != geoLine2.To)
+							if (interPoint != edge.From && interPoint != edge.To && interPoint != otherEdge.From && interPoint != otherEdge.To)
 							{
-								flag = true;
+								fault = true;
 							}
-							else if ((interPoint == geoLine.From || interPoint == geoLine.To) && interPoint != geoLine2.From && interPoint != geoLine2.To)
+							else if ((interPoint == edge.From || interPoint == edge.To) && interPoint != otherEdge.From && interPoint != otherEdge.To)
 							{
-								GeoPolygon geoPolygon = new GeoPolygon();
-								List<GeoPoint> list = new List<GeoPoint>();
-								if (interPoint == geoLine.From)
+								GeoPolygon triangle = new GeoPolygon();
+								List<GeoPoint> trianglePoints = new List<GeoPoint>();
+								if (interPoint == edge.From)
 								{
 									int index = (i - 1 + this.Buffer.Count) % this.Buffer.Count;
-									list.Add(new GeoPoint(this.Buffer[index]));
-									list.Add(new GeoPoint(geoLine.From));
-									list.Add(new GeoPoint(geoLine.To));
+									trianglePoints.Add(new GeoPoint(this.Buffer[index]));
+									trianglePoints.Add(new GeoPoint(edge.From));
+									trianglePoints.Add(new GeoPoint(edge.To));
 								}
 								else
 								{
-									list.Add(new GeoPoint(geoLine.From));
-									list.Add(new GeoPoint(geoLine.To));
-									int index2 = (num + 1) % this.Buffer.Count;
-									list.Add(new GeoPoint(this.Buffer[index2]));
+									trianglePoints.Add(new GeoPoint(edge.From));
+									trianglePoints.Add(new GeoPoint(edge.To));
+									int afterNextIndex = (next + 1) % this.Buffer.Count;
+									trianglePoints.Add(new GeoPoint(this.Buffer[afterNextIndex]));
 								}
-								geoPolygon.SetGeoData(list);
-								if (geoPolygon.IsIntersect(geoLine2, false))
+								triangle.SetGeoData(trianglePoints);
+								if (triangle.IsIntersect(otherEdge, false))
 								{
-									flag = true;
+									fault = true;
 								}
 							}
-							else if (interPoint != geoLine.From && interPoint != geoLine.To && (interPoint == geoLine2.From || interPoint == geoLine2.To))
+							else if (interPoint != edge.From && interPoint != edge.To && (interPoint == otherEdge.From || interPoint == otherEdge.To))
 							{
-								GeoPolygon geoPolygon2 = new GeoPolygon();
-								List<GeoPoint> list2 = new List<GeoPoint>();
-								if (interPoint == geoLine2.From)
+								GeoPolygon otherTriangle = new GeoPolygon();
+								List<GeoPoint> otherTrianglePoints = new List<GeoPoint>();
+								if (interPoint == otherEdge.From)
 								{
-									int index3 = (j - 1 + this.Buffer.Count) % this.Buffer.Count;
-									list2.Add(new GeoPoint(this.Buffer[index3]));
-									list2.Add(new GeoPoint(geoLine2.From));
-									list2.Add(new GeoPoint(geoLine2.To));
+									int otherPrevIndex = (j - 1 + this.Buffer.Count) % this.Buffer.Count;
+									otherTrianglePoints.Add(new GeoPoint(this.Buffer[otherPrevIndex]));
+									otherTrianglePoints.Add(new GeoPoint(otherEdge.From));
+									otherTrianglePoints.Add(new GeoPoint(otherEdge.To));
 								}
 								else
 								{
-									list2.Add(new GeoPoint(geoLine2.From));
-									list2.Add(new GeoPoint(geoLine2.To));
-									int index4 = (num2 + 1) % this.Buffer.Count;
-									list2.Add(new GeoPoint(this.Buffer[index4]));
+									otherTrianglePoints.Add(new GeoPoint(otherEdge.From));
+									otherTrianglePoints.Add(new GeoPoint(otherEdge.To));
+									int otherAfterNextIndex = (otherNext + 1) % this.Buffer.Count;
+									otherTrianglePoints.Add(new GeoPoint(this.Buffer[otherAfterNextIndex]));
 								}
-								geoPolygon2.SetGeoData(list2);
-								if (geoPolygon2.IsIntersect(geoLine, false))
+								otherTriangle.SetGeoData(otherTrianglePoints);
+								if (otherTriangle.IsIntersect(edge, false))
 								{
-									flag = true;
+									fault = true;
 								}
 							}
 							else
 							{
-								List<GeoPoint> list3 = new List<GeoPoint>();
-								List<GeoPoint> list4 = new List<GeoPoint>();
+								List<GeoPoint> prePoints = new List<GeoPoint>();
+								List<GeoPoint> nextPoints = new List<GeoPoint>();
 								// Here the crossing is a vertex of both edges. It is a fault only
 								// when the two vertex wedges at that point overlap with positive
 								// area. A vertex touched by other than exactly two edge pairs is a
 								// fault.
-								if (this.GetTrianglePair(interPoint, list3, list4) == 2)
+								if (this.GetTrianglePair(interPoint, prePoints, nextPoints) == 2)
 								{
-									GeoPolygon geoPolygon3 = new GeoPolygon();
-									GeoPolygon geoPolygon4 = new GeoPolygon();
-									List<GeoPoint> list5 = new List<GeoPoint>();
-									list5.Add(new GeoPoint(list3[0]));
-									list5.Add(new GeoPoint(interPoint));
-									list5.Add(new GeoPoint(list4[0]));
-									geoPolygon3.SetGeoData(list5);
-									List<GeoPoint> list6 = new List<GeoPoint>();
-									list6.Add(new GeoPoint(list3[1]));
-									list6.Add(new GeoPoint(interPoint));
-									list6.Add(new GeoPoint(list4[1]));
-									geoPolygon4.SetGeoData(list6);
-									GeoPolygonSet geoPolygonSet;
-									if (geoPolygon3.CombinPolygon(geoPolygon4, out geoPolygonSet, GEO_CB_TYPE.AND) && geoPolygonSet.GetArea() > 0.0)
+									GeoPolygon firstWedge = new GeoPolygon();
+									GeoPolygon secondWedge = new GeoPolygon();
+									List<GeoPoint> firstWedgePoints = new List<GeoPoint>();
+									firstWedgePoints.Add(new GeoPoint(prePoints[0]));
+									firstWedgePoints.Add(new GeoPoint(interPoint));
+									firstWedgePoints.Add(new GeoPoint(nextPoints[0]));
+									firstWedge.SetGeoData(firstWedgePoints);
+									List<GeoPoint> secondWedgePoints = new List<GeoPoint>();
+									secondWedgePoints.Add(new GeoPoint(prePoints[1]));
+									secondWedgePoints.Add(new GeoPoint(interPoint));
+									secondWedgePoints.Add(new GeoPoint(nextPoints[1]));
+									secondWedge.SetGeoData(secondWedgePoints);
+									GeoPolygonSet overlap;
+									if (firstWedge.CombinPolygon(secondWedge, out overlap, GEO_CB_TYPE.AND) && overlap.GetArea() > 0.0)
 									{
-										flag = true;
+										fault = true;
 									}
 								}
 								else
 								{
-									flag = true;
+									fault = true;
 								}
 							}
-							if (flag)
+							if (fault)
 							{
 								errPoint.CopyFrom(interPoint);
 								return false;
@@ -526,58 +526,58 @@ namespace WelvaLin.Geometry
 		}
 
 		/// <summary>
-		/// Parametric clip of s against this polygon. num is the latest entering parameter and num2
-		/// the earliest leaving one, both starting at [0,1]. The segment survives only while num
-		/// &lt;= num2. When result is null, only the test is performed.
+		/// Parametric clip of s against this polygon. tEnter is the latest entering parameter and tLeave
+		/// the earliest leaving one, both starting at [0,1]. The segment survives only while tEnter
+		/// &lt;= tLeave. When result is null, only the test is performed.
 		/// </summary>
 		public bool ClipLine(GeoLine s, GeoLine result)
 		{
-			double num = 0.0;
-			double num2 = 1.0;
-			double num3 = 0.0;
-			GeoPoint rhs = s.To - s.From;
-			GeoLine geoLine = new GeoLine();
+			double tEnter = 0.0;
+			double tLeave = 1.0;
+			double t = 0.0;
+			GeoPoint direction = s.To - s.From;
+			GeoLine edge = new GeoLine();
 			for (int i = 0; i < this.Buffer.Count; i++)
 			{
-				geoLine.From.CopyFrom(this.Buffer[i]);
-				geoLine.To.CopyFrom(this.Buffer[(i + 1) % this.Buffer.Count]);
-				GEO_STATUS geo_STATUS = s.Intersect(geoLine, ref num3);
-				GEO_STATUS geo_STATUS2 = geo_STATUS;
+				edge.From.CopyFrom(this.Buffer[i]);
+				edge.To.CopyFrom(this.Buffer[(i + 1) % this.Buffer.Count]);
+				GEO_STATUS status = s.Intersect(edge, ref t);
+				GEO_STATUS statusCopy = status;
 				// When s is parallel to this edge, s is either wholly on the outer side, so it is
 				// rejected, or it puts no limit on the parameters.
-				if (geo_STATUS2 != GEO_STATUS.SKEW_NO_CROSS && geo_STATUS2 != GEO_STATUS.SKEW_CROSS)
+				if (statusCopy != GEO_STATUS.SKEW_NO_CROSS && statusCopy != GEO_STATUS.SKEW_CROSS)
 				{
-					if (geoLine.Classify(s.From) == GEO_STATUS.LEFT)
+					if (edge.Classify(s.From) == GEO_STATUS.LEFT)
 					{
 						return false;
 					}
 				}
 				else
 				{
-					GeoLine geoLine2 = new GeoLine(geoLine);
-					geoLine2.Rot();
+					GeoLine normal = new GeoLine(edge);
+					normal.Rot();
 					// The rotated edge gives its normal. The sign of the dot product with the
 					// direction of s decides whether the crossing is an entry, which raises the
 					// lower bound, or an exit, which lowers the upper bound.
-					if (Utility.DotProduct(geoLine2.To - geoLine2.From, rhs) > 0.0)
+					if (Utility.DotProduct(normal.To - normal.From, direction) > 0.0)
 					{
-						if (num3 > num)
+						if (t > tEnter)
 						{
-							num = num3;
+							tEnter = t;
 						}
 					}
-					else if (num3 < num2)
+					else if (t < tLeave)
 					{
-						num2 = num3;
+						tLeave = t;
 					}
 				}
 			}
-			if (num <= num2)
+			if (tEnter <= tLeave)
 			{
 				if (result != null)
 				{
-					result.From.CopyFrom(s.GetPoint(num));
-					result.To.CopyFrom(s.GetPoint(num2));
+					result.From.CopyFrom(s.GetPoint(tEnter));
+					result.To.CopyFrom(s.GetPoint(tLeave));
 				}
 				return true;
 			}
@@ -590,29 +590,29 @@ namespace WelvaLin.Geometry
 		/// </summary>
 		public bool ClipPolygon(GeoPolygon s, GeoPolygon result)
 		{
-			GeoPolygon geoPolygon = new GeoPolygon(s);
-			GeoPolygon geoPolygon2 = new GeoPolygon();
-			bool result2 = true;
+			GeoPolygon clipped = new GeoPolygon(s);
+			GeoPolygon passResult = new GeoPolygon();
+			bool allPassed = true;
 			GeoLine e = new GeoLine();
 			for (int i = 0; i < this.Buffer.Count; i++)
 			{
 				e.From.CopyFrom(this.Buffer[i]);
 				e.To.CopyFrom(this.Buffer[(i + 1) % this.Buffer.Count]);
-				if (this.ClipPolygonToLine(geoPolygon, e, geoPolygon2))
+				if (this.ClipPolygonToLine(clipped, e, passResult))
 				{
-					geoPolygon = geoPolygon2;
+					clipped = passResult;
 				}
 				else
 				{
-					result2 = false;
+					allPassed = false;
 					break;
 				}
 			}
-			if (result2)
+			if (allPassed)
 			{
 				if (result != null)
 				{
-					result.CopyFrom(geoPolygon);
+					result.CopyFrom(clipped);
 				}
 				return true;
 			}
@@ -627,9 +627,9 @@ namespace WelvaLin.Geometry
 
 		public bool IsIntersect(GeoPolyline polyline, bool slice)
 		{
-			GeoPolyline geoPolyline = this.ConvertToPolyline();
-			bool flag = false;
-			if (geoPolyline.IsIntersect(polyline, true) || this.PtInPolygon(polyline[0], ref flag))
+			GeoPolyline outline = this.ConvertToPolyline();
+			bool onBound = false;
+			if (outline.IsIntersect(polyline, true) || this.PtInPolygon(polyline[0], ref onBound))
 			{
 				return true;
 			}
@@ -645,48 +645,48 @@ namespace WelvaLin.Geometry
 		{
 			GeoBoundary boundary = this.Boundary;
 			boundary.Inflate(0.0001, 0.0001);
-			GeoBoundary boundary2 = p.Boundary;
-			boundary2.Inflate(0.0001, 0.0001);
-			if (!boundary.IntersectRect(boundary2))
+			GeoBoundary otherBoundary = p.Boundary;
+			otherBoundary.Inflate(0.0001, 0.0001);
+			if (!boundary.IntersectRect(otherBoundary))
 			{
 				return false;
 			}
 			for (int i = 0; i < this.Buffer.Count; i++)
 			{
-				GeoLine geoLine = new GeoLine(this.Buffer[i], this.Buffer[(i + 1) % this.Buffer.Count]);
+				GeoLine edge = new GeoLine(this.Buffer[i], this.Buffer[(i + 1) % this.Buffer.Count]);
 				for (int j = 0; j < p.Buffer.Count; j++)
 				{
-					GeoLine geoLine2 = new GeoLine(p.Buffer[j], p.Buffer[(j + 1) % p.Buffer.Count]);
-					GeoPoint geoPoint = new GeoPoint();
-					GEO_STATUS geo_STATUS = GEO_STATUS.PARALLEL;
-					if (geoLine.Intersect(geoLine2, geoPoint, ref geo_STATUS, true, false))
+					GeoLine otherEdge = new GeoLine(p.Buffer[j], p.Buffer[(j + 1) % p.Buffer.Count]);
+					GeoPoint crossPoint = new GeoPoint();
+					GEO_STATUS status = GEO_STATUS.PARALLEL;
+					if (edge.Intersect(otherEdge, crossPoint, ref status, true, false))
 					{
 						if (slice)
 						{
 							return true;
 						}
-						if (geo_STATUS != GEO_STATUS.COLLINEAR)
+						if (status != GEO_STATUS.COLLINEAR)
 						{
 							// For a crossing at a vertex, the edge midpoint is tested strictly
 							// inside the other polygon. This tells overlap apart from touching.
-							bool flag = geoPoint == geoLine.From || geoPoint == geoLine.To;
-							bool flag2 = geoPoint == geoLine2.From || geoPoint == geoLine2.To;
-							if (!flag && !flag2)
+							bool atEdgeEnd = crossPoint == edge.From || crossPoint == edge.To;
+							bool atOtherEdgeEnd = crossPoint == otherEdge.From || crossPoint == otherEdge.To;
+							if (!atEdgeEnd && !atOtherEdgeEnd)
 							{
 								return true;
 							}
-							if (flag)
+							if (atEdgeEnd)
 							{
-								bool flag3 = false;
-								if (p.PtInPolygon(geoLine.Center, ref flag3) && !flag3)
+								bool onBound = false;
+								if (p.PtInPolygon(edge.Center, ref onBound) && !onBound)
 								{
 									return true;
 								}
 							}
-							if (flag2)
+							if (atOtherEdgeEnd)
 							{
-								bool flag4 = false;
-								if (this.PtInPolygon(geoLine2.Center, ref flag4) && !flag4)
+								bool onBound = false;
+								if (this.PtInPolygon(otherEdge.Center, ref onBound) && !onBound)
 								{
 									return true;
 								}
@@ -697,33 +697,33 @@ namespace WelvaLin.Geometry
 			}
 			// This stays true only when every vertex of each polygon lies on the other's boundary,
 			// as with identical outlines, which then count as intersecting.
-			bool flag5 = true;
+			bool allOnBound = true;
 			for (int k = 0; k < p.Count; k++)
 			{
-				bool flag6 = false;
-				if (this.PtInPolygon(p.Buffer[k], ref flag6) && (slice || !flag6))
+				bool onBound = false;
+				if (this.PtInPolygon(p.Buffer[k], ref onBound) && (slice || !onBound))
 				{
 					return true;
 				}
-				flag5 &= flag6;
+				allOnBound &= onBound;
 			}
 			for (int l = 0; l < this.Count; l++)
 			{
-				bool flag7 = false;
-				if (p.PtInPolygon(this.Buffer[l], ref flag7) && (slice || !flag7))
+				bool onBound = false;
+				if (p.PtInPolygon(this.Buffer[l], ref onBound) && (slice || !onBound))
 				{
 					return true;
 				}
-				flag5 &= flag7;
+				allOnBound &= onBound;
 			}
-			return flag5;
+			return allOnBound;
 		}
 
 		public bool IsIntersect(GeoPolygonSet polygonSet, bool slice)
 		{
-			GeoPolygonSet geoPolygonSet = new GeoPolygonSet();
-			geoPolygonSet.Bounds.Add(new GeoPolygon(this));
-			return geoPolygonSet.IsIntersect(polygonSet, slice);
+			GeoPolygonSet thisSet = new GeoPolygonSet();
+			thisSet.Bounds.Add(new GeoPolygon(this));
+			return thisSet.IsIntersect(polygonSet, slice);
 		}
 
 		public bool CombinPolygon(GeoPolygon polygon, out GeoPolygonSet polygonSet, GEO_CB_TYPE combinType)
@@ -771,52 +771,52 @@ namespace WelvaLin.Geometry
 		{
 			headHaveInter = false;
 			removeCount = 0L;
-			bool flag = false;
-			if (!this.PtInPolygon(polyline[0], ref flag) || flag)
+			bool onBound = false;
+			if (!this.PtInPolygon(polyline[0], ref onBound) || onBound)
 			{
 				return false;
 			}
-			GeoLine geoLine = new GeoLine();
-			GeoLine geoLine2 = new GeoLine();
-			GeoPoint geoPoint = new GeoPoint();
-			List<GeoPoint> list = new List<GeoPoint>();
+			GeoLine segment = new GeoLine();
+			GeoLine edge = new GeoLine();
+			GeoPoint crossPoint = new GeoPoint();
+			List<GeoPoint> crossPoints = new List<GeoPoint>();
 			int i;
 			for (i = 0; i < polyline.Count - 1; i++)
 			{
-				geoLine.From.CopyFrom(polyline[i]);
-				geoLine.To.CopyFrom(polyline[i + 1]);
-				list.Clear();
+				segment.From.CopyFrom(polyline[i]);
+				segment.To.CopyFrom(polyline[i + 1]);
+				crossPoints.Clear();
 				for (int j = 0; j < this.Buffer.Count; j++)
 				{
-					int num = (j + 1) % this.Buffer.Count;
-					geoLine2.From.CopyFrom(this.Buffer[j]);
-					geoLine2.To.CopyFrom(this.Buffer[num]);
-					if (geoLine.IsIntersect(geoLine2, true, geoPoint, false))
+					int next = (j + 1) % this.Buffer.Count;
+					edge.From.CopyFrom(this.Buffer[j]);
+					edge.To.CopyFrom(this.Buffer[next]);
+					if (segment.IsIntersect(edge, true, crossPoint, false))
 					{
-						list.Add(new GeoPoint(geoPoint));
+						crossPoints.Add(new GeoPoint(crossPoint));
 					}
 				}
-				if (list.Count != 0)
+				if (crossPoints.Count != 0)
 				{
 					int segIndex = i;
-					if (list.Count > 1)
+					if (crossPoints.Count > 1)
 					{
 						// This reuses i, so the segment index is saved beforehand for removeCount.
-						for (i = 0; i < list.Count - 1; i++)
+						for (i = 0; i < crossPoints.Count - 1; i++)
 						{
-							for (int j = i + 1; j < list.Count; j++)
+							for (int j = i + 1; j < crossPoints.Count; j++)
 							{
-								if (polyline[0].Distance(list[i]) > polyline[0].Distance(list[j]))
+								if (polyline[0].Distance(crossPoints[i]) > polyline[0].Distance(crossPoints[j]))
 								{
-									GeoPoint value = list[i];
-									list[i] = list[j];
-									list[j] = value;
+									GeoPoint value = crossPoints[i];
+									crossPoints[i] = crossPoints[j];
+									crossPoints[j] = value;
 								}
 							}
 						}
 					}
-					geoPoint.CopyFrom(list[0]);
-					interP.CopyFrom(list[0]);
+					crossPoint.CopyFrom(crossPoints[0]);
+					interP.CopyFrom(crossPoints[0]);
 					removeCount = (long)segIndex;
 					headHaveInter = true;
 					break;
@@ -824,77 +824,77 @@ namespace WelvaLin.Geometry
 			}
 			if (!headHaveInter)
 			{
-				geoPoint.CopyFrom(polyline[1]);
+				crossPoint.CopyFrom(polyline[1]);
 				interP.CopyFrom(polyline[1]);
 			}
-			geoLine.From.CopyFrom(geoPoint);
-			geoLine.To.CopyFrom(polyline[0]);
-			list.Clear();
+			segment.From.CopyFrom(crossPoint);
+			segment.To.CopyFrom(polyline[0]);
+			crossPoints.Clear();
 			for (int k = 0; k < this.Buffer.Count; k++)
 			{
-				int num2 = (k + 1) % this.Buffer.Count;
-				geoLine2.From.CopyFrom(this.Buffer[k]);
-				geoLine2.To.CopyFrom(this.Buffer[num2]);
-				GEO_STATUS geo_STATUS = geoLine.Intersect(geoLine2, geoPoint, false);
-				GEO_STATUS geo_STATUS2 = geo_STATUS;
-				if (geo_STATUS2 != GEO_STATUS.COLLINEAR && geo_STATUS2 != GEO_STATUS.PARALLEL)
+				int next = (k + 1) % this.Buffer.Count;
+				edge.From.CopyFrom(this.Buffer[k]);
+				edge.To.CopyFrom(this.Buffer[next]);
+				GEO_STATUS status = segment.Intersect(edge, crossPoint, false);
+				GEO_STATUS statusCopy = status;
+				if (statusCopy != GEO_STATUS.COLLINEAR && statusCopy != GEO_STATUS.PARALLEL)
 				{
-					if (geoLine2.PtInsideLine(geoPoint))
+					if (edge.PtInsideLine(crossPoint))
 					{
-						list.Add(new GeoPoint(geoPoint));
+						crossPoints.Add(new GeoPoint(crossPoint));
 					}
 				}
 			}
-			if (list.Count != 0)
+			if (crossPoints.Count != 0)
 			{
-				double polarAngle = (geoLine.To - geoLine.From).PolarAngle;
-				for (i = list.Count - 1; i >= 0; i--)
+				double polarAngle = (segment.To - segment.From).PolarAngle;
+				for (i = crossPoints.Count - 1; i >= 0; i--)
 				{
-					double num3 = (list[i] - geoLine.From).PolarAngle;
-					double num4;
-					for (num4 = polarAngle - num3; num4 < -180.0; num4 += 360.0)
+					double hitAngle = (crossPoints[i] - segment.From).PolarAngle;
+					double angleDiff;
+					for (angleDiff = polarAngle - hitAngle; angleDiff < -180.0; angleDiff += 360.0)
 					{
 					}
-					while (num4 > 180.0)
+					while (angleDiff > 180.0)
 					{
-						num4 -= 360.0;
+						angleDiff -= 360.0;
 					}
 					// Hits more than 10° off the ray direction are dropped, which keeps only
 					// points roughly ahead of the start.
-					if (Math.Abs(num4) > 10.0)
+					if (Math.Abs(angleDiff) > 10.0)
 					{
-						list.RemoveAt(i);
+						crossPoints.RemoveAt(i);
 					}
 				}
-				if (list.Count > 1)
+				if (crossPoints.Count > 1)
 				{
-					for (i = 0; i < list.Count - 1; i++)
+					for (i = 0; i < crossPoints.Count - 1; i++)
 					{
-						for (int j = i + 1; j < list.Count; j++)
+						for (int j = i + 1; j < crossPoints.Count; j++)
 						{
-							if (geoLine.To.Distance(list[i]) > geoLine.To.Distance(list[j]))
+							if (segment.To.Distance(crossPoints[i]) > segment.To.Distance(crossPoints[j]))
 							{
-								GeoPoint value2 = list[i];
-								list[i] = list[j];
-								list[j] = value2;
+								GeoPoint value = crossPoints[i];
+								crossPoints[i] = crossPoints[j];
+								crossPoints[j] = value;
 							}
 						}
 					}
 				}
 			}
-			if (list.Count != 0)
+			if (crossPoints.Count != 0)
 			{
-				retP.CopyFrom(list[0]);
+				retP.CopyFrom(crossPoints[0]);
 				// The push-out is half the gap to the next hit, or 10 units when there is only one
 				// hit.
-				double num5 = 10.0;
-				if (list.Count > 1)
+				double pushDistance = 10.0;
+				if (crossPoints.Count > 1)
 				{
-					num5 = list[0].Distance(list[1]) / 2.0;
+					pushDistance = crossPoints[0].Distance(crossPoints[1]) / 2.0;
 				}
-				double num6 = (retP - polyline[0]).PolarAngle;
-				retP.x += num5 * Math.Cos(Utility.DEG_to_RAD(num6));
-				retP.y += num5 * Math.Sin(Utility.DEG_to_RAD(num6));
+				double pushAngle = (retP - polyline[0]).PolarAngle;
+				retP.x += pushDistance * Math.Cos(Utility.DEG_to_RAD(pushAngle));
+				retP.y += pushDistance * Math.Sin(Utility.DEG_to_RAD(pushAngle));
 				return true;
 			}
 			return false;
@@ -908,51 +908,51 @@ namespace WelvaLin.Geometry
 		{
 			endHaveInter = false;
 			removeCount = 0L;
-			bool flag = false;
-			if (!this.PtInPolygon(polyline[polyline.Count - 1], ref flag) || flag)
+			bool onBound = false;
+			if (!this.PtInPolygon(polyline[polyline.Count - 1], ref onBound) || onBound)
 			{
 				return false;
 			}
-			GeoLine geoLine = new GeoLine();
-			GeoLine geoLine2 = new GeoLine();
-			GeoPoint geoPoint = new GeoPoint();
-			List<GeoPoint> list = new List<GeoPoint>();
+			GeoLine segment = new GeoLine();
+			GeoLine edge = new GeoLine();
+			GeoPoint crossPoint = new GeoPoint();
+			List<GeoPoint> crossPoints = new List<GeoPoint>();
 			int i;
 			for (i = polyline.Count - 1; i >= 1; i--)
 			{
-				geoLine.From.CopyFrom(polyline[i]);
-				geoLine.To.CopyFrom(polyline[i - 1]);
-				list.Clear();
+				segment.From.CopyFrom(polyline[i]);
+				segment.To.CopyFrom(polyline[i - 1]);
+				crossPoints.Clear();
 				for (int j = 0; j < this.Buffer.Count; j++)
 				{
-					int num = (j + 1) % this.Buffer.Count;
-					geoLine2.From.CopyFrom(this.Buffer[j]);
-					geoLine2.To.CopyFrom(this.Buffer[num]);
-					if (geoLine.IsIntersect(geoLine2, true, geoPoint, false))
+					int next = (j + 1) % this.Buffer.Count;
+					edge.From.CopyFrom(this.Buffer[j]);
+					edge.To.CopyFrom(this.Buffer[next]);
+					if (segment.IsIntersect(edge, true, crossPoint, false))
 					{
-						list.Add(new GeoPoint(geoPoint));
+						crossPoints.Add(new GeoPoint(crossPoint));
 					}
 				}
-				if (list.Count != 0)
+				if (crossPoints.Count != 0)
 				{
 					int segIndex = i;
-					if (list.Count > 1)
+					if (crossPoints.Count > 1)
 					{
-						for (i = 0; i < list.Count - 1; i++)
+						for (i = 0; i < crossPoints.Count - 1; i++)
 						{
-							for (int j = i + 1; j < list.Count; j++)
+							for (int j = i + 1; j < crossPoints.Count; j++)
 							{
-								if (polyline[polyline.Count - 1].Distance(list[i]) > polyline[polyline.Count - 1].Distance(list[j]))
+								if (polyline[polyline.Count - 1].Distance(crossPoints[i]) > polyline[polyline.Count - 1].Distance(crossPoints[j]))
 								{
-									GeoPoint value = list[i];
-									list[i] = list[j];
-									list[j] = value;
+									GeoPoint value = crossPoints[i];
+									crossPoints[i] = crossPoints[j];
+									crossPoints[j] = value;
 								}
 							}
 						}
 					}
-					geoPoint.CopyFrom(list[0]);
-					interP.CopyFrom(list[0]);
+					crossPoint.CopyFrom(crossPoints[0]);
+					interP.CopyFrom(crossPoints[0]);
 					removeCount = (long)(polyline.Count - 1 - segIndex);
 					endHaveInter = true;
 					break;
@@ -960,73 +960,73 @@ namespace WelvaLin.Geometry
 			}
 			if (!endHaveInter)
 			{
-				geoPoint.CopyFrom(polyline[polyline.Count - 2]);
+				crossPoint.CopyFrom(polyline[polyline.Count - 2]);
 				interP.CopyFrom(polyline[polyline.Count - 2]);
 			}
-			geoLine.From.CopyFrom(geoPoint);
-			geoLine.To.CopyFrom(polyline[polyline.Count - 1]);
-			list.Clear();
+			segment.From.CopyFrom(crossPoint);
+			segment.To.CopyFrom(polyline[polyline.Count - 1]);
+			crossPoints.Clear();
 			for (int k = 0; k < this.Buffer.Count; k++)
 			{
-				int num2 = (k + 1) % this.Buffer.Count;
-				geoLine2.From.CopyFrom(this.Buffer[k]);
-				geoLine2.To.CopyFrom(this.Buffer[num2]);
-				GEO_STATUS geo_STATUS = geoLine.Intersect(geoLine2, geoPoint, false);
-				GEO_STATUS geo_STATUS2 = geo_STATUS;
-				if (geo_STATUS2 != GEO_STATUS.COLLINEAR && geo_STATUS2 != GEO_STATUS.PARALLEL)
+				int next = (k + 1) % this.Buffer.Count;
+				edge.From.CopyFrom(this.Buffer[k]);
+				edge.To.CopyFrom(this.Buffer[next]);
+				GEO_STATUS status = segment.Intersect(edge, crossPoint, false);
+				GEO_STATUS statusCopy = status;
+				if (statusCopy != GEO_STATUS.COLLINEAR && statusCopy != GEO_STATUS.PARALLEL)
 				{
-					if (geoLine2.PtInsideLine(geoPoint))
+					if (edge.PtInsideLine(crossPoint))
 					{
-						list.Add(new GeoPoint(geoPoint));
+						crossPoints.Add(new GeoPoint(crossPoint));
 					}
 				}
 			}
-			if (list.Count != 0)
+			if (crossPoints.Count != 0)
 			{
-				double polarAngle = (geoLine.To - geoLine.From).PolarAngle;
-				for (i = list.Count - 1; i >= 0; i--)
+				double polarAngle = (segment.To - segment.From).PolarAngle;
+				for (i = crossPoints.Count - 1; i >= 0; i--)
 				{
-					double num3 = (list[i] - geoLine.From).PolarAngle;
-					double num4;
-					for (num4 = polarAngle - num3; num4 < -180.0; num4 += 360.0)
+					double hitAngle = (crossPoints[i] - segment.From).PolarAngle;
+					double angleDiff;
+					for (angleDiff = polarAngle - hitAngle; angleDiff < -180.0; angleDiff += 360.0)
 					{
 					}
-					while (num4 > 180.0)
+					while (angleDiff > 180.0)
 					{
-						num4 -= 360.0;
+						angleDiff -= 360.0;
 					}
-					if (Math.Abs(num4) > 10.0)
+					if (Math.Abs(angleDiff) > 10.0)
 					{
-						list.RemoveAt(i);
+						crossPoints.RemoveAt(i);
 					}
 				}
-				if (list.Count > 1)
+				if (crossPoints.Count > 1)
 				{
-					for (i = 0; i < list.Count - 1; i++)
+					for (i = 0; i < crossPoints.Count - 1; i++)
 					{
-						for (int j = i + 1; j < list.Count; j++)
+						for (int j = i + 1; j < crossPoints.Count; j++)
 						{
-							if (geoLine.To.Distance(list[i]) > geoLine.To.Distance(list[j]))
+							if (segment.To.Distance(crossPoints[i]) > segment.To.Distance(crossPoints[j]))
 							{
-								GeoPoint value2 = list[i];
-								list[i] = list[j];
-								list[j] = value2;
+								GeoPoint value = crossPoints[i];
+								crossPoints[i] = crossPoints[j];
+								crossPoints[j] = value;
 							}
 						}
 					}
 				}
 			}
-			if (list.Count != 0)
+			if (crossPoints.Count != 0)
 			{
-				retP.CopyFrom(list[0]);
-				double num5 = 10.0;
-				if (list.Count > 1)
+				retP.CopyFrom(crossPoints[0]);
+				double pushDistance = 10.0;
+				if (crossPoints.Count > 1)
 				{
-					num5 = list[0].Distance(list[1]) / 2.0;
+					pushDistance = crossPoints[0].Distance(crossPoints[1]) / 2.0;
 				}
-				double num6 = (retP - polyline[polyline.Count - 1]).PolarAngle;
-				retP.x += num5 * Math.Cos(Utility.DEG_to_RAD(num6));
-				retP.y += num5 * Math.Sin(Utility.DEG_to_RAD(num6));
+				double pushAngle = (retP - polyline[polyline.Count - 1]).PolarAngle;
+				retP.x += pushDistance * Math.Cos(Utility.DEG_to_RAD(pushAngle));
+				retP.y += pushDistance * Math.Sin(Utility.DEG_to_RAD(pushAngle));
 				return true;
 			}
 			return false;
@@ -1042,92 +1042,92 @@ namespace WelvaLin.Geometry
 		{
 			rightAnser.Clear();
 			leftAnser.Clear();
-			List<GeoPoint> list = new List<GeoPoint>();
-			List<GeoPoint> list2 = new List<GeoPoint>();
+			List<GeoPoint> outline = new List<GeoPoint>();
+			List<GeoPoint> linePoints = new List<GeoPoint>();
 			for (int i = 0; i < this.Buffer.Count; i++)
 			{
-				list.Add(this.Buffer[i]);
+				outline.Add(this.Buffer[i]);
 			}
 			for (int j = 0; j < line.Buffer.Count; j++)
 			{
-				list2.Add(line.Buffer[j]);
+				linePoints.Add(line.Buffer[j]);
 			}
-			GeoLine geoLine = new GeoLine();
-			GeoLine line2 = new GeoLine();
-			List<GeoPoint> list3 = new List<GeoPoint>();
+			GeoLine edge = new GeoLine();
+			GeoLine segment = new GeoLine();
+			List<GeoPoint> points = new List<GeoPoint>();
 			List<GeoPoint> ps = new List<GeoPoint>();
-			for (int k = 0; k < list.Count; k++)
+			for (int k = 0; k < outline.Count; k++)
 			{
 				ps.Clear();
-				int num = (k + 1) % list.Count;
-				geoLine.From.CopyFrom(list[k]);
-				geoLine.To.CopyFrom(list[num]);
-				for (int l = 0; l < list2.Count - 1; l++)
+				int next = (k + 1) % outline.Count;
+				edge.From.CopyFrom(outline[k]);
+				edge.To.CopyFrom(outline[next]);
+				for (int l = 0; l < linePoints.Count - 1; l++)
 				{
-					int num2 = l + 1;
-					line2.From.CopyFrom(list2[l]);
-					line2.To.CopyFrom(list2[num2]);
-					if (Utility.CollectPoint(geoLine, line2, list3) != 0)
+					int lineNext = l + 1;
+					segment.From.CopyFrom(linePoints[l]);
+					segment.To.CopyFrom(linePoints[lineNext]);
+					if (Utility.CollectPoint(edge, segment, points) != 0)
 					{
-						for (int m = 0; m < list3.Count; m++)
+						for (int m = 0; m < points.Count; m++)
 						{
-							if (!(list3[m] == geoLine.From) && !(list3[m] == geoLine.To))
+							if (!(points[m] == edge.From) && !(points[m] == edge.To))
 							{
-								bool flag = false;
+								bool duplicate = false;
 								if (ps.Count != 0)
 								{
 									for (int n = 0; n < ps.Count; n++)
 									{
-										if (ps[n] == list3[m])
+										if (ps[n] == points[m])
 										{
-											flag = true;
+											duplicate = true;
 											break;
 										}
 									}
 								}
-								if (!flag)
+								if (!duplicate)
 								{
-									ps.Add(new GeoPoint(list3[m]));
+									ps.Add(new GeoPoint(points[m]));
 								}
 							}
 						}
-						List<GeoPoint> list4 = new List<GeoPoint>();
-						for (int num3 = 0; num3 < list3.Count; num3++)
+						List<GeoPoint> newLinePoints = new List<GeoPoint>();
+						for (int i = 0; i < points.Count; i++)
 						{
-							if (!(list3[num3] == line2.From) && !(list3[num3] == line2.To))
+							if (!(points[i] == segment.From) && !(points[i] == segment.To))
 							{
-								list4.Add(new GeoPoint(list3[num3]));
+								newLinePoints.Add(new GeoPoint(points[i]));
 							}
 						}
-						if (list4.Count != 0)
+						if (newLinePoints.Count != 0)
 						{
-							if (list4.Count >= 2)
+							if (newLinePoints.Count >= 2)
 							{
-								for (int num3 = 0; num3 < list4.Count - 1; num3++)
+								for (int i = 0; i < newLinePoints.Count - 1; i++)
 								{
-									for (int num4 = num3 + 1; num4 < list4.Count; num4++)
+									for (int j = i + 1; j < newLinePoints.Count; j++)
 									{
 										// The points are sorted farthest first, and each is
 										// inserted at the same index, which pushes earlier ones
 										// back. This leaves them nearest first along the line.
 										// Example: with distances 3 and 1, inserting 3 then 1
 										// gives the order 1, 3.
-										if (line2.From.Distance(list4[num3]) < line2.From.Distance(list4[num4]))
+										if (segment.From.Distance(newLinePoints[i]) < segment.From.Distance(newLinePoints[j]))
 										{
-											GeoPoint value = list4[num3];
-											list4[num3] = list4[num4];
-											list4[num4] = value;
+											GeoPoint value = newLinePoints[i];
+											newLinePoints[i] = newLinePoints[j];
+											newLinePoints[j] = value;
 										}
 									}
 								}
 							}
-							for (int num3 = 0; num3 < list4.Count; num3++)
+							for (int i = 0; i < newLinePoints.Count; i++)
 							{
-								list2.Insert(num2, new GeoPoint(list4[num3]));
+								linePoints.Insert(lineNext, new GeoPoint(newLinePoints[i]));
 							}
 							// This skips the points just inserted so they are not tested again as
 							// segment starts.
-							l += list4.Count;
+							l += newLinePoints.Count;
 						}
 					}
 				}
@@ -1135,57 +1135,57 @@ namespace WelvaLin.Geometry
 				{
 					if (ps.Count >= 2)
 					{
-						for (int num7 = 0; num7 < ps.Count - 1; num7++)
+						for (int i = 0; i < ps.Count - 1; i++)
 						{
-							for (int num5 = num7 + 1; num5 < ps.Count; num5++)
+							for (int j = i + 1; j < ps.Count; j++)
 							{
-								if (geoLine.From.Distance(ps[num7]) < geoLine.From.Distance(ps[num5]))
+								if (edge.From.Distance(ps[i]) < edge.From.Distance(ps[j]))
 								{
-									GeoPoint value2 = ps[num7];
-									ps[num7] = ps[num5];
-									ps[num5] = value2;
+									GeoPoint value = ps[i];
+									ps[i] = ps[j];
+									ps[j] = value;
 								}
 							}
 						}
 					}
-					for (int num7 = 0; num7 < ps.Count; num7++)
+					for (int i = 0; i < ps.Count; i++)
 					{
-						list.Insert(num, new GeoPoint(ps[num7]));
+						outline.Insert(next, new GeoPoint(ps[i]));
 					}
 					// This has the same effect for the outline, so the new vertices are not split
 					// against again.
 					k += ps.Count;
 				}
 			}
-			bool flag2 = false;
-			List<GeoLine> list5 = new List<GeoLine>();
-			List<GeoLine> l2 = new List<GeoLine>();
-			List<GeoLine> list6 = new List<GeoLine>();
-			for (int num = 0; num < list.Count; num++)
+			bool onBound = false;
+			List<GeoLine> outlineEdges = new List<GeoLine>();
+			List<GeoLine> forwardCuts = new List<GeoLine>();
+			List<GeoLine> reversedCuts = new List<GeoLine>();
+			for (int i = 0; i < outline.Count; i++)
 			{
-				int index = (num + 1) % list.Count;
-				list5.Add(new GeoLine(list[num], list[index]));
+				int index = (i + 1) % outline.Count;
+				outlineEdges.Add(new GeoLine(outline[i], outline[index]));
 			}
-			for (int num = 0; num < list2.Count - 1; num++)
+			for (int i = 0; i < linePoints.Count - 1; i++)
 			{
 				// Only line pieces whose midpoint is strictly inside become cut edges. Both
 				// directions are kept, so each side of the cut can use one.
-				if (this.PtInPolygon((list2[num] + list2[num + 1]) * 0.5, ref flag2) && !flag2)
+				if (this.PtInPolygon((linePoints[i] + linePoints[i + 1]) * 0.5, ref onBound) && !onBound)
 				{
-					l2.Add(new GeoLine(list2[num], list2[num + 1]));
-					list6.Add(new GeoLine(list2[num + 1], list2[num]));
+					forwardCuts.Add(new GeoLine(linePoints[i], linePoints[i + 1]));
+					reversedCuts.Add(new GeoLine(linePoints[i + 1], linePoints[i]));
 				}
 			}
-			GeoPoint geoPoint = new GeoPoint();
-			GeoPoint geoPoint2 = new GeoPoint();
-			while (list5.Count != 0)
+			GeoPoint ringStart = new GeoPoint();
+			GeoPoint ringEnd = new GeoPoint();
+			while (outlineEdges.Count != 0)
 			{
-				list3.Clear();
+				points.Clear();
 				byte b = 0;
-				geoPoint.CopyFrom(list5[list5.Count - 1].From);
-				geoPoint2.CopyFrom(list5[list5.Count - 1].To);
-				list5.RemoveAt(list5.Count - 1);
-				list3.Add(geoPoint);
+				ringStart.CopyFrom(outlineEdges[outlineEdges.Count - 1].From);
+				ringEnd.CopyFrom(outlineEdges[outlineEdges.Count - 1].To);
+				outlineEdges.RemoveAt(outlineEdges.Count - 1);
+				points.Add(ringStart);
 				do
 				{
 					// b records which kind of cut edge the current ring has taken: 0 for none, 1
@@ -1193,49 +1193,49 @@ namespace WelvaLin.Geometry
 					// into the same ring.
 					if (b == 0 || b == 1)
 					{
-						int num6 = this.SearchEdgeWithFirstPointHaveConstValue(list6, geoPoint2);
-						if (num6 != -1)
+						int cutIndex = this.SearchEdgeWithFirstPointHaveConstValue(reversedCuts, ringEnd);
+						if (cutIndex != -1)
 						{
-							list3.Add(new GeoPoint(list6[num6].From));
-							geoPoint2.CopyFrom(list6[num6].To);
-							list6.RemoveAt(num6);
+							points.Add(new GeoPoint(reversedCuts[cutIndex].From));
+							ringEnd.CopyFrom(reversedCuts[cutIndex].To);
+							reversedCuts.RemoveAt(cutIndex);
 							b = 1;
 							continue;
 						}
 					}
 					if (b == 0 || b == 2)
 					{
-						int num6 = this.SearchEdgeWithFirstPointHaveConstValue(l2, geoPoint2);
-						if (num6 != -1)
+						int cutIndex = this.SearchEdgeWithFirstPointHaveConstValue(forwardCuts, ringEnd);
+						if (cutIndex != -1)
 						{
-							list3.Add(new GeoPoint(l2[num6].From));
-							geoPoint2.CopyFrom(l2[num6].To);
-							l2.RemoveAt(num6);
+							points.Add(new GeoPoint(forwardCuts[cutIndex].From));
+							ringEnd.CopyFrom(forwardCuts[cutIndex].To);
+							forwardCuts.RemoveAt(cutIndex);
 							b = 2;
 							continue;
 						}
 					}
-					int value3 = this.SearchEdgeWithFirstPointHaveConstValue(list5, geoPoint2);
-					if (value3 == -1)
+					int edgeIndex = this.SearchEdgeWithFirstPointHaveConstValue(outlineEdges, ringEnd);
+					if (edgeIndex == -1)
 					{
 						return false;
 					}
-					list3.Add(new GeoPoint(list5[value3].From));
-					geoPoint2.CopyFrom(list5[value3].To);
-					list5.RemoveAt(value3);
+					points.Add(new GeoPoint(outlineEdges[edgeIndex].From));
+					ringEnd.CopyFrom(outlineEdges[edgeIndex].To);
+					outlineEdges.RemoveAt(edgeIndex);
 				}
-				while (!(geoPoint2 == geoPoint));
-				if (list3.Count < 3)
+				while (!(ringEnd == ringStart));
+				if (points.Count < 3)
 				{
 					return false;
 				}
 				if (b == 1)
 				{
-					leftAnser.Add(new GeoPolygon(list3));
+					leftAnser.Add(new GeoPolygon(points));
 				}
 				else if (b == 0 || b == 2)
 				{
-					rightAnser.Add(new GeoPolygon(list3));
+					rightAnser.Add(new GeoPolygon(points));
 				}
 			}
 			return rightAnser.Count != 0 || leftAnser.Count != 0;
@@ -1250,17 +1250,17 @@ namespace WelvaLin.Geometry
 			inside = new GeoPolygonSet();
 			outside = new GeoPolygonSet();
 			bool result;
-			GeoPolygonSet geoPolygonSet;
-			bool flag = CGeoCombineEngine.CombinePolygonSet(new GeoPolygonSet(this), new GeoPolygonSet(polygon), out geoPolygonSet, GEO_CB_TYPE.AND);
-			if (flag)
+			GeoPolygonSet combined;
+			bool insideOk = CGeoCombineEngine.CombinePolygonSet(new GeoPolygonSet(this), new GeoPolygonSet(polygon), out combined, GEO_CB_TYPE.AND);
+			if (insideOk)
 			{
-				inside.CopyFrom(geoPolygonSet);
+				inside.CopyFrom(combined);
 			}
-			if (result = CGeoCombineEngine.CombinePolygonSet(new GeoPolygonSet(this), inside, out geoPolygonSet, GEO_CB_TYPE.SUBDST))
+			if (result = CGeoCombineEngine.CombinePolygonSet(new GeoPolygonSet(this), inside, out combined, GEO_CB_TYPE.SUBDST))
 			{
-				outside = geoPolygonSet;
+				outside = combined;
 			}
-			return flag && result;
+			return insideOk && result;
 		}
 
 		/// <summary>
@@ -1284,60 +1284,60 @@ namespace WelvaLin.Geometry
 			{
 				return false;
 			}
-			GeoPolyline geoPolyline = new GeoPolyline(polyline);
-			GeoPoint geoPoint = new GeoPoint();
-			GeoPoint geoPoint2 = new GeoPoint();
-			GeoPoint geoPoint3 = new GeoPoint();
-			GeoPoint geoPoint4 = new GeoPoint();
-			bool flag = false;
-			bool flag2 = false;
-			bool flag3 = false;
-			bool flag4 = false;
-			long num = 0L;
-			long num2 = 0L;
-			flag = this.CorrectHead(geoPolyline, geoPoint, ref flag3, ref geoPoint3, ref num);
-			flag2 = this.CorrectEnd(geoPolyline, geoPoint2, ref flag4, ref geoPoint4, ref num2);
-			if (!flag3 && flag2)
+			GeoPolyline adjusted = new GeoPolyline(polyline);
+			GeoPoint headExtended = new GeoPoint();
+			GeoPoint endExtended = new GeoPoint();
+			GeoPoint headInter = new GeoPoint();
+			GeoPoint endInter = new GeoPoint();
+			bool headCorrected = false;
+			bool endCorrected = false;
+			bool headHaveInter = false;
+			bool endHaveInter = false;
+			long headRemoveCount = 0L;
+			long endRemoveCount = 0L;
+			headCorrected = this.CorrectHead(adjusted, headExtended, ref headHaveInter, ref headInter, ref headRemoveCount);
+			endCorrected = this.CorrectEnd(adjusted, endExtended, ref endHaveInter, ref endInter, ref endRemoveCount);
+			if (!headHaveInter && endCorrected)
 			{
-				geoPoint3.CopyFrom(geoPoint2);
+				headInter.CopyFrom(endExtended);
 			}
-			if (!flag4 && flag)
+			if (!endHaveInter && headCorrected)
 			{
-				geoPoint4.CopyFrom(geoPoint);
+				endInter.CopyFrom(headExtended);
 			}
-			if (flag)
+			if (headCorrected)
 			{
 				// A ratio of 1 means the start already lies at the extended point, and 0 means it
 				// sits on the crossing.
-				if (geoPolyline[0].Distance(geoPoint3) / geoPoint.Distance(geoPoint3) >= percent)
+				if (adjusted[0].Distance(headInter) / headExtended.Distance(headInter) >= percent)
 				{
-					geoPolyline[0].CopyFrom(geoPoint);
+					adjusted[0].CopyFrom(headExtended);
 				}
-				else if (flag3)
+				else if (headHaveInter)
 				{
-					for (long num3 = 0L; num3 < num; num3 += 1L)
+					for (long i = 0L; i < headRemoveCount; i += 1L)
 					{
-						geoPolyline.Buffer.RemoveAt(0);
+						adjusted.Buffer.RemoveAt(0);
 					}
-					geoPolyline[0].CopyFrom(geoPoint3);
+					adjusted[0].CopyFrom(headInter);
 				}
 			}
-			if (flag2)
+			if (endCorrected)
 			{
-				if (geoPolyline[geoPolyline.Count - 1].Distance(geoPoint4) / geoPoint2.Distance(geoPoint4) >= percent)
+				if (adjusted[adjusted.Count - 1].Distance(endInter) / endExtended.Distance(endInter) >= percent)
 				{
-					geoPolyline[geoPolyline.Count - 1].CopyFrom(geoPoint2);
+					adjusted[adjusted.Count - 1].CopyFrom(endExtended);
 				}
-				else if (flag4)
+				else if (endHaveInter)
 				{
-					for (long num4 = 0L; num4 < num2; num4 += 1L)
+					for (long i = 0L; i < endRemoveCount; i += 1L)
 					{
-						geoPolyline.Buffer.RemoveAt(geoPolyline.Count - 1);
+						adjusted.Buffer.RemoveAt(adjusted.Count - 1);
 					}
-					geoPolyline[geoPolyline.Count - 1].CopyFrom(geoPoint4);
+					adjusted[adjusted.Count - 1].CopyFrom(endInter);
 				}
 			}
-			return this.SplitBy(geoPolyline, rightAnser, leftAnser);
+			return this.SplitBy(adjusted, rightAnser, leftAnser);
 		}
 
 		public bool Include(GeoPoint p)
@@ -1346,8 +1346,8 @@ namespace WelvaLin.Geometry
 			{
 				return false;
 			}
-			bool flag = false;
-			return this.PtInPolygon(p, ref flag);
+			bool onBound = false;
+			return this.PtInPolygon(p, ref onBound);
 		}
 
 		/// <summary>
@@ -1361,41 +1361,41 @@ namespace WelvaLin.Geometry
 			{
 				return false;
 			}
-			bool flag = false;
-			if (!this.PtInPolygon(line.From, ref flag))
+			bool onBound = false;
+			if (!this.PtInPolygon(line.From, ref onBound))
 			{
 				return false;
 			}
-			if (!this.PtInPolygon(line.To, ref flag))
+			if (!this.PtInPolygon(line.To, ref onBound))
 			{
 				return false;
 			}
-			List<double> list = new List<double>();
+			List<double> crossDistances = new List<double>();
 			for (int i = 0; i < this.Buffer.Count; i++)
 			{
-				GeoLine geoLine = new GeoLine(this.Buffer[i], this.Buffer[(i + 1) % this.Buffer.Count]);
-				GeoPoint geoPoint = new GeoPoint();
-				GEO_STATUS geo_STATUS = GEO_STATUS.PARALLEL;
-				if (line.Intersect(geoLine, geoPoint, ref geo_STATUS, true, false) && geo_STATUS != GEO_STATUS.COLLINEAR)
+				GeoLine edge = new GeoLine(this.Buffer[i], this.Buffer[(i + 1) % this.Buffer.Count]);
+				GeoPoint crossPoint = new GeoPoint();
+				GEO_STATUS status = GEO_STATUS.PARALLEL;
+				if (line.Intersect(edge, crossPoint, ref status, true, false) && status != GEO_STATUS.COLLINEAR)
 				{
-					bool flag2 = geoPoint == line.From || geoPoint == line.To;
-					bool flag3 = geoPoint == geoLine.From || geoPoint == geoLine.To;
-					if (!flag2 && !flag3)
+					bool atLineEnd = crossPoint == line.From || crossPoint == line.To;
+					bool atVertex = crossPoint == edge.From || crossPoint == edge.To;
+					if (!atLineEnd && !atVertex)
 					{
 						return false;
 					}
-					list.Add(line.From.Distance(geoPoint));
+					crossDistances.Add(line.From.Distance(crossPoint));
 				}
 			}
-			if (list.Count > 1)
+			if (crossDistances.Count > 1)
 			{
-				list.Sort();
-				GeoPoint geoPoint2 = line.To - line.From;
-				geoPoint2.Normalize();
-				for (int j = 0; j + 1 < list.Count; j++)
+				crossDistances.Sort();
+				GeoPoint direction = line.To - line.From;
+				direction.Normalize();
+				for (int j = 0; j + 1 < crossDistances.Count; j++)
 				{
-					GeoPoint p = line.From + geoPoint2 * (list[j + 1] + list[j]) * 0.5;
-					if (!this.PtInPolygon(p, ref flag))
+					GeoPoint p = line.From + direction * (crossDistances[j + 1] + crossDistances[j]) * 0.5;
+					if (!this.PtInPolygon(p, ref onBound))
 					{
 						return false;
 					}
@@ -1430,46 +1430,46 @@ namespace WelvaLin.Geometry
 			}
 			for (int i = 0; i < polygon.Buffer.Count; i++)
 			{
-				bool flag = false;
-				if (!this.PtInPolygon(polygon.Buffer[i], ref flag) || (!bound && flag))
+				bool onBound = false;
+				if (!this.PtInPolygon(polygon.Buffer[i], ref onBound) || (!bound && onBound))
 				{
 					return false;
 				}
 			}
 			for (int j = 0; j < this.Buffer.Count; j++)
 			{
-				GeoLine geoLine = new GeoLine(this.Buffer[j], this.Buffer[(j + 1) % this.Buffer.Count]);
+				GeoLine edge = new GeoLine(this.Buffer[j], this.Buffer[(j + 1) % this.Buffer.Count]);
 				for (int k = 0; k < polygon.Buffer.Count; k++)
 				{
-					GeoLine geoLine2 = new GeoLine(polygon.Buffer[k], polygon.Buffer[(k + 1) % polygon.Buffer.Count]);
-					GeoPoint geoPoint = new GeoPoint();
-					GEO_STATUS geo_STATUS = GEO_STATUS.PARALLEL;
-					if (geoLine.Intersect(geoLine2, geoPoint, ref geo_STATUS, true, false))
+					GeoLine otherEdge = new GeoLine(polygon.Buffer[k], polygon.Buffer[(k + 1) % polygon.Buffer.Count]);
+					GeoPoint crossPoint = new GeoPoint();
+					GEO_STATUS status = GEO_STATUS.PARALLEL;
+					if (edge.Intersect(otherEdge, crossPoint, ref status, true, false))
 					{
 						if (!bound)
 						{
 							return false;
 						}
-						if (geo_STATUS != GEO_STATUS.COLLINEAR)
+						if (status != GEO_STATUS.COLLINEAR)
 						{
-							bool flag2 = geoPoint == geoLine.From || geoPoint == geoLine.To;
-							bool flag3 = geoPoint == geoLine2.From || geoPoint == geoLine2.To;
-							if (!flag2 && !flag3)
+							bool atEdgeEnd = crossPoint == edge.From || crossPoint == edge.To;
+							bool atOtherEdgeEnd = crossPoint == otherEdge.From || crossPoint == otherEdge.To;
+							if (!atEdgeEnd && !atOtherEdgeEnd)
 							{
 								return false;
 							}
-							if (flag3)
+							if (atOtherEdgeEnd)
 							{
-								bool flag4 = false;
-								if (!this.PtInPolygon(geoLine2.Center, ref flag4))
+								bool onBound = false;
+								if (!this.PtInPolygon(otherEdge.Center, ref onBound))
 								{
 									return false;
 								}
 							}
-							if (flag2)
+							if (atEdgeEnd)
 							{
-								bool flag5 = false;
-								if (polygon.PtInPolygon(geoLine.Center, ref flag5) && !flag5)
+								bool onBound = false;
+								if (polygon.PtInPolygon(edge.Center, ref onBound) && !onBound)
 								{
 									return false;
 								}
@@ -1506,54 +1506,54 @@ namespace WelvaLin.Geometry
 		/// </summary>
 		public double Distance(GeoPoint p)
 		{
-			bool flag = false;
-			if (this.PtInPolygon(p, ref flag))
+			bool onBound = false;
+			if (this.PtInPolygon(p, ref onBound))
 			{
 				return 0.0;
 			}
-			double num = -1.0;
-			GeoLine geoLine = new GeoLine();
+			double nearest = -1.0;
+			GeoLine edge = new GeoLine();
 			for (int i = 0; i < this.Buffer.Count; i++)
 			{
-				geoLine.From.CopyFrom(this.Buffer[i]);
-				geoLine.To.CopyFrom(this.Buffer[(i + 1) % this.Buffer.Count]);
-				double num2 = geoLine.Distance(p);
-				if (num == -1.0 || num2 < num)
+				edge.From.CopyFrom(this.Buffer[i]);
+				edge.To.CopyFrom(this.Buffer[(i + 1) % this.Buffer.Count]);
+				double distance = edge.Distance(p);
+				if (nearest == -1.0 || distance < nearest)
 				{
-					num = num2;
+					nearest = distance;
 				}
-				if (num == 0.0)
+				if (nearest == 0.0)
 				{
 					break;
 				}
 			}
-			return num;
+			return nearest;
 		}
 
 		public double Distance(GeoLine l)
 		{
-			bool flag = false;
-			if (this.PtInPolygon(l.From, ref flag) || this.PtInPolygon(l.To, ref flag))
+			bool onBound = false;
+			if (this.PtInPolygon(l.From, ref onBound) || this.PtInPolygon(l.To, ref onBound))
 			{
 				return 0.0;
 			}
-			double num = -1.0;
-			GeoLine geoLine = new GeoLine();
+			double nearest = -1.0;
+			GeoLine edge = new GeoLine();
 			for (int i = 0; i < this.Buffer.Count; i++)
 			{
-				geoLine.From.CopyFrom(this.Buffer[i]);
-				geoLine.To.CopyFrom(this.Buffer[(i + 1) % this.Buffer.Count]);
-				double num2 = geoLine.Distance(l);
-				if (num == -1.0 || num2 < num)
+				edge.From.CopyFrom(this.Buffer[i]);
+				edge.To.CopyFrom(this.Buffer[(i + 1) % this.Buffer.Count]);
+				double distance = edge.Distance(l);
+				if (nearest == -1.0 || distance < nearest)
 				{
-					num = num2;
+					nearest = distance;
 				}
-				if (num == 0.0)
+				if (nearest == 0.0)
 				{
 					break;
 				}
 			}
-			return num;
+			return nearest;
 		}
 
 		public double Distance(GeoPolyline polyline)
@@ -1567,29 +1567,29 @@ namespace WelvaLin.Geometry
 			{
 				return 0.0;
 			}
-			double num = -1.0;
-			GeoLine geoLine = new GeoLine();
-			GeoLine geoLine2 = new GeoLine();
+			double nearest = -1.0;
+			GeoLine edge = new GeoLine();
+			GeoLine otherEdge = new GeoLine();
 			for (int i = 0; i < this.Buffer.Count; i++)
 			{
-				geoLine.From.CopyFrom(this.Buffer[i]);
-				geoLine.To.CopyFrom(this.Buffer[(i + 1) % this.Buffer.Count]);
+				edge.From.CopyFrom(this.Buffer[i]);
+				edge.To.CopyFrom(this.Buffer[(i + 1) % this.Buffer.Count]);
 				for (int j = 0; j < polygon.Buffer.Count; j++)
 				{
-					geoLine2.From.CopyFrom(polygon.Buffer[j]);
-					geoLine2.To.CopyFrom(polygon.Buffer[(j + 1) % polygon.Buffer.Count]);
-					double num2 = geoLine.Distance(geoLine2);
-					if (num == -1.0 || num2 < num)
+					otherEdge.From.CopyFrom(polygon.Buffer[j]);
+					otherEdge.To.CopyFrom(polygon.Buffer[(j + 1) % polygon.Buffer.Count]);
+					double distance = edge.Distance(otherEdge);
+					if (nearest == -1.0 || distance < nearest)
 					{
-						num = num2;
+						nearest = distance;
 					}
-					if (num == 0.0)
+					if (nearest == 0.0)
 					{
 						return 0.0;
 					}
 				}
 			}
-			return num;
+			return nearest;
 		}
 
 		public double Distance(GeoPolygonSet polygonSet)
@@ -1602,21 +1602,21 @@ namespace WelvaLin.Geometry
 		/// </summary>
 		public double DistanceInBound(GeoPoint p)
 		{
-			double num = -1.0;
+			double nearest = -1.0;
 			for (int i = 0; i < this.Buffer.Count; i++)
 			{
-				GeoLine geoLine = new GeoLine(this.Buffer[i], this.Buffer[(i + 1) % this.Buffer.Count]);
-				double num2 = geoLine.Distance(p);
-				if (num == -1.0 || num2 < num)
+				GeoLine edge = new GeoLine(this.Buffer[i], this.Buffer[(i + 1) % this.Buffer.Count]);
+				double distance = edge.Distance(p);
+				if (nearest == -1.0 || distance < nearest)
 				{
-					num = num2;
+					nearest = distance;
 				}
-				if (num == 0.0)
+				if (nearest == 0.0)
 				{
 					break;
 				}
 			}
-			return num;
+			return nearest;
 		}
 
 		public void Offset(GeoPoint p)
@@ -1635,10 +1635,10 @@ namespace WelvaLin.Geometry
 		public bool MakeBuffer(double distance, out GeoPolygonSet polygonSet)
 		{
 			bool result = false;
-			GeoPolygon geoPolygon = new GeoPolygon(this);
-			GeoPoint center = geoPolygon.Boundary.Center;
-			geoPolygon.Offset(center * -1.0);
-			if (CGeoCombineEngine.MakeBuffer(geoPolygon, distance, out polygonSet))
+			GeoPolygon centred = new GeoPolygon(this);
+			GeoPoint center = centred.Boundary.Center;
+			centred.Offset(center * -1.0);
+			if (CGeoCombineEngine.MakeBuffer(centred, distance, out polygonSet))
 			{
 				polygonSet.Offset(center);
 				result = true;
@@ -1661,17 +1661,17 @@ namespace WelvaLin.Geometry
 		{
 			if (this.Buffer.Count >= 3)
 			{
-				GeoPolyline geoPolyline = this.ConvertToPolyline();
-				if (geoPolyline.Simplify(maxErr, polylines) < 4)
+				GeoPolyline closedLine = this.ConvertToPolyline();
+				if (closedLine.Simplify(maxErr, polylines) < 4)
 				{
-					geoPolyline = this.ConvertToPolyline();
-					geoPolyline.Simplify(4.0, polylines);
+					closedLine = this.ConvertToPolyline();
+					closedLine.Simplify(4.0, polylines);
 				}
-				if (geoPolyline.Count >= 4)
+				if (closedLine.Count >= 4)
 				{
 					// This drops the closing copy to restore the open-ring layout.
-					geoPolyline.Buffer.RemoveAt(geoPolyline.Count - 1);
-					Utility.Copy(this.Buffer, geoPolyline.Buffer);
+					closedLine.Buffer.RemoveAt(closedLine.Count - 1);
+					Utility.Copy(this.Buffer, closedLine.Buffer);
 				}
 			}
 			return this.Buffer.Count;
@@ -1688,13 +1688,13 @@ namespace WelvaLin.Geometry
 		/// </summary>
 		public GeoPolyline ConvertToPolyline()
 		{
-			List<GeoPoint> list = new List<GeoPoint>();
-			Utility.Copy(list, this.Buffer);
-			if (list.Count > 0)
+			List<GeoPoint> points = new List<GeoPoint>();
+			Utility.Copy(points, this.Buffer);
+			if (points.Count > 0)
 			{
-				list.Add(new GeoPoint(list[0]));
+				points.Add(new GeoPoint(points[0]));
 			}
-			return new GeoPolyline(list);
+			return new GeoPolyline(points);
 		}
 
 		/// <summary>
@@ -1706,11 +1706,11 @@ namespace WelvaLin.Geometry
 			bool result = true;
 			try
 			{
-				GeoPolygonSet geoPolygonSet = new GeoPolygonSet();
-				Utility.ToPolygonSet(json, geoPolygonSet);
-				if (geoPolygonSet.Bounds.Count > 0)
+				GeoPolygonSet parsed = new GeoPolygonSet();
+				Utility.ToPolygonSet(json, parsed);
+				if (parsed.Bounds.Count > 0)
 				{
-					this.CopyFrom(geoPolygonSet.Bounds[0].Buffer);
+					this.CopyFrom(parsed.Bounds[0].Buffer);
 				}
 			}
 			catch (GeoException)
@@ -1722,9 +1722,9 @@ namespace WelvaLin.Geometry
 
 		public string ToGeoJson(bool includeZ = false)
 		{
-			GeoPolygonSet geoPolygonSet = new GeoPolygonSet();
-			geoPolygonSet.Bounds.Add(this);
-			return Utility.ToGeoJson(geoPolygonSet, includeZ);
+			GeoPolygonSet polygonSet = new GeoPolygonSet();
+			polygonSet.Bounds.Add(this);
+			return Utility.ToGeoJson(polygonSet, includeZ);
 		}
 
 		public bool FromFile(string filePath)
@@ -1757,8 +1757,8 @@ namespace WelvaLin.Geometry
 				fileStream.SetLength(0L);
 				fileStream.Seek(0L, SeekOrigin.Begin);
 				BinaryWriter binaryWriter = new BinaryWriter(fileStream);
-				byte[] array = this.ToBlob();
-				binaryWriter.Write(array);
+				byte[] blob = this.ToBlob();
+				binaryWriter.Write(blob);
 				binaryWriter.Close();
 				fileStream.Close();
 				result = true;
@@ -1771,13 +1771,13 @@ namespace WelvaLin.Geometry
 
 		public byte[] ToBlob()
 		{
-			List<byte> list = new List<byte>();
-			list.AddRange(BitConverter.GetBytes(this.Buffer.Count));
+			List<byte> bytes = new List<byte>();
+			bytes.AddRange(BitConverter.GetBytes(this.Buffer.Count));
 			for (int i = 0; i < this.Buffer.Count; i++)
 			{
-				list.AddRange(this.Buffer[i].ToBlob());
+				bytes.AddRange(this.Buffer[i].ToBlob());
 			}
-			return list.ToArray();
+			return bytes.ToArray();
 		}
 
 		/// <summary>
@@ -1786,32 +1786,32 @@ namespace WelvaLin.Geometry
 		/// </summary>
 		public int FromBlob(byte[] blob, int startindex = 0)
 		{
-			int num = startindex;
+			int result = startindex;
 			try
 			{
 				// The count is read before Buffer is cleared, so a blob too short to hold it
 				// leaves the current outline untouched.
-				int num2 = BitConverter.ToInt32(blob, startindex);
+				int count = BitConverter.ToInt32(blob, startindex);
 				startindex += 4;
 				this.Buffer.Clear();
-				for (int i = 0; i < num2; i++)
+				for (int i = 0; i < count; i++)
 				{
-					GeoPoint geoPoint = new GeoPoint();
-					int size = geoPoint.FromBlob(blob, startindex);
+					GeoPoint point = new GeoPoint();
+					int size = point.FromBlob(blob, startindex);
 					if (size == 0)
 					{
 						return 0;
 					}
 					startindex += size;
-					this.Buffer.Add(geoPoint);
+					this.Buffer.Add(point);
 				}
-				num = startindex - num;
+				result = startindex - result;
 			}
 			catch (Exception)
 			{
-				num = 0;
+				result = 0;
 			}
-			return num;
+			return result;
 		}
 	}
 }
