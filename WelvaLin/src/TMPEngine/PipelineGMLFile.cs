@@ -190,6 +190,8 @@ namespace WelvaLin.TMPEngine
                         String geoTypeName = "defaultpoint";
 
                         GeoField geo = m_Geos[i];
+                        // A feature added with null attributes is written with its geometry and
+                        // no fields.
                         String[] attrs = m_Attrs[i] ?? new String[0];
 
                         if (geo is GeoField.GeoPoint)
@@ -205,156 +207,151 @@ namespace WelvaLin.TMPEngine
                             geoTypeName = "defaultpoly";
                         }
 
-                        // A feature added with null attributes is written with its geometry and
-                        // no fields.
-                        if (attrs != null)
+                        // The fid joins the file name and the buffer index. For example,
+                        // fileName "pipes" and i = 3 give fid="pipes.3".
+                        writer.WriteLine(String.Format("\t\t<ogr:{0} fid=\"{1}.{2}\">", geoTypeName, fileName, i));
+
+                        if (geo is GeoField.GeoPoint)
                         {
-                            // The fid joins the file name and the buffer index. For example,
-                            // fileName "pipes" and i = 3 give fid="pipes.3".
-                            writer.WriteLine(String.Format("\t\t<ogr:{0} fid=\"{1}.{2}\">", geoTypeName, fileName, i));
+                            GeoField.GeoPoint geoPoint = geo as GeoField.GeoPoint;
 
-                            if (geo is GeoField.GeoPoint)
+                            GeoPoint point = geoPoint.Unwrap();
+
+                            writer.WriteLine(String.Format(CultureInfo.InvariantCulture,
+                                "\t\t\t<ogr:geometryProperty>\n" +
+                                "\t\t\t\t<gml:Point srsName=\"EPSG:{0}\">\n" +
+                                "\t\t\t\t\t<gml:coordinates>\n" +
+                                "\t\t\t\t\t\t{1},{2}\n" +
+                                "\t\t\t\t\t</gml:coordinates>\n" +
+                                "\t\t\t\t</gml:Point>\n" +
+                                "\t\t\t</ogr:geometryProperty>", exportEPSG, point.x, point.y));
+                        }
+                        else if (geo is GeoField.GeoPolyline)
+                        {
+                            GeoField.GeoPolyline geoPolyline = geo as GeoField.GeoPolyline;
+
+                            GeoPolyline polyline = geoPolyline.Unwrap();
+
+                            // The initial capacity assumes about 50 characters per vertex.
+                            StringBuilder sbPoints = new StringBuilder(50 * polyline.Count);
+
+                            for (Int32 j = 0; j < polyline.Count; j++)
                             {
-                                GeoField.GeoPoint geoPoint = geo as GeoField.GeoPoint;
-
-                                GeoPoint point = geoPoint.Unwrap();
-
-                                writer.WriteLine(String.Format(CultureInfo.InvariantCulture,
-                                    "\t\t\t<ogr:geometryProperty>\n" +
-                                    "\t\t\t\t<gml:Point srsName=\"EPSG:{0}\">\n" +
-                                    "\t\t\t\t\t<gml:coordinates>\n" +
-                                    "\t\t\t\t\t\t{1},{2}\n" +
-                                    "\t\t\t\t\t</gml:coordinates>\n" +
-                                    "\t\t\t\t</gml:Point>\n" +
-                                    "\t\t\t</ogr:geometryProperty>", exportEPSG, point.x, point.y));
+                                sbPoints.AppendFormat(CultureInfo.InvariantCulture, "\t\t\t\t\t\t\t\t{0},{1}\n",
+                                    polyline[j].x, polyline[j].y);
                             }
-                            else if (geo is GeoField.GeoPolyline)
+
+                            writer.WriteLine(String.Format(
+                                "\t\t\t<ogr:geometryProperty>\n" +
+                                "\t\t\t\t<gml:MultiLineString srsName=\"EPSG:{0}\">\n" +
+                                "\t\t\t\t\t<gml:lineStringMember>\n" +
+                                "\t\t\t\t\t\t<gml:LineString>\n" +
+                                "\t\t\t\t\t\t\t<gml:coordinates>\n{1}\n" +
+                                "\t\t\t\t\t\t\t</gml:coordinates>\n" +
+                                "\t\t\t\t\t\t</gml:LineString>\n" +
+                                "\t\t\t\t\t</gml:lineStringMember>\n" +
+                                "\t\t\t\t</gml:MultiLineString>\n" +
+                                "\t\t\t</ogr:geometryProperty>", exportEPSG, sbPoints.ToString()));
+                        }
+                        else if (geo is GeoField.GeoPolygonSet)
+                        {
+                            GeoField.GeoPolygonSet geoPolygonSet = geo as GeoField.GeoPolygonSet;
+
+                            GeoPolygonSet polygonSet = geoPolygonSet.Unwrap();
+
+                            StringBuilder sbPoints = new StringBuilder(1024);
+
+                            for (Int32 j = 0; j < polygonSet.Bounds.Count; j++)
                             {
-                                GeoField.GeoPolyline geoPolyline = geo as GeoField.GeoPolyline;
-
-                                GeoPolyline polyline = geoPolyline.Unwrap();
-
-                                // The initial capacity assumes about 50 characters per vertex.
-                                StringBuilder sbPoints = new StringBuilder(50 * polyline.Count);
-
-                                for (Int32 j = 0; j < polyline.Count; j++)
+                                sbPoints.Clear();
+                                for (Int32 k = 0; k < polygonSet.Bounds[j].Count; k++)
                                 {
-                                    sbPoints.AppendFormat(CultureInfo.InvariantCulture, "\t\t\t\t\t\t\t\t{0},{1}\n",
-                                        polyline[j].x, polyline[j].y);
+                                    sbPoints.AppendFormat(CultureInfo.InvariantCulture, "\t\t\t\t\t\t\t\t\t\t{0},{1}\n",
+                                        polygonSet.Bounds[j][k].x,
+                                        polygonSet.Bounds[j][k].y);
+                                }
+                                // Repeats the first vertex to close the ring. For example, a
+                                // 4-point bound is written as 5 coordinates. An empty bound
+                                // writes no coordinates.
+                                if (polygonSet.Bounds[j].Count > 0)
+                                {
+                                    sbPoints.AppendFormat(CultureInfo.InvariantCulture, "\t\t\t\t\t\t\t\t\t\t{0},{1}",
+                                        polygonSet.Bounds[j][0].x,
+                                        polygonSet.Bounds[j][0].y);
                                 }
 
                                 writer.WriteLine(String.Format(
                                     "\t\t\t<ogr:geometryProperty>\n" +
-                                    "\t\t\t\t<gml:MultiLineString srsName=\"EPSG:{0}\">\n" +
-                                    "\t\t\t\t\t<gml:lineStringMember>\n" +
-                                    "\t\t\t\t\t\t<gml:LineString>\n" +
-                                    "\t\t\t\t\t\t\t<gml:coordinates>\n{1}\n" +
-                                    "\t\t\t\t\t\t\t</gml:coordinates>\n" +
-                                    "\t\t\t\t\t\t</gml:LineString>\n" +
-                                    "\t\t\t\t\t</gml:lineStringMember>\n" +
-                                    "\t\t\t\t</gml:MultiLineString>\n" +
+                                    "\t\t\t\t<gml:MultiPolygon srsName=\"EPSG:{0}\">\n" +
+                                    "\t\t\t\t\t<gml:polygonMember>\n" +
+                                    "\t\t\t\t\t\t<gml:Polygon>\n" +
+                                    "\t\t\t\t\t\t\t<gml:outerBoundaryIs>\n" +
+                                    "\t\t\t\t\t\t\t\t<gml:LinearRing>\n" +
+                                    "\t\t\t\t\t\t\t\t\t<gml:coordinates>\n{1}\n" +
+                                    "\t\t\t\t\t\t\t\t\t</gml:coordinates>\n" +
+                                    "\t\t\t\t\t\t\t\t</gml:LinearRing>\n" +
+                                    "\t\t\t\t\t\t\t</gml:outerBoundaryIs>\n" +
+                                    "\t\t\t\t\t\t</gml:Polygon>\n" +
+                                    "\t\t\t\t\t</gml:polygonMember>\n" +
+                                    "\t\t\t\t</gml:MultiPolygon>\n" +
                                     "\t\t\t</ogr:geometryProperty>", exportEPSG, sbPoints.ToString()));
+
                             }
-                            else if (geo is GeoField.GeoPolygonSet)
+
+                            sbPoints = new StringBuilder(1024);
+
+                            for (Int32 j = 0; j < polygonSet.Holes.Count; j++)
                             {
-                                GeoField.GeoPolygonSet geoPolygonSet = geo as GeoField.GeoPolygonSet;
-
-                                GeoPolygonSet polygonSet = geoPolygonSet.Unwrap();
-
-                                StringBuilder sbPoints = new StringBuilder(1024);
-
-                                for (Int32 j = 0; j < polygonSet.Bounds.Count; j++)
+                                sbPoints.Clear();
+                                for (Int32 k = 0; k < polygonSet.Holes[j].Count; k++)
                                 {
-                                    sbPoints.Clear();
-                                    for (Int32 k = 0; k < polygonSet.Bounds[j].Count; k++)
-                                    {
-                                        sbPoints.AppendFormat(CultureInfo.InvariantCulture, "\t\t\t\t\t\t\t\t\t\t{0},{1}\n",
-                                            polygonSet.Bounds[j][k].x,
-                                            polygonSet.Bounds[j][k].y);
-                                    }
-                                    // Repeats the first vertex to close the ring. For example, a
-                                    // 4-point bound is written as 5 coordinates. An empty bound
-                                    // writes no coordinates.
-                                    if (polygonSet.Bounds[j].Count > 0)
-                                    {
-                                        sbPoints.AppendFormat(CultureInfo.InvariantCulture, "\t\t\t\t\t\t\t\t\t\t{0},{1}",
-                                            polygonSet.Bounds[j][0].x,
-                                            polygonSet.Bounds[j][0].y);
-                                    }
-
-                                    writer.WriteLine(String.Format(
-                                        "\t\t\t<ogr:geometryProperty>\n" +
-                                        "\t\t\t\t<gml:MultiPolygon srsName=\"EPSG:{0}\">\n" +
-                                        "\t\t\t\t\t<gml:polygonMember>\n" +
-                                        "\t\t\t\t\t\t<gml:Polygon>\n" +
-                                        "\t\t\t\t\t\t\t<gml:outerBoundaryIs>\n" +
-                                        "\t\t\t\t\t\t\t\t<gml:LinearRing>\n" +
-                                        "\t\t\t\t\t\t\t\t\t<gml:coordinates>\n{1}\n" +
-                                        "\t\t\t\t\t\t\t\t\t</gml:coordinates>\n" +
-                                        "\t\t\t\t\t\t\t\t</gml:LinearRing>\n" +
-                                        "\t\t\t\t\t\t\t</gml:outerBoundaryIs>\n" +
-                                        "\t\t\t\t\t\t</gml:Polygon>\n" +
-                                        "\t\t\t\t\t</gml:polygonMember>\n" +
-                                        "\t\t\t\t</gml:MultiPolygon>\n" +
-                                        "\t\t\t</ogr:geometryProperty>", exportEPSG, sbPoints.ToString()));
-
+                                    sbPoints.AppendFormat(CultureInfo.InvariantCulture, "\t\t\t\t\t\t\t\t\t\t{0},{1}\n",
+                                        polygonSet.Holes[j][k].x,
+                                        polygonSet.Holes[j][k].y);
+                                }
+                                // Holes are closed the same way, with the first vertex
+                                // repeated at the end.
+                                if (polygonSet.Holes[j].Count > 0)
+                                {
+                                    sbPoints.AppendFormat(CultureInfo.InvariantCulture, "\t\t\t\t\t\t\t\t\t\t{0},{1}",
+                                        polygonSet.Holes[j][0].x,
+                                        polygonSet.Holes[j][0].y);
                                 }
 
-                                sbPoints = new StringBuilder(1024);
+                                writer.WriteLine(String.Format(
+                                    "\t\t\t<ogr:geometryProperty>\n" +
+                                    "\t\t\t\t<gml:MultiPolygon srsName=\"EPSG:{0}\">\n" +
+                                    "\t\t\t\t\t<gml:polygonMember>\n" +
+                                    "\t\t\t\t\t\t<gml:Polygon>\n" +
+                                    "\t\t\t\t\t\t\t<gml:innerBoundaryIs>\n" +
+                                    "\t\t\t\t\t\t\t\t<gml:LinearRing>\n" +
+                                    "\t\t\t\t\t\t\t\t\t<gml:coordinates>\n{1}\n" +
+                                    "\t\t\t\t\t\t\t\t\t</gml:coordinates>\n" +
+                                    "\t\t\t\t\t\t\t\t</gml:LinearRing>\n" +
+                                    "\t\t\t\t\t\t\t</gml:innerBoundaryIs>\n" +
+                                    "\t\t\t\t\t\t</gml:Polygon>\n" +
+                                    "\t\t\t\t\t</gml:polygonMember>\n" +
+                                    "\t\t\t\t</gml:MultiPolygon>\n" +
+                                    "\t\t\t</ogr:geometryProperty>", exportEPSG, sbPoints.ToString()));
 
-                                for (Int32 j = 0; j < polygonSet.Holes.Count; j++)
-                                {
-                                    sbPoints.Clear();
-                                    for (Int32 k = 0; k < polygonSet.Holes[j].Count; k++)
-                                    {
-                                        sbPoints.AppendFormat(CultureInfo.InvariantCulture, "\t\t\t\t\t\t\t\t\t\t{0},{1}\n",
-                                            polygonSet.Holes[j][k].x,
-                                            polygonSet.Holes[j][k].y);
-                                    }
-                                    // Holes are closed the same way, with the first vertex
-                                    // repeated at the end.
-                                    if (polygonSet.Holes[j].Count > 0)
-                                    {
-                                        sbPoints.AppendFormat(CultureInfo.InvariantCulture, "\t\t\t\t\t\t\t\t\t\t{0},{1}",
-                                            polygonSet.Holes[j][0].x,
-                                            polygonSet.Holes[j][0].y);
-                                    }
-
-                                    writer.WriteLine(String.Format(
-                                        "\t\t\t<ogr:geometryProperty>\n" +
-                                        "\t\t\t\t<gml:MultiPolygon srsName=\"EPSG:{0}\">\n" +
-                                        "\t\t\t\t\t<gml:polygonMember>\n" +
-                                        "\t\t\t\t\t\t<gml:Polygon>\n" +
-                                        "\t\t\t\t\t\t\t<gml:innerBoundaryIs>\n" +
-                                        "\t\t\t\t\t\t\t\t<gml:LinearRing>\n" +
-                                        "\t\t\t\t\t\t\t\t\t<gml:coordinates>\n{1}\n" +
-                                        "\t\t\t\t\t\t\t\t\t</gml:coordinates>\n" +
-                                        "\t\t\t\t\t\t\t\t</gml:LinearRing>\n" +
-                                        "\t\t\t\t\t\t\t</gml:innerBoundaryIs>\n" +
-                                        "\t\t\t\t\t\t</gml:Polygon>\n" +
-                                        "\t\t\t\t\t</gml:polygonMember>\n" +
-                                        "\t\t\t\t</gml:MultiPolygon>\n" +
-                                        "\t\t\t</ogr:geometryProperty>", exportEPSG, sbPoints.ToString()));
-
-                                }
                             }
-
-                            // Attribute j is paired with field j by position. CreateEntity has
-                            // already checked that the lengths match when fields exist. An empty
-                            // name or an empty value omits the element entirely instead of writing
-                            // an empty one.
-                            for (Int32 j = 0; j < attrs.Length; j++)
-                            {
-                                if (m_FieldDefines[j].Name != String.Empty && attrs[j] != String.Empty)
-                                {
-                                    // Both the tag name and the value are escaped, because either
-                                    // could contain XML markup characters.
-                                    writer.WriteLine(String.Format("\t\t\t<ogr:{0}>{1}</ogr:{0}>", ReplaceSpecialSymbol(m_FieldDefines[j].Name), ReplaceSpecialSymbol(attrs[j])));
-                                }
-                            }
-
-                            writer.WriteLine(String.Format("\t\t</ogr:{0}>", geoTypeName, fileName, i));
                         }
+
+                        // Attribute j is paired with field j by position. CreateEntity has
+                        // already checked that the lengths match when fields exist. An empty
+                        // name or an empty value omits the element entirely instead of writing
+                        // an empty one.
+                        for (Int32 j = 0; j < attrs.Length; j++)
+                        {
+                            if (m_FieldDefines[j].Name != String.Empty && attrs[j] != String.Empty)
+                            {
+                                // Both the tag name and the value are escaped, because either
+                                // could contain XML markup characters.
+                                writer.WriteLine(String.Format("\t\t\t<ogr:{0}>{1}</ogr:{0}>", ReplaceSpecialSymbol(m_FieldDefines[j].Name), ReplaceSpecialSymbol(attrs[j])));
+                            }
+                        }
+
+                        writer.WriteLine(String.Format("\t\t</ogr:{0}>", geoTypeName, fileName, i));
 
                         writer.WriteLine("\t</gml:featureMember>");
                     }
