@@ -106,6 +106,10 @@ namespace WelvaLin.Tests
             Assert.Equal(new[] { "bob 系統登出", "bob 系統登入", "admin 新增使用者: bob", "admin 系統登入" }, Log(s, admin));
             string time = List(s, "GetWidgetOTAllOperationLog", admin)[0]["time"].GetString();
             Assert.InRange(DateTime.Parse(time), DateTime.Now.AddMinutes(-1), DateTime.Now);
+
+            // The token is retired at logout: it is refused, and the next login gives a new one.
+            Assert.Equal(Denied, Error(s, "GetWidgetOTAllContract", In("token", bob["token"].GetString())));
+            Assert.NotEqual(bob["token"].GetString(), Login(s, "bob", "pw"));
         }
 
         [Fact]

@@ -492,6 +492,20 @@ namespace OTWidgetDoCmd
             }
         }
 
+        /// <summary>
+        /// Gives the account a new token, so the one it had stops working.
+        /// </summary>
+        public void ResetWidgetOTUserToken(string token)
+        {
+            string strSqlUpdate = "UPDATE ot_widget_user SET token=@newToken WHERE token=@token";
+            using (SQLiteCommand cmd = new SQLiteCommand(strSqlUpdate, m_connection))
+            {
+                cmd.Parameters.AddWithValue("@token", token);
+                cmd.Parameters.AddWithValue("@newToken", Guid.NewGuid().ToString());
+                cmd.ExecuteNonQuery();
+            }
+        }
+
         public List<OTLogStruct> GetWidgetOTAllOperationLog()
         {
             List<OTLogStruct> logs = new List<OTLogStruct>();

@@ -175,8 +175,8 @@ namespace OTWidgetDoCmd
         }
 
         /// <summary>
-        /// Only writes a log entry. Nothing here invalidates the token, so it remains usable after
-        /// logout.
+        /// Writes a log entry and gives the account a new token, so the old one is refused after
+        /// logout and the next login hands out the new one.
         /// </summary>
         private bool WidgetOTLogout(CGeoDatabase db, string sessionID, VarStruct inputParm, out VarStruct retParm)
         {
@@ -188,6 +188,7 @@ namespace OTWidgetDoCmd
                     throw new Exception("token empty!");
 
                 m_dbManager.LogWidgetOTOperation(token, "系統登出");
+                m_dbManager.ResetWidgetOTUserToken(token);
                 retParm["success"].Set(true);
             }
             catch (Exception ex)
