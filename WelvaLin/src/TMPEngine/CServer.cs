@@ -516,13 +516,13 @@ namespace WelvaLin.TMPEngine
         }
         public void DeInit()
         {
-            // Teardown order: the native server is freed first, then in-flight asynchronous
-            // threads are given up to 10 s, and only after that are plugins de-initialised. Each
+            // Teardown order: in-flight asynchronous threads are given up to 10 s, then the
+            // native server is freed, and only after that are plugins de-initialised. Each
             // DeInit is isolated so one failing plugin does not stop the others.
             if (hServer != 0)
             {
-                DeinitDB();
                 WaitProcessingThreadMap();
+                DeinitDB();
                 if (DrawPlugins.Count > 0)
                 {
                     for (int i = 0; i < DrawPlugins.Count; i += 1)
@@ -1044,7 +1044,8 @@ namespace WelvaLin.TMPEngine
                     // and the command is then dropped silently by the catch below.
                     case 6: //GIS2GO_ASYNCDOCMD
                         CommandStatus st = new CommandStatus();
-                        AsyncMap.Add(Id, st);
+                        lock (AsyncMap)
+                            AsyncMap.Add(Id, st);
                         Thread AsyncDoThread = new Thread(_DoThread);
                         // The thread is registered before Start, so WaitProcessingThreadMap cannot
                         // see a count of zero while the worker is about to run; the worker removes
@@ -1203,10 +1204,11 @@ namespace WelvaLin.TMPEngine
                 Int32 cmdDataLength = 0;
                 CommandStatus status = null;
                 bool Async = false;
-                if (AsyncMap.TryGetValue(id, out status))
-                {
-                    Async = true;
-                }
+                lock (AsyncMap)
+                    if (AsyncMap.TryGetValue(id, out status))
+                    {
+                        Async = true;
+                    }
                 if (FetchCmd_Do(hDB, id, ref cmd, ref sessionID, out cmdData, ref cmdDataLength))
                 {
                     VarStruct cmdDataVar = new VarStruct();
@@ -1459,14 +1461,18 @@ namespace WelvaLin.TMPEngine
                         if (inputParm.TryGet("Id", ref id))
                         {
                             CommandStatus st = null;
-                            if (AsyncMap.TryGetValue(id, out st))
+                            bool found;
+                            lock (AsyncMap)
+                                found = AsyncMap.TryGetValue(id, out st);
+                            if (found)
                             {
                                 if (st != null)
                                 {
                                     ret = plugin.DoCmdAsync_GetData(m_GeoDB, cmd, sessionID, id, inputParm["Message"].GetString(), st, out retParm);
                                     if (cmd.Equals("Async_GetData") && st.GetProgress_lf() >= 100)//async command has finished
                                     {
-                                        AsyncMap.Remove(id);
+                                        lock (AsyncMap)
+                                            AsyncMap.Remove(id);
                                     }
                                 }
                             }
