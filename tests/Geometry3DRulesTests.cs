@@ -114,16 +114,20 @@ namespace WelvaLin.Tests
             Assert.False(seg.Intersect(new Geo3DLineSeg(P(2, 3, 0), P(2, 4, 0)), ref pt));
             Assert.False(new Geo3DLineSeg(P(2, 3, 0), P(2, 4, 0)).Intersect(seg, ref pt));
             Assert.False(seg.Intersect(new Geo3DRay(P(2, 1, 0), P(0, -1, 0)), ref pt));
+            // A piece of a segment lies inside it, not the other way round.
+            Assert.True(new Geo3DLineSeg(P(1, 1, 0), P(2, 2, 0)).IsInside(seg));
+            Assert.False(seg.IsInside(new Geo3DLineSeg(P(1, 1, 0), P(2, 2, 0))));
             Assert.True(ray.Intersect(new Geo3DLine(P(0, 3, 0), P(1, 0, 0)), ref pt));
             Near(P(3, 3, 0), pt);
             Assert.Equal(Math.Sqrt(2), ray.Distance(P(-1, -1, 0)), 12);
             Assert.Equal(Math.Sqrt(2), ray.Distance(P(2, 0, 0)), 12);
 
-            // The slab test finds boxes ahead of the ray only.
+            // The slab test finds boxes ahead of the ray, or around its origin, only.
             var box = new Geo3DAABox(P(2, 2, -1), P(3, 4, 1));
             Assert.True(new Geo3DRay(P(0, 0, 0), P(1, 1.5, 0)).IsIntersect(box));
             Assert.False(new Geo3DRay(P(0, 0, 0), P(-1, -1.5, 0)).IsIntersect(box));
             Assert.False(new Geo3DRay(P(0, 0, 0), P(1, 0, 0)).IsIntersect(box));
+            Assert.True(new Geo3DRay(P(2.5, 3, 0), P(1, 0, 0)).IsIntersect(box));
         }
 
         [Fact]
@@ -186,6 +190,13 @@ namespace WelvaLin.Tests
             hpr = C3DUtility.Get3VRotateParm(P(1, 0, 0), P(0, 0, 1), P(1, 0, 1), P(-1, 0, 1));
             Assert.Equal(0.0, (double)hpr[0]);
             Assert.Equal(Math.PI / 4, (double)hpr[2], 9);
+            // From a view and up: roll in x, pitch in y, heading in z, against a view along x
+            // with z up.
+            Geo3DPoint rot = P(0, 0, 0);
+            C3DUtility.Get_Rot_From_V_Up(P(0, 1, 0), P(0, 0, 1), ref rot);
+            Near(P(0, 0, Math.PI / 2), rot);
+            C3DUtility.Get_Rot_From_V_Up(P(1, 0, 1), P(-1, 0, 1), ref rot);
+            Near(P(0, -Math.PI / 4, 0), rot);
 
             // Turning about an axis through a point.
             Geo3DPoint centre = P(1, 1, 0);

@@ -206,6 +206,16 @@ namespace WelvaLin.Tests
         }
 
         [Fact]
+        public void EqualBoundariesHashAlikeAndAFlatOneScalesInWidthOnly()
+        {
+            var seen = new HashSet<GeoBoundary> { new GeoBoundary(0, 0, 10, 10) };
+            Assert.Contains(new GeoBoundary(0, 0, 10, 10), seen);
+            GeoBoundary flat = new GeoBoundary(0, 5, 10, 5);
+            flat.Scale(2);
+            Assert.Equal(new GeoBoundary(-5, 5, 15, 5), flat);
+        }
+
+        [Fact]
         public void GridSearchIndexesEdgesAndClassifiesPoints()
         {
             GeoPolygonSet set = new GeoPolygonSet(Rect(0, 0, 10, 10));

@@ -276,9 +276,8 @@ namespace WelvaLin.Geometry
 		/// <returns></returns>
 		public override int GetHashCode()
 		{
-			// The hash is the instance id, so two equal boundaries have different hashes; used as
-			// a key in a hashed collection, one will not find the other.
-			return m_HashCode;
+			// Built from the four sides that Equals compares, so equal boundaries hash alike.
+			return HashCode.Combine(west, south, east, north);
 		}
 		#endregion === 允許"=","!=" ===
 
@@ -602,12 +601,12 @@ namespace WelvaLin.Geometry
 			GeoPoint C = this.Center;
 			double dx = this.Width * scale / 2;
 			double dy = this.Height * scale / 2;
-			// Dividing by the signed distance keeps each side's direction; a zero width or height
-			// gives 0/0 and makes the value NaN.
-			west = C.x - dx * (C.x - west) / Math.Abs(C.x - west);
-			east = C.x + dx * (east - C.x) / Math.Abs(east - C.x);
-			north = C.y - dy * (C.y - north) / Math.Abs(C.y - north);
-			south = C.y + dy * (south - C.y) / Math.Abs(south - C.y);
+			// The sign of each side's distance from the centre keeps its direction; a zero width or
+			// height leaves that side at the centre.
+			west = C.x - dx * Math.Sign(C.x - west);
+			east = C.x + dx * Math.Sign(east - C.x);
+			north = C.y - dy * Math.Sign(C.y - north);
+			south = C.y + dy * Math.Sign(south - C.y);
 		}
 		/// <summary>
 		/// reduce the boundary size

@@ -203,10 +203,10 @@ namespace WelvaLin.Geometry3D
             m_Un.Normalize();
 
             // z is V, y is Up and x is sideward.
-            Geo3DPoint nz = m_Vn;
+            Geo3DPoint nz = new Geo3DPoint(m_Vn);
             // The argument order gives nx = up × v. Swapping the two would flip the sideways axis.
             Geo3DPoint nx = m_Un.CrossProduct(m_Vn); // nx = ny × nz
-            Geo3DPoint ny = m_Un;
+            Geo3DPoint ny = new Geo3DPoint(m_Un);
 
             // heading
             rot.z = 0.0;
@@ -239,9 +239,8 @@ namespace WelvaLin.Geometry3D
             // pitch
             rot.y = 0.0;
             Geo3DPoint off = m_Un.CrossProduct(m_Vn);
-            // The target here is a default point, so this result depends on GetRotateArgAndAxis's
-            // handling of that vector.
-            object[] oArg1 = GetRotateArgAndAxis(m_Vn, new Geo3DPoint(), off);
+            // The heading has turned V about Up onto the x axis' plane; the pitch turns it onto x.
+            object[] oArg1 = GetRotateArgAndAxis(m_Vn, new Geo3DPoint(1, 0, 0), off);
             if (oArg1 != null)
             {
                 rot.y = (double)oArg1[0];
@@ -261,7 +260,8 @@ namespace WelvaLin.Geometry3D
             // roll
             rot.x = 0.0;
             Geo3DPoint def = m_Vn;
-            object[] oArg2 = GetRotateArgAndAxis(m_Un, new Geo3DPoint(), def);
+            // With V on x, the roll turns Up about it onto z.
+            object[] oArg2 = GetRotateArgAndAxis(m_Un, new Geo3DPoint(0, 0, 1), def);
             if (oArg2 != null)
             {
                 rot.x = (double)oArg2[0];

@@ -171,7 +171,7 @@ namespace WelvaLin.Geometry3D
         /// <returns></returns>
         public bool IsInside(Geo3DLineSeg line)
         {
-            if (IsOn(line.Start()) && IsOn(line.End()))
+            if (line.IsOn(Start()) && line.IsOn(End()))
             {
                 return true;
             }

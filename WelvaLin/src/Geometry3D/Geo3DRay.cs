@@ -528,9 +528,9 @@ namespace WelvaLin.Geometry3D
             if (tzmax < txmax)
                 txmax = tzmax;
 
-            // The box counts only if the overlap starts at or ahead of the origin, so an origin
-            // inside the box returns false here.
-            return ((txmin >= 0.0f) && (txmax >= txmin));
+            // The box counts if the overlap ends at or ahead of the origin, so an origin inside
+            // the box counts as well.
+            return ((txmax >= 0.0f) && (txmax >= txmin));
         }
     }
 }
