@@ -125,8 +125,8 @@ namespace WelvaLin.Tests
             Assert.Equal(('Q', 12), bni.Data[0].BorderPoints[11]);
             Assert.Equal(new[] { ('X', 1) }, bni.Data[1].BorderPoints);
 
-            CNTFile cnt = Read(CNTFile.Read(new StringReader("  12.0 2771234.567 250123.456\r\n   7.5       0.500      1.000\r\n")));
-            Assert.Equal(new[] { (12.0, 250123.456, 2771234.567), (7.5, 1.0, 0.5) }, cnt.Data.Select(d => (d.BorderPointNumber, d.Point.x, d.Point.y)));
+            CNTFile cnt = Read(CNTFile.Read(new StringReader("   A12 2771234.567 250123.456\r\n   123       0.500      1.000\r\n")));
+            Assert.Equal(new[] { ("A12", 250123.456, 2771234.567), ("123", 1.0, 0.5) }, cnt.Data.Select(d => (d.BorderPointNumber, d.Point.x, d.Point.y)));
 
             INNFile inn = Read(INNFile.Read(new StringReader("   1    2   7    3   4\n  10    0   7   11   0\n")));
             Assert.Equal(new[] { ((1, 2), 7, (3, 4)), ((10, 0), 7, (11, 0)) }, inn.Data.Select(d => (d.OriginalLandNumber, d.OriginalSegmentNumber, d.NewLandNumber)));

@@ -133,6 +133,10 @@ namespace WelvaLin.Tests
             GeoPolyline counted = new GeoPolyline(zigzag);
             Assert.Equal(4, counted.Simplify(4L));
             Assert.Equal(new[] { P(0, 0), P(4, 0), P(6, 0), P(8, 0) }, counted.Buffer);
+            // A vertex in line with its neighbours goes, though rounding takes its area below zero.
+            GeoPolyline straight = Line(0, 0, 1, 1, 4, 4, 4, 8);
+            Assert.Equal(3, straight.Simplify(1.0));
+            Assert.DoesNotContain(P(1, 1), straight.Buffer);
 
             GeoPolygon wavy = new GeoPolygon(new List<GeoPoint> { P(0, 0), P(5, 0.1), P(10, 0), P(10, 10), P(5, 9.9), P(0, 10) });
             GeoPolygon square = new GeoPolygon(wavy);

@@ -6,6 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using WelvaLin.Geometry;
+using WelvaLin.Serialize;
 using WelvaLin.TMPEngine;
 using Xunit;
 using static WelvaLin.Tests.GeometryTests;
@@ -34,7 +35,9 @@ namespace WelvaLin.Tests
             // In EPSG:4326 no geodatabase, so no native engine, is needed.
             CKMLFile kml = new CKMLFile(null);
             Assert.True(kml.Create(new[] { "name", "n" }, new[] { FIELD_TYPE.STRING, FIELD_TYPE.INTEGER }));
-            Assert.True(kml.CreateEntity(new GeoPoint(121.5, 25.05, 10), 4326, new[] { "a&b", "1" }, "", null));
+            VarStruct elements = new VarStruct();
+            elements["name"].Set("a<b & c");
+            Assert.True(kml.CreateEntity(new GeoPoint(121.5, 25.05, 10), 4326, new[] { "a&b", "1" }, "", elements));
             Assert.True(kml.CreateEntity(new GeoPolyline(new List<GeoPoint> { new GeoPoint(121, 25, 1), new GeoPoint(121.1, 25.1, 2), new GeoPoint(121.2, 25, 3) }), 4326, new[] { "line", "2" }, "", null));
             GeoPolygonSet area = new GeoPolygonSet(Rect(121, 25, 122, 26));
             area.Holes.Add(Rect(121.2, 25.2, 121.4, 25.4));
@@ -52,6 +55,7 @@ namespace WelvaLin.Tests
             string text = File.ReadAllText(path);
             Assert.Contains("<SimpleField type=\"int\" name=\"n\">", text);
             Assert.Contains("<SimpleData name=\"name\">a&amp;b</SimpleData>", text);
+            Assert.Contains("<name>a&lt;b &amp; c</name>", text);
 
             List<object> read = Utility.ParseKML(path);
             Assert.Equal(5, read.Count);

@@ -23,7 +23,7 @@ namespace WelvaLin.Tests
                 Name = "roads", Type = LAYER_TYPE.VECTOR_MYSQL, EPSG = 3826, Url = "db://x", WaitCapability = true, Show = false, Alpha = 0.25,
                 VisibleType = CLayerSetting.VISIBLETYPE.SCALE_DENOMINATOR, VisibleMin = 0.5, VisibleMax = 5000, OffsetX = -1.5, OffsetY = 2.25,
                 AccessControl = true, OGCEPSGCode = 4326, WMTS = false, WMS = false, WFS = true,
-                ID = 9, ShowTagType = CVectorLayerSetting.SHOW_TAG.ALWAYS, LineWidth = 3, DrawColor = Color.FromArgb(0x80, 1, 2, 3),
+                ID = 9, ShowTagType = CVectorLayerSetting.SHOW_TAG.ALWAYS, LineWidth = 1.5, DrawColor = Color.FromArgb(0x80, 1, 2, 3),
                 PenStyle = CVectorLayerSetting.PEN_STYLE.PS_DASHDOT, HatchStyle = CVectorLayerSetting.HATCH_STYLE.HS_WAVE, TagOffsetY = 0.75, TableName = "t",
             };
             v.DrawColorAttributeMap.Add("river", Color.Blue);
@@ -40,7 +40,7 @@ namespace WelvaLin.Tests
             Assert.Equal((v.Name, v.Type, v.EPSG, v.Url, v.WaitCapability, v.Show, v.Alpha, v.VisibleType, v.VisibleMin, v.VisibleMax, v.OffsetX, v.OffsetY),
                 (b.Name, b.Type, b.EPSG, b.Url, b.WaitCapability, b.Show, b.Alpha, b.VisibleType, b.VisibleMin, b.VisibleMax, b.OffsetX, b.OffsetY));
             Assert.Equal((v.AccessControl, v.OGCEPSGCode, v.WMTS, v.WMS, v.WFS), (b.AccessControl, b.OGCEPSGCode, b.WMTS, b.WMS, b.WFS));
-            Assert.Equal((9, CVectorLayerSetting.SHOW_TAG.ALWAYS, 3.0, v.DrawColor.ToArgb(), v.PenStyle, v.HatchStyle, 0.75, "t"),
+            Assert.Equal((9, CVectorLayerSetting.SHOW_TAG.ALWAYS, 1.5, v.DrawColor.ToArgb(), v.PenStyle, v.HatchStyle, 0.75, "t"),
                 (b.ID, b.ShowTagType, b.LineWidth, b.DrawColor.ToArgb(), b.PenStyle, b.HatchStyle, b.TagOffsetY, b.TableName));
             Assert.Equal(2, b.DrawColorAttributeMap.Count);
             Assert.Equal(Color.Blue.ToArgb(), ((Color)b.DrawColorAttributeMap["river"]).ToArgb());

@@ -64,6 +64,15 @@ namespace WelvaLin.Tests
             // Both points on one link give the piece between them, either way round.
             Assert.True(Grid().ShortestPath(new[] { P(22, 1), P(12, 1) }, ref paths));
             Assert.Equal("22,0 12,0", Route(paths));
+
+            // The pieces of a cut link are as long as they are: 0-10 cut at 4, then at 7.
+            var cut = new CNetwork();
+            var nodes = new List<CNetwork.CNode>();
+            var links = new List<CNetwork.CLink>();
+            cut.AddLink(links, cut.AddNode(nodes, 0, 0), cut.AddNode(nodes, 10, 0), new GeoPolyline(new List<GeoPoint> { P(0, 0), P(10, 0) }));
+            CNetwork.CNode start = null, end = null;
+            Assert.True(cut.BeginShortestPath(P(4, -1), P(7, 1), nodes, links, ref start, ref end));
+            Assert.Equal(new[] { 10.0, 4, 6, 3, 3 }, links.Select(l => l.Distance));
         }
 
         [Fact]

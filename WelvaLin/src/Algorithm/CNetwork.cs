@@ -223,6 +223,8 @@ namespace WelvaLin.Algorithm
                     cl.m_Polyline.Buffer.RemoveAt(i);
                 }
                 cl.m_Polyline.Buffer.Add(new WelvaLin.Geometry.GeoPoint(pnspt.x, pnspt.y, pnspt.z));
+                // The link was measured whole when it was made; it is measured again as cut.
+                cl.m_Distance = 0.0f;
                 for (int i = 0; i < cl.m_Polyline.Count - 1; i++)
                 {
                     cl.m_Distance += (new WelvaLin.Geometry3D.Geo3DPoint(cl.m_Polyline[i].x, cl.m_Polyline[i].y, cl.m_Polyline[i].z)).Distance(new WelvaLin.Geometry3D.Geo3DPoint(cl.m_Polyline[i + 1].x, cl.m_Polyline[i + 1].y, cl.m_Polyline[i + 1].z));
@@ -235,6 +237,7 @@ namespace WelvaLin.Algorithm
                     cl2.m_Polyline.Buffer.RemoveAt(0);
                 }
                 cl2.m_Polyline.Buffer.Insert(0, new WelvaLin.Geometry.GeoPoint(pnspt.x, pnspt.y, pnspt.z));
+                cl2.m_Distance = 0.0f;
                 for (int i = 0; i < cl2.m_Polyline.Count - 1; i++)
                 {
                     cl2.m_Distance += (new WelvaLin.Geometry3D.Geo3DPoint(cl2.m_Polyline[i].x, cl2.m_Polyline[i].y, cl2.m_Polyline[i].z)).Distance(new WelvaLin.Geometry3D.Geo3DPoint(cl2.m_Polyline[i + 1].x, cl2.m_Polyline[i + 1].y, cl2.m_Polyline[i + 1].z));
@@ -309,6 +312,7 @@ namespace WelvaLin.Algorithm
                     cl3.m_Polyline.Buffer.RemoveAt(i);
                 }
                 cl3.m_Polyline.Buffer.Add(new WelvaLin.Geometry.GeoPoint(pnept.x, pnept.y, pnept.z));
+                cl3.m_Distance = 0.0f;
                 for (int i = 0; i < cl3.m_Polyline.Count - 1; i++)
                 {
                     cl3.m_Distance += (new WelvaLin.Geometry3D.Geo3DPoint(cl3.m_Polyline[i].x, cl3.m_Polyline[i].y, cl3.m_Polyline[i].z)).Distance(new WelvaLin.Geometry3D.Geo3DPoint(cl3.m_Polyline[i + 1].x, cl3.m_Polyline[i + 1].y, cl3.m_Polyline[i + 1].z));
@@ -321,6 +325,7 @@ namespace WelvaLin.Algorithm
                     cl4.m_Polyline.Buffer.RemoveAt(0);
                 }
                 cl4.m_Polyline.Buffer.Insert(0, new WelvaLin.Geometry.GeoPoint(pnept.x, pnept.y, pnept.z));
+                cl4.m_Distance = 0.0f;
                 for (int i = 0; i < cl4.m_Polyline.Count - 1; i++)
                 {
                     cl4.m_Distance += (new WelvaLin.Geometry3D.Geo3DPoint(cl4.m_Polyline[i].x, cl4.m_Polyline[i].y, cl4.m_Polyline[i].z)).Distance(new WelvaLin.Geometry3D.Geo3DPoint(cl4.m_Polyline[i + 1].x, cl4.m_Polyline[i + 1].y, cl4.m_Polyline[i + 1].z));

@@ -54,13 +54,14 @@ namespace WelvaLin.Geometry
                 if (Prev != null && Next != null)
                 {
                     // Heron's formula on the three side lengths; for points (0,0),(1,1),(2,0) the
-                    // sides are about 1.414, 1.414 and 2, which gives area 1.
+                    // sides are about 1.414, 1.414 and 2, which gives area 1. Rounding can take the
+                    // product of nearly collinear points just below zero, which counts as zero.
                     double a, b, c, s;
                     a = Prev.p.Distance(p);
                     b = p.Distance(Next.p);
                     c = Next.p.Distance(Prev.p);
                     s = (a + b + c) / 2.0;
-                    Area =  Math.Sqrt(s * (s - a) * (s - b) * (s - c));
+                    Area =  Math.Sqrt(Math.Max(0.0, s * (s - a) * (s - b) * (s - c)));
                 }
                 else
                 {

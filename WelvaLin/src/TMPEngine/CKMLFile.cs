@@ -226,7 +226,7 @@ namespace WelvaLin.TMPEngine
 							{
 								foreach (var key in elementKeys)
 								{
-									sw.WriteLine($"\t\t<{key}>{m_Elements[i][key].GetString()}</{key}>");
+									sw.WriteLine($"\t\t<{key}>{ReplaceSpecialSymbol(m_Elements[i][key].GetString())}</{key}>");
 								}
 							}
 						}

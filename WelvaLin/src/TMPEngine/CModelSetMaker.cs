@@ -357,6 +357,7 @@ namespace WelvaLin.TMPEngine
       public bool ToVarStruct(VarStruct vs)
       {
         vs["fixFaceType"].Set((int)fixFaceType);
+        vs["fixPureColor"].Set(fixPureColor);
         // ids and colors are parallel arrays filled in dictionary enumeration order. Index j pairs
         // a key with its ARGB int; for example, opaque red is 0xFFFF0000, which is -65536.
         var replace_ids = vs["replace_ids"].CreateArray(replaceWithColors.Count());

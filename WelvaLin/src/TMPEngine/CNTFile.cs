@@ -61,7 +61,7 @@ namespace WelvaLin.TMPEngine
             /// <summary>
             /// 界址點號
             /// </summary>
-            public double BorderPointNumber;
+            public string BorderPointNumber;
             /// <summary>
             /// 界址坐標
             /// </summary>
@@ -75,14 +75,13 @@ namespace WelvaLin.TMPEngine
             {
                 Datum datum = new Datum();
 
-                // The point number is read as a 6-wide float with one decimal place, not as an
-                // integer.
-                var result1 = reader.ReadFloat(6, 1);
+                // The point number is a 6-wide text label, kept without its padding.
+                var result1 = reader.ReadStr(6);
                 if (!result1.IsSuccess)
                 {
                     return Result<Datum, FieldReader.ParseError>.NewError(result1.Error);
                 }
-                datum.BorderPointNumber = result1.Value;
+                datum.BorderPointNumber = result1.Value.Trim();
 
                 // GeoPoint's members are assigned directly here, so a fresh instance is made for
                 // each record.
@@ -117,7 +116,7 @@ namespace WelvaLin.TMPEngine
             {
                 var builder = new StringBuilder();
                 // The format widths and decimals mirror the input widths of 6, 12 and 11.
-                builder.AppendFormat("界址點號: {0,6:F1},", BorderPointNumber);
+                builder.AppendFormat("界址點號: {0,6},", BorderPointNumber);
                 builder.AppendFormat("坐標: (x={0,11:F3}, y={1,12:F3})", Point.x, Point.y);
                 return builder.ToString();
             }

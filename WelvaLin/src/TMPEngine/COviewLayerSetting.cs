@@ -412,9 +412,7 @@ namespace WelvaLin.TMPEngine
 			}
 			if (param.TryGet("LineWidth", ref temp_string))
 			{
-				// The stored double is truncated to a whole number, so a LineWidth of 1.5 reads
-				// back as 1.0.
-				this.LineWidth = (System.Int32)(System.Double.Parse(temp_string));
+				this.LineWidth = System.Double.Parse(temp_string);
 			}
 			if (param.TryGet("LineExtend", ref temp_string))
 			{

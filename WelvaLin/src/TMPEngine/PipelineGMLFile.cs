@@ -260,6 +260,23 @@ namespace WelvaLin.TMPEngine
                             GeoPolygonSet polygonSet = geoPolygonSet.Unwrap();
 
                             StringBuilder sbPoints = new StringBuilder(1024);
+                            StringBuilder sbHoles = new StringBuilder(1024);
+
+                            // Each hole goes inside the Polygon of the bound that holds its first
+                            // vertex, or of the first bound when none does.
+                            Int32[] holeOwner = new Int32[polygonSet.Holes.Count];
+                            for (Int32 h = 0; h < polygonSet.Holes.Count; h++)
+                            {
+                                bool onBound = false;
+                                for (Int32 b = 0; polygonSet.Holes[h].Count > 0 && b < polygonSet.Bounds.Count; b++)
+                                {
+                                    if (polygonSet.Bounds[b].PtInPolygon(polygonSet.Holes[h][0], ref onBound))
+                                    {
+                                        holeOwner[h] = b;
+                                        break;
+                                    }
+                                }
+                            }
 
                             for (Int32 j = 0; j < polygonSet.Bounds.Count; j++)
                             {
@@ -280,6 +297,35 @@ namespace WelvaLin.TMPEngine
                                         polygonSet.Bounds[j][0].y);
                                 }
 
+                                sbHoles.Clear();
+                                for (Int32 h = 0; h < polygonSet.Holes.Count; h++)
+                                {
+                                    if (holeOwner[h] != j)
+                                        continue;
+                                    sbHoles.Append(
+                                        "\t\t\t\t\t\t\t<gml:innerBoundaryIs>\n" +
+                                        "\t\t\t\t\t\t\t\t<gml:LinearRing>\n" +
+                                        "\t\t\t\t\t\t\t\t\t<gml:coordinates>\n");
+                                    for (Int32 k = 0; k < polygonSet.Holes[h].Count; k++)
+                                    {
+                                        sbHoles.AppendFormat(CultureInfo.InvariantCulture, "\t\t\t\t\t\t\t\t\t\t{0},{1}\n",
+                                            polygonSet.Holes[h][k].x,
+                                            polygonSet.Holes[h][k].y);
+                                    }
+                                    // Holes are closed the same way, with the first vertex
+                                    // repeated at the end.
+                                    if (polygonSet.Holes[h].Count > 0)
+                                    {
+                                        sbHoles.AppendFormat(CultureInfo.InvariantCulture, "\t\t\t\t\t\t\t\t\t\t{0},{1}\n",
+                                            polygonSet.Holes[h][0].x,
+                                            polygonSet.Holes[h][0].y);
+                                    }
+                                    sbHoles.Append(
+                                        "\t\t\t\t\t\t\t\t\t</gml:coordinates>\n" +
+                                        "\t\t\t\t\t\t\t\t</gml:LinearRing>\n" +
+                                        "\t\t\t\t\t\t\t</gml:innerBoundaryIs>\n");
+                                }
+
                                 writer.WriteLine(String.Format(
                                     "\t\t\t<ogr:geometryProperty>\n" +
                                     "\t\t\t\t<gml:MultiPolygon srsName=\"EPSG:{0}\">\n" +
@@ -290,49 +336,11 @@ namespace WelvaLin.TMPEngine
                                     "\t\t\t\t\t\t\t\t\t<gml:coordinates>\n{1}\n" +
                                     "\t\t\t\t\t\t\t\t\t</gml:coordinates>\n" +
                                     "\t\t\t\t\t\t\t\t</gml:LinearRing>\n" +
-                                    "\t\t\t\t\t\t\t</gml:outerBoundaryIs>\n" +
+                                    "\t\t\t\t\t\t\t</gml:outerBoundaryIs>\n{2}" +
                                     "\t\t\t\t\t\t</gml:Polygon>\n" +
                                     "\t\t\t\t\t</gml:polygonMember>\n" +
                                     "\t\t\t\t</gml:MultiPolygon>\n" +
-                                    "\t\t\t</ogr:geometryProperty>", exportEPSG, sbPoints.ToString()));
-
-                            }
-
-                            sbPoints = new StringBuilder(1024);
-
-                            for (Int32 j = 0; j < polygonSet.Holes.Count; j++)
-                            {
-                                sbPoints.Clear();
-                                for (Int32 k = 0; k < polygonSet.Holes[j].Count; k++)
-                                {
-                                    sbPoints.AppendFormat(CultureInfo.InvariantCulture, "\t\t\t\t\t\t\t\t\t\t{0},{1}\n",
-                                        polygonSet.Holes[j][k].x,
-                                        polygonSet.Holes[j][k].y);
-                                }
-                                // Holes are closed the same way, with the first vertex
-                                // repeated at the end.
-                                if (polygonSet.Holes[j].Count > 0)
-                                {
-                                    sbPoints.AppendFormat(CultureInfo.InvariantCulture, "\t\t\t\t\t\t\t\t\t\t{0},{1}",
-                                        polygonSet.Holes[j][0].x,
-                                        polygonSet.Holes[j][0].y);
-                                }
-
-                                writer.WriteLine(String.Format(
-                                    "\t\t\t<ogr:geometryProperty>\n" +
-                                    "\t\t\t\t<gml:MultiPolygon srsName=\"EPSG:{0}\">\n" +
-                                    "\t\t\t\t\t<gml:polygonMember>\n" +
-                                    "\t\t\t\t\t\t<gml:Polygon>\n" +
-                                    "\t\t\t\t\t\t\t<gml:innerBoundaryIs>\n" +
-                                    "\t\t\t\t\t\t\t\t<gml:LinearRing>\n" +
-                                    "\t\t\t\t\t\t\t\t\t<gml:coordinates>\n{1}\n" +
-                                    "\t\t\t\t\t\t\t\t\t</gml:coordinates>\n" +
-                                    "\t\t\t\t\t\t\t\t</gml:LinearRing>\n" +
-                                    "\t\t\t\t\t\t\t</gml:innerBoundaryIs>\n" +
-                                    "\t\t\t\t\t\t</gml:Polygon>\n" +
-                                    "\t\t\t\t\t</gml:polygonMember>\n" +
-                                    "\t\t\t\t</gml:MultiPolygon>\n" +
-                                    "\t\t\t</ogr:geometryProperty>", exportEPSG, sbPoints.ToString()));
+                                    "\t\t\t</ogr:geometryProperty>", exportEPSG, sbPoints.ToString(), sbHoles.ToString()));
 
                             }
                         }
