@@ -35,6 +35,7 @@ namespace WelvaLin.Tests
             // In EPSG:4326 no geodatabase, so no native engine, is needed.
             CKMLFile kml = new CKMLFile(null);
             Assert.True(kml.Create(new[] { "name", "n" }, new[] { FIELD_TYPE.STRING, FIELD_TYPE.INTEGER }));
+            kml.Document["name"].Set("R & R");
             VarStruct elements = new VarStruct();
             elements["name"].Set("a<b & c");
             Assert.True(kml.CreateEntity(new GeoPoint(121.5, 25.05, 10), 4326, new[] { "a&b", "1" }, "", elements));
@@ -56,6 +57,7 @@ namespace WelvaLin.Tests
             Assert.Contains("<SimpleField type=\"int\" name=\"n\">", text);
             Assert.Contains("<SimpleData name=\"name\">a&amp;b</SimpleData>", text);
             Assert.Contains("<name>a&lt;b &amp; c</name>", text);
+            Assert.Contains("<name>R &amp; R</name>", text);
 
             List<object> read = Utility.ParseKML(path);
             Assert.Equal(5, read.Count);

@@ -183,12 +183,12 @@ namespace WelvaLin.TMPEngine
 						"<kml xmlns=\"http://www.opengis.net/kml/2.2\" xmlns:gx=\"http://www.google.com/kml/ext/2.2\" xmlns:kml=\"http://www.opengis.net/kml/2.2\" xmlns:atom=\"http://www.w3.org/2005/Atom\">");
 					sw.WriteLine("<Document>");
 
-					// Document keys become raw child tags and values are written without escaping.
+					// Document keys become raw child tags, and their values are escaped.
 					var keys = m_Doc.GetAllKeys();
 					if (keys != null && keys.Length > 0) {
 						foreach (var key in keys)
 						{
-							sw.WriteLine($"\t<{key}>{m_Doc[key].GetString()}</{key}>");
+							sw.WriteLine($"\t<{key}>{ReplaceSpecialSymbol(m_Doc[key].GetString())}</{key}>");
 						}
 					}
 
@@ -368,7 +368,7 @@ namespace WelvaLin.TMPEngine
 									sw.WriteLine($"\t\t<{key}>");
 									var styleInfos = style.GetAllKeys();
 									foreach (var styleInfo in styleInfos)
-										sw.WriteLine($"\t\t\t<{styleInfo}>{style[styleInfo].GetString()}</{styleInfo}>");
+										sw.WriteLine($"\t\t\t<{styleInfo}>{ReplaceSpecialSymbol(style[styleInfo].GetString())}</{styleInfo}>");
 									sw.WriteLine($"\t\t</{key}>");
 								}
 							}
