@@ -703,6 +703,27 @@ namespace WelvaLin.Geometry
 		}
 
 		/// <summary>
+		/// For each hole, the index of the bound that holds its first vertex, or 0 when none does.
+		/// </summary>
+		internal int[] GetHoleOwners()
+		{
+			int[] owners = new int[Holes.Count];
+			for (int h = 0; h < Holes.Count; h++)
+			{
+				bool onBound = false;
+				for (int b = 0; Holes[h].Count > 0 && b < Bounds.Count; b++)
+				{
+					if (Bounds[b].PtInPolygon(Holes[h][0], ref onBound))
+					{
+						owners[h] = b;
+						break;
+					}
+				}
+			}
+			return owners;
+		}
+
+		/// <summary>
 		/// offset all points in the polygon set
 		/// </summary>
 		/// <param name="p">offset vector</param>

@@ -282,19 +282,7 @@ namespace WelvaLin.TMPEngine
 										// Polygon; several Polygons are grouped in one MultiGeometry, and
 										// each hole goes to the Polygon whose ring holds it.
 										int polyCount = polygon.Bounds.Count > 1 ? polygon.Bounds.Count : 1;
-										int[] holeOwner = new int[polygon.Holes.Count];
-										for (int h = 0; polyCount > 1 && h < polygon.Holes.Count; h++)
-										{
-											bool inBound = false;
-											for (int b = 0; polygon.Holes[h].Count > 0 && b < polygon.Bounds.Count; b++)
-											{
-												if (polygon.Bounds[b].PtInPolygon(polygon.Holes[h][0], ref inBound))
-												{
-													holeOwner[h] = b;
-													break;
-												}
-											}
-										}
+										int[] holeOwner = polygon.GetHoleOwners();
 										if (polyCount > 1)
 											sw.WriteLine("\t\t<MultiGeometry>");
 										for (int n = 0; n < polyCount; n++)

@@ -264,19 +264,7 @@ namespace WelvaLin.TMPEngine
 
                             // Each hole goes inside the Polygon of the bound that holds its first
                             // vertex, or of the first bound when none does.
-                            Int32[] holeOwner = new Int32[polygonSet.Holes.Count];
-                            for (Int32 h = 0; h < polygonSet.Holes.Count; h++)
-                            {
-                                bool onBound = false;
-                                for (Int32 b = 0; polygonSet.Holes[h].Count > 0 && b < polygonSet.Bounds.Count; b++)
-                                {
-                                    if (polygonSet.Bounds[b].PtInPolygon(polygonSet.Holes[h][0], ref onBound))
-                                    {
-                                        holeOwner[h] = b;
-                                        break;
-                                    }
-                                }
-                            }
+                            Int32[] holeOwner = polygonSet.GetHoleOwners();
 
                             for (Int32 j = 0; j < polygonSet.Bounds.Count; j++)
                             {
