@@ -239,7 +239,8 @@ namespace WelvaLin.Geometry3D
             // pitch
             rot.y = 0.0;
             Geo3DPoint off = m_Un.CrossProduct(m_Vn);
-            // The heading has turned V about Up onto the x axis' plane; the pitch turns it onto x.
+            // The heading has turned V about Up onto x's projection across Up; the pitch turns it
+            // onto x itself.
             object[] oArg1 = GetRotateArgAndAxis(m_Vn, new Geo3DPoint(1, 0, 0), off);
             if (oArg1 != null)
             {

@@ -1205,10 +1205,7 @@ namespace WelvaLin.TMPEngine
                 CommandStatus status = null;
                 bool Async = false;
                 lock (AsyncMap)
-                    if (AsyncMap.TryGetValue(id, out status))
-                    {
-                        Async = true;
-                    }
+                    Async = AsyncMap.TryGetValue(id, out status);
                 if (FetchCmd_Do(hDB, id, ref cmd, ref sessionID, out cmdData, ref cmdDataLength))
                 {
                     VarStruct cmdDataVar = new VarStruct();
