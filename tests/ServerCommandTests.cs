@@ -73,6 +73,8 @@ namespace WelvaLin.Tests
         /// <summary>Fills a red 10-pixel square around the map point of drawData "at".</summary>
         public override bool Draw(CGeoDatabase db, string drawCmd, string sessionID, string layerName, Graphics g, RealTransferEngine rte, int epsgNum, VarStruct drawData)
         {
+            if (layerName == "broken")
+                throw new InvalidOperationException("plug-in fault");
             GeoPoint p = new GeoPoint(drawData["at"].GetPoint());
             rte.WindowToViewport(ref p);
             g.FillRectangle(Brushes.Red, (float)p.x - 5, (float)p.y - 5, 10, 10);
@@ -81,6 +83,8 @@ namespace WelvaLin.Tests
 
         public override bool GetLayerSetting(CGeoDatabase db, string drawCmd, string layerName, out VarStruct retParm)
         {
+            if (layerName == "broken")
+                throw new InvalidOperationException("plug-in fault");
             retParm = new VarStruct();
             retParm["layer"].Set(layerName);
             return true;
@@ -101,6 +105,8 @@ namespace WelvaLin.Tests
 
         public override bool Login(LoginInputParameter inputData, out LoginOutputParameter outputData)
         {
+            if (inputData.Username == "broken")
+                throw new InvalidOperationException("plug-in fault");
             outputData = new LoginOutputParameter();
             outputData.CanLogin = inputData.Username == "ann" && inputData.Password == "secret";
             outputData.GroupName = inputData.Groups.Count == 0 ? "no groups" : "groups";
@@ -116,6 +122,8 @@ namespace WelvaLin.Tests
 
         public override bool GetSnapGeometry(CGeoDatabase db, string layerName, GeoPoint point, double distance, int epsgCode, out List<Geo> geos)
         {
+            if (layerName == "broken")
+                throw new InvalidOperationException("plug-in fault");
             geos = layerName == "roads" ? new List<Geo> { new GeoPoint(point.x + distance, point.y, epsgCode) } : null;
             return true;
         }
@@ -128,6 +136,8 @@ namespace WelvaLin.Tests
 
         public override bool GetFeatureInfo(CGeoDatabase db, string sessionID, string layerName, int epsg, GeoPoint point, double distance, out VarStruct ret)
         {
+            if (layerName == "broken")
+                throw new InvalidOperationException("plug-in fault");
             ret = new VarStruct();
             ret["where"].Set(sessionID + "/" + layerName + "/" + epsg + "/" + point.x + "," + point.y + "/" + distance);
             return true;
@@ -157,6 +167,13 @@ namespace WelvaLin.Tests
             VarStruct vs = new VarStruct();
             vs[key].Set(value);
             return vs;
+        }
+
+        /// <summary>The status of a GET, which must come within 20 s.</summary>
+        HttpStatusCode Within20s(string pathAndQuery)
+        {
+            using (CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromSeconds(20)))
+                return m_Server.Http.GetAsync("http://127.0.0.1:" + m_Server.Port + pathAndQuery, cts.Token).Result.StatusCode;
         }
 
         [Fact]
@@ -223,6 +240,7 @@ namespace WelvaLin.Tests
             Assert.Equal("no groups", answer["GroupName"].GetString());
             Assert.Equal("127.0.0.1 roads " + (SERVICE_TYPE)1, answer["Memo"].GetString());
             Assert.False(m_Server.Send(HttpMethod.Get, "/Account?layer=roads&username=ann&password=wrong").Answer["CanLogin"].GetBool());
+            Assert.Equal(HttpStatusCode.InternalServerError, Within20s("/Account?layer=roads&username=broken&password=x"));
         }
 
         [Fact]
@@ -235,6 +253,8 @@ namespace WelvaLin.Tests
             Assert.Equal(11.5, p.x);
             Assert.Equal(20, p.y);
             Assert.Equal(HttpStatusCode.InternalServerError, m_Server.Send(HttpMethod.Get, "/Snap?layer=rivers&x=1&y=2").Status);
+            Assert.Equal(HttpStatusCode.InternalServerError, Within20s("/Snap?layer=broken&x=1&y=2"));
+            Assert.Equal(HttpStatusCode.InternalServerError, Within20s("/FeatureInfo?layer=broken&x=1&y=2"));
 
             var (infoStatus, info) = m_Server.Send(HttpMethod.Get, "/FeatureInfo?sessionID=s%201&layer=roads&epsg=4326&x=121.5&y=25&z=0&distance=3");
             Assert.Equal(HttpStatusCode.OK, infoStatus);
@@ -258,6 +278,9 @@ namespace WelvaLin.Tests
             }
 
             Assert.Equal("roads", m_Server.Send(HttpMethod.Get, "/GetLayerSetting?drawCmd=Square&layer=roads").Answer["layer"].GetString());
+            // A plug-in that throws is answered at once as not ok, not left to the engine's timeout.
+            Assert.Equal(HttpStatusCode.InternalServerError, Within20s("/Draw?drawCmd=Square&layer=broken&width=10&height=10&west=0&south=0&east=10&north=10"));
+            Assert.Equal(HttpStatusCode.InternalServerError, Within20s("/GetLayerSetting?drawCmd=Square&layer=broken"));
             var (status, boundary) = m_Server.Send(HttpMethod.Get, "/GetLayerBoundary?drawCmd=Square&layer=roads");
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.Equal(new[] { "1", "2", "3", "4", "3826" },

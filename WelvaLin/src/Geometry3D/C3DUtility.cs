@@ -83,7 +83,8 @@ namespace WelvaLin.Geometry3D
                 }
                 oRet = new object[2] { arg, axis };
             }
-            else if (Math.Abs(Math.Abs(v1.Distance(v2)) - 2) < 0.000001)
+            // Here v1 is v2 or -v2, so the distance is twice the length when they are opposite.
+            else if (Math.Abs(v1.Distance(v2) / v1.Length() - 2) < 0.000001)
             {
                 double arg = Utility.DEG_to_RAD(180);
                 Geo3DPoint axis = null;

@@ -132,9 +132,9 @@ namespace WelvaLin.TMPEngine
         }
 
         /// <summary>
-        /// Worker body for the case with no completion subscriber. It forwards layer messages until
-        /// the engine reports layer info, then exits. Its argument must be the CPipelineMaker whose
-        /// handle is polled.
+        /// Poll for the case with no completion subscriber, run on the caller's thread. It forwards
+        /// layer messages through bw until the engine reports layer info or bw is cancelled, then
+        /// exits. Its argument must be the CPipelineMaker whose handle is polled.
         /// </summary>
         private void Bw_CreateLayer(object sender, DoWorkEventArgs e)
         {
@@ -142,7 +142,7 @@ namespace WelvaLin.TMPEngine
 
             CPipelineMaker maker = (CPipelineMaker)e.Argument;
             bool doWork = true;
-            while (doWork)
+            while (doWork && !bw.CancellationPending)
             {
                 string message = "";
                 // The second message is only requested while someone is subscribed, so the
@@ -1055,10 +1055,10 @@ namespace WelvaLin.TMPEngine
                 bool getValue = false;
                 if (CreateLayerCompleted != null)
                 {
-                    // The registration only clears the local result flag. It does not stop the
-                    // native call or the polling worker, and the registration is never disposed. A
-                    // token that is already cancelled runs the callback at once, before getValue
-                    // is assigned by the native call, so that value then wins.
+                    // The registration clears the local result flag, and the poll below stops at
+                    // its next turn; the native call has no cancel. The registration is never
+                    // disposed. A token that is already cancelled runs the callback at once, before
+                    // getValue is assigned by the native call, so that value then wins.
                     ct.Register(() =>
                     {
                         getValue = false;
@@ -1166,7 +1166,10 @@ namespace WelvaLin.TMPEngine
                                 // the poll loop always sets a bool, so the cast holds as long as
                                 // GetCreateLayerInfo does not throw. An exception in DoWork leaves
                                 // e.Result unset and reading it here rethrows the worker's error.
+                                // Because the worker was started without a message loop, this is
+                                // raised on a thread-pool thread rather than the caller's thread.
                                 layerSetSuccess = (bool)e.Result;
+                                CreateLayerCompleted(param.layerName, layerSetSuccess, "");
                             };
 
                             bw.DoWork += (o, e) =>
@@ -1175,11 +1178,13 @@ namespace WelvaLin.TMPEngine
                                 string layerName = param.layerName;
                                 bool success = false;
                                 bool update = false;
-                                while (!update)
+                                while (!update && !ct.IsCancellationRequested)
                                 {
-                                    // Polls until the engine hands back a layer-info record. If
-                                    // the engine never reports one, this loop never ends, and the
-                                    // cancellation token is not checked here.
+                                    // Polls, passing on layer messages, until the engine hands
+                                    // back a layer-info record or the token is cancelled.
+                                    string message = "";
+                                    if (ProgressMessage2Changed != null && GetProgressMessage2(ref message))
+                                        w.ReportProgress(1, message);
                                     update = GetCreateLayerInfo(ref layerName, ref success);
                                     System.Threading.Thread.Sleep(300);
                                 }
@@ -1188,39 +1193,32 @@ namespace WelvaLin.TMPEngine
 
                             bw.RunWorkerAsync();
                         }
-                        // RunWorkerAsync returns at once and nothing here waits for the worker, so
-                        // this call usually runs before the completed handler has set
-                        // layerSetSuccess and reports false. Because the worker was started
-                        // without a message loop, RunWorkerCompleted is raised on a thread-pool
-                        // thread rather than the caller's thread.
-                        CreateLayerCompleted(param.layerName, layerSetSuccess, "");
                     }
                     else
                     {
-                        // Hook up the do work process to a method that simply
-                        // sleeps the required amount of time.
+                        // The worker only carries the progress reports of the poll below.
                         using (BackgroundWorker bw = new BackgroundWorker())
                         {
                             bw.WorkerReportsProgress = ProgressMessage2Changed != null;
                             bw.WorkerSupportsCancellation = true;
 
-                            // Bw_CreateLayer receives this instance as its argument, so it polls
-                            // this object's handle.
-                            bw.DoWork += Bw_CreateLayer;
+                            ct.Register(() =>
+                            {
+                                getValue = false;
+                                bw.CancelAsync();
+                            });
 
                             // Hook up the progress event.
                             if (bw != null)
                                 bw.ProgressChanged += Bw_CreateLayerProgressChanged;
 
                             //Run
-                            bw.RunWorkerAsync(this);
-                            // This is a blocking busy-wait on the calling thread, so
-                            // CreatePipeline does not return until Bw_CreateLayer sees a
-                            // layer-info record. ProgressChanged events raised meanwhile are
-                            // posted to the captured context; on a UI thread they cannot be
-                            // dispatched while this loop sleeps, so ProgressMessage2Changed fires
-                            // only after the loop ends.
-                            while (bw.IsBusy) { System.Threading.Thread.Sleep(100); }
+                            // The poll runs on the calling thread, so CreatePipeline returns when
+                            // Bw_CreateLayer sees a layer-info record or the token is cancelled,
+                            // and ProgressMessage2Changed is raised on that thread meanwhile.
+                            // Bw_CreateLayer receives this instance as its argument, so it polls
+                            // this object's handle.
+                            Bw_CreateLayer(bw, new DoWorkEventArgs(this));
                         }
                     }
                 }
@@ -1321,6 +1319,7 @@ namespace WelvaLin.TMPEngine
                             bw.RunWorkerCompleted += (o, e) =>
                             {
                                 layerSetSuccess = (bool)e.Result;
+                                CreateLayerCompleted(param.layerName, layerSetSuccess, "");
                             };
 
                             bw.DoWork += (o, e) =>
@@ -1329,8 +1328,11 @@ namespace WelvaLin.TMPEngine
                                 string layerName = param.layerName;
                                 bool success = false;
                                 bool update = false;
-                                while (!update)
+                                while (!update && !ct.IsCancellationRequested)
                                 {
+                                    string message = "";
+                                    if (ProgressMessage2Changed != null && GetProgressMessage2(ref message))
+                                        w.ReportProgress(1, message);
                                     update = GetCreateLayerInfo(ref layerName, ref success);
                                     System.Threading.Thread.Sleep(300);
                                 }
@@ -1339,26 +1341,27 @@ namespace WelvaLin.TMPEngine
 
                             bw.RunWorkerAsync();
                         }
-                        CreateLayerCompleted(param.layerName, layerSetSuccess, "");
                     }
                     else
                     {
-                        // Hook up the do work process to a method that simply
-                        // sleeps the required amount of time.
+                        // The worker only carries the progress reports of the poll below.
                         using (BackgroundWorker bw = new BackgroundWorker())
                         {
                             bw.WorkerReportsProgress = ProgressMessage2Changed != null;
                             bw.WorkerSupportsCancellation = true;
 
-                            bw.DoWork += Bw_CreateLayer;
+                            ct.Register(() =>
+                            {
+                                getValue = false;
+                                bw.CancelAsync();
+                            });
 
                             // Hook up the progress event.
                             if (bw != null)
                                 bw.ProgressChanged += Bw_CreateLayerProgressChanged;
 
                             //Run
-                            bw.RunWorkerAsync(this);
-                            while (bw.IsBusy) { System.Threading.Thread.Sleep(100); }
+                            Bw_CreateLayer(bw, new DoWorkEventArgs(this));
                         }
                     }
                 }
@@ -1455,6 +1458,7 @@ namespace WelvaLin.TMPEngine
                             bw.RunWorkerCompleted += (o, e) =>
                             {
                                 layerSetSuccess = (bool)e.Result;
+                                CreateLayerCompleted(param.layerName, layerSetSuccess, "");
                             };
 
                             bw.DoWork += (o, e) =>
@@ -1463,8 +1467,11 @@ namespace WelvaLin.TMPEngine
                                 string layerName = param.layerName;
                                 bool success = false;
                                 bool update = false;
-                                while (!update)
+                                while (!update && !ct.IsCancellationRequested)
                                 {
+                                    string message = "";
+                                    if (ProgressMessage2Changed != null && GetProgressMessage2(ref message))
+                                        w.ReportProgress(1, message);
                                     update = GetCreateLayerInfo(ref layerName, ref success);
                                     System.Threading.Thread.Sleep(300);
                                 }
@@ -1473,26 +1480,27 @@ namespace WelvaLin.TMPEngine
 
                             bw.RunWorkerAsync();
                         }
-                        CreateLayerCompleted(param.layerName, layerSetSuccess, "");
                     }
                     else
                     {
-                        // Hook up the do work process to a method that simply
-                        // sleeps the required amount of time.
+                        // The worker only carries the progress reports of the poll below.
                         using (BackgroundWorker bw = new BackgroundWorker())
                         {
                             bw.WorkerReportsProgress = ProgressMessage2Changed != null;
                             bw.WorkerSupportsCancellation = true;
 
-                            bw.DoWork += Bw_CreateLayer;
+                            ct.Register(() =>
+                            {
+                                getValue = false;
+                                bw.CancelAsync();
+                            });
 
                             // Hook up the progress event.
                             if (bw != null)
                                 bw.ProgressChanged += Bw_CreateLayerProgressChanged;
 
                             //Run
-                            bw.RunWorkerAsync(this);
-                            while (bw.IsBusy) { System.Threading.Thread.Sleep(100); }
+                            Bw_CreateLayer(bw, new DoWorkEventArgs(this));
                         }
                     }
                 }

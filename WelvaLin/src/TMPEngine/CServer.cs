@@ -1118,10 +1118,16 @@ namespace WelvaLin.TMPEngine
                     //GIS2GO_DRAW
                     bool OK;
                     // The session id is attached to the current thread for the duration of the
-                    // plugin call. If Cmd_Draw throws, the removal and EndCmd are skipped by the
-                    // outer catch.
+                    // plugin call. A plugin that throws is answered as not ok.
                     m_GeoDB.SetNowThreadSessionId(sessionID);
-                    OK = Cmd_Draw(drawCmd, sessionID, layerName, hDc, rte, epsgNum, drawData);
+                    try
+                    {
+                        OK = Cmd_Draw(drawCmd, sessionID, layerName, hDc, rte, epsgNum, drawData);
+                    }
+                    catch (Exception e)
+                    {
+                        OK = false;
+                    }
                     m_GeoDB.RemoveNowThreadSessionId();
                     EndCmd(hDB, id, OK, null, 0);
                 }
@@ -1144,7 +1150,14 @@ namespace WelvaLin.TMPEngine
                     bool OK = false;
                     m_GeoDB.SetNowThreadSessionId("");
                     VarStruct retParm = null;
-                    OK = Cmd_Draw_GetLayerSetting(drawCmd, layerName, out retParm);
+                    try
+                    {
+                        OK = Cmd_Draw_GetLayerSetting(drawCmd, layerName, out retParm);
+                    }
+                    catch (Exception e)
+                    {
+                        OK = false;
+                    }
                     m_GeoDB.RemoveNowThreadSessionId();
                     Byte[] bytes = null;
                     if (retParm != null)
@@ -1272,7 +1285,15 @@ namespace WelvaLin.TMPEngine
                 {
                     VarStruct var = null;
                     m_GeoDB.SetNowThreadSessionId(sessionID);
-                    bool OK = Cmd_Account(layerName, username, password, ip, sessionID, serviceType, out var);
+                    bool OK;
+                    try
+                    {
+                        OK = Cmd_Account(layerName, username, password, ip, sessionID, serviceType, out var);
+                    }
+                    catch (Exception e)
+                    {
+                        OK = false;
+                    }
                     m_GeoDB.RemoveNowThreadSessionId();
                     Byte[] cmdData = null;
                     if (var != null)
@@ -1301,7 +1322,15 @@ namespace WelvaLin.TMPEngine
                 {
                     VarStruct var = new VarStruct();
                     List<Geo> geos = null;
-                    bool OK = Cmd_Snap(layername, p, distance, epsgCode, out geos);
+                    bool OK;
+                    try
+                    {
+                        OK = Cmd_Snap(layername, p, distance, epsgCode, out geos);
+                    }
+                    catch (Exception e)
+                    {
+                        OK = false;
+                    }
                     Byte[] cmdData = null;
                     var["Success"].Set(OK);
                     if (geos != null)
@@ -1348,7 +1377,15 @@ namespace WelvaLin.TMPEngine
                 if (FetchCmd_FeatureInfo(hServer, id, ref sessionID, ref layername, ref epsg, out p, ref distance))
                 {
                     VarStruct outputDatas = new VarStruct();
-                    bool OK = Cmd_FeatureInfo(sessionID, layername, epsg, p, distance, out outputDatas);
+                    bool OK;
+                    try
+                    {
+                        OK = Cmd_FeatureInfo(sessionID, layername, epsg, p, distance, out outputDatas);
+                    }
+                    catch (Exception e)
+                    {
+                        OK = false;
+                    }
                     Byte[] cmdData = null;
                     // A result with no keys is sent as no payload.
                     if (outputDatas != null && outputDatas.GetAllKeys().Length > 0)
