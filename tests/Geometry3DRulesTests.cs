@@ -190,9 +190,12 @@ namespace WelvaLin.Tests
             hpr = C3DUtility.Get3VRotateParm(P(1, 0, 0), P(0, 0, 1), P(1, 0, 1), P(-1, 0, 1));
             Assert.Equal(0.0, (double)hpr[0]);
             Assert.Equal(Math.PI / 4, (double)hpr[2], 9);
-            // Straight up to straight down, not of unit length: a half turn of pitch.
+            // Straight up to straight down, not of unit length: a half turn of pitch about z,
+            // which also turns the up vector, so no roll is left.
             hpr = C3DUtility.Get3VRotateParm(P(0, 0, 2), P(1, 0, 0), P(0, 0, -2), P(-1, 0, 0));
-            Assert.Equal((0.0, Math.PI), ((double)hpr[0], (double)hpr[2]));
+            Assert.Equal((0.0, Math.PI, 0.0), ((double)hpr[0], (double)hpr[2], (double)hpr[4]));
+            hpr = C3DUtility.Get3VRotateParm(P(0, 0, 1), P(1, 0, 0), P(0, 0, -2), P(-1, 0, 0));
+            Assert.Equal((0.0, Math.PI, 0.0), ((double)hpr[0], (double)hpr[2], (double)hpr[4]));
             // From a view and up: roll in x, pitch in y, heading in z, against a view along x
             // with z up.
             Geo3DPoint rot = P(0, 0, 0);

@@ -60,8 +60,12 @@ namespace WelvaLin.Geometry3D
         public static object[] GetRotateArgAndAxis(Geo3DPoint v1, Geo3DPoint v2, Geo3DPoint pRefAxis)
         {
             object[] oRet = null;
+            // The checks compare directions, so they take the vectors at unit length.
+            Geo3DPoint n1 = new Geo3DPoint(v1), n2 = new Geo3DPoint(v2);
+            n1.Normalize();
+            n2.Normalize();
             // Check not same
-            if (Math.Abs(v1.Distance(v2)) > 0.000001 && Math.Abs(v1.Distance(v2.Mul(-1))) > 0.000001)
+            if (Math.Abs(n1.Distance(n2)) > 0.000001 && Math.Abs(n1.Distance(n2.Mul(-1))) > 0.000001)
             {
                 double arg = Utility.DEG_to_RAD(GetIncludedAngle(v1, v2));
                 // counter-clockwise is plus
@@ -83,8 +87,7 @@ namespace WelvaLin.Geometry3D
                 }
                 oRet = new object[2] { arg, axis };
             }
-            // Here v1 is v2 or -v2, so the distance is twice the length when they are opposite.
-            else if (Math.Abs(v1.Distance(v2) / v1.Length() - 2) < 0.000001)
+            else if (Math.Abs(Math.Abs(n1.Distance(n2)) - 2) < 0.000001)
             {
                 double arg = Utility.DEG_to_RAD(180);
                 Geo3DPoint axis = null;
